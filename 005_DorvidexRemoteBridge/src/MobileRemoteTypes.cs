@@ -1,0 +1,13 @@
+namespace Dorvidex.RemoteBridge;
+
+/// <summary>
+/// Stored as an int in MobileRemoteSession.status, so the order of these values is relied on.
+/// </summary>
+public enum MobileRemoteSessionStatus { Stopped, Starting, Running, Stopping, Disposed }
+/// <summary>
+/// PairingRotated marks a start that issued new pairing secrets, so phones that were paired before
+/// have to pair again.
+/// </summary>
+public enum MobileRemoteStartStatus { Started, AlreadyRunning, PairingRotated, InvalidAddress, InvalidPort, LocalConnectionUnavailable, IdentityUnavailable, ListenUnavailable, Cancelled, Disposed }
+public enum MobileRemoteExportStatus { Saved, NotRunning, InvalidPath, WriteFailed, Cancelled }
+public enum MobileRemoteBindMode { SelectedInterface, AllInterfaces }

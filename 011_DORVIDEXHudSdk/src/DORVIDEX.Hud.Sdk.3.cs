@@ -1,0 +1,39 @@
+using System.Buffers;
+using System.Diagnostics.CodeAnalysis;
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Microsoft.AspNetCore.SignalR.Client;
+using DORVIDEX.Live.Contracts;
+
+namespace DORVIDEX.Hud.Sdk;
+
+/// <summary>
+/// Connection lifecycle states; Reconnecting is distinct from Connecting so callers can tell a
+/// first attempt from recovery.
+/// </summary>
+public enum HudConnectionState { Disconnected, Connecting, Connected, Reconnecting }
+
+public sealed class HudCredentials {
+    public required string StreamId { get; init; }
+    public required string StreamKey { get; init; }
+}
+
+public sealed class HudClientOptions {
+    public Uri? BaseUri { get; init; }
+    /// <summary>
+    /// Defaults to false, so plain HTTP stays off unless explicitly enabled.
+    /// </summary>
+    public bool AllowInsecureHttpForLocalhostOnly { get; init; } = false;
+    /// <summary>
+    /// Defaults to ten seconds when the caller sets no timeout.
+    /// </summary>
+    public TimeSpan ConnectTimeout { get; init; } = TimeSpan.FromSeconds(10);
+}
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(LiveSnapshot))]
+[JsonSerializable(typeof(HudPanelMessage))]
+[JsonSerializable(typeof(string))]
+public partial class HudSdkJson : JsonSerializerContext;

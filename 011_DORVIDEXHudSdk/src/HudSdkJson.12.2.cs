@@ -1,0 +1,15 @@
+using DORVIDEX.Live.Contracts;
+
+namespace DORVIDEX.Hud.Sdk;
+
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using DORVIDEX.Live.Contracts;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(LiveSnapshot))]
+[JsonSerializable(typeof(HudPanelMessage))]
+[JsonSerializable(typeof(string))]
+public partial class HudSdkJson : JsonSerializerContext
+{
+}

@@ -1,0 +1,22 @@
+namespace DORVIDEX.Hud.Sdk;
+
+using System.Text.Json.Serialization;
+using DORVIDEX.Live.Contracts;
+
+[JsonSerializable(typeof(LiveSnapshot))]
+[JsonSerializable(typeof(HudMessageV3))]
+[JsonSerializable(typeof(KillFeedEntry))]
+[JsonSerializable(typeof(HudSessionMessageV3))]
+[JsonSerializable(typeof(HudRoundHistory))]
+[JsonSerializable(typeof(HudMapAnalysis))]
+[JsonSerializable(typeof(HudCombatRound))]
+[JsonSerializable(typeof(HudEconomyHistory))]
+[JsonSerializable(typeof(HudRecordingSnapshot))]
+[JsonSerializable(typeof(HudRecordingMessage))]
+[JsonSerializable(typeof(HudRecordingSelection))]
+[JsonSerializable(typeof(HudRecordingState))]
+[JsonSerializable(typeof(System.Text.Json.JsonElement))]
+[JsonSerializable(typeof(HudPanelMessage))]
+[JsonSerializable(typeof(string))]
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+public partial class HudSdkJson : JsonSerializerContext;
