@@ -5,8 +5,12 @@ using System.Net;
 
 namespace DORVIDEX.Localization;
 
+/// <summary>Language-only translation; exact markup/logs/protocol identifiers remain untouched.</summary>
 public static class UiText
 {
+    /// <summary>German source text of an update status that was never checked.</summary>
+    public const string NOT_CHECKED = "Noch nicht geprüft";
+
     /// <summary>
     /// The dictionary maps German source text to English; German itself needs no table.
     /// </summary>

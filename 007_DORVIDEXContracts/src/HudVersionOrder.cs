@@ -2,8 +2,10 @@ using System.Numerics;
 
 namespace DORVIDEX.Contracts;
 
+/// <summary>Orders semantic HUD release versions with exact integer arithmetic.</summary>
 public static class HudVersionOrder
 {
+    /// <summary>Compares versions already matched by the HUD version grammar.</summary>
     public static int Compare(string left, string right)
     {
         // Splitting on the first hyphen only keeps the rest as one tag, so "1.0.0-rc-2" has the

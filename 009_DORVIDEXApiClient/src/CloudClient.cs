@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using DORVIDEX.Contracts;
 using DORVIDEX.Localization;
 
 namespace DORVIDEX.ApiClient;
@@ -33,6 +34,9 @@ public sealed class CloudClient
     // Access-Token des angemeldeten Nutzers. Der Bearer-Header wird pro Anfrage
     // gesetzt — so folgt der Client einer Tokenerneuerung ohne Neuaufbau.
     public string? AccessToken { get; set; }
+
+    // Cloud-Basispfad relativ zur API-Basis (fuer Aufrufe am typisierten Client vorbei).
+    public string Address => Root;
 
     // --- Fehlerbehaftete Anfragen als typisierte Antwort oder Werfer-Text ---
 
@@ -123,6 +127,27 @@ public sealed class CloudClient
             throw new CloudRequestException(status, body);
         }
         return response;
+    }
+
+    // Matchabruf ueber den Transfer-Client: hoechstens 4 MiB Antwort, unvollstaendige
+    // Matchdaten gelten als ungueltig.
+    public async Task<ImportedMatch> FetchMatchImport(FetchMatchImportRequest request, CancellationToken cancel = default)
+    {
+        using var response = await SendTransfer(HttpMethod.Post, "matches/import", JsonContent.Create(request, options: MatchJson), cancel);
+        if (response.Content.Headers.ContentLength > MatchResponseLimit) throw InvalidResponse();
+        await using var stream = await response.Content.ReadAsStreamAsync(cancel);
+        using var body = new MemoryStream();
+        var buffer = new byte[81920];
+        int read;
+        while ((read = await stream.ReadAsync(buffer, cancel)) > 0)
+        {
+            if (body.Length + read > MatchResponseLimit) throw InvalidResponse();
+            body.Write(buffer, 0, read);
+        }
+        body.Position = 0;
+        var match = await JsonSerializer.DeserializeAsync<ImportedMatch>(body, MatchJson, cancel);
+        return match is { Competition: not null, Maps: not null, Teams: not null } && match.Teams.All(team => team is { Name: not null, Players: not null })
+            ? match : throw InvalidResponse();
     }
 
     private static InvalidDataException InvalidResponse() => new(
