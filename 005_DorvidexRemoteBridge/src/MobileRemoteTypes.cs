@@ -8,6 +8,6 @@ public enum MobileRemoteSessionStatus { Stopped, Starting, Running, Stopping, Di
 /// PairingRotated marks a start that issued new pairing secrets, so phones that were paired before
 /// have to pair again.
 /// </summary>
-public enum MobileRemoteStartStatus { Started, AlreadyRunning, PairingRotated, InvalidAddress, InvalidPort, LocalConnectionUnavailable, IdentityUnavailable, ListenUnavailable, Cancelled, Disposed }
-public enum MobileRemoteExportStatus { Saved, NotRunning, InvalidPath, WriteFailed, Cancelled }
-public enum MobileRemoteBindMode { SelectedInterface, AllInterfaces }
+public enum MobileRemoteStartStatus { Started, AlreadyRunning, PairingRotated, InvalidAddress, InvalidPort, LocalConnectionUnavailable, IdentityUnavailable, ListenUnavailable, Cancelled, Disposed, PersistedSecretUnreadable, SecretCommitUncertain }
+public enum MobileRemoteExportStatus { Saved, NotRunning, InvalidPath, WriteFailed, Cancelled, Success = Saved }
+public enum MobileRemoteBindMode { SelectedInterface, AllInterfaces, SelectedAddress = SelectedInterface, PrivateNetwork = SelectedInterface }
