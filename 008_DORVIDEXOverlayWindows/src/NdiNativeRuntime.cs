@@ -21,6 +21,8 @@ public sealed partial class NdiNativeRuntime : IAsyncDisposable
 
     private sealed partial class NativeString : IDisposable
     {
+        /// <summary>NUL-terminated UTF-8 copy; null gives a null pointer.</summary>
+        public NativeString(string? value) => Pointer = Marshal.StringToCoTaskMemUTF8(value);
         public nint Pointer { get; }
         public void Dispose() { if (Pointer != 0) Marshal.FreeCoTaskMem(Pointer); }
     }
