@@ -7,7 +7,7 @@ namespace DORVIDEX.Live.Contracts;
 /// observed events and derived totals are.
 /// </summary>
 public sealed record HudCombatRound(
-	string Source,
+	string? Source,
 	HudEvidence EventCoverage,
 	bool HasGap,
 	bool StartObserved,

@@ -19,8 +19,8 @@ public static class HudCombatRules
            && e.Actor.SteamId is not null
            && e.Victim.SteamId is not null
            && e.Actor.SteamId != e.Victim.SteamId
-           && e.Actor.Side is TeamSide.CounterTerrorist or TeamSide.Terrorist
-           && e.Victim.Side is TeamSide.CounterTerrorist or TeamSide.Terrorist
+           && e.Actor.Side is TeamSide.CounterTerrorists or TeamSide.Terrorists
+           && e.Victim.Side is TeamSide.CounterTerrorists or TeamSide.Terrorists
            && e.Actor.Side != e.Victim.Side;
     public static HudCombatRound Build(
         string? source,
@@ -127,7 +127,7 @@ public static class HudCombatValidation
 {
     public static void Round(HudCombatRound value)
     {
-        Require(value.Source is null or "hlae" && value.EventCoverage == HudCombatEventCoverage.None &&
+        Require(value.Source is null or "hlae" && value.EventCoverage == HudEvidence.Unknown &&
                 value.TradeRuleVersion == HudCombatRules.TradeRule &&
                 value.TradeWindowSeconds == HudCombatRules.TradeWindow &&
                 !value.Events.IsDefault && value.Events.Length <= HudCombatRules.MaximumEvents &&
@@ -145,7 +145,7 @@ public static class HudCombatValidation
                     e.SourceSegment is { Length: 64 } && e.SourceSegment.All(char.IsAsciiHexDigit) &&
                     positions.Add((e.SourceSegment, e.Sequence)) &&
                     e.Sequence is >= 0 and <= 9007199254740991 && double.IsFinite(e.GameTimeSeconds) &&
-                    e.Phase is null or RoundPhase.Warmup or RoundPhase.FreezeTime or RoundPhase.Live &&
+                    e.Phase is null or RoundPhase.FreezeTime or RoundPhase.Live &&
                     e.Weapon?.Length is >= 1 and <= 80 &&
                     e.Weapon.All(static c => char.IsAsciiLetterOrDigit(c) || c == '_') &&
                     Participant(e.Actor) && Participant(e.Victim) && Participant(e.Assister));
@@ -179,5 +179,5 @@ public static class HudCombatValidation
           p.SteamId.All(char.IsAsciiDigit) &&
           ulong.TryParse(p.SteamId, CultureInfo.InvariantCulture, out var steam) && steam != 0 &&
           p.Name?.Length is null or <= 128 &&
-          p.Side is null or TeamSide.CounterTerrorist or TeamSide.Terrorist);
+          p.Side is null or TeamSide.CounterTerrorists or TeamSide.Terrorists);
 }

@@ -9,60 +9,21 @@ using System.Text.Json.Serialization;
 namespace DORVIDEX.Live.Contracts;
 
 /// <summary>Ordered factual CS2 economy for one team's completed rounds.</summary>
-public sealed record HudEconomyHistory(
-
-    /// <summary>Economy history schema version.</summary>
-    [property: JsonPropertyName("schemaVersion")] int SchemaVersion,
-
-    /// <summary>Exact current Round Details match selected by the client. Null while unavailable.</summary>
-    [property: JsonPropertyName("matchId"), JsonPropertyOrder(1)] string? MatchId,
-
-    /// <summary>Normalised map name, or an empty string while unavailable.</summary>
-    [property: JsonPropertyName("map"), JsonPropertyOrder(2)] string Map,
-
+public sealed partial record HudEconomyHistory
+{
     /// <summary>Requested overview team.</summary>
-    [property: JsonPropertyName("selectedTeam"), JsonPropertyOrder(3)] TeamSide SelectedTeam,
-
-    /// <summary>Opaque Round Details revision. Null means unavailable and blocks CurrentMatch.</summary>
-    [property: JsonPropertyName("revision"), JsonPropertyOrder(4)] string? Revision,
-
-    /// <summary>Absolute process monotonic observation time.</summary>
-    [property: JsonPropertyName("updatedAt"), JsonPropertyOrder(5)] DateTimeOffset? UpdatedAt,
-
-    /// <summary>Completed rounds only, in direct increasing order.</summary>
-    [property: JsonPropertyName("rounds"), JsonPropertyOrder(6)] ImmutableArray<HudEconomyRound> Rounds,
-
-    /// <summary>Coverage status of this history.</summary>
-    [property: JsonPropertyName("status"), JsonPropertyOrder(7)] HudRoundHistoryStatus Status,
-
-    /// <summary>Empty because declared capture is intentionally not modeled as a fake hour.</summary>
-    [property: JsonPropertyName("gaps"), JsonPropertyOrder(8)] ImmutableArray<HudRecordingGap> Gaps
-);
+    public TeamSide SelectedTeam { get; init; }
+}
 
 /// <summary>Facts for one completed CS2 round.</summary>
-public sealed record HudEconomyRound(
-    /// <summary>Round number within the present match.</summary>
-    [property: JsonPropertyName("number"), JsonPropertyOrder(1)] int Number,
-
+public sealed partial record HudEconomyRound
+{
     /// <summary>CS2 GameRules phase reported at recording end, when known.</summary>
-    [property: JsonPropertyName("finalPhase"), JsonPropertyOrder(2)] RoundPhase? FinalPhase,
+    public RoundPhase? FinalPhase { get; init; }
 
     /// <summary>Equipment-value winner side, null for tied classification.</summary>
-    [property: JsonPropertyName("winner"), JsonPropertyOrder(3)] TeamSide? Winner,
-
-    /// <summary>Proven output source only. Omitted ordinary economy rounds stay null.</summary>
-    [property: JsonPropertyName("source"), JsonPropertyOrder(4)] string? Source,
-    /// <summary>Complete direct output coverage, or evidence needed before money is inferred.</summary>
-    [property: JsonPropertyName("eventCoverage"), JsonPropertyOrder(11)] HudEvidence EventCoverage,
-    /// <summary>Direct events only. Output completeness is defined solely by EventCoverage.</summary>
-    [property: JsonPropertyName("events"), JsonPropertyOrder(5)] ImmutableArray<HudEconomyEvent> Events,
-    /// <summary>Observed or unknown player facts. Never defaulted into 16000.</summary>
-    [property: JsonPropertyName("players"), JsonPropertyOrder(6)] ImmutableArray<HudEconomyPlayer> Players,
-    /// <summary>Deterministic force-buy assessment from authoritative non-pistol facts only.</summary>
-    [property: JsonPropertyName("teams")] ImmutableArray<HudForceBuyAssessment> Teams,
-    /// <summary>Completed-round status; recording gaps are reported once on the parent.</summary>
-    [property: JsonPropertyName("status"), JsonPropertyOrder(10)] HudRoundHistoryStatus Status
-);
+    public TeamSide? Winner { get; init; }
+}
 
 /// <summary>Validation for the flat economy-history response.</summary>
 public static class HudEconomyHistoryValidation
@@ -96,7 +57,7 @@ public static class HudEconomyHistoryValidation
             // Source may only be null or "hlae", and EventCoverage must be Unknown, so complete
             // direct coverage is never accepted here.
             Require(economyRound.Number > lastRound &&
-                economyRound.Status != HudRoundHistoryStatus.Unknown &&
+                economyRound.Status != HudRecordedRoundStatus.Unknown &&
                 (economyRound.Source is null or "hlae") &&
                 economyRound.EventCoverage == HudEvidence.Unknown &&
                 !economyRound.Events.IsDefault && economyRound.Events.Length <= 512 &&
@@ -111,8 +72,8 @@ public static class HudEconomyHistoryValidation
                 // Any event at all requires Source "hlae", so a round with null Source must have
                 // an empty event list. Event ids are 64 characters and unique within the round.
                 Require(evt is not null && evt.Id is { Length: 64 } && roundEvents.Add(evt.Id) &&
-                    double.IsFinite(evt.GameTimeSeconds) && evt.Phase is null or (>= RoundPhase.Warmup
-                        and <= RoundPhase.PostRound) && evt.Kind is HudEconomyEventKind.Purchase
+                    double.IsFinite(evt.GameTimeSeconds) && evt.Phase is null or (>= RoundPhase.FreezeTime
+                        and <= RoundPhase.Over) && evt.Kind is HudEconomyEventKind.Purchase
                         or HudEconomyEventKind.Pickup or HudEconomyEventKind.Removal &&
                     evt.Evidence == HudEvidence.Confirmed &&
                     !string.IsNullOrEmpty(evt.SteamId) && evt.Item is { Length: > 0 and <= 80 } &&
@@ -163,7 +124,7 @@ public static class HudEconomyHistoryValidation
             Require(economyRound.Events.All(e => players.Contains(e.SteamId)));
             foreach (var team in economyRound.Teams)
             {
-                // Each side appears at most once. A ForceBuy or NotForceBuy classification must be
+                // Each side appears at most once. A ForceLikely or NoForceSignal classification must be
                 // Derived, with every money figure present, at least one buyer and at least one
                 // player; Unknown must pair with Unknown evidence.
                 Require(team is not null && team.Side is TeamSide.Terrorists or TeamSide.CounterTerrorists &&
@@ -175,7 +136,7 @@ public static class HudEconomyHistoryValidation
                     (team.ObservedBuyers is null || team.ObservedBuyers <= team.Players) &&
                     (team.Classification == HudForceBuyKind.Unknown
                         ? team.Evidence == HudEvidence.Unknown
-                        : (team.Classification is HudForceBuyKind.ForceBuy or HudForceBuyKind.NotForceBuy) &&
+                        : (team.Classification is HudForceBuyKind.ForceLikely or HudForceBuyKind.NoForceSignal) &&
                           team.Evidence == HudEvidence.Derived &&
                           team.FirstObservedMoney is not null && team.LastObservedMoney is not null &&
                           team.ObservedCashDecrease is not null && team.EquipmentValue is not null &&

@@ -7,20 +7,20 @@ namespace DORVIDEX.Live.Contracts;
 /// Whole economy history of one match; Gaps lists recording gaps at match level, while each round
 /// also carries its own HasGap flag.
 /// </summary>
-public sealed record HudEconomyHistory(
+public sealed partial record HudEconomyHistory(
     int SchemaVersion,
     string MatchId,
     string Map,
     HudRoundHistoryStatus Status,
-    string Revision,
+    string? Revision,
     DateTimeOffset? UpdatedAt,
     ImmutableArray<HudEconomyRound> Rounds,
     ImmutableArray<HudRecordingGap> Gaps);
 
-public sealed record HudEconomyRound(
+public sealed partial record HudEconomyRound(
     int Number,
     HudRecordedRoundStatus Status,
-    string Source,
+    string? Source,
     HudEvidence EventCoverage,
     bool HasGap,
     ImmutableArray<HudEconomyEvent> Events,

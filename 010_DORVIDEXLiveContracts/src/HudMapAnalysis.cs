@@ -11,9 +11,9 @@ public sealed record HudMapAnalysis(
     string MatchId,
     string Map,
     HudRoundHistoryStatus Status,
-    string Revision,
+    string? Revision,
     DateTimeOffset? UpdatedAt,
-    string BuyRuleVersion,
+    string? BuyRuleVersion,
     ImmutableArray<HudPlayerSideStatistics> Players,
     ImmutableArray<HudAnalyzedRound> Rounds,
     ImmutableArray<HudRecordingGap> Gaps);

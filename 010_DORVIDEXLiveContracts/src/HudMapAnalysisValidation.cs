@@ -14,7 +14,7 @@ public static class HudMapAnalysisValidation {
                 throw new InvalidDataException("Invalid or mismatched map analysis response.");
         }
         bool Side(TeamSide? side) =>
-            side is null or TeamSide.Counter_Terrorist or TeamSide.Terrorist;
+            side is null or TeamSide.CounterTerrorists or TeamSide.Terrorists;
         // Doubles match when both are absent, or when both are present and differ by at most 1e-9
         // relative to the expected value. Below magnitude 1 the bound is absolute, so an expected
         // 0 tolerates 1e-9 and an expected 5000 tolerates 5e-6.

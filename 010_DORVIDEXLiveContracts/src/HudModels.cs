@@ -37,7 +37,7 @@ public sealed record HudObservedCashFlow(
 /// <summary>One weapon a player is holding (v3).</summary>
 public sealed record HudCarriedWeapon(
     string Item,
-    string WeaponIdentity,
+    string? WeaponIdentity,
     int FromRound,
     HudEvidence Evidence);
 

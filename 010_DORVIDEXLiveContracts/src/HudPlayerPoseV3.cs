@@ -1,8 +1,8 @@
 namespace DORVIDEX.Live.Contracts;
 
 public sealed record HudPlayerPoseV3(
-    Vector3State Position,
-    Vector3State Forward);
+    Vector3State? Position,
+    Vector3State? Forward);
 
 /// <summary>
 /// Players lists the keys of the radar player entries shown on this radar.

@@ -4,8 +4,8 @@ namespace DORVIDEX.Live.Contracts;
 /// Round figures are nullable, so a missing round value stays distinct from zero.
 /// </summary>
 public sealed record HudPlayerStatisticsV3(
-    MatchStats Stats,
-    RecordedPlayerStats RecordedStats,
+    MatchStats? Stats,
+    RecordedPlayerStats? RecordedStats,
     int? RoundKills,
     int? RoundHeadshotKills,
     int? RoundDamage);

@@ -164,6 +164,18 @@ public sealed partial class HudSessionStateV3 {
     /// </summary>
     static bool Safe(long value) => value >= 0 && value <= 9007199254740991L;
 
+    static int Count(HudSessionMessageV3 m) =>
+        (m.Game is null ? 0 : 1) + (m.Panel is null ? 0 : 1) + (m.View is null ? 0 : 1) + (m.Options is null ? 0 : 1);
+
+    /// <summary>The one part an update carries must be the part its kind names.</summary>
+    static bool SelectedPayload(HudSessionMessageV3 m) => m.Kind switch {
+        HudSessionKindV3.Game => m.Game is not null,
+        HudSessionKindV3.Panel => m.Panel is not null,
+        HudSessionKindV3.View => m.View is not null,
+        HudSessionKindV3.Options => m.Options is not null,
+        _ => false,
+    };
+
     static HudV3SyncException Error(string message) => new(message);
 }
 

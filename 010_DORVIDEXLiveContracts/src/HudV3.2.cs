@@ -60,7 +60,7 @@ public sealed class HudV3Encoder
         // A delta carries the prior revision as its base so the receiver can detect a gap; a
         // snapshot has no base.
         var message = new HudMessageV3(3,
-            snapshotMessage ? HudMessageKindV3.Snapshot : HudMessageKindV3.Delta,
+            snapshotMessage ? HudMessageKindV3.Snapshot : HudMessageKindV3.Update,
             snapshot.SessionId, snapshotMessage ? null : revision, snapshot.Revision,
             snapshot.ReceivedAt, snapshot.Freshness, result);
         // State is committed only after the whole message is built, so any throw above leaves the

@@ -33,14 +33,14 @@ internal static class HudV3Metadata
         // The competition is a nested record, so it is rebuilt too; null sponsors and structure
         // stay null rather than becoming empty arrays.
         var competition = match.Competition;
-        frozen.Competition = competition is null ? null : competition with
+        frozen = frozen with { Competition = competition is null ? null : competition with
         {
             Sections = ImmutableArray.ToImmutableArray(competition.Sections),
             Sponsors = competition.Sponsors is null ? null : ImmutableArray.ToImmutableArray(competition.Sponsors),
             Structure = competition.Structure is null ? null : new(
                 ImmutableArray.ToImmutableArray(competition.Structure.Seasons),
                 ImmutableArray.ToImmutableArray(competition.Structure.Sections)),
-        };
+        } };
         return frozen;
     }
 }

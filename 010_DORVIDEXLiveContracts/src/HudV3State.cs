@@ -159,6 +159,111 @@ public sealed partial class HudV3State
     }
 
     /// <summary>
+    /// Rebuilds the v2-shaped snapshot from the objects. Players whose parts did not change keep
+    /// their earlier PlayerState; an update that changed nothing reuses the earlier snapshot.
+    /// </summary>
+    private static LiveSnapshot BuildSnapshot(
+        HudMessageV3 message,
+        ImmutableDictionary<(HudObjectKindV3 Kind, string Key), HudObjectV3> next,
+        ulong changedKinds,
+        HashSet<string>? changedPlayers,
+        ImmutableDictionary<(HudObjectKindV3 Kind, string Key), HudObjectV3> previousObjects,
+        Dictionary<string, PlayerState> previousPlayers,
+        LiveSnapshot? previousSnapshot,
+        out Dictionary<string, PlayerState> players)
+    {
+        players = new Dictionary<string, PlayerState>(StringComparer.Ordinal);
+        foreach (var ((kind, key), identityObject) in next)
+        {
+            if (kind != HudObjectKindV3.PlayerIdentity) continue;
+            previousPlayers.TryGetValue(key, out var old);
+            if (old is not null && changedPlayers?.Contains(key) != true &&
+                previousObjects.ContainsKey((HudObjectKindV3.PlayerIdentity, key)))
+            {
+                players[key] = old;
+                continue;
+            }
+            var identity = identityObject.Identity!;
+            var vitals = next[(HudObjectKindV3.PlayerVitals, key)].Vitals!;
+            var equipment = next[(HudObjectKindV3.PlayerEquipment, key)].Equipment!;
+            var statistics = next[(HudObjectKindV3.PlayerStatistics, key)].Statistics!;
+            var pose = next[(HudObjectKindV3.PlayerPose, key)].Pose!;
+            players[key] = new PlayerState(identity.SteamId, identity.Name, identity.Side, vitals.Activity, vitals.Health)
+            {
+                Clan = identity.Clan,
+                XpOverloadLevel = identity.XpOverloadLevel,
+                SpectationTargetSteamId = identity.SpectationTargetSteamId,
+                ObserverSlot = identity.ObserverSlot,
+                Armor = vitals.Armor,
+                Helmet = vitals.Helmet,
+                Flashed = vitals.Flashed,
+                Smoked = vitals.Smoked,
+                Burning = vitals.Burning,
+                DefuseKit = equipment.DefuseKit,
+                Money = equipment.Money,
+                EquipmentValue = equipment.EquipmentValue,
+                Weapons = BuildWeapons(equipment.Weapons, next[(HudObjectKindV3.PlayerWeapons, key)].Weapons!.Weapons, old?.Weapons),
+                Stats = statistics.Stats,
+                RecordedStats = statistics.RecordedStats,
+                RoundKills = statistics.RoundKills,
+                RoundHeadshotKills = statistics.RoundHeadshotKills,
+                RoundDamage = statistics.RoundDamage,
+                Position = pose.Position,
+                Forward = pose.Forward,
+            };
+        }
+        if (previousSnapshot is not null && changedKinds == 0)
+            return previousSnapshot with
+            {
+                SessionId = message.SessionId, Revision = message.Revision,
+                ReceivedAt = message.ReceivedAt, Freshness = message.Freshness
+            };
+        T? Get<T>(HudObjectKindV3 kind, string key, Func<HudObjectV3, T?> select) where T : class =>
+            next.TryGetValue((kind, key), out var item) ? select(item) : null;
+        GameState? game = null;
+        if (Get(HudObjectKindV3.Game, "main", o => o.Game) is { } info)
+        {
+            var clock = Get(HudObjectKindV3.Clock, "main", o => o.Clock)!;
+            var roster = Get(HudObjectKindV3.Roster, "main", o => o.Roster)!;
+            var found = players;
+            var radar = Get(HudObjectKindV3.Radar, "main", o => o.Radar);
+            var grenades = Get(HudObjectKindV3.GrenadeOrder, "main", o => o.Order);
+            var kills = Get(HudObjectKindV3.KillOrder, "main", o => o.Order)!;
+            game = new GameState(info.Map, info.Phase, info.RoundNumber, info.RoundPhase, info.Ct, info.T,
+                roster.Observed is { } observed ? found[observed] : null!,
+                roster.Players.Select(key => found[key]).ToImmutableArray())
+            {
+                ManagedMatch = Get(HudObjectKindV3.ManagedMatch, "game", o => o.Match),
+                Radar = radar is null ? null : new RadarState(radar.ConnectionId, radar.Epoch, radar.Sequence,
+                    radar.GameTimeSeconds, radar.ReceivedAt,
+                    radar.Players.Select(key => next[(HudObjectKindV3.RadarPlayer, key)].RadarPlayer!).ToImmutableArray()),
+                KillFeed = kills.Keys.Select(key => next[(HudObjectKindV3.Kill, key)].Kill!).ToImmutableArray(),
+                MapKind = info.MapKind,
+                Provider = info.Provider,
+                TournamentDraft = info.TournamentDraft,
+                MatchesToWinSeries = info.MatchesToWinSeries,
+                CurrentSpectators = info.CurrentSpectators,
+                SouvenirsTotal = info.SouvenirsTotal,
+                RoundWinReason = info.RoundWinReason,
+                AvailableSections = info.AvailableSections,
+                CurrentPlayer = roster.Current is { } current ? found[current] : null,
+                Mode = info.Mode,
+                RoundWinner = info.RoundWinner,
+                RoundBomb = info.RoundBomb,
+                RoundWins = info.RoundWins,
+                Countdown = clock.Countdown,
+                Bomb = clock.Bomb,
+                Grenades = grenades?.Keys.Select(key => next[(HudObjectKindV3.Grenade, key)].Grenade!).ToImmutableArray(),
+            };
+        }
+        return new LiveSnapshot(HudProtocol.SchemaVersion, message.SessionId, message.Revision,
+            message.ReceivedAt, message.Freshness, game!)
+        {
+            ManagedMatch = Get(HudObjectKindV3.ManagedMatch, "snapshot", o => o.Match),
+        };
+    }
+
+    /// <summary>
     /// Returns null unless both arrays are present. Otherwise it reuses the prior WeaponState at
     /// the same index when every projected field matches, so unchanged weapons keep reference
     /// identity.
@@ -329,10 +434,10 @@ public sealed partial class HudV3State
             Require(!string.IsNullOrWhiteSpace(observed), "Invalid observed reference.");
             keys.Add(observed);
         }
-        if (roster.Current is { } current)
+        if (roster.Current is { } currentKey)
         {
-            Require(!string.IsNullOrWhiteSpace(current), "Invalid current reference.");
-            keys.Add(current);
+            Require(!string.IsNullOrWhiteSpace(currentKey), "Invalid current reference.");
+            keys.Add(currentKey);
         }
         foreach (var key in keys)
         {

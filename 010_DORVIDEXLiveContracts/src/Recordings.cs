@@ -37,5 +37,5 @@ public void Validate(){if(!RoundHistory&&!MapAnalysis&&!EconomyHistory){throw ne
 /// ChunkSize and Path are shared by sender and receiver of streamed recording messages.
 /// </summary>
 public sealed record HudRecordingMessage(int SchemaVersion,Guid StreamId,long Sequence,string MatchId,string Map,HudRecordingSelection Selection,bool Reset,bool Complete,
-string BaseRevision,string Revision,HudRoundHistoryStatus Status,DateTimeOffset? UpdatedAt,int TotalRounds,ImmutableArray<int> RemovedRounds,
-HudRoundHistory RoundHistory,HudMapAnalysis MapAnalysis,HudEconomyHistory EconomyHistory){public const string Path="/hud-live/recordings";public const int ChunkSize=32;}
+string? BaseRevision,string? Revision,HudRoundHistoryStatus Status,DateTimeOffset? UpdatedAt,int TotalRounds,ImmutableArray<int> RemovedRounds,
+HudRoundHistory? RoundHistory,HudMapAnalysis? MapAnalysis,HudEconomyHistory? EconomyHistory){public const string Path="/hud-live/recordings";public const int ChunkSize=32;}

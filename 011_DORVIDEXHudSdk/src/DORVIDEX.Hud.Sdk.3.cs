@@ -9,12 +9,6 @@ using DORVIDEX.Live.Contracts;
 
 namespace DORVIDEX.Hud.Sdk;
 
-/// <summary>
-/// Connection lifecycle states; Reconnecting is distinct from Connecting so callers can tell a
-/// first attempt from recovery.
-/// </summary>
-public enum HudConnectionState { Disconnected, Connecting, Connected, Reconnecting }
-
 public sealed class HudCredentials {
     public required string StreamId { get; init; }
     public required string StreamKey { get; init; }
@@ -31,9 +25,3 @@ public sealed class HudClientOptions {
     /// </summary>
     public TimeSpan ConnectTimeout { get; init; } = TimeSpan.FromSeconds(10);
 }
-
-[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
-[JsonSerializable(typeof(LiveSnapshot))]
-[JsonSerializable(typeof(HudPanelMessage))]
-[JsonSerializable(typeof(string))]
-public partial class HudSdkJson : JsonSerializerContext;

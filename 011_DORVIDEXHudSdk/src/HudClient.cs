@@ -273,9 +273,9 @@ public sealed class HudClient
                     observer,
                     started,
                     decoded,
-                    message.Kind == HudMessageKindV3.Input
-                        ? HudSessionKindV3.Input
-                        : HudSessionKindV3.Live,
+                    message.Kind == HudMessageKindV3.Snapshot
+                        ? HudSessionKindV3.Snapshot
+                        : HudSessionKindV3.Game,
                     snapshot);
             }
             return new HudV3Update(message, snapshot);

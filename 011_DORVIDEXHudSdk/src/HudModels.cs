@@ -27,6 +27,11 @@ public enum HudConnectionState
     /// Connection or reconnection failed.
     /// </summary>
     Failed,
+
+    /// <summary>
+    /// A lost connection is being re-established, as distinct from a first attempt.
+    /// </summary>
+    Reconnecting,
 }
 
 /// <summary>
@@ -93,7 +98,7 @@ public sealed record HudConnectionProfile
     /// <summary>
     /// Optional GSI handshake info to enroll this HUD target before subscribing.
     /// </summary>
-    public HudInfo? HudInfo { get; init; }
+    public HudIdentity? HudInfo { get; init; }
 
     /// <summary>
     /// Optional SignalR method name contract.
@@ -135,16 +140,13 @@ public sealed class HudSnapshotChangedEventArgs : EventArgs
 public sealed class HudHistoryChangedEventArgs : EventArgs
 {
     /// <summary>
-    /// Reads snapshot.History on construction, so a null snapshot throws NullReferenceException
-    /// here rather than reaching handlers.
+    /// A live snapshot carries no history, so the history message is passed in beside it; both
+    /// are stored as given.
     /// </summary>
-    public HudHistoryChangedEventArgs(LiveSnapshot snapshot)
+    public HudHistoryChangedEventArgs(LiveSnapshot snapshot, HudSessionMessageV3 history)
     {
         Snapshot = snapshot;
-        // When the snapshot carries no history, the History of a newly constructed
-        // HudSessionMessageV3 stands in, so handlers get that default rather than the snapshot's
-        // missing value.
-        History = snapshot.History ?? new HudSessionMessageV3().History;
+        History = history;
     }
 
     public LiveSnapshot Snapshot { get; }

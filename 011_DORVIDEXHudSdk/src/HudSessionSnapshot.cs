@@ -15,7 +15,7 @@ public sealed record HudSessionSnapshot<TOptions>(
     HudViewStateV3 View,
     TOptions Options,
     HudSessionFault? Error,
-    long Sequence)
+    long Sequence = 0)
 {
     /// <summary>
     /// Null when Game is null.

@@ -22,10 +22,10 @@ public sealed record HudSessionUpdateV3(
     /// <summary>
     /// Any other kind sets only its own flag. Kinds not listed here set none.
     /// </summary>
-    public bool GameUpdated => IsSnapshot || Message.Kind == HudSessionKindV3.GameUpdate;
-    public bool PanelUpdated => IsSnapshot || Message.Kind == HudSessionKindV3.PanelUpdate;
-    public bool ViewUpdated => IsSnapshot || Message.Kind == HudSessionKindV3.ViewUpdate;
-    public bool OptionsUpdated => IsSnapshot || Message.Kind == HudSessionKindV3.OptionsUpdate;
+    public bool GameUpdated => IsSnapshot || Message.Kind == HudSessionKindV3.Game;
+    public bool PanelUpdated => IsSnapshot || Message.Kind == HudSessionKindV3.Panel;
+    public bool ViewUpdated => IsSnapshot || Message.Kind == HudSessionKindV3.View;
+    public bool OptionsUpdated => IsSnapshot || Message.Kind == HudSessionKindV3.Options;
 
     /// <summary>Typed G-frame view. Null for a panel/view/options-only update.</summary>
     public HudV3Update? GameUpdate => Message.Game is null

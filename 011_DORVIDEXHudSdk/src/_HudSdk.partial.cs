@@ -19,6 +19,7 @@ namespace DORVIDEX.Hud.Sdk;
 [JsonSerializable(typeof(HudRecordingState))]
 [JsonSerializable(typeof(JsonElement))]
 [JsonSerializable(typeof(HudPanelMessage))]
+[JsonSerializable(typeof(HudViewStateV3))]
 [JsonSerializable(typeof(string))]
 public partial class HudSdkJson : JsonSerializerContext
 {

@@ -167,6 +167,17 @@ public sealed partial class HudGameProjection
         return result.Equals(previous) ? previous : result;
     }
 
+    /// <summary>
+    /// The same array as the source means its earlier projection still holds.
+    /// </summary>
+    private static ImmutableArray<GrenadeState>? Grenades(
+        ImmutableArray<GrenadeState>? incoming, ImmutableArray<GrenadeState>? previous, ImmutableArray<GrenadeState>? source)
+    {
+        if (incoming is not { } next) return null;
+        if (source is { } old && next == old) return previous;
+        return Reuse(incoming, previous);
+    }
+
     private static ManagedCompetition? Competition(ManagedCompetition? incoming, ManagedCompetition? previous)
     {
         if (incoming is null) return null;
