@@ -206,7 +206,7 @@ sealed class AutomaticCinematics
         // shot farthest from the chosen one at the target's site.
         var successor = chainAfter is null || target is null ? null
             : catalog.FarthestSuccessor(id, catalog.Pool("objective", site: catalog.ResolveSite(target.Value)));
-        var prepared = catalog.Prepare(id, target: target, successorId: successor, endAtRemainingSeconds: chainAfter);
+        var prepared = catalog.Prepare(id, target: target, successor: successor, switchAt: chainAfter);
         await player.PlayAsync(id, prepared.Xml, replace, ct);
         replace = false; category = kind; until = now + prepared.Duration;
         // A standalone objective shot means no terminal shot is preloaded any more.

@@ -45,7 +45,7 @@ public sealed class CloudCameraAssetStore : IDisposable
             // An install is reused only when both version and archive hash match the release; a
             // changed hash under the same version still triggers a download.
             var installed = Current;
-            if (installed is not null && installed.Version == wanted.Version && installed.Sha256.Equals(wanted.Sha256, StringComparison.OrdinalIgnoreCase))
+            if (installed is not null && installed.Version == wanted.Version && installed.ArchiveSha256.Equals(wanted.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 SetStatus(CloudCameraAssetStatus.Ready);
                 return installed;
@@ -56,10 +56,10 @@ public sealed class CloudCameraAssetStore : IDisposable
             using var response = await download.GetAsync(release["url"]!.GetValue<string>(), HttpCompletionOption.ResponseHeadersRead, ct);
             if (response.StatusCode != HttpStatusCode.Found)
                 throw new HttpRequestException("Unexpected camera download response.");
-            // Only an absolute URL with a query string on one of the two listed hosts is followed;
-            // anything else fails as invalid data.
+            // Only an absolute URL with a query string on one of the two listed hosts (or the
+            // RALROLIA_FILES_HOST authority) is followed; anything else fails as invalid data.
             if (response.Headers.Location is null || !response.Headers.Location.IsAbsoluteUri || response.Headers.Location.Query.Length == 0
-                || (response.Headers.Location.Authority is not ("files.example" or "files-test.example")))
+                || (response.Headers.Location.Authority is not ("files.example" or "files-test.example") && response.Headers.Location.Authority != Environment.GetEnvironmentVariable("RALROLIA_FILES_HOST")))
                 throw new InvalidDataException("Unexpected camera download URL.");
             using var location = await download.GetAsync(response.Headers.Location, HttpCompletionOption.ResponseHeadersRead, ct);
             if (location.StatusCode != HttpStatusCode.OK)

@@ -1,6 +1,6 @@
 namespace Ralrolia.Hud;
 
-public enum CloudCameraAssetStatus { None, Ready, Cached, Missing, Rejected }
+public enum CloudCameraAssetStatus { None, Ready, Cached, Missing, Rejected, Checking, Downloading, Offline, Failed, Stale }
 public enum RalroliaResponseKind { Player, Camera }
 public interface IArtifacts
 {

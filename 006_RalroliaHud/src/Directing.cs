@@ -1,7 +1,3 @@
-using Ralrolia.Sdk.Commands;
-using Ralrolia.Sdk.Events;
-using Ralrolia.Sdk.Snapshots;
-
 namespace Ralrolia.Hud;
 
 public sealed record HudDirectorOptions
@@ -22,6 +18,6 @@ public sealed record HudDirectorOptions
 /// </summary>
 public sealed record DirectorUpdate(
     string State,
-    string Owner,
+    string? Owner,
     string Reason,
     DirectorPrediction? Prediction = null);

@@ -188,7 +188,7 @@ public sealed class HudDirector : IAsyncDisposable
             if (cinematics.IsPlaying) await cinematics.StopAsync(ct);
             // Any cinematic is stopped before the automatic player is replaced, so the old
             // instance cannot keep driving the camera.
-            automaticCinematics = new AutomaticCinematics(maps, mapRoot, cinematics, value, Random.Shared);
+            automaticCinematics = new AutomaticCinematics(maps, mapRoot, cinematics, value ?? new(), Random.Shared);
             if (paused && latestFrame is not null) automaticCinematics.ObserveWithoutOutput(latestFrame, Phase(latestFrame), Status.Prediction);
         }
         finally { gate.Release(); }

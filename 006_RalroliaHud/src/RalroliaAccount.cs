@@ -32,7 +32,7 @@ public sealed class RalroliaAccount : IDisposable
         this.identity = identity;
         this.store = store;
         this.clock = clock ?? TimeProvider.System;
-        origin = apiBase ?? new Uri("https://hud-api.example/");
+        origin = apiBase ?? new Uri(Environment.GetEnvironmentVariable("RALROLIA_CLOUD_API") ?? "https://hud-api.example/");
         // A base with user info or a non-HTTPS scheme is rejected up front, so bearer tokens only
         // go to an HTTPS origin.
         if (origin.Scheme != "https" || !string.IsNullOrEmpty(origin.UserInfo))

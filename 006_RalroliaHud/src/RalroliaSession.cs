@@ -25,10 +25,10 @@ public sealed class RalroliaSession : IAsyncDisposable
         // take effect without rebuilding it.
         RenewDeadline(models.ExpiresAt, maps.ExpiresAt);
         var roots = models.Release["manifestJson"]!["roots"]!;
-        Director = new HudDirector(models, maps, camera, options, directorDeadline: () => new DateTimeOffset(Interlocked.Read(ref validUntilTicks), TimeSpan.Zero),
-            owner: Root(roots, "directorOwner"), decision: Root(roots, "directorDecision"),
-            scene: Root(roots, "directorScene"), horizon: Root(roots, "horizonModels"),
-            mapAssets: Root(maps.Release["manifestJson"]!["roots"]!, "mapAssets"));
+        Director = new HudDirector(models, maps, camera, options, expiresAt: () => new DateTimeOffset(Interlocked.Read(ref validUntilTicks), TimeSpan.Zero),
+            ownerRoot: Root(roots, "directorOwner"), decisionRoot: Root(roots, "directorDecision"),
+            sceneRoot: Root(roots, "directorScene"), horizonRoot: Root(roots, "horizonModels"),
+            mapRoot: Root(maps.Release["manifestJson"]!["roots"]!, "mapAssets"));
         account.EntitlementInvalidated += Revoke;
         validation = ValidateAsync();
     }

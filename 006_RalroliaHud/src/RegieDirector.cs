@@ -90,7 +90,7 @@ public sealed partial class RegieDirector : IAsyncDisposable
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(TimeSpan.FromSeconds(15));
             await socket.ConnectAsync(
-                new Uri("wss://cloud.example/v1/regie"),
+                new Uri(Environment.GetEnvironmentVariable("RALROLIA_REGIE_URL") ?? "wss://cloud.example/v1/regie"),
                 HandshakeHttp,
                 timeout.Token
             );
