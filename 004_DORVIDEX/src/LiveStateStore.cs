@@ -61,11 +61,11 @@ var managed = TeamRecognition.Resolve(current.Game, library);
 current = current with { Revision = current.Revision + 1, ManagedMatch = managed, MediaContextGeneration = mediaContextGeneration, Game = current.Game is null ? null : current.Game with { ManagedMatch = managed } }; Publish();
 }
 }
-static string? EconomyPhase(GameState game) => game.Phase == MatchPhase.Idle || game.RoundPhase is RoundPhase.Freeze || game.Countdown?.Phase == CountdownPhase.Ongoing ? "freeze" : game.RoundPhase switch { RoundPhase.Live => "live", RoundPhase.Over => "over", _ => null };
+static string? EconomyPhase(GameState game) => game.Phase == MatchPhase.Intermission || game.RoundPhase is RoundPhase.FreezeTime || game.Countdown?.Phase == CountdownPhase.FreezeTime ? "freeze" : game.RoundPhase switch { RoundPhase.Live => "live", RoundPhase.Over => "over", _ => null };
 public string? RadarResync(Guid id, DORVIDEX.Local.RadarInput frame)
 {
 lock (gate)
-if (radarConnection == id && frame.Economy is { } e && current.ReceivedAt is { } received && clock.GetUtcNow() - received < staleAfter && current.Game is { Phase: MatchPhase.Round, RoundNumber: > 0 } game && game.Map is { Length: > 0 } map && game.ManagedMatch?.Id is { Length: > 0 } match && (frame.Map is null || frame.Map == game.Map) && frame.Players.Any(p => game.Players.Any(g => g.SteamId == p.SteamId)) && (frame.Map is null || e.Phase is "unknown" || economy.NeedsResync) && EconomyPhase(game) is { } phase && (radarResync is not { } last || clock.GetUtcNow() - last.At >= TimeSpan.FromSeconds(2)))
+if (radarConnection == id && frame.Economy is { } e && current.ReceivedAt is { } received && clock.GetUtcNow() - received < staleAfter && current.Game is { Phase: MatchPhase.Live, RoundNumber: > 0 } game && game.Map is { Length: > 0 } map && game.ManagedMatch?.Id is { Length: > 0 } match && (frame.Map is null || frame.Map == game.Map) && frame.Players.Any(p => game.Players.Any(g => g.SteamId == p.SteamId)) && (frame.Map is null || e.Phase is "unknown" || economy.NeedsResync) && EconomyPhase(game) is { } phase && (radarResync is not { } last || clock.GetUtcNow() - last.At >= TimeSpan.FromSeconds(2)))
 {
 radarResync = new(Guid.NewGuid().ToString("N"), current.SessionId, workspace, match, map, game.RoundNumber!.Value, e.StreamId, e.Timeline, e.RoundToken, phase, clock.GetUtcNow());
 return JsonSerializer.Serialize(new { schema = "dorvidex.economy.resync.v1", token = radarResync.Token, stream = e.StreamId, timeline = e.Timeline, round = e.RoundToken, map = game.Map, phase });
@@ -89,7 +89,7 @@ if (radarConnection != id || !input.IsValid() || input.Sequence <= radarSequence
 // cannot be replayed later.
 radarSequence = input.Sequence; radarEpoch = input.Epoch;
 var game = current.Game;
-if (game?.Map is null || current.Freshness != DataFreshness.Fresh) return false;
+if (game?.Map is null || current.Freshness != DataFreshness.Live) return false;
 if (input.Map is not null && input.Map != game.Map) { ClearRadar(); return false; }
 if (input.ResyncToken is not null && input.ResyncToken != acceptedResync)
 {
@@ -165,7 +165,7 @@ public bool Accept(GsiState incoming)
         sourceRoundIndex = incoming.SourceRoundIndex;
         // On the same map with the round not going backwards, a report that leaves the Over phase
         // or switches provider is refused, unless the recording context has just changed.
-        if (current.ReceivedAt is not null && previousGame?.Map == incoming.Game.Map && (previousGame?.RoundNumber is not { } previousRound || incoming.Game.RoundNumber is not { } nextRound || nextRound >= previousRound) && (previousGame?.Phase == MatchPhase.Over && incoming.Game.Phase != MatchPhase.Over || !recordingContextChanged && previousGame?.Provider?.SteamId is { } provider && incoming.Game.Provider?.SteamId != provider)) { rejected++; return false; }
+        if (current.ReceivedAt is not null && previousGame?.Map == incoming.Game.Map && (previousGame?.RoundNumber is not { } previousRound || incoming.Game.RoundNumber is not { } nextRound || nextRound >= previousRound) && (previousGame?.Phase == MatchPhase.GameOver && incoming.Game.Phase != MatchPhase.GameOver || !recordingContextChanged && previousGame?.Provider?.SteamId is { } provider && incoming.Game.Provider?.SteamId != provider)) { rejected++; return false; }
         recordingContextChanged = false;
         sourceTimestamp = incoming.SourceTimestamp ?? sourceTimestamp;
         var resolvedMatch = TeamRecognition.Resolve(incoming.Game, library);
@@ -189,7 +189,7 @@ public bool Accept(GsiState incoming)
         var result = statistics.Apply(incoming.Game, freezePeriodComplete, stale, sourceFreezeEnded, hudMatch && !stale);
         // Radar is dropped when the round number changed or freeze continues; the kill feed is
         // cleared only on staleness or a continued freeze.
-        current = current with { SessionId = stale ? Guid.NewGuid() : current.SessionId, Revision = stale ? 1 : current.Revision + 1, ReceivedAt = clock.GetUtcNow(), Freshness = DataFreshness.Fresh, Game = result with { ManagedMatch = resolvedMatch, Radar = stale || result.RoundNumber != incoming.Game.RoundNumber || (incoming.Game.RoundPhase is RoundPhase.Freeze && previousGame?.RoundPhase is RoundPhase.Freeze) ? null : previousGame?.Radar, KillFeed = stale || incoming.Game.RoundPhase is RoundPhase.Freeze && previousGame?.RoundPhase is RoundPhase.Freeze ? [] : previousGame?.KillFeed ?? [] }, GsiSequence = accepted + 1, ManagedMatch = resolvedMatch, MediaContextGeneration = mediaContextGeneration, GsiMediaBoundarySequence = mediaBoundarySequence };
+        current = current with { SessionId = stale ? Guid.NewGuid() : current.SessionId, Revision = stale ? 1 : current.Revision + 1, ReceivedAt = clock.GetUtcNow(), Freshness = DataFreshness.Live, Game = result with { ManagedMatch = resolvedMatch, Radar = stale || result.RoundNumber != incoming.Game.RoundNumber || (incoming.Game.RoundPhase is RoundPhase.FreezeTime && previousGame?.RoundPhase is RoundPhase.FreezeTime) ? null : previousGame?.Radar, KillFeed = stale || incoming.Game.RoundPhase is RoundPhase.FreezeTime && previousGame?.RoundPhase is RoundPhase.FreezeTime ? [] : previousGame?.KillFeed ?? [] }, GsiSequence = accepted + 1, ManagedMatch = resolvedMatch, MediaContextGeneration = mediaContextGeneration, GsiMediaBoundarySequence = mediaBoundarySequence };
         recordings?.Capture(current, workspace, stale, statistics.Attempt, statistics.CurrentRound, library.Players.Where(p => p.IsCoach && p.SteamId is not null).Select(p => p.SteamId!).ToHashSet(StringComparer.Ordinal), sourceFreezeEnded, statistics.StartsRound);
         economy.Gsi(current, workspace, statistics.StartsRound, stale, library.Players.Where(p => p.IsCoach && p.SteamId is not null).Select(p => p.SteamId!).ToHashSet(StringComparer.Ordinal));
         accepted++; Publish(); return true;
@@ -206,7 +206,7 @@ lock (gate)
     var age = clock.GetUtcNow() - stamp;
     // With staleAfter 5 s and disconnectedAfter 30 s, an age of 10 s is Stale and 30 s or more is
     // Disconnected.
-    var freshness = age >= disconnectedAfter ? DataFreshness.Disconnected : age >= staleAfter ? DataFreshness.Stale : DataFreshness.Fresh;
+    var freshness = age >= disconnectedAfter ? DataFreshness.Disconnected : age >= staleAfter ? DataFreshness.Stale : DataFreshness.Live;
     // Revision and publish happen only when the freshness level actually changes.
     if (current.Freshness == freshness) return;
     current = current with { Freshness = freshness, Revision = current.Revision + 1 }; Publish();

@@ -59,7 +59,7 @@ public static class GsiParser
         var currentPlayer = player.ValueKind == JsonValueKind.Object ? ReadPlayer(player, null) : null;
         // The point-of-view player is exposed as the spectator camera only while that player is
         // spectating.
-        var activeSpectatorCamera = currentPlayer is { Activity: PlayerActivity.Spectating } ? currentPlayer : null;
+        var activeSpectatorCamera = currentPlayer is { Activity: PlayerActivity.Playing } ? currentPlayer : null;
         var provider = Child(root, "provider");
         double providerTimestamp;
         // A timestamp that is not a finite number is treated as absent rather than rejected,
@@ -82,7 +82,7 @@ public static class GsiParser
             activeSpectatorCamera,
             builder.ToImmutable());
 
-        var state = new GsiState(gameState, timestamp)
+        var state = new GsiState(gameState with
         {
             MapKind = GsiContent.Map(Text(map, "name")),
             Provider = new ProviderState(Text(provider, "name"), 730, Number(provider, "version"), Text(provider, "steamid"), timestamp),
@@ -103,7 +103,7 @@ public static class GsiParser
             Bomb = ReadBomb(Child(root, "bomb")),
             Grenades = ReadGrenades(Child(root, "grenades")),
             SourceBlocks = ReadBlocks(root),
-        };
+        }, timestamp);
         // The raw map round is kept alongside the converted round number passed to
         // GsiRoundNumber.FromSource.
         state.SourceRoundIndex = Number(map, "round");
@@ -332,10 +332,10 @@ public static class GsiParser
             var reason = value switch
             {
                 "ct_win_elimination" or "t_win_elimination" => RoundWinReason.Elimination,
-                "t_win_bomb" => RoundWinReason.Bomb,
-                "ct_win_defuse" => RoundWinReason.Defuse,
-                "t_win_time" or "ct_win_time" => RoundWinReason.Time,
-                "ct_win_rescue" => RoundWinReason.Rescue,
+                "t_win_bomb" => RoundWinReason.BombExploded,
+                "ct_win_defuse" => RoundWinReason.BombDefused,
+                "t_win_time" or "ct_win_time" => RoundWinReason.TimeExpired,
+                "ct_win_rescue" => RoundWinReason.HostageRescued,
                 _ => RoundWinReason.Unknown
             };
             return new RoundResult(round, winner, reason);

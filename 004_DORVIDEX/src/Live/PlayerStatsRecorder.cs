@@ -67,7 +67,7 @@ public sealed class PlayerStatsRecorder
             wasOver = false;
         }
 
-        if (game.Phase == MatchPhase.Lobby || game.Map is null)
+        if (game.Phase == MatchPhase.Unknown || game.Map is null)
         {
             // Leaving the match keeps the round in progress as-is, even if not ended, so its
             // partial data is not lost.
@@ -81,7 +81,7 @@ public sealed class PlayerStatsRecorder
             return game;
 
         var freeze = game.Phase != MatchPhase.Warmup &&
-            (game.RoundPhase == RoundPhase.Freeze || game.Countdown?.Phase == CountdownPhase.FreezeTime);
+            (game.RoundPhase == RoundPhase.FreezeTime || game.Countdown?.Phase == CountdownPhase.FreezeTime);
         var open = game.RoundPhase == RoundPhase.Live;
         var end = game.Phase == MatchPhase.Warmup || game.RoundPhase == RoundPhase.Over;
         // An end only seals a value when the caller confirms it; an unconfirmed over phase still
@@ -126,7 +126,7 @@ public sealed class PlayerStatsRecorder
         {
             var id = player.SteamId;
             if (string.IsNullOrEmpty(id) ||
-                player.Side is not (TeamSide.T or TeamSide.Ct))
+                player.Side is not (TeamSide.Terrorists or TeamSide.CounterTerrorists))
                 continue;
             if (!entries.TryGetValue(id, out var entry))
                 entries[id] = entry = new();
@@ -246,6 +246,6 @@ public sealed class PlayerStatsRecorder
     }
 
     private static bool IsObserver(PlayerState? detail, PlayerState player) =>
-        player.SteamId is { Length: > 0 } id && detail?.Activity == PlayerActivity.Spectating &&
+        player.SteamId is { Length: > 0 } id && detail?.Activity == PlayerActivity.Playing &&
         detail.SteamId == id && detail.Side == player.Side;
 }

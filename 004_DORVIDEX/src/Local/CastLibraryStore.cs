@@ -144,7 +144,7 @@ public sealed class CastLibraryStore
     public static CastLibrary Defaults()
     {
         var data = new CastLibrary();
-        AddDefaultMaps(data, initializePremierPool: true);
+        AddDefaultMaps(data, includeCobblestone: true);
         data.MapPools.Add(new CastMapPool { Id = "default-premier", Name = "Premier", MapIds = WorkspaceDefaults.PremierMapNames.Select(WorkspaceDefaults.MapId).ToList() });
         return data;
     }
@@ -575,7 +575,7 @@ public sealed class CastLibraryStore
             // An automatic result is written only while a map is running or finished, with an
             // active match, in a writable workspace and when the permission callback does not
             // return false. In every other case the library is returned unchanged.
-            if (match is null || game?.Phase is not MatchPhase.MapRunning and not MatchPhase.Finished ||
+            if (match is null || game?.Phase is not MatchPhase.Live and not MatchPhase.GameOver ||
                 WorkspaceReadOnly || AutomaticResultPermission?.Invoke(match.Id) is false) return data;
             // The live map must match a map that this match plays; a map that is also banned is
             // ignored.
@@ -587,7 +587,7 @@ public sealed class CastLibraryStore
             match.MapResults ??= [];
             var result = match.MapResults.Find(r => r.MapId == map.Id);
             // Final results are never overwritten.
-            if (result?.Status == MapResultStatus.Final) return data;
+            if (result?.Status == MapResultStatus.Completed) return data;
             var resolved = TeamRecognition.Resolve(game, data);
             int? scoreA = null, scoreB = null;
             if (resolved.Ct.TeamId is { } ct && resolved.T.TeamId is { } t && ct != t &&
@@ -604,8 +604,8 @@ public sealed class CastLibraryStore
             if (result is not null && ((scoreA is not null && scoreA < result.ScoreA) || (scoreB is not null && scoreB < result.ScoreB))) return data;
             // Final is written only with both scores known and different. A tie or unresolved
             // teams at the end records nothing.
-            if (game.Phase == MatchPhase.Finished && (scoreA is null || scoreB is null || scoreA == scoreB)) return data;
-            var status = game.Phase == MatchPhase.Finished ? MapResultStatus.Final : MapResultStatus.Provisional;
+            if (game.Phase == MatchPhase.GameOver && (scoreA is null || scoreB is null || scoreA == scoreB)) return data;
+            var status = game.Phase == MatchPhase.GameOver ? MapResultStatus.Completed : MapResultStatus.Live;
             // When teams cannot be resolved, the previous scores are kept and only the status may
             // change.
             scoreA ??= result?.ScoreA; scoreB ??= result?.ScoreB;
@@ -640,7 +640,7 @@ public sealed class CastLibraryStore
         // A snapshot without a receive time gets the largest possible age and is rejected. Data up
         // to 15 s old, or up to 5 s ahead of the local clock, is accepted.
         var age = snapshot?.ReceivedAt is { } received ? DateTimeOffset.UtcNow - received : TimeSpan.MaxValue;
-        if (snapshot?.Freshness != DataFreshness.Connected || snapshot.Game is not { } game ||
+        if (snapshot?.Freshness != DataFreshness.Live || snapshot.Game is not { } game ||
             age > TimeSpan.FromSeconds(15) || age < TimeSpan.FromSeconds(-5) ||
             string.IsNullOrWhiteSpace(game.Map) || game.Players.IsDefaultOrEmpty)
             throw new InvalidDataException(UiText.T("Keine aktuellen CS2-Kaderdaten vorhanden. Als Zuschauer verbinden und erneut laden."));
@@ -711,7 +711,7 @@ public sealed class CastLibraryStore
             foreach (var source in snapshot.Game!.Players)
             {
                 // Only entries on the CT or T side are imported.
-                if (source.Side is not (TeamSide.Ct or TeamSide.T)) continue;
+                if (source.Side is not (TeamSide.CounterTerrorists or TeamSide.Terrorists)) continue;
                 var id = source.SteamId;
                 // Entries without a valid 17-digit id above the lower bound, such as bots, are
                 // skipped with a note instead of failing the whole import.
@@ -721,7 +721,7 @@ public sealed class CastLibraryStore
                 // belong to both sides.
                 if (!seen.Add(id)) throw new InvalidDataException(UiText.T("Eine Steam-ID kommt mehrfach in den CS2-Daten vor. Bitte erneut laden."));
                 var side = source.Side!.Value;
-                var team = side == TeamSide.Ct ? ct : t;
+                var team = side == TeamSide.CounterTerrorists ? ct : t;
                 var existingPlayer = data.Players.Find(p => p.SteamId == id);
                 var name = source.Name?.Trim();
                 // A missing or overlong live name falls back to the stored name for a known
@@ -1027,17 +1027,17 @@ public sealed class CastLibraryStore
         if (draft.Vetos.Any(v =>
                 v.Type == MapDecisionKind.Ban
                     ? draft.MapIds.Contains(v.MapId)
-                    : v.Type != MapDecisionKind.Remaining && !draft.MapIds.Contains(v.MapId)))
+                    : v.Type != MapDecisionKind.Unknown && !draft.MapIds.Contains(v.MapId)))
             throw new InvalidDataException(UiText.T("Die neue Mapliste widerspricht vorhandenen Pick-/Ban-Entscheidungen. Diese zuerst im Editor prüfen."));
         // This removes only results without data, because maps with data were checked just above.
         draft.MapResults?.RemoveAll(r => !draft.MapIds.Contains(r.MapId));
         // Drop undecided entries for maps no longer listed and add newly listed
         // undecided maps as Remaining.
-        draft.Vetos.RemoveAll(v => v.Type == MapDecisionKind.Remaining && !draft.MapIds.Contains(v.MapId));
+        draft.Vetos.RemoveAll(v => v.Type == MapDecisionKind.Unknown && !draft.MapIds.Contains(v.MapId));
         // Every listed map without a veto entry gets a Remaining entry, so the veto history covers
         // all played maps.
         foreach (var mapId in draft.MapIds.Where(id => draft.Vetos.All(v => v.MapId != id)))
-            draft.Vetos.Add(new CastVeto { MapId = mapId, Type = MapDecisionKind.Remaining });
+            draft.Vetos.Add(new CastVeto { MapId = mapId, Type = MapDecisionKind.Unknown });
         // The whole library is validated with the draft swapped in, but nothing is saved here.
         data.Matches[data.Matches.FindIndex(m => m.Id == original.Id)] = draft;
         Validate(data);

@@ -18,5 +18,5 @@ public sealed record CombatEventInput(KillParticipant Actor, KillParticipant Vic
 	/// A null participant passes; otherwise the slot must be 1 to 64, the id numeric, and the name
 	/// at most 128 characters.
 	/// </summary>
-	private static bool Valid ( KillParticipant? p ) => p is null || ( p.EntityIndex is >= 1 and <= 64 && EconomyInput.Steam ( p.SteamId ) && p.SteamId.All ( char.IsAsciiDigit ) && ( p.Name is null || p.Name.Length <= 128 ) && p.Side is null or TeamSide.TERRORIST or TeamSide.CT );
+	private static bool Valid ( KillParticipant? p ) => p is null || ( p.EntityIndex is >= 1 and <= 64 && EconomyInput.Steam ( p.SteamId ) && p.SteamId.All ( char.IsAsciiDigit ) && ( p.Name is null || p.Name.Length <= 128 ) && p.Side is null or TeamSide.Terrorists or TeamSide.CounterTerrorists );
 }

@@ -26,5 +26,5 @@ public sealed class CastCompetitionSection
     /// <summary>
     /// New sections default to a group stage.
     /// </summary>
-    public CompetitionSectionKind Kind { get; set; } = CompetitionSectionKind.GroupStage;
+    public CompetitionSectionKind Kind { get; set; } = CompetitionSectionKind.Group;
 }

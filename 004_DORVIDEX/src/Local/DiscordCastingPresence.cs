@@ -35,15 +35,15 @@ public sealed class DiscordCastingPresence : IAsyncDisposable
         TimeSpan? publishInterval = null,
         Func<bool>? hlaeConnected = null,
         Func<DiscordGameProcess?>? findConnectedProcess = null,
-        Func<bool>? serviceAvailable = null,
-        Func<TimeSpan>? connectionMaxAge = null)
+        Func<bool>? serviceStatus = null,
+        Func<TimeSpan>? stale = null)
     {
         this.snapshot = snapshot;
         this.connect = connect ?? DiscordIpcClient.ConnectAsync;
         this.hlaeConnected = hlaeConnected;
         this.findConnectedProcess = findConnectedProcess;
-        this.serviceAvailable = serviceAvailable;
-        this.connectionMaxAge = connectionMaxAge ?? (() => TimeSpan.FromSeconds(15));
+        serviceAvailable = serviceStatus;
+        connectionMaxAge = stale ?? (() => TimeSpan.FromSeconds(15));
         poll = pollInterval ?? TimeSpan.FromSeconds(1);
         publish = publishInterval ?? TimeSpan.FromSeconds(15);
     }
@@ -156,7 +156,7 @@ public sealed class DiscordCastingPresence : IAsyncDisposable
     {
         return value is
             {
-                Freshness: DataFreshness.Fresh,
+                Freshness: DataFreshness.Live,
                 ReceivedAt: { } receivedAt,
                 Game.Provider.AppId: 730
             }
@@ -283,7 +283,7 @@ public sealed class DiscordCastingPresence : IAsyncDisposable
                                 // with the Game part removed, so only the start time is shown.
                                 if (current is not null)
                                 {
-                                    current = current.Value with { Game = null };
+                                    current = current with { Game = null };
                                 }
                             }
 

@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.IO.Pipes;
+using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using static DORVIDEX.Localization.UiText;
@@ -21,7 +22,12 @@ public sealed class DiscordIpcClient : IDiscordPresenceClient, IAsyncDisposable 
  readonly ConcurrentDictionary<string,TaskCompletionSource> pending=new();
  DiscordIpcClient(Stream pipe){this.pipe=pipe;reader=ReadLoop();}
  public static async Task<IDiscordPresenceClient> ConnectAsync(CancellationToken token){
-  if(!OperatingSystem.IsWindows())throw new PlatformNotSupportedException();
+  // Elsewhere Discord listens on the Unix socket discord-ipc-N in the first folder named by
+  // XDG_RUNTIME_DIR, TMPDIR, TMP or TEMP, else /tmp.
+  if(!OperatingSystem.IsWindows()){var folder=new[]{"XDG_RUNTIME_DIR","TMPDIR","TMP","TEMP"}.Select(Environment.GetEnvironmentVariable).FirstOrDefault(v=>!string.IsNullOrEmpty(v))??"/tmp";
+   for(int i=0;i<10;i++){var socket=new Socket(AddressFamily.Unix,SocketType.Stream,ProtocolType.Unspecified);try{await socket.ConnectAsync(new UnixDomainSocketEndPoint(Path.Combine(folder,"discord-ipc-"+i)),token).ConfigureAwait(false);}
+   catch(SocketException){socket.Dispose();continue;}catch{socket.Dispose();throw;}
+   return await OpenAsync(new NetworkStream(socket,true),token).ConfigureAwait(false);}throw new IOException("Discord is not running.");}
   // Discord may listen on any of discord-ipc-0 to discord-ipc-9, so each is tried with an 80 ms
   // connect timeout; only a timeout moves on to the next pipe, any other failure is rethrown.
   for(int i=0;i<10;i++){var pipe=new NamedPipeClientStream(".","discord-ipc-"+i,PipeDirection.InOut,PipeOptions.Asynchronous);try{await pipe.ConnectAsync(80,token).ConfigureAwait(false);}

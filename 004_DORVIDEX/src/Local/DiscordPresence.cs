@@ -25,14 +25,14 @@ public sealed record DiscordCastingActivity(string Details,string State,long Sta
   // managed match.
   string? team=match==null?null:!string.IsNullOrWhiteSpace(match.TeamA.Name)&&!string.IsNullOrWhiteSpace(match.TeamB.Name)?$"{match.TeamA.Name} vs. {match.TeamB.Name}":match.Name;
   // Maps from stale data are dropped so an old map is not shown.
-  string? raw=snapshot?.Freshness==DataFreshness.Fresh?snapshot.Game?.Map:null;
+  string? raw=snapshot?.Freshness==DataFreshness.Live?snapshot.Game?.Map:null;
   // Prefers the match's display name for the game map name, falling back to the raw game name.
   string? map=raw is {Length:>0}?match?.Maps.FirstOrDefault(m=>m.GameName==raw)?.Name??raw:null;
   // Team is capped at 88 bytes and map at 32; empty parts are dropped so no stray separator
   // appears.
   string state=string.Join(" · ",new[]{Text(team,88),Text(map,32)}.Where(s=>s.Length>0));
   // A null state omits the field; the map text falls back to the product text when empty.
-  return new("Casting Counter-Strike 2",state.Length==0?null:Text(state,128),launchedAt.ToUnixTimeSeconds()){LargeImage=DiscordPresenceArtwork.ForMap(snapshot?.Freshness==DataFreshness.Fresh?snapshot.Game?.Map:null),LargeText=Text(map,128) is {Length:>0} t?t:"dorviDex – CS2 Broadcast-Software"};
+  return new("Casting Counter-Strike 2",state.Length==0?null:Text(state,128),launchedAt.ToUnixTimeSeconds()){LargeImage=DiscordPresenceArtwork.ForMap(snapshot?.Freshness==DataFreshness.Live?snapshot.Game?.Map:null),LargeText=Text(map,128) is {Length:>0} t?t:"dorviDex – CS2 Broadcast-Software"};
  }
  /// <summary>
  /// Truncates by UTF-8 bytes, not chars, stopping at the first rune that would exceed the limit and

@@ -41,7 +41,7 @@ public sealed class HlaeSetup
     {
         // This check runs without the gate; InstallAsync checks again once it holds it.
         if (InstalledDirectory is {} current) return new(current, false);
-        return new(await InstallAsync(false, token, progress), true);
+        return new(await InstallAsync(false, token, progress), false);
     }
     public async Task<string> InstallAsync(bool update, CancellationToken token = default, Action<long, long?>? progress = null)
     {

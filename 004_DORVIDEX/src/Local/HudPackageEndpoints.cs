@@ -103,7 +103,7 @@ public static class HudPackageEndpoints
             context.Response.Cookies.Append(HudBrowserSession.CookieName(context), session.Secret, new()
             {
                 HttpOnly = true,
-                SameSite = SameSiteMode.Strict,
+                SameSite = Microsoft.AspNetCore.Http.SameSiteMode.Strict,
                 Path = "/"
             });
             return Results.NoContent();
@@ -329,7 +329,7 @@ export function observe(receiver) {
                         session.Secret, new()
                         {
                             HttpOnly = true,
-                            SameSite = SameSiteMode.Strict,
+                            SameSite = Microsoft.AspNetCore.Http.SameSiteMode.Strict,
                             Path = "/"
                         });
                 return Results.Content(LhmClockBootstrap.Document(content, id, true,

@@ -75,12 +75,20 @@ public sealed class HudPackageStore
     }
     public IReadOnlyList<InstalledHud> List()
     { lock(gate) return packages.Values.OrderBy(p=>p.Manifest.Id).ThenBy(p=>p.Manifest.Version).ToArray(); }
-    public IReadOnlyList<InstalledHud> ListLatest()=>List().GroupBy(p=>p.Manifest.Id).Select(g=>g.OrderByDescending(p=>p.Manifest.Version,Comparer<string>.Create(CompareVersions)).First()).ToArray();
+    /// <summary>
+    /// A selected version that is not installed drops the id from the result.
+    /// </summary>
+    public IReadOnlyList<InstalledHud> ListLatest()=>List().GroupBy(p=>p.Manifest.Id).Select(g=>SelectedVersion?.Invoke(g.Key) is {} selected?g.FirstOrDefault(p=>p.Manifest.Version==selected):Newest(g)).OfType<InstalledHud>().ToArray();
+    static InstalledHud Newest(IEnumerable<InstalledHud> versions)=>versions.OrderByDescending(p=>p.Manifest.Version,Comparer<string>.Create(CompareVersions)).First();
     public string CurrentVersion(string id)
     { lock(gate) return packages.Values.Where(p=>p.Manifest.Id==id).OrderByDescending(p=>p.Manifest.Version,Comparer<string>.Create(CompareVersions)).FirstOrDefault()?.Manifest.Version; }
     public HudPackageDocumentState DocumentState(string id,Guid use)
     { lock(gate){var current=packages.Values.Where(p=>p.Manifest.Id==id).OrderByDescending(p=>p.Manifest.Version,Comparer<string>.Create(CompareVersions)).FirstOrDefault();var active=uses.TryGetValue(use,out var v)&&v.StartsWith(id+"/",StringComparison.Ordinal);return new HudPackageDocumentState(current,active);} }
-    public IReadOnlyList<InstalledHud> ListForManagement()=>ListLatest();
+    /// <summary>
+    /// Unlike ListLatest, a missing selected version falls back to the newest, so every installed
+    /// id stays manageable.
+    /// </summary>
+    public IReadOnlyList<InstalledHud> ListForManagement()=>List().GroupBy(p=>p.Manifest.Id).Select(g=>(SelectedVersion?.Invoke(g.Key) is {} selected?g.FirstOrDefault(p=>p.Manifest.Version==selected):null)??Newest(g)).ToArray();
     internal IReadOnlyList<InstalledHud> KnownVersions() { lock(gate)return history.Values.Concat(packages.Values).DistinctBy(p=>Key(p.Manifest.Id,p.Manifest.Version)).ToArray(); }
     public Guid BeginUse(string id,string version)
     { lock(gate){ if(!packages.ContainsKey(Key(id,version))&&!history.ContainsKey(Key(id,version))) throw new InvalidDataException(DORVIDEX.Localization.UiText.T("Dieses HUD ist nicht mehr installiert. Bitte das aktuelle HUD öffnen.")); var check=Compatibility(id,version); if(!check.IsCompatible) throw new InvalidDataException(check.Message); var token=Guid.NewGuid(); uses[token]=Key(id,version); return token;} }

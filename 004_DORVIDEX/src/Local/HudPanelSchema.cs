@@ -39,7 +39,7 @@ public static class HudPanelSchema
                     throw new InvalidDataException(UiText.T("Ungültige Panelauswahl."));
                 // A Choice field needs at least one option, while other field types may omit
                 // values or give an empty array.
-                if (input.Type == HudPanelFieldType.Choice && values is not { Length: > 0 }) throw new InvalidDataException(UiText.T("Auswahlwerte fehlen."));
+                if (input.Type == HudPanelFieldType.Select && values is not { Length: > 0 }) throw new InvalidDataException(UiText.T("Auswahlwerte fehlen."));
             }
         }
         return sections;

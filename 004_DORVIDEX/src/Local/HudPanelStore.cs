@@ -125,16 +125,16 @@ public sealed class HudPanelStore : IDisposable
                 JsonElement value = state.Values.TryGetValue(section.Name, out var old_section)
                     && old_section.TryGetValue(field.Name, out var old) ? old
                     : field.Type == HudPanelFieldType.Checkbox ? JsonSerializer.SerializeToElement(false)
-                    : field.Type == HudPanelFieldType.MultiImages ? JsonSerializer.SerializeToElement(Array.Empty<string>()) : JsonSerializer.SerializeToElement("");
+                    : field.Type == HudPanelFieldType.Images ? JsonSerializer.SerializeToElement(Array.Empty<string>()) : JsonSerializer.SerializeToElement("");
                 bool ok = field.Type switch {
                     HudPanelFieldType.Checkbox => value.ValueKind is JsonValueKind.True or JsonValueKind.False,
-                    HudPanelFieldType.MultiImages => value.ValueKind == JsonValueKind.Array && value.GetArrayLength() <= 16
+                    HudPanelFieldType.Images => value.ValueKind == JsonValueKind.Array && value.GetArrayLength() <= 16
                         && value.EnumerateArray().All(v => v.ValueKind == JsonValueKind.String && ImageOk(v.GetString())),
                     _ => value.ValueKind == JsonValueKind.String && value.GetString()!.Length <= 4096
                 };
                 // An empty string is always accepted for a dropdown as "nothing selected";
                 // otherwise the value must match one of the declared choices.
-                if (ok && field.Type == HudPanelFieldType.Dropdown) ok = value.GetString() == "" || field.Values.Any(c => c.Name == value.GetString());
+                if (ok && field.Type == HudPanelFieldType.Select) ok = value.GetString() == "" || field.Values.Any(c => c.Name == value.GetString());
                 if (ok && field.Type == HudPanelFieldType.Image) ok = ImageOk(value.GetString());
                 if (!ok) throw new InvalidDataException(UiText.F(UiText.T("Ungültiger Wert: {0} / {1}."), section.Label, field.Label));
                 out_section[field.Name] = value.Clone();

@@ -131,7 +131,7 @@ public sealed class HudSessionStreamV3(
                         if (JsonElement.DeepEquals(lastOptions, current)) return true;
                         lastOptions = current.Clone();
                     }
-                    Enqueue(new Input(HudSessionKindV3.Baseline, Options: current.Clone()));
+                    Enqueue(new Input(HudSessionKindV3.Options, Options: current.Clone()));
                     return true;
                 });
             }
@@ -186,7 +186,7 @@ public sealed class HudSessionStreamV3(
                     libraryStore.Apply(optionsMonitor.CurrentValue), Json).Clone();
                 games = liveStore.WatchV3Snapshots(lifetime.Token).GetAsyncEnumerator(lifetime.Token);
                 var first = First(games, initialReads);
-                baseline = new HudSessionMessageV3(3, HudSessionKindV3.Connected, session, null, revision)
+                baseline = new HudSessionMessageV3(3, HudSessionKindV3.Snapshot, session, null, revision)
                 {
                     Game = encoder.Encode(first),
                     Panel = panel,
@@ -203,7 +203,7 @@ public sealed class HudSessionStreamV3(
                 counted = true;
                 return true;
             });
-            producers.Add(Pump(games, snapshot => new Input(HudSessionKindV3.Snapshot, snapshot)));
+            producers.Add(Pump(games, snapshot => new Input(HudSessionKindV3.Game, snapshot)));
             producers.Add(Pump(panelMessages, message => new Input(HudSessionKindV3.Panel, Panel: message)));
             producers.Add(Pump(viewMessages, view => new Input(HudSessionKindV3.View, View: view)));
             Enforce();

@@ -21,7 +21,7 @@ public static class LhmPanelValues
         foreach (var section in schema) foreach (var input in section.Inputs) if (values.TryGetValue(section.Name, out var group) && group.TryGetValue(input.Name, out var value))
         {
             if (input.Type == HudPanelFieldType.Image) group[input.Name] = JsonSerializer.SerializeToElement(Processed(value.GetString()));
-            if (input.Type == HudPanelFieldType.ImageSequence) group[input.Name] = JsonSerializer.SerializeToElement(value.EnumerateArray().Select(v => Processed(v.GetString())).ToArray());
+            if (input.Type == HudPanelFieldType.Images) group[input.Name] = JsonSerializer.SerializeToElement(value.EnumerateArray().Select(v => Processed(v.GetString())).ToArray());
             // An unknown Steam ID still yields an object, with player set to null. The team and
             // match branches below behave the same way.
             if (input.Type == HudPanelFieldType.Player) group[input.Name] = JsonSerializer.SerializeToElement(new { player = cast.Players.FirstOrDefault(p => p.SteamId == value.GetString()) is { } p ? LhmProjection.PlayerProfile(p) : null });

@@ -225,7 +225,7 @@ sealed class LhmPolling : IAsyncDisposable
         {
             await foreach (var snapshot in live.Watch(s.Stop.Token))
             {
-                var match = JsonSerializer.Serialize(LhmProjection.Match(snapshot.ManagedMatch, snapshot.Game, live: true), HudPanelSchema.Json);
+                var match = JsonSerializer.Serialize(LhmProjection.Match(snapshot.ManagedMatch, snapshot.Game, current: true), HudPanelSchema.Json);
                 // Compares the serialized projection, so "match" is only signalled when its JSON
                 // actually changed.
                 if (previous != match)

@@ -13,8 +13,8 @@ public static class LhmProjection
 		if (side == null) return null;
 		return side switch
 		{
-			TeamSide.Ct => "CT",
-			TeamSide.T => "T",
+			TeamSide.CounterTerrorists => "CT",
+			TeamSide.Terrorists => "T",
 			_ => null,
 		};
 	}
@@ -78,9 +78,9 @@ public static class LhmProjection
 				["name"] = game.Map, ["mode"] = Name(game.Mode), ["phase"] = Name(game.Phase),
 				["round"] = SourceRound(game), ["team_ct"] = TeamSideData(game.Ct), ["team_t"] = TeamSideData(game.T),
 				["num_matches_to_win_series"] = game.MatchesToWinSeries,
-				["round_wins"] = new JsonObject(game.RoundWins?.Where(r => r.Winner is TeamSide.Ct or TeamSide.T && r.Reason is RoundWinReason.Elimination or RoundWinReason.BombDetonated or RoundWinReason.Defused or RoundWinReason.TimeRanOut).Select(r =>
+				["round_wins"] = new JsonObject(game.RoundWins?.Where(r => r.Winner is TeamSide.CounterTerrorists or TeamSide.Terrorists && r.Reason is RoundWinReason.Elimination or RoundWinReason.BombExploded or RoundWinReason.BombDefused or RoundWinReason.TimeExpired).Select(r =>
 					new KeyValuePair<string, JsonNode?>(r.RoundNumber.ToString(CultureInfo.InvariantCulture),
-						JsonValue.Create((r.Winner == TeamSide.Ct ? "ct" : "t") + "_win_" + r.Reason switch { RoundWinReason.BombDetonated => "bomb", RoundWinReason.Defused => "defuse", RoundWinReason.TimeRanOut => "time", _ => "elimination" }))) ?? []),
+						JsonValue.Create((r.Winner == TeamSide.CounterTerrorists ? "ct" : "t") + "_win_" + r.Reason switch { RoundWinReason.BombExploded => "bomb", RoundWinReason.BombDefused => "defuse", RoundWinReason.TimeExpired => "time", _ => "elimination" }))) ?? []),
 			},
 			["round"] = new JsonObject { ["phase"] = Name(game.RoundPhase), ["win_team"] = Side(game.RoundWinner) },
 			["allplayers"] = players,
@@ -88,7 +88,7 @@ public static class LhmProjection
 		if (game.ObservedPlayer is { } observed && (game.Radar?.Players.Any(r => r.SteamId == observed.SteamId) == true || observed.Position is not null && observed.Forward is not null)) result["player"] = Player(observed, game.Radar?.Players.FirstOrDefault(r => r.SteamId == observed.SteamId));
 		if (game.Countdown is { } countdown)
 		{
-			var phases = new JsonObject { ["phase"] = countdown.Phase switch { CountdownPhase.TechnicalTimeoutCt => "timeout_ct", CountdownPhase.TechnicalTimeoutT => "timeout_t", _ => Name(countdown.Phase) },
+			var phases = new JsonObject { ["phase"] = countdown.Phase switch { CountdownPhase.TimeoutCounterTerrorists => "timeout_ct", CountdownPhase.TimeoutTerrorists => "timeout_t", _ => Name(countdown.Phase) },
 				["phase_ends_in"] = countdown.SecondsRemaining?.ToString(CultureInfo.InvariantCulture) };
 			result["phase_countdowns"] = phases;
 		}
@@ -104,7 +104,7 @@ public static class LhmProjection
 			var nades = new JsonObject();
 			foreach (var nade in grenades)
 			{
-				var type = nade.Type switch { GrenadeKind.Hegrenade => "frag", GrenadeKind.Incgrenade => "firebomb", GrenadeKind.Molotov => "firebomb", GrenadeKind.Unknown => null, _ => Name(nade.Type) };
+				var type = nade.Type switch { GrenadeKind.HighExplosive => "frag", GrenadeKind.Incendiary => "firebomb", GrenadeKind.Molotov => "firebomb", GrenadeKind.Unknown => null, _ => Name(nade.Type) };
 				// Flashbangs are kept without position or velocity, while every other kind needs
 				// both. Unknown kinds are always dropped.
 				if (type is null || nade.Type != GrenadeKind.Flashbang && (nade.Position is null || nade.Velocity is null)) continue;
@@ -189,8 +189,8 @@ public static class LhmProjection
 	{
 		// Only best-of 1, 3 and 5 are accepted. Any other value, or a null match, yields null.
 		if (m is null || m.BestOf is not (1 or 3 or 5)) return null;
-		var observedCt = game?.Players.FirstOrDefault(p => p.Side == TeamSide.Ct)?.ObserverSlot;
-		var observedT = game?.Players.FirstOrDefault(p => p.Side == TeamSide.T)?.ObserverSlot;
+		var observedCt = game?.Players.FirstOrDefault(p => p.Side == TeamSide.CounterTerrorists)?.ObserverSlot;
+		var observedT = game?.Players.FirstOrDefault(p => p.Side == TeamSide.Terrorists)?.ObserverSlot;
 		// Orders the two teams by the lowest observer slot seen on each side, with slot 0 counted
 		// as 10 so it sorts after 1 to 9. Example: CT slot 0 and T slot 3 give 10 against 3, so T
 		// goes left. With no game, or no player on one side, CT goes left.
@@ -208,7 +208,7 @@ public static class LhmProjection
 			vetos = m.Vetos.Select(v => new
 			{
 				teamId = v.TeamId, mapname = v.GameName, decision = "NO", type = Name<MapDecisionKind>(v.Type),
-				played = m.Maps.FirstOrDefault(x => x.Id == v.MapId)?.Status == MapResultStatus.Finished,
+				played = m.Maps.FirstOrDefault(x => x.Id == v.MapId)?.Status == MapResultStatus.Completed,
 				winnerTeamId = m.Maps.FirstOrDefault(x => x.Id == v.MapId)?.WinnerTeamId,
 				teamDict = m.Maps.FirstOrDefault(x => x.Id == v.MapId)?.ScoreA is int scoreA && m.Maps.FirstOrDefault(x => x.Id == v.MapId)?.ScoreB is int scoreB ? new Dictionary<string, int> { [m.TeamA.Id] = scoreA, [m.TeamB.Id] = scoreB } : null
 			}).ToArray()

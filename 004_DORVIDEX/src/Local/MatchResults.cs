@@ -8,7 +8,7 @@ namespace DORVIDEX.Local;
 public sealed class CastMapResult
 {
     public string MapId { get; set; } = "";
-    public MapResultStatus Status { get; set; } = MapResultStatus.None;
+    public MapResultStatus Status { get; set; } = MapResultStatus.Pending;
     public int? ScoreA { get; set; }
     public int? ScoreB { get; set; }
 }
@@ -21,9 +21,16 @@ public static partial class MatchResults
     /// for nobody.
     /// </summary>
     public static string? Winner(CastMatch match, CastMapResult? result) =>
-        result is { Status: MapResultStatus.Finished, ScoreA: { } a, ScoreB: { } b } && a != b
+        result is { Status: MapResultStatus.Completed, ScoreA: { } a, ScoreB: { } b } && a != b
             ? a > b ? match.TeamA : match.TeamB
             : null;
+
+    /// <summary>
+    /// A result holds data once it has left Pending or carries a score; such a result is only
+    /// removed by an explicit reset.
+    /// </summary>
+    public static bool HasData(CastMapResult result) =>
+        result.Status != MapResultStatus.Pending || result.ScoreA is not null || result.ScoreB is not null;
 
     /// <summary>V2 score data supersedes the legacy two-number match result.</summary>
     public static int WinsA(CastMatch match) =>
@@ -57,19 +64,19 @@ public static partial class MatchResults
         foreach (var result in match.MapResults)
         {
             Require(match.MapIds.Contains(result.MapId), UiText.T("Ergebnisse sind nur für gespielte Maps erlaubt, nicht für Bans."));
-            Require(result.Status is MapResultStatus.None or MapResultStatus.Running or MapResultStatus.Finished,
+            Require(result.Status is MapResultStatus.Pending or MapResultStatus.Live or MapResultStatus.Completed,
                 UiText.T("Unbekannter Ergebnisstatus."));
             Require(result.ScoreA is null or >= 0 && result.ScoreB is null or >= 0,
                 UiText.T("Rundenpunkte dürfen nicht negativ sein."));
             // Open maps must have no scores; running maps may hold partial or no scores.
-            Require(result.Status != MapResultStatus.None || (result.ScoreA is null && result.ScoreB is null),
+            Require(result.Status != MapResultStatus.Pending || (result.ScoreA is null && result.ScoreB is null),
                 UiText.T("Offene Maps dürfen noch keine Rundenpunkte enthalten."));
-            Require(result.Status != MapResultStatus.Finished
+            Require(result.Status != MapResultStatus.Completed
                     || (result.ScoreA is { } finishedA && result.ScoreB is { } finishedB && finishedA != finishedB),
                 UiText.T("Abgeschlossene Maps benötigen zwei Rundenpunkte und einen eindeutigen Sieger."));
         }
 
-        Require(match.MapResults.Count(r => r.Status == MapResultStatus.Running) <= 1,
+        Require(match.MapResults.Count(r => r.Status == MapResultStatus.Live) <= 1,
             UiText.T("Es kann nur eine Map gleichzeitig laufen."));
         // Apply finishes in the stable order the user sees: Ban, Pick, decider.
         // Reaching two wins ends the series; a saved/exported third finished map

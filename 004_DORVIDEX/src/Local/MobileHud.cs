@@ -168,7 +168,7 @@ public static partial class MobileHudWebEndpoints
         // Panel asset reads need exactly two segments after the prefix, naming a panel section and
         // one of its image inputs.
         if (legacy.StartsWith(prefixForPanel, StringComparison.Ordinal) && legacy[prefixForPanel.Length..].Split('/') is [var section, var input])
-            return h.Panel.Any(s => s.Name == section && s.Inputs.Any(f => f.Name == input && f.Type == HudPanelFieldType.Img));
+            return h.Panel.Any(s => s.Name == section && s.Inputs.Any(f => f.Name == input && f.Type == HudPanelFieldType.Image));
         return false;
     }
 

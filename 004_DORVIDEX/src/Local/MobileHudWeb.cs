@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
-using Ralrolia.Hud.Bridges.Compat;
 
 namespace DORVIDEX.Local;
 

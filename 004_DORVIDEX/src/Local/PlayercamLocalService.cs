@@ -228,7 +228,7 @@ public sealed partial class PlayercamLocalService : IAsyncDisposable {
     async Task Discover(Query query, long generation, CancellationToken token) {
         try {
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token); timeout.CancelAfter(TimeSpan.FromSeconds(30));
-            CameraSourceSnapshot? snapshot = await query.Registration.Adapter.DiscoverAsync(timeout.Token);
+            CameraSourceSnapshot? snapshot = await query.Registration.Adapter.GetSourcesAsync(timeout.Token);
             CameraSourceSnapshot accepted = ValidateSnapshot(snapshot!);
             // The result is applied only if the context, registration revision and snapshot
             // revision are all unchanged since the query was built. A slow discovery cannot
@@ -238,14 +238,14 @@ public sealed partial class PlayercamLocalService : IAsyncDisposable {
                 if (visible) { query.Registration.Snapshot = accepted; Reconcile(); }
             }
             if (visible) Notify();
-        } catch (RelayCallerUnauthorizedException) {
+        } catch (CameraSourceAuthorizationException) {
             // The denied scope is recorded only while the same registration and scope are still
             // current and the query was not cancelled. A denial for a scope that has since changed
             // is ignored.
             lock (gate) if (!disposed && ReferenceEquals(adapters.GetValueOrDefault(query.Registration.Id), query.Registration) && query.Revision == query.Registration.Revision && query.SnapshotRevision == query.Registration.SnapshotRevision && query.Scope == query.Registration.Scope && !token.IsCancellationRequested) query.Registration.DeniedScope = query.Scope;
             Notify();
         } catch (OperationCanceledException) { }
-        catch (CameraSourceException) { lock (gate) query.Registration.Snapshot = Empty; Notify(); }
+        catch (Exception exception) when (exception is UsbCameraCaptureException or NdiCameraCaptureException or LocalCameraConfigurationException) { lock (gate) query.Registration.Snapshot = Empty; Notify(); }
         catch { }
     }
     static CameraSourceSnapshot ValidateSnapshot(CameraSourceSnapshot snapshot) {

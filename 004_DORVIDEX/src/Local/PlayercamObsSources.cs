@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Http;
 
 namespace DORVIDEX.Local;
 
-public sealed class PlayercamObsSources : IDisposable
+public sealed partial class PlayercamObsSources : IDisposable
 {
     private CastLibraryStore library;
     private Live.LiveStateStore live;

@@ -32,7 +32,7 @@ public sealed class RalroliaController : IAsyncDisposable
     public bool Paused { get; private set; }
     public bool CameraConnected => camera.Connected;
     public bool ObserverSupported => camera.ObservationSupported;
-    public bool HasGameData => state.Current.Freshness == DataFreshness.Fresh;
+    public bool HasGameData => state.Current.Freshness == DataFreshness.Live;
     public string? ObservedName => state.Current.Game?.Players.FirstOrDefault(p => p.SteamId == Status?.Owner)?.Name;
     public RalroliaResponseTrace Responses { get; }
     public DeviceLink? Link { get; private set; }
@@ -261,7 +261,7 @@ public sealed class RalroliaController : IAsyncDisposable
         // Checked against the live store at call time: data must be fresh and younger than
         // MaximumSnapshotAge, the observer context and session must match, and the snapshot's map
         // name and round must equal the live ones. Any missing field or mismatch returns false.
-        if (!camera.Connected || current.Freshness != DataFreshness.Fresh || current.ReceivedAt is null
+        if (!camera.Connected || current.Freshness != DataFreshness.Live || current.ReceivedAt is null
             || DateTimeOffset.UtcNow - current.ReceivedAt.Value > MaximumSnapshotAge
             || !state.ObserverContextReady || snapshot.ContextId != state.ObserverContext
             || snapshot.SessionId != current.SessionId.ToString() || current.Game is null
@@ -324,7 +324,7 @@ public sealed class RalroliaController : IAsyncDisposable
             async ValueTask OverrideAsync(CancellationToken token)
             {
                 LiveSnapshot snapshot = state.Current;
-                if (snapshot.SessionId != expectedSession || snapshot.Freshness != DataFreshness.Fresh
+                if (snapshot.SessionId != expectedSession || snapshot.Freshness != DataFreshness.Live
                     || snapshot.Game?.Players.Count(p => p.SteamId == steamId) != 1)
                     throw new ArgumentException(UiText.T("Der Spieler ist in der aktuellen Sitzung nicht verfügbar."));
                 await camera.ObservePlayerAsync(steamId, token);

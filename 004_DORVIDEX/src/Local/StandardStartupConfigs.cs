@@ -9,7 +9,7 @@ public static partial class StandardStartupConfigs
     /// A name counts as standard when it is "dorviDex Standard" with zero or more " (n)" suffixes, so
     /// import-renamed copies such as "dorviDex Standard (2)" still match.
     /// </summary>
-    [GeneratedRegex(@"\AsOU Standard(?: \([0-9]+\))*\z", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\AdorviDex Standard(?: \([0-9]+\))*\z", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex StandardName();
 
     // Matches only the value Local writes. Other custom tokens, including same-value flags, remain relevant.

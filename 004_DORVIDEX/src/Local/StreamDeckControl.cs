@@ -56,7 +56,7 @@ public sealed partial class StreamDeckControl(
    new[]{new HudSubview(UiText.T("Hauptansicht"),"")}.Concat(p.Manifest.Subviews).ToArray(),Panel=p.Panel,State=panels.Snapshot(p.Manifest.Id,p.Manifest.Version),Outputs=panels.ConnectedOutputs(p.Manifest.Id,p.Manifest.Version),Available=packages.MayStart(p.Manifest.Id,p.Manifest.Version),Compatibility=packages.Compatibility(p.Manifest.Id,p.Manifest.Version)}).ToArray();
   // Players need a 17-character SteamId and a CT or T side; SteamIds that appear more than once
   // are left out completely so deck buttons never point at an ambiguous player.
-  var players=(current?.Players??ImmutableArray<PlayerState>.Empty).Where(p=>p.SteamId?.Length==17&&p.Side is TeamSide.Ct or TeamSide.T).GroupBy(p=>p.SteamId!).Where(g=>g.Count()==1).Select(g=>{var p=g.Single();var d=data.Players.SingleOrDefault(v=>v.SteamId==p.SteamId&&!v.IsCoach);return new{SteamId=p.SteamId,Name=d==null?p.Name:PlayerNameText.Plain(d.Name),Avatar=Image(d?.Avatar),Observer=p.ObserverSlot,Alive=p.IsAlive,Kills=p.Stats?.Kills,Deaths=p.Stats?.Deaths,Assists=p.Stats?.Assists,RoundDamage=p.RoundDamage,Health=p.Health,Armor=p.Armor,Helmet=p.Helmet,Kit=p.DefuseKit,Weapon=p.ActiveWeapon,Weapons=p.Weapons,Side=JsonNamingPolicy.CamelCase.ConvertName(p.Side!.Value.ToString()),Current=current?.ObservedPlayer?.SteamId==p.SteamId};}).ToArray();
+  var players=(current?.Players??ImmutableArray<PlayerState>.Empty).Where(p=>p.SteamId?.Length==17&&p.Side is TeamSide.CounterTerrorists or TeamSide.Terrorists).GroupBy(p=>p.SteamId!).Where(g=>g.Count()==1).Select(g=>{var p=g.Single();var d=data.Players.SingleOrDefault(v=>v.SteamId==p.SteamId&&!v.IsCoach);return new{SteamId=p.SteamId,Name=d==null?p.Name:PlayerNameText.Plain(d.Name),Avatar=Image(d?.Avatar),Observer=p.ObserverSlot,Alive=p.IsAlive,Kills=p.Stats?.Kills,Deaths=p.Stats?.Deaths,Assists=p.Stats?.Assists,RoundDamage=p.RoundDamage,Health=p.Health,Armor=p.Armor,Helmet=p.Helmet,Kit=p.DefuseKit,Weapon=p.ActiveWeapon,Weapons=p.Weapons,Side=JsonNamingPolicy.CamelCase.ConvertName(p.Side!.Value.ToString()),Current=current?.ObservedPlayer?.SteamId==p.SteamId};}).ToArray();
   // Images come from avatars, logos and every string or string-array panel value, keeping only
   // those that resolve to library media.
   var images=data.Players.Select(p=>p.Avatar).Concat(data.Teams.Select(t=>t.Logo)).Concat(hudPackages.SelectMany(h=>h.State.Values.Values.SelectMany(v=>v.Values).SelectMany(v=>v.ValueKind==JsonValueKind.Array?v.EnumerateArray().Select(e=>e.ValueKind==JsonValueKind.String?e.GetString():null):new[]{v.ValueKind==JsonValueKind.String?v.GetString():null}))).Distinct().Where(s=>Image(s)!=null)
@@ -67,8 +67,8 @@ public sealed partial class StreamDeckControl(
   return new{Revision=1,Instance=InstanceId,Workspace=work.Id,Language=UiText.Language,Session=snapshot.SessionId,Packages=hudPackages,Players=players,Telemetry=Telemetry(data,snapshot),MatchRevision=MatchRevision(data),Match=MatchSnapshot(data,current),Library=new{Players=data.Players.Where(p=>!p.IsCoach).Select(p=>new{p.SteamId,Name=PlayerNameText.Plain(p.Name),Avatar=Image(p.Avatar)}),Teams=data.Teams.Select(t=>new{t.Id,t.Name,Logo=Image(t.Logo)}),Matches=data.Matches.Select(m=>new{m.Id,m.Name,m.TeamA,m.TeamB,m.BestOf,m.StartsAt,m.DelayedStartsAt,Active=m.Id==data.ActiveMatchId}),MapPools=data.MapPools.Select(p=>new{p.Id,p.Name,p.MapIds}),Images=images},
    Camera=new{Freshness=JsonNamingPolicy.CamelCase.ConvertName(snapshot.Freshness.ToString()),Connected=camera.Connected,Observer=ralrolia.ObserverSupported,Connections=connections.Count,Overlay=OverlaySnapshot(),ObserverState=new{Active=ralrolia.Active,Paused=ralrolia.Paused,Busy=ralrolia.Busy,Linked=ralrolia.Linked,Mode="cloud",CameraAssetsReady=ralrolia.CloudCameraAssetsReady,CameraAssets=new{Version=ralrolia.CloudCameraAssetVersion,State=ralrolia.CameraAssetStatus.ToString().ToLowerInvariant()},Categories=new[] {"warmup","freezetime","live"},Message=ralrolia.Message,Settings=new {observer.Warmup,observer.Freezetime,observer.LiveCinematics,Timeouts=false,Overtime=false}}},Active=hudViews.Active,HudPreview=HudPreviewCapability?.Invoke(),HudWeb=HudWebCapability?.Invoke(),ObserverMap=ObserverMapCapability?.Invoke()};}
  public async Task<DeckReply> ExecuteAsync(DeckCommand command,CancellationToken token){
-  if(command.Nonce is null)throw new InvalidDataException(UiText.T("Stream-Deck-Aktion ohne Aufgabenschlüssel."));
-  var work=Workspace();var nonce=command.Nonce.Value;
+  if(command.Id==Guid.Empty)throw new InvalidDataException(UiText.T("Stream-Deck-Aktion ohne Aufgabenschlüssel."));
+  var work=Workspace();var nonce=command.Id;
   // The key joins every command field so a reused nonce with any different payload is rejected
   // instead of returning another action's reply.
   var key=string.Join("\n",command.Type,command.HudId,command.Section,command.Field,command.Operation,command.Route,command.SteamId,command.Slot,command.Enabled,command.Category,command.MapId,command.TeamId,command.MatchId,command.MatchRevision,command.Value.ToString(),JsonSerializer.Serialize(command.Changes?.Select(v=>new{v.Section,v.Field,Value=v.Value.ToString()}),HudPanelSchema.Json));
@@ -138,7 +138,7 @@ public sealed partial class StreamDeckControl(
  case"panel.action":{var p=Package(c);Field(p,c.Section!,c.Field!);if(c.Value.ValueKind is not(JsonValueKind.Undefined or JsonValueKind.String or JsonValueKind.Null))throw new InvalidDataException(UiText.T("Aktionswert muss Text sein."));var count=panels.Fire(p.Manifest.Id,p.Manifest.Version,c.Section!,c.Field!,c.Value.ValueKind==JsonValueKind.String?c.Value.GetString():null,directory);return count>0?new(true,null,count):new(false,UiText.T("Keine passende HUD-Ausgabe verbunden. Aktion wird nicht nachgeholt."),0);}
  case"observer.slot":case"observer.player":
  {if(ralrolia.Busy)throw new InvalidDataException(UiText.T("Observer führt gerade eine andere Aktion aus."));
-  var candidates=FreshGame().Players.Where(p=>p.Side is TeamSide.Ct or TeamSide.T);
+  var candidates=FreshGame().Players.Where(p=>p.Side is TeamSide.CounterTerrorists or TeamSide.Terrorists);
   if(c.Type=="observer.slot"&&c.Slot is not(>=0 and <=9))throw new InvalidDataException(UiText.T("Observer-Slot muss 0 bis 9 sein."));
   var selected=candidates.Where(p=>c.Type=="observer.slot"?p.ObserverSlot==c.Slot:p.SteamId==c.SteamId).ToArray();
   // The target has to match exactly one CT or T player with a 17-character SteamId; a slot shared
@@ -172,12 +172,12 @@ public sealed partial class StreamDeckControl(
   if(field.Type==DORVIDEX.Live.Contracts.HudPanelFieldType.Action)throw new InvalidDataException(UiText.T("Sofortaktionen sind keine gespeicherten Felder."));
   // Clear resets the field to its type's empty value: false for booleans, an empty array for
   // lists, and an empty string for all other types.
-  if(operation=="clear")return JsonSerializer.SerializeToElement<object>(field.Type switch{DORVIDEX.Live.Contracts.HudPanelFieldType.Boolean=>(object)false,DORVIDEX.Live.Contracts.HudPanelFieldType.List=>Array.Empty<string>(),_=>""});
-  if(operation=="toggle"&&field.Type==DORVIDEX.Live.Contracts.HudPanelFieldType.Boolean)return JsonSerializer.SerializeToElement(current.ValueKind!=JsonValueKind.True);
+  if(operation=="clear")return JsonSerializer.SerializeToElement<object>(field.Type switch{DORVIDEX.Live.Contracts.HudPanelFieldType.Checkbox=>(object)false,DORVIDEX.Live.Contracts.HudPanelFieldType.Images=>Array.Empty<string>(),_=>""});
+  if(operation=="toggle"&&field.Type==DORVIDEX.Live.Contracts.HudPanelFieldType.Checkbox)return JsonSerializer.SerializeToElement(current.ValueKind!=JsonValueKind.True);
   // Next and previous wrap around. An unknown current value goes to the first entry on next and to
   // the last on previous; for example, with 3 values and index -1, next gives (−1+1+3)%3=0 and
   // previous gives (−1+0+3)%3=2.
-  if(operation is"next"or"previous"&&field.Type==DORVIDEX.Live.Contracts.HudPanelFieldType.Choice){var values=field.Values!;var index=Array.FindIndex(values,c=>c.Name==current.GetString());return JsonSerializer.SerializeToElement(values[(index+(operation=="next"?1:index<0?0:values.Length-1)+values.Length)%values.Length].Name);}
+  if(operation is"next"or"previous"&&field.Type==DORVIDEX.Live.Contracts.HudPanelFieldType.Select){var values=field.Values!;var index=Array.FindIndex(values,c=>c.Name==current.GetString());return JsonSerializer.SerializeToElement(values[(index+(operation=="next"?1:index<0?0:values.Length-1)+values.Length)%values.Length].Name);}
   if(operation=="cycle"&&field.Type==DORVIDEX.Live.Contracts.HudPanelFieldType.Text&&(value.ValueKind!=JsonValueKind.Array||value.GetArrayLength() is<1 or>64||value.EnumerateArray().Any(v=>v.ValueKind!=JsonValueKind.String||v.GetString()!.Length>4096)))throw new InvalidDataException(UiText.T("Textwechsel benötigt 1 bis 64 Texte mit höchstens 4096 Zeichen."));
   // An unknown current text gives index -1, so the cycle starts at the first entry.
   if(operation=="cycle"&&field.Type==DORVIDEX.Live.Contracts.HudPanelFieldType.Text){var values=value.EnumerateArray().ToArray();var index=Array.FindIndex(values,v=>v.GetString()==current.GetString());return values[(index+1)%values.Length].Clone();}
@@ -189,7 +189,7 @@ public sealed partial class StreamDeckControl(
   // workspace.
   if(field.Type is DORVIDEX.Live.Contracts.HudPanelFieldType.Player or DORVIDEX.Live.Contracts.HudPanelFieldType.Team or DORVIDEX.Live.Contracts.HudPanelFieldType.Match){if(value.ValueKind!=JsonValueKind.String)throw new InvalidDataException(UiText.T("Zuordnung benötigt eine Kennung."));var id=value.GetString();var data=library.Load();if(id!=""&&!(field.Type==DORVIDEX.Live.Contracts.HudPanelFieldType.Player?data.Players.Any(p=>p.SteamId==id&&!p.IsCoach):field.Type==DORVIDEX.Live.Contracts.HudPanelFieldType.Team?data.Teams.Any(t=>t.Id==id):data.Matches.Any(m=>m.Id==id)))throw new InvalidDataException(UiText.T("Gewählte Zuordnung ist im aktuellen Workspace nicht verfügbar."));}
   if(field.Type==DORVIDEX.Live.Contracts.HudPanelFieldType.Image)return JsonSerializer.SerializeToElement(Import(value,directory));
-  if(field.Type==DORVIDEX.Live.Contracts.HudPanelFieldType.List){if(value.ValueKind!=JsonValueKind.Array||value.GetArrayLength()>16)throw new InvalidDataException(UiText.T("Maximal 16 Bilder erlaubt."));return JsonSerializer.SerializeToElement(value.EnumerateArray().Select(v=>Import(v,directory)).ToArray());}
+  if(field.Type==DORVIDEX.Live.Contracts.HudPanelFieldType.Images){if(value.ValueKind!=JsonValueKind.Array||value.GetArrayLength()>16)throw new InvalidDataException(UiText.T("Maximal 16 Bilder erlaubt."));return JsonSerializer.SerializeToElement(value.EnumerateArray().Select(v=>Import(v,directory)).ToArray());}
   return value.Clone();
  }
  string Import(JsonElement value,string directory){
@@ -272,15 +272,15 @@ public sealed partial class StreamDeckControl(
  {string mapId=c.MapId??throw new InvalidDataException(UiText.T("Eine Map auswählen."));
   // Undo removes the map from the play order, the vetos and the results together, but a protected
   // map result has to be reset explicitly first.
-  if(c.Operation=="undo"){if(!match.MapIds.Contains(mapId)&&!match.Vetos.Any(v=>v.MapId==mapId))throw new InvalidDataException(UiText.T("Für diese Map gibt es keine Entscheidung."));if(match.MapResults?.Any(r=>r.MapId==mapId&&VetoResultProtected(r))==true)throw new InvalidDataException(UiText.T("Zuerst das Mapergebnis ausdrücklich zurücksetzen."));match.MapIds.Remove(mapId);match.Vetos.RemoveAll(v=>v.MapId==mapId);match.MapResults?.RemoveAll(r=>r.MapId==mapId);return;}
+  if(c.Operation=="undo"){if(!match.MapIds.Contains(mapId)&&!match.Vetos.Any(v=>v.MapId==mapId))throw new InvalidDataException(UiText.T("Für diese Map gibt es keine Entscheidung."));if(match.MapResults?.Any(r=>r.MapId==mapId&&MatchResults.HasData(r))==true)throw new InvalidDataException(UiText.T("Zuerst das Mapergebnis ausdrücklich zurücksetzen."));match.MapIds.Remove(mapId);match.Vetos.RemoveAll(v=>v.MapId==mapId);match.MapResults?.RemoveAll(r=>r.MapId==mapId);return;}
   var pool=data.MapPools.Find(p=>p.Id==match.MapPoolId)??throw new InvalidDataException(UiText.T("Vor neuen Pick/Ban-Entscheidungen einen Mappool auswählen."));
   if(!data.Maps.Any(m=>m.Id==mapId)||!pool.MapIds.Contains(mapId))throw new InvalidDataException(UiText.T("Die Map gehört nicht zum aktuellen Mappool."));
   if(match.Vetos.Any(v=>v.MapId==mapId)||match.MapIds.Contains(mapId))throw new InvalidDataException(UiText.T("Diese Map wurde bereits entschieden. Entscheidung zuerst zurücknehmen."));
-  var type=c.Operation switch{"pick"=>DORVIDEX.Live.Contracts.MapDecisionKind.TeamPick,"ban"=>DORVIDEX.Live.Contracts.MapDecisionKind.TeamBan,"decider"=>DORVIDEX.Live.Contracts.MapDecisionKind.Decider,"unknown"=>DORVIDEX.Live.Contracts.MapDecisionKind.Unknown,_=>throw new InvalidDataException(UiText.T("Unbekannte Pick/Ban-Aktion."))};
-  string? team=type is DORVIDEX.Live.Contracts.MapDecisionKind.TeamPick or DORVIDEX.Live.Contracts.MapDecisionKind.TeamBan?MatchTeam(c.TeamId,match):null;if(type==DORVIDEX.Live.Contracts.MapDecisionKind.Unknown||type==DORVIDEX.Live.Contracts.MapDecisionKind.Decider) if(c.TeamId!=null)throw new InvalidDataException(UiText.T("Decider und unzugeordnete Spielmaps haben kein Pick-Team."));
+  var type=c.Operation switch{"pick"=>DORVIDEX.Live.Contracts.MapDecisionKind.Pick,"ban"=>DORVIDEX.Live.Contracts.MapDecisionKind.Ban,"decider"=>DORVIDEX.Live.Contracts.MapDecisionKind.Decider,"unknown"=>DORVIDEX.Live.Contracts.MapDecisionKind.Unknown,_=>throw new InvalidDataException(UiText.T("Unbekannte Pick/Ban-Aktion."))};
+  string? team=type is DORVIDEX.Live.Contracts.MapDecisionKind.Pick or DORVIDEX.Live.Contracts.MapDecisionKind.Ban?MatchTeam(c.TeamId,match):null;if(type==DORVIDEX.Live.Contracts.MapDecisionKind.Unknown||type==DORVIDEX.Live.Contracts.MapDecisionKind.Decider) if(c.TeamId!=null)throw new InvalidDataException(UiText.T("Decider und unzugeordnete Spielmaps haben kein Pick-Team."));
   // Bans are recorded only as vetos; picks, deciders and unknown decisions also add the map to the
   // play order.
-  match.Vetos.Add(new(){MapId=mapId,Type=type,TeamId=team});if(type!=DORVIDEX.Live.Contracts.MapDecisionKind.TeamBan)match.MapIds.Add(mapId);
+  match.Vetos.Add(new(){MapId=mapId,Type=type,TeamId=team});if(type!=DORVIDEX.Live.Contracts.MapDecisionKind.Ban)match.MapIds.Add(mapId);
  }
  static void Order(DeckCommand c,CastMatch match)
  {int direction=Number(c.Value);if(direction is not(-1 or 1))throw new InvalidDataException(UiText.T("Reihenfolge nur um eine Position verschieben."));
@@ -359,16 +359,16 @@ public sealed partial class StreamDeckControl(
   var explosion=ExplosionSeconds(data,snapshot);
   if(snapshot.Freshness!=DataFreshness.Live||snapshot.Game is not{} game)return null;
   var match=TeamRecognition.Resolve(game,data);
-  int? ctSlot=game.Players.FirstOrDefault(p=>p.Side==TeamSide.Ct)?.ObserverSlot;
-  int? tSlot=game.Players.FirstOrDefault(p=>p.Side==TeamSide.T)?.ObserverSlot;
+  int? ctSlot=game.Players.FirstOrDefault(p=>p.Side==TeamSide.CounterTerrorists)?.ObserverSlot;
+  int? tSlot=game.Players.FirstOrDefault(p=>p.Side==TeamSide.Terrorists)?.ObserverSlot;
   // Slot 0 is ranked as 10; the side whose first player has the lower slot goes on the left, and
   // CT is the default. For example, CT slot 6 and T slot 1 puts T on the left.
-  var left=ctSlot is{} ct&&tSlot is{} t&&(ct==0?10:ct)>(t==0?10:t)?TeamSide.T:TeamSide.Ct;
+  var left=ctSlot is{} ct&&tSlot is{} t&&(ct==0?10:ct)>(t==0?10:t)?TeamSide.Terrorists:TeamSide.CounterTerrorists;
   var actorId=game.Bomb?.PlayerSteamId;
   var actors=actorId!=null?game.Players.Where(p=>p.SteamId==actorId).ToArray():Array.Empty<PlayerState>();
   object Team(TeamSide side){
-   var state=side==TeamSide.Ct?game.Ct:game.T;
-   var resolution=side==TeamSide.Ct?match?.Ct:match?.T;
+   var state=side==TeamSide.CounterTerrorists?game.Ct:game.T;
+   var resolution=side==TeamSide.CounterTerrorists?match?.Ct:match?.T;
    var teamId=resolution?.TeamId;
    var team=teamId==match?.TeamA.Id?match?.TeamA:teamId==match?.TeamB.Id?match?.TeamB:null;
    var players=game.Players.Where(p=>p.Side==side).ToArray();
@@ -378,9 +378,9 @@ public sealed partial class StreamDeckControl(
    int? Tally(Func<PlayerState,bool?> value)=>players.Length==0||!players.All(p=>value(p).HasValue)?null:players.Count(p=>value(p)==true);
    // Dead players count as having no kit, and a living player with an unknown kit makes the kit
    // tally unknown.
-   return new{Id=team?.Id,Name=team?.Name??state?.Name,Logo=Image(team?.Logo),Side=side==TeamSide.Ct?"ct":"t",state?.Score,state?.ConsecutiveRoundLosses,state?.TimeoutsRemaining,Money=Total(p=>p.Money),Equipment=Total(p=>p.EquipmentValue),Alive=Tally(p=>p.IsAlive),Players=players.Length!=0?players.Length:(int?)null,Utility=TeamUtility(players),Kits=side==TeamSide.Ct?Tally(p=>p.IsAlive==false?false:p.IsAlive==true?p.DefuseKit:null):null};
+   return new{Id=team?.Id,Name=team?.Name??state?.Name,Logo=Image(team?.Logo),Side=side==TeamSide.CounterTerrorists?"ct":"t",state?.Score,state?.ConsecutiveRoundLosses,state?.TimeoutsRemaining,Money=Total(p=>p.Money),Equipment=Total(p=>p.EquipmentValue),Alive=Tally(p=>p.IsAlive),Players=players.Length!=0?players.Length:(int?)null,Utility=TeamUtility(players),Kits=side==TeamSide.CounterTerrorists?Tally(p=>p.IsAlive==false?false:p.IsAlive==true?p.DefuseKit:null):null};
   }
   // The kit flag is shown only when the bomb's player is a single CT player.
-  return new{game.Map,Round=game.RoundNumber,game.Phase,game.RoundPhase,game.Countdown,game.Bomb,snapshot.ReceivedAt,Now=DateTimeOffset.UtcNow,ExplosionSeconds=explosion,DefuseKit=actors.Length==1&&actors[0].Side==TeamSide.Ct?actors[0].DefuseKit:null,Left=Team(left),Right=Team(left==TeamSide.Ct?TeamSide.T:TeamSide.Ct)};
+  return new{game.Map,Round=game.RoundNumber,game.Phase,game.RoundPhase,game.Countdown,game.Bomb,snapshot.ReceivedAt,Now=DateTimeOffset.UtcNow,ExplosionSeconds=explosion,DefuseKit=actors.Length==1&&actors[0].Side==TeamSide.CounterTerrorists?actors[0].DefuseKit:null,Left=Team(left),Right=Team(left==TeamSide.CounterTerrorists?TeamSide.Terrorists:TeamSide.CounterTerrorists)};
  }
 }

@@ -32,11 +32,11 @@ public static class TeamRecognition
             var status = ca == 0 && cb == 0 ? TeamRecognitionStatus.Unknown : ca == cb ? TeamRecognitionStatus.Tied : TeamRecognitionStatus.Recognized;
             return new(side, status, status == TeamRecognitionStatus.Recognized ? ca > cb ? a.Id : b.Id : null, ca, cb);
         }
-        var ct = Side(TeamSide.CounterTerrorist);
-        var t = Side(TeamSide.Terrorist);
+        var ct = Side(TeamSide.CounterTerrorists);
+        var t = Side(TeamSide.Terrorists);
         // Both sides matching the same team is contradictory, so both drop to Conflict with no
         // team.
-        if (ct.TeamId is not null && ct.TeamId == t.TeamId) { ct = ct with { TeamId = null, Status = TeamRecognitionStatus.Conflict }; t = t with { TeamId = null, Status = TeamRecognitionStatus.Conflict }; }
+        if (ct.TeamId is not null && ct.TeamId == t.TeamId) { ct = ct with { TeamId = null, Status = TeamRecognitionStatus.Conflicting }; t = t with { TeamId = null, Status = TeamRecognitionStatus.Conflicting }; }
         // When one side is recognized and the other shows no roster players, the other side is
         // inferred as the opposing team.
         if (ct.Status == TeamRecognitionStatus.Recognized && t.Status == TeamRecognitionStatus.Unknown)

@@ -144,7 +144,7 @@ public static class HudDevelopmentHost
         contentTypes.Mappings[".wasm"] = "application/wasm";
         contentTypes.Mappings[".dat"] = "application/octet-stream";
         app.MapGet("/hud-packages/{id}/{version}/{**path}",
-            async (HttpContext context, string id, string version, string path) =>
+            async (HttpContext context, string id, string version, string? path) =>
         {
             if (id != package.Manifest.Id || version != package.Manifest.Version)
             { context.Response.StatusCode = 404; return; }

@@ -32,7 +32,7 @@ public sealed class HudSimulator
     long revision = 1;
     HudPanelState panel = new(0, new());
     HudViewStateV3 view = new(Guid.NewGuid().ToString("N"), 0, string.Empty);
-    JsonElement options = JsonSerializer.SerializeToElement(new HudOptions());
+    JsonElement options = JsonSerializer.SerializeToElement(new DefaultHudOptions());
     public InstalledHud Package { get; }
     readonly HudFixture? fixture;
     internal (HudRecordingSnapshot? Snapshot, Channel<HudRecordingSnapshot> Channel) SubscribeRecording()
@@ -172,7 +172,7 @@ public sealed class HudSimulator
                                 .FirstOrDefault(item => item.Name == field.Key);
                             if (input is null or { Type: HudPanelFieldType.Action })
                                 throw new ArgumentException($"Unknown panel field: {section.Key}.{field.Key}");
-                            var expected = input.Type == HudPanelFieldType.Toggle
+                            var expected = input.Type == HudPanelFieldType.Checkbox
                                 ? field.Value.ValueKind is JsonValueKind.True or JsonValueKind.False
                                 : field.Value.ValueKind is JsonValueKind.String or JsonValueKind.Null;
                             if (!expected) throw new ArgumentException($"Wrong value type for {section.Key}.{field.Key}.");

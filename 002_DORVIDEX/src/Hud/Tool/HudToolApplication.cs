@@ -50,7 +50,7 @@ public static partial class HudToolApplication
                     cancellationToken);
                 break;
             case "fixtures" when args.Length == 3 && args[1] == "create":
-                File.Copy(Path.Combine(AppContext.BaseDirectory, "hud-fixture.json"), CreateNewFile(args[2]));
+                CopyNew(Path.Combine(AppContext.BaseDirectory, "hud-fixture.json"), args[2]);
                 break;
             case "fixtures" when args.Length == 3 && args[1] == "validate":
                 HudFixture.Validate(HudFixture.Read(args[2]));
@@ -230,14 +230,14 @@ public static partial class HudToolApplication
         }
     }
 
-    private static string Temporary()
+    internal static string Temporary()
     {
         var path = Path.Combine(Path.GetTempPath(), "dorvidex-hud-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(path);
         return path;
     }
 
-    private static InstalledHud Install(string source, string temporary)
+    internal static InstalledHud Install(string source, string temporary)
     {
         // A folder is zipped without stamping, so validate checks it as it stands. Any other path
         // is taken as an archive and installed into the throwaway store.

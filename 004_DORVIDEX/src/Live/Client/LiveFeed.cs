@@ -14,7 +14,7 @@ public sealed class LiveFeed(LocalSettings settings)
 {
     /// <summary>
     /// Loops until cancelled, building a new hub each pass; onUpdate gets null with Connecting or
-    /// Reconnecting, and a snapshot only with Online.
+    /// Disconnected, and a snapshot only with Connected.
     /// </summary>
     public async Task RunAsync(Func<LiveSnapshot?, FeedConnectionStatus, Task> onUpdate, CancellationToken token)
     {
@@ -33,7 +33,7 @@ public sealed class LiveFeed(LocalSettings settings)
                     // through to a retry instead.
                     await hub.StartAsync(token);
                     await foreach (var snapshot in hub.StreamAsync<LiveSnapshot>("Watch", token))
-                        await onUpdate(snapshot, FeedConnectionStatus.Online);
+                        await onUpdate(snapshot, FeedConnectionStatus.Connected);
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested)
                 {
@@ -47,7 +47,7 @@ public sealed class LiveFeed(LocalSettings settings)
 
                 if (token.IsCancellationRequested)
                     return;
-                await onUpdate(null, FeedConnectionStatus.Reconnecting);
+                await onUpdate(null, FeedConnectionStatus.Disconnected);
                 try
                 {
                     // Retries after one second; cancelling during the wait returns at once.

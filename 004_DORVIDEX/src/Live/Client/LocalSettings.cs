@@ -69,6 +69,8 @@ public sealed partial record LocalSettings(int Port, string GsiToken, string Hud
         }
     }
 
+    private static string ReadSettings(string path) => File.ReadAllText(path);
+
     /// <summary>
     /// The game's data-export config posts to the local gsi endpoint, with CRLF line endings.
     /// </summary>

@@ -70,12 +70,12 @@ public partial class LiveView : LocalizedComponent, IAsyncDisposable
         {
             DataFreshness.Live => "● GSI LIVE",
             DataFreshness.Stale => UiText.T("DATEN VERALTET"),
-            DataFreshness.Offline => UiText.T("KEIN GSI-SIGNAL"),
+            DataFreshness.Disconnected => UiText.T("KEIN GSI-SIGNAL"),
             _ => UiText.T("WARTE AUF CS2")
         };
 
     private static string WeaponLabel(WeaponState? weapon) =>
-        weapon?.Kind is { } kind and not WeaponKind.None
+        weapon?.Kind is { } kind and not WeaponKind.Unknown
             ? kind.ToString()
             : weapon?.Name ?? UiText.T("Waffe unbekannt");
 

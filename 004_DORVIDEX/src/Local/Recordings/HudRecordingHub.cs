@@ -13,19 +13,19 @@ namespace DORVIDEX.Local.Recordings;
 /// package, workspace or active match no longer fits.
 /// </summary>
 public sealed class HudRecordingHub(MatchRecordingService recordings, CastLibraryStore library,
-        HudPackageStore packages, LiveStateStore live, Web.HudConnections connections) : Hub
+        HudPackageStore packages, LiveStateStore live, HudConnections connections) : Hub
 {
     private readonly MatchRecordingService _recordings = recordings;
     private readonly CastLibraryStore _library = library;
     private readonly HudPackageStore _packages = packages;
     private readonly LiveStateStore _live = live;
-    private readonly Web.HudConnections _connections = connections;
+    private readonly HudConnections _connections = connections;
 
     public override Task OnConnectedAsync()
     {
         // Observer-map requests are refused at connect time, so they never join the tracked
         // connections.
-        if (Sources.MobileObserverMap.Scope(Context.GetHttpContext()) is not null)
+        if (MobileObserverMap.Scope(Context.GetHttpContext()) is not null)
             throw new HubException("Observer maps cannot read recordings.");
         _connections.Add(Context.ConnectionId);
         return base.OnConnectedAsync();
@@ -44,8 +44,8 @@ public sealed class HudRecordingHub(MatchRecordingService recordings, CastLibrar
         HudRecordingRequest.Validate(match, map);
         selection.Validate();
         var http = Context.GetHttpContext();
-        var observer = Sources.MobileObserverMap.Scope(http) is not null;
-        var viewer = observer ? null : Web.MobileHudWeb.Scope(http);
+        var observer = MobileObserverMap.Scope(http) is not null;
+        var viewer = observer ? null : MobileHudWeb.Scope(http);
         // Observers are always rejected; a HUD viewer must be scoped to exactly this package id
         // and version.
         if (observer || viewer is not null && (viewer.Target.HudId != id ||
@@ -136,7 +136,7 @@ public sealed class HudRecordingHub(MatchRecordingService recordings, CastLibrar
                 // while awaiting.
                 Revalidate();
                 MatchRecordingDetail? detail = null;
-                HudRoundHistoryStatus status = HudRoundHistoryStatus.NotRequested;
+                HudRoundHistoryStatus status = HudRoundHistoryStatus.NotRecorded;
                 try
                 {
                     detail = await _recordings.ReadMapAsync(workspace!, match,

@@ -22,8 +22,8 @@ static internal class LegacyRoundRepair
             // row, while the scores still sum to one less than its round, carries the off-by-one
             // numbering this repair targets.
             if (current.RoundNumberFormat < 2
-                && current.RoundPhase == RoundPhase.Ending
-                && previous?.RoundPhase is RoundPhase.Live or RoundPhase.Freeze
+                && current.RoundPhase == RoundPhase.Over
+                && previous?.RoundPhase is RoundPhase.Live or RoundPhase.FreezeTime
                 && current.Round == previous.Round + 1
                 && current.CtScore is { } ct
                 && current.TScore is { } t
@@ -94,7 +94,7 @@ static internal class LegacyRoundRepair
             }
             RecordingGame recorded = row.Game;
             ImmutableArray<PlayerState> players = recorded.Players.Select(p => new PlayerState(
-                p.SteamId, p.Name, p.Side, PlayerActivity.Observed, p.Health)
+                p.SteamId, p.Name, p.Side, PlayerActivity.Playing, p.Health)
             {
                 Money = p.Money,
                 EquipmentValue = p.EquipmentValue,
@@ -113,7 +113,7 @@ static internal class LegacyRoundRepair
             GameState current = new(recorded.Map, recorded.Phase, recorded.Round, recorded.RoundPhase,
                 new(null, recorded.CtScore), new(null, recorded.TScore), null, players)
             {
-                Countdown = recorded.Freeze ? new(CountdownPhase.Freeze) : null
+                Countdown = recorded.Freeze ? new(CountdownPhase.FreezeTime, null) : null
             };
             if (shiftedRound.HasValue)
             {
@@ -127,15 +127,15 @@ static internal class LegacyRoundRepair
             // past the shifted round, e.g. shifted 4 and normalized 5 is not ended.
             bool roundEnded = recorded.RoundEndConfirmed && (!shiftedRound.HasValue || shiftedRound >= current.RoundNumber);
             GameState recordedState = recorder.Apply(
-                current, roundLifecycleSeen: false, roundBackedUp: roundGap, roundEnded: roundEnded,
-                matchAdvanced: newRecording || previous?.RoundNumber > current.RoundNumber || roundGap);
+                current, reset: newRecording || previous?.RoundNumber > current.RoundNumber || roundGap,
+                interrupted: roundGap, roundEndConfirmed: roundEnded);
             Dictionary<string, PlayerState> byId = recordedState.Players.ToDictionary(p => p.SteamId, StringComparer.Ordinal);
             RecordingGame replayed = recorded with
             {
                 Round = current.RoundNumber!.Value,
                 RoundNumberFormat = 2,
                 RoundEndConfirmed = roundEnded,
-                Freeze = current.Phase is not MatchPhase.Ended && recorded.Freeze,
+                Freeze = current.Phase is not MatchPhase.GameOver && recorded.Freeze,
                 Players = recorded.Players.Select(p => p with { Statistics = byId[p.SteamId].RecordedStats }).ToImmutableArray(),
                 RoundStatistics = recorder.CurrentRound
             };
@@ -148,7 +148,7 @@ static internal class LegacyRoundRepair
             previousId = original.Info.Id;
             // Old-format rows carry the recorded round when Ending and one less otherwise, e.g.
             // Live round 7 becomes 6.
-            previousRound = shiftedRound ?? (recorded.RoundPhase == RoundPhase.Ending ? recorded.Round : recorded.Round - 1);
+            previousRound = shiftedRound ?? (recorded.RoundPhase == RoundPhase.Over ? recorded.Round : recorded.Round - 1);
         }
     }
 }

@@ -23,10 +23,10 @@ static public class MatchCombatAnalysis
             .SelectMany(g => g.OrderBy(e => e.GameTimeSeconds).ThenBy(e => e.Id))
             .Select(e =>
             {
-                RoundPhase? phase = e.Phase switch { "freeze" => RoundPhase.Freeze, "live" => RoundPhase.Live,
-                    "over" => RoundPhase.Ending, _ => null };
-                HudCombatEventKind kind = e.Kind switch { "fire" => HudCombatEventKind.Fire, "hurt" => HudCombatEventKind.Hurt,
-                    "death" => HudCombatEventKind.Death, _ => HudCombatEventKind.Other };
+                RoundPhase? phase = e.Phase switch { "freeze" => RoundPhase.FreezeTime, "live" => RoundPhase.Live,
+                    "over" => RoundPhase.Over, _ => null };
+                HudCombatEventKind kind = e.Kind switch { "fire" => HudCombatEventKind.WeaponFire, "hurt" => HudCombatEventKind.Hurt,
+                    "death" => HudCombatEventKind.Death, _ => HudCombatEventKind.Unknown };
                 // Ids are hashed with the source and timeline, so equal raw ids from different
                 // timelines remain distinct.
                 return new HudCombatEvent(Hash($"{e.Source}/{e.Timeline}/{e.Id}"), Hash($"{e.Source}/{e.Timeline}"), e.Id,

@@ -24,7 +24,7 @@ public static class MatchEconomyAnalysis
         var basic = MatchRecordingAnalysis.Build(detail, match, map);
         var rounds = basic.Rounds.Select(round => Round(detail, round)).ToImmutableArray();
         var value = new HudEconomyHistory(
-            1, basic.MatchId, basic.Map, HudRoundHistoryStatus.Complete, null,
+            1, basic.MatchId, basic.Map, HudRoundHistoryStatus.Available, null,
             detail.Economy?.SelectMany(
                 r => r.Events.Select(e => e.ReceivedAt)
                     .Concat(new[] { r.FreezeWeapons?.ReceivedAt, r.EndWeapons?.ReceivedAt }.OfType<DateTimeOffset>()))
@@ -52,7 +52,7 @@ public static class MatchEconomyAnalysis
                 e.GameTimeSeconds,
                 e.Phase switch
                 {
-                    "freeze" => RoundPhase.Freeze,
+                    "freeze" => RoundPhase.FreezeTime,
                     "live" => RoundPhase.Live,
                     "over" => RoundPhase.Over,
                     _ => null
@@ -61,11 +61,11 @@ public static class MatchEconomyAnalysis
                 {
                     "purchase" => HudEconomyEventKind.Purchase,
                     "pickup" => HudEconomyEventKind.Pickup,
-                    _ => HudEconomyEventKind.Drop
+                    _ => HudEconomyEventKind.Removal
                 },
                 e.SteamId,
                 e.Item,
-                HudEvidence.Observed)).ToImmutableArray() ?? [];
+                HudEvidence.Confirmed)).ToImmutableArray() ?? [];
 
         long? Sum(RecordingPlayer[] values, Func<RecordingPlayer, int?> select) =>
             values.Length == 0 || values.Any(p => select(p) is not { } n || n < 0) ? null
@@ -86,7 +86,7 @@ public static class MatchEconomyAnalysis
             int? PickupCount() => source is null ? null :
                 own.Count(e => e.Kind == HudEconomyEventKind.Pickup);
             int? DropCount() => source is null ? null :
-                own.Count(e => e.Kind == HudEconomyEventKind.Drop);
+                own.Count(e => e.Kind == HudEconomyEventKind.Removal);
             var flow = last?.Game.FreezeCash?.SingleOrDefault(c => c.SteamId == player.SteamId);
             return new HudEconomyPlayer(
                 player.SteamId,
@@ -95,10 +95,10 @@ public static class MatchEconomyAnalysis
                 PurchaseCount(),
                 PickupCount(),
                 DropCount(),
-                PurchaseCount() > 0 ? HudEvidence.Observed : HudEvidence.Unknown,
-                source is not null && own.Any(e => e.Kind == HudEconomyEventKind.Drop &&
-                    e.Phase == RoundPhase.Freeze) &&
-                    (flow?.Increase ?? -observed) > 0 ? HudEvidence.Inferred : HudEvidence.Unknown,
+                PurchaseCount() > 0 ? HudEvidence.Confirmed : HudEvidence.Unknown,
+                source is not null && own.Any(e => e.Kind == HudEconomyEventKind.Removal &&
+                    e.Phase == RoundPhase.FreezeTime) &&
+                    (flow?.Increase ?? -observed) > 0 ? HudEvidence.Derived : HudEvidence.Unknown,
                 observed is {} spent ? Math.Max(0, spent) : null,
                 observed is {} gained ? Math.Max(0, -gained) : null,
                 Carry(detail, source, basic.Number, player.SteamId)) with
@@ -108,7 +108,7 @@ public static class MatchEconomyAnalysis
             };
         }).ToImmutableArray();
 
-        var assessments = new[] { TeamSide.Ct, TeamSide.T }
+        var assessments = new[] { TeamSide.CounterTerrorists, TeamSide.Terrorists }
             .Select(side =>
             {
                 var end = last?.Game.Players.Where(p => p.Side == side).ToArray() ?? [];
@@ -127,7 +127,7 @@ public static class MatchEconomyAnalysis
                     ? null
                     : known.Count(p => events.Any(e => e.SteamId == p.SteamId &&
                         e.Kind == HudEconomyEventKind.Purchase &&
-                        e.Phase == RoundPhase.Freeze));
+                        e.Phase == RoundPhase.FreezeTime));
                 // High spend needs an unbroken observation window: a gap-free recording of the
                 // freeze period, the same roster at both checkpoints, no gaps between them, every
                 // total known, and no player whose cash went up.
@@ -144,11 +144,11 @@ public static class MatchEconomyAnalysis
                 var confidentHighSpend = highSpend && openingMoney < 4000L * end.Length &&
                     cash >= 1000L * end.Length && money <= 1000L * end.Length &&
                     equipment < 4000L * end.Length && purchases >= (int)Math.Ceiling(end.Length * 3.0 / 5);
-                var kind = !highSpend ? HudForceBuyKind.None :
-                    confidentHighSpend ? HudForceBuyKind.Likely : HudForceBuyKind.Possible;
+                var kind = !highSpend ? HudForceBuyKind.NoForceSignal :
+                    confidentHighSpend ? HudForceBuyKind.ForceLikely : HudForceBuyKind.Unknown;
                 return new HudForceBuyAssessment(
                     side, "force-observed-v2", kind,
-                    highSpend ? HudEvidence.Inferred : HudEvidence.Unknown,
+                    highSpend ? HudEvidence.Derived : HudEvidence.Unknown,
                     end.Length, openingMoney, money, cash, equipment, purchases);
             }).ToImmutableArray();
 
@@ -166,8 +166,8 @@ public static class MatchEconomyAnalysis
             ? value : $"weapon_{value}";
 
     static bool Firearm(WeaponState w) =>
-        w.Type is WeaponCategory.Pistol or WeaponCategory.Heavy or WeaponCategory.SMG or
-            WeaponCategory.Rifle or WeaponCategory.Sniper or WeaponCategory.Grenade;
+        w.Type is WeaponCategory.Pistol or WeaponCategory.Shotgun or WeaponCategory.MachineGun or WeaponCategory.SubmachineGun or
+            WeaponCategory.Rifle or WeaponCategory.SniperRifle or WeaponCategory.Grenade;
 
     static ImmutableArray<HudCarriedWeapon> Carry(
         MatchRecordingDetail detail,
@@ -214,7 +214,7 @@ public static class MatchEconomyAnalysis
                     values.Add(new(Item(weapon.Item),
                         Hash($"{now.Source}/{now.Timeline}/{weapon.Handle}"),
                         number - 1,
-                        HudEvidence.Observed));
+                        HudEvidence.Confirmed));
                 }
             }
         }
@@ -231,7 +231,7 @@ public static class MatchEconomyAnalysis
             if (values.Any(w => w.Item == item) || !previousWeapons.Any(w => Firearm(w) && w.Name == weapon.Name))
                 continue;
             if (now is not null && now.Events.Any(e => e.SteamId == steam && Item(e.Item) == item)) continue;
-            values.Add(new(item, null, number - 1, HudEvidence.Inferred));
+            values.Add(new(item, null, number - 1, HudEvidence.Derived));
         }
         return ImmutableArray.ToImmutableArray(values);
     }

@@ -44,7 +44,7 @@ public static class MatchRecordingAnalysis
         // The newest combat event time wins over Info.UpdatedAt when later; Append keeps Max
         // defined even when no round has events.
         DateTimeOffset updated=detail.Economy is null?detail.Info.UpdatedAt:detail.Economy.SelectMany(r=>r.CombatEvents?.Select(e=>e.ReceivedAt)??Enumerable.Empty<DateTimeOffset>()).Append(detail.Info.UpdatedAt).Max();
-        var analysis=new HudMapAnalysis(1,match??detail.Info.MatchId??"unassigned",map??detail.Info.Map,HudRoundHistoryStatus.Ready,null,updated,"equipment-v1",players,rounds,MatchRoundHistory.ProjectGaps(detail));
+        var analysis=new HudMapAnalysis(1,match??detail.Info.MatchId??"unassigned",map??detail.Info.Map,HudRoundHistoryStatus.Available,null,updated,"equipment-v1",players,rounds,MatchRoundHistory.ProjectGaps(detail));
         // The hash excludes UpdatedAt so a late combat event alone does not change Revision; only
         // changed results do.
         byte[] revision=SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(analysis with{UpdatedAt=null},Json));
@@ -64,7 +64,7 @@ public static class MatchRecordingAnalysis
             var observations=points.SelectMany(p=>p.Game.Players).Where(p=>p.SteamId==id).ToArray();
             // A side is reported only if every observation agrees on a single playing side;
             // otherwise it is null.
-            var teams=observations.Select(p=>p.Side).Where(s=>s is TeamSide.CounterTerrorist or TeamSide.Terrorist).Distinct().ToArray();
+            var teams=observations.Select(p=>p.Side).Where(s=>s is TeamSide.CounterTerrorists or TeamSide.Terrorists).Distinct().ToArray();
             var scoreboardTeams=observations.Select(p=>p.TeamId).Where(t=>!string.IsNullOrEmpty(t)).Distinct(StringComparer.Ordinal).ToArray();
             var openingPlayer=buy?.Game.Players.FirstOrDefault(p=>p.SteamId==id);
             var closingPlayer=end?.Game.Players.FirstOrDefault(p=>p.SteamId==id);
@@ -85,7 +85,7 @@ public static class MatchRecordingAnalysis
                 Buy(openingPlayer),Nonnegative(openingPlayer?.EquipmentValue),Survived(closingPlayer),Saved(closingPlayer),
                 Survived(closingPlayer) switch{true=>closingPlayer!.Weapons,false=>ImmutableArray<WeaponState>.Empty,null=>null});
         }).ToImmutableArray();
-        var teams=new[]{TeamSide.CounterTerrorist,TeamSide.Terrorist}.Select(side=>
+        var teams=new[]{TeamSide.CounterTerrorists,TeamSide.Terrorists}.Select(side=>
         {
             var buyPlayers=buy?.Game.Players.Where(p=>p.Side==side).ToArray()??Array.Empty<RecordingPlayer>();
             var closingPlayers=end?.Game.Players.Where(p=>p.Side==side).ToArray()??Array.Empty<RecordingPlayer>();
@@ -96,7 +96,7 @@ public static class MatchRecordingAnalysis
                 closingPlayers.Length,closingPlayers.Length==0||!closingPlayers.All(p=>Survived(p).HasValue)?null:closingPlayers.Count(p=>Survived(p).GetValueOrDefault()),
                 Sum(closingPlayers,p=>Saved(p)));
         }).ToImmutableArray();
-        return new HudAnalyzedRound(round.Number,round.Status switch{"ended"=>HudRecordedRoundStatus.Ended,"recording"=>HudRecordedRoundStatus.Active,_=>HudRecordedRoundStatus.Unknown},
+        return new HudAnalyzedRound(round.Number,round.Status switch{"ended"=>HudRecordedRoundStatus.Ended,"recording"=>HudRecordedRoundStatus.Recording,_=>HudRecordedRoundStatus.Unknown},
             buy?.ReceivedAt,end?.ReceivedAt,players,teams)
         {
             Combat=MatchCombatAnalysis.Round(detail,round.Number)
@@ -155,6 +155,6 @@ public static class MatchRecordingAnalysis
         // Dead players or those without a usable equipment value are Unknown; thresholds are under
         // 2000 Eco, under 4000 Force, otherwise Full.
         if(player is not { Health: > 0 } living||living.EquipmentValue is not >= 0) return HudBuyClass.Unknown;
-        return living.EquipmentValue<2000?HudBuyClass.Eco:living.EquipmentValue<4000?HudBuyClass.Force:HudBuyClass.Full;
+        return living.EquipmentValue<2000?HudBuyClass.Eco:living.EquipmentValue<4000?HudBuyClass.Light:HudBuyClass.Full;
     }
 }

@@ -214,7 +214,7 @@ internal sealed class MatchRecordingDatabase : IDisposable
         // start, a round number change, or a restart after an ended phase that is not game over.
         var resetRound = created || resume || frame.StartsRound
             || previous?.Game.Round != game.Round
-            || previous.Game.RoundPhase == RoundPhase.Ended && game.RoundPhase != RoundPhase.Ended && game.Phase != MatchPhase.GameOver;
+            || previous.Game.RoundPhase == RoundPhase.Over && game.RoundPhase != RoundPhase.Over && game.Phase != MatchPhase.GameOver;
         if (resetRound)
         {
             Execute("DELETE FROM rounds WHERE recording_id=$id AND number=$n", ("$id", recording), ("$n", game.Round));
@@ -250,7 +250,7 @@ internal sealed class MatchRecordingDatabase : IDisposable
             })];
         game = game with { FreezeCash = cash };
         frame = frame with { Game = game };
-        var complete = game.Phase == MatchPhase.GameOver || (game.RoundPhase == RoundPhase.Ended && game.RoundEndConfirmed);
+        var complete = game.Phase == MatchPhase.GameOver || (game.RoundPhase == RoundPhase.Over && game.RoundEndConfirmed);
         Execute("""
             INSERT INTO rounds VALUES ($id,$n,$a,$status,$json)
             ON CONFLICT(recording_id,number,attempt) DO UPDATE SET status=excluded.status,statistics_json=excluded.statistics_json

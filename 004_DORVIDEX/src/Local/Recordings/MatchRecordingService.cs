@@ -92,9 +92,9 @@ public sealed class MatchRecordingService(
         if (snapshot.Game is not { } game || snapshot.ReceivedAt is not { } received) return;
         var players = game.Players
             .Where(p => p.SteamId is { Length: > 0 } id && !coaches.Contains(id)
-                && p.Side is TeamSide.Ct or TeamSide.T)
+                && p.Side is TeamSide.CounterTerrorists or TeamSide.Terrorists)
             .Select(p => new RecordingPlayer(p.SteamId, p.Name, p.Side,
-                p.Side == TeamSide.Ct ? game.ManagedMatch?.Ct.TeamId : game.ManagedMatch?.T.TeamId,
+                p.Side == TeamSide.CounterTerrorists ? game.ManagedMatch?.Ct.TeamId : game.ManagedMatch?.T.TeamId,
                 p.Health, p.Money, p.EquipmentValue, p.Armor, p.Helmet, p.DefuseKit,
                 p.Weapons, p.Stats, p.RoundKills, p.RoundHeadshotKills, p.RoundDamage,
                 p.RecordedStats))
@@ -108,9 +108,9 @@ public sealed class MatchRecordingService(
             snapshot.GsiSequence, interrupted, Interlocked.Read(ref dropped), attempt,
             new RecordingGame(game.Map ?? "", game.Phase, game.RoundNumber ?? 0,
                 game.RoundPhase,
-                game.Phase != MatchPhase.Ended
+                game.Phase != MatchPhase.GameOver
                     && (game.RoundPhase == RoundPhase.FreezeTime
-                        || game.Countdown?.Phase == CountdownPhase.Running),
+                        || game.Countdown?.Phase == CountdownPhase.FreezeTime),
                 game.Ct?.Score, game.T?.Score, game.ManagedMatch?.Ct.TeamId,
                 game.ManagedMatch?.T.TeamId, players,
                 statistics.Where(p => ids.Contains(p.SteamId)).ToImmutableArray())
@@ -236,8 +236,8 @@ public sealed class MatchRecordingService(
                             if (rounds.IsDefault) rounds = [];
                             var round = new RecordingRound(
                                 state.Game.Round, 1,
-                                state.Game.Phase == MatchPhase.Ended ||
-                                    (state.Game.RoundPhase == RoundPhase.Ended &&
+                                state.Game.Phase == MatchPhase.GameOver ||
+                                    (state.Game.RoundPhase == RoundPhase.Over &&
                                         state.Game.RoundEndConfirmed)
                                         ? "ended" : "recording", state.Game.RoundStatistics);
                             // Safe without a null check because histories is set before ready
@@ -329,7 +329,7 @@ public sealed class MatchRecordingService(
 public static class MatchRecordingSnapshot
 {
     public static HudRecordingSnapshot Build(MatchRecordingDetail? detail,
-        string match, string map, HudRoundHistoryStatus missing = HudRoundHistoryStatus.Missing)
+        string match, string map, HudRoundHistoryStatus missing = HudRoundHistoryStatus.NotRecorded)
     {
         var history = detail is null ? MatchRoundHistory.Empty(match, map, missing)
             : MatchRoundHistory.Build(detail, match, map);

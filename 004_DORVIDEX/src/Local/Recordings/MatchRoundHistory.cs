@@ -19,7 +19,7 @@ public static class MatchRoundHistory
     /// </summary>
     internal static HudRoundHistory Build(MatchRecordingDetail? detail, string match, string map)
     {
-        if (detail is null) return Empty(match, map, HudRoundHistoryStatus.Error);
+        if (detail is null) return Empty(match, map, HudRoundHistoryStatus.Unavailable);
         var rounds = detail.Rounds.OrderBy(r => r.Number).Select(round =>
         {
             var number = round.Number;
@@ -44,7 +44,7 @@ public static class MatchRoundHistory
                         "freeze-last" => HudRoundCheckpointKind.FreezeLast,
                         "live-start" => HudRoundCheckpointKind.LiveStart,
                         "round-end" => HudRoundCheckpointKind.RoundEnd,
-                        _ => HudRoundCheckpointKind.Observation
+                        _ => HudRoundCheckpointKind.Unknown
                     };
                     return new HudRoundCheckpoint(kind, point.ReceivedAt, point.SourceTimestamp,
                         point.Game.CtScore, point.Game.TScore, point.Game.CtTeamId, point.Game.TTeamId,
@@ -56,7 +56,7 @@ public static class MatchRoundHistory
         }).ToImmutableArray();
         var gaps = ProjectGaps(detail);
         var ready = new HudRoundHistory(1, match, map,
-            HudRoundHistoryStatus.Ready, null, detail.Info.UpdatedAt, rounds, gaps);
+            HudRoundHistoryStatus.Available, null, detail.Info.UpdatedAt, rounds, gaps);
         // The revision is a SHA-256 of the web-style JSON of the whole history with UpdatedAt
         // cleared, so a timestamp change alone keeps the same revision while any change in content
         // gives a new one.

@@ -29,7 +29,7 @@ public sealed class CloudHudAccess(CloudSession session,LocalRuntime runtime,Des
   public bool Allowed(string package){lock(gate)return accessible.Contains(workspace)&&(!packages.TryGetValue(package,out var hud)||grants.Any(g=>g.HudId==hud&&g.Approved&&(g.WorkspaceId==personal||g.WorkspaceId==workspace)&&accessible.Contains(g.WorkspaceId)));}
   public bool IsInstalled(Guid hud,string version){string[] packageIds;lock(gate)packageIds=[.. packages.Where(p=>p.Value==hud).Select(p=>p.Key)];try{return localRuntime.HudPackages.List().Any(p=>p.Manifest.Version==version&&packageIds.Contains(p.Manifest.Id));}catch(InvalidOperationException){return false;}}
   public Guid? FindCloudHud(string packageId){lock(gate)return packages.TryGetValue(packageId,out var hud)?hud:null;}
-  public async Task<CloudRelease> Latest(Guid hud,CancellationToken cancel){return (await cloudSession.Api.Get<CloudRelease[]>($"workspaces/{workspace}/hud-releases",cancel)).Where(r=>r.State=="approved").MaxBy(r=>r.Version,HudVersionOrder.Comparer)??throw new InvalidOperationException(UiText.T("Für dieses Cloud-HUD liegt keine freigegebene Version vor."));}
+  public async Task<CloudRelease> Latest(Guid hud,CancellationToken cancel){return (await cloudSession.Api.Get<CloudRelease[]>($"workspaces/{workspace}/hud-releases",cancel)).Where(r=>r.HudId==hud&&r.State=="approved").MaxBy(r=>r.Version,HudVersionOrder.Comparer)??throw new InvalidOperationException(UiText.T("Für dieses Cloud-HUD liegt keine freigegebene Version vor."));}
   public async Task<InstalledHud> InstallLatest(Guid hud,IProgress<TransferProgress>? transfer,IProgress<HudPackageInstallProgress>? progress,CancellationToken cancel){
     // The workspace is captured before the awaits and checked again afterwards; a switch in
     // between cancels rather than installing a release fetched for another workspace.
@@ -59,8 +59,9 @@ public sealed class CloudHudAccess(CloudSession session,LocalRuntime runtime,Des
     var all=new List<CloudGrant>();foreach(var workspace in cloudSession.Workspaces)all.AddRange(await cloudSession.Api.Get<CloudGrant[]>($"workspaces/{workspace.Id}/hud-entitlements",cancel));
     // Grants are deduplicated per HUD and workspace pair; the first one returned wins.
     lock(gate){grants=[.. all.DistinctBy(g=>(g.HudId,g.WorkspaceId))];accessible=[.. cloudSession.Workspaces.Select(w=>w.Id)];
-    // The cache is encrypted for the current Windows user and replaced through a temporary file.
-    var cache=ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(new PermissionCache(user!,grants,[.. accessible],null)),null,DataProtectionScope.CurrentUser);var tempFile=Cache+".tmp";File.WriteAllBytes(tempFile,cache);File.Move(tempFile,Cache,true);
+    // The cache is encrypted for the current Windows user and replaced through a temporary file;
+    // without DPAPI (other systems) it is kept in memory only.
+    if(OperatingSystem.IsWindows()){var cache=ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(new PermissionCache(user!,grants,[.. accessible],null)),null,DataProtectionScope.CurrentUser);var tempFile=Cache+".tmp";File.WriteAllBytes(tempFile,cache);File.Move(tempFile,Cache,true);}
     if(localRuntime.ConnectedHuds!=0||desktopOverlay.Running)return;HudPackageStore store;try{store=localRuntime.HudPackages;}catch(InvalidOperationException){return;}
     // Only packages recorded in provenance are removed, and only when no approved grant remains in
     // a currently accessible workspace. Removal is skipped while any HUD is connected or the

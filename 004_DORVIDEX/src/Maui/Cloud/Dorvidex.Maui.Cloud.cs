@@ -253,6 +253,8 @@ public sealed class CloudSession
 
     private void Save()
     {
+        // DPAPI exists only on Windows; elsewhere the session is kept in memory only.
+        if (!OperatingSystem.IsWindows()) return;
         lock (fileGate)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);

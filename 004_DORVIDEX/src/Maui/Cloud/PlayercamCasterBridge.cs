@@ -173,9 +173,9 @@ public sealed class PlayercamCasterBridge : IDisposable
         var revision = library.PlayercamListingRevision;
         var active = library.Load().Matches.FirstOrDefault(m => m.Id == target.Match)
             ?? throw new InvalidOperationException(Strings.MatchUnavailable.Resource);
-        var eligible = library.LoadPlayers().Where(p => !p.IsCoach && (p.TeamId == active.TeamA || p.TeamId == active.TeamB)).Select(p => p.SteamId).ToHashSet();
-        var choices = library.LoadPlayerCameraChoices();
-        var cameras = await runtime.Cloud.ListPlayercamsAsync(target.Workspace, token);
+        var eligible = library.Load().Players.Where(p => !p.IsCoach && (p.TeamId == active.TeamA || p.TeamId == active.TeamB)).Select(p => p.SteamId).ToHashSet();
+        var (choices, fallback) = runtime.CameraInputs?.ReadSelections() ?? (new Dictionary<string, DORVIDEX.Local.LocalCameraSelection>(), new("browser"));
+        var cameras = await session.Api.Get<CloudPlayercam[]>($"workspaces/{target.Workspace}/playercams", token);
         // Capture again after the await. If the match, workspace, receiver revision or listing
         // revision moved during the call, the fetched list is stale and is dropped as a
         // cancellation.
@@ -193,7 +193,7 @@ public sealed class PlayercamCasterBridge : IDisposable
         // unset kind counts as browser.
         return cameras
             .Where(c => c.ExpiresAt > DateTimeOffset.UtcNow && RemoteKey(c) != null &&
-                        (!c.IsPlayerPreset || eligible.Contains(c.SteamId) && (choices.GetValueOrDefault(c.SteamId, LocalRuntime.DistributedCameraPreference).Kind ?? "browser") == "browser"))
+                        (!c.IsPlayerPreset || eligible.Contains(c.SteamId) && (choices.GetValueOrDefault(c.SteamId, fallback).Kind ?? "browser") == "browser"))
             .Select(c => new DORVIDEX.Local.PlayercamCasterSource(c.Id, c.SteamId, c.Name, c.ExpiresAt))
             .ToArray();
     }

@@ -150,7 +150,7 @@ public sealed partial class PlayercamRosterSession : IDisposable
             else if (match is not null && library.ActiveMatchId != matchId
                 && preparationRevision == store.WorkspaceRevision
                 && string.Equals(store.DataDirectory, preparationDirectory, StringComparison.OrdinalIgnoreCase)
-                && rosterTeams.SetEquals([match.TeamA, match.TeamB]
+                && rosterTeams.SetEquals(new[] { match.TeamA, match.TeamB }
                     .Where(id => !string.IsNullOrEmpty(id))))
                 matches = membership == Membership(players);
             else matches = false;
@@ -900,6 +900,58 @@ public sealed partial class PlayercamRosterSession : IDisposable
     }
 
     public Task LoadAsync() => LoadAsync(true);
+
+    /// <summary>
+    /// Reads the match's listing; it replaces the cameras and the stored per-match binding only
+    /// while the operation is current. Links come back from this computer's link store; a link
+    /// held only in memory stays while its camera is listed.
+    /// </summary>
+    private async Task<bool> Fetch(Operation operation, string path)
+    {
+        var listed = await session.Api.Get<CloudPlayercam[]>(path, operation.Token);
+        ValidateListing(listed);
+        var active = listed.Where(Active).ToArray();
+        var saved = new Dictionary<Guid, string>();
+        if (!InCurrentStore(operation, () =>
+        {
+            foreach (var camera in active)
+                if (PlayercamLinkStore.Read(operation.Directory, operation.LinkScope, camera.Id, camera.ExpiresAt) is { } link)
+                    saved[camera.Id] = link;
+            store.SetPlayercams(operation.Directory, operation.MatchId, active);
+        })) return false;
+        return MutateCurrent(operation, () =>
+        {
+            cameras = active;
+            foreach (var id in links.Keys.Except(active.Select(value => value.Id)).ToArray()) links.Remove(id);
+            foreach (var (id, link) in saved) links.TryAdd(id, link);
+            loaded = true;
+            ScheduleRefresh();
+        });
+    }
+
+    /// <summary>
+    /// Copies a local address; the outcome is reported only while current holds, and a failed
+    /// clipboard leaves the address in the manual copy field.
+    /// </summary>
+    private async Task CopyLocalAddress(LocalOperation operation, string address, string label, string success, Func<bool> current)
+    {
+        try
+        {
+            await copyText(address);
+            if (current()) SetMessage(success, "success");
+        }
+        catch (Exception error) when (error is InvalidOperationException or NotSupportedException
+            or UnauthorizedAccessException or IOException)
+        {
+            if (!current() || !CurrentLocal(operation)) return;
+            lock (@gate)
+            {
+                manualCopyText = address;
+                manualCopyLabel = label;
+            }
+            SetMessage(UiText.F("Kopieren fehlgeschlagen. Markiere und kopiere die {0} im Textfeld.", UiText.T(label)), "error");
+        }
+    }
 
     // A passive refresh keeps a manual copy text and reports no connection failure.
     private Task LoadAsync(bool announce, bool passive = false) => Run(false, async (operation, path) =>

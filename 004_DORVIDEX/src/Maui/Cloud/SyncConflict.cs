@@ -6,8 +6,6 @@ using DORVIDEX.ApiClient;
 using DORVIDEX.Contracts;
 using DORVIDEX.Local;
 using DORVIDEX.Localization;
-using DORVIDEX.MagazineSticker;
-using DORVIDEX.ThumbnailCrop;
 using RB = Dorvidex.RemoteBridge.Core.RemoteBridgeHostService;
 namespace DORVIDEX.Maui.Cloud;
 /// <summary>

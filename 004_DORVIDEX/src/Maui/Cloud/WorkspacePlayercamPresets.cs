@@ -23,6 +23,15 @@ public sealed record WorkspacePlayercamPresets(Guid Workspace,string AccountScop
  public CastPlayer? Player(CastLibraryStore store,string? steam)=>store.InCurrentWorkspace(()=>
   store.WorkspaceRevision==Revision && store.DataDirectory==Directory && steam is {Length:17} &&
   steam.All(char.IsAsciiDigit) && store.Load().Players.Where(player=>player.SteamId==steam).Take(2).ToArray() is [{IsCoach:false} player]?player:null);
+ /// <summary>
+ /// Deletes one preset; once the server accepted, commit applies the local removal and its result
+ /// is returned. A refused request throws.
+ /// </summary>
+ public async Task<bool> RevokeAsync(CloudSession cloud,Guid id,Func<bool> commit,CancellationToken cancel)
+ {
+  using var response=await cloud.Api.Send(HttpMethod.Delete,$"{Path}/{id}",null,cancel);
+  return commit();
+ }
  public async Task<Dictionary<string,CloudPlayercam>?> ListAsync(CloudSession cloud,CancellationToken cancel)
  {
   var values=await cloud.Api.Get<CloudPlayercam[]>(Path,cancel);

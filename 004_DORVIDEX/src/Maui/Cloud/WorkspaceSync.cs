@@ -153,7 +153,7 @@ public sealed class WorkspaceSync : IDisposable
             personalConfigs = new DocumentScope(personalWorkspace.Id, personal, true);
             personalConfigs.AdoptLegacyHistory();
             workspaceDocuments = new DocumentScope(workspace.Id, path, false);
-            library.SelectWorkspace(path, readOnly: workspace.Role == "Reader", requestRename: false);
+            library.SelectWorkspace(path, readOnly: workspace.Role == "Reader");
             selectedUser = userId;
             Current = workspace;
             session.SelectedWorkspace = workspace.Id;
@@ -907,7 +907,7 @@ public sealed class WorkspaceSync : IDisposable
             if (Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant() != name[..64])
                 throw new InvalidDataException(UiText.T("Bild-Prüfsumme stimmt nicht."));
             // Directly after the per-image hash validation, without other suspension.
-            library.ImportImage(bytes, verifiedDownload: true);
+            library.ImportImage(bytes, allowGif: true);
         }
     }
 

@@ -512,7 +512,7 @@ public class MatchImport : LocalizedComponent, IDisposable
         {
             var images = CancellationTokenSource.CreateLinkedTokenSource(cancel.Token);
             images.CancelAfter(TimeSpan.FromMinutes(2));
-            var client = new MatchImportClient(http, new CloudService().BaseUrl);
+            var client = new MatchImportClient(http);
             async Task<string?> LoadImage(string? url, string name)
             {
                 EnsureCurrent();
@@ -523,7 +523,7 @@ public class MatchImport : LocalizedComponent, IDisposable
                     return null;
                 }
             }
-            var imported = await client.ImportAsync(provider, input, cancel.Token);
+            var imported = await Imports.FetchAsync(new FetchMatchImportRequest(provider, input), cancel.Token);
             var teams = new List<ImportTeam>();
             foreach (var team in imported.Teams)
             {

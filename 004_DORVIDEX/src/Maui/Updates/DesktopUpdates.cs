@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Threading.Channels;
 using DORVIDEX.Contracts;
+using DORVIDEX.Live.Client;
 using DORVIDEX.Localization;
 
 namespace DORVIDEX.Maui.Updates;
@@ -20,6 +21,21 @@ public sealed class DesktopUpdates
     bool noticeDeferred;
     UpdateRelease? offlineNotice;
     CancellationTokenSource? download;
+
+    /// <summary>
+    /// The feed folder (DORVIDEX_UPDATE_FEED, an absolute address ending in '/') and the public
+    /// key its envelopes are signed with (DORVIDEX_UPDATE_KEY, PEM) come together; without both,
+    /// updates stay unconfigured. Setups and the last notice go under the data directory.
+    /// </summary>
+    public DesktopUpdates(string? dataDirectory = null)
+    {
+        http = new HttpClient();
+        publicKey = Environment.GetEnvironmentVariable("DORVIDEX_UPDATE_KEY") ?? "";
+        feed = publicKey.Length > 0 && Uri.TryCreate(Environment.GetEnvironmentVariable("DORVIDEX_UPDATE_FEED"), UriKind.Absolute, out var address) ? address : null;
+        downloadRoot = Path.Combine(dataDirectory ?? LocalSettings.DefaultDirectory, "updates");
+        CurrentVersion = typeof(DesktopUpdates).Assembly.GetName().Version!.ToString();
+        launch = path => Process.Start(InstallerStartInfo(path));
+    }
 
     internal static ProcessStartInfo InstallerStartInfo(string path) =>
         new(path)

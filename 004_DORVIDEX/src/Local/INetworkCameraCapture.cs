@@ -1,0 +1,6 @@
+namespace DORVIDEX.Local;
+
+public interface INetworkCameraCapture
+{
+    Task RunAsync(NetworkCameraConnection connection, ICameraSourceSession session, CancellationToken cancellationToken);
+}

@@ -1,0 +1,9 @@
+namespace DORVIDEX.Local;
+
+public enum RalroliaMessageKind
+{
+    Info,
+    Success,
+    Warning,
+    Error,
+}

@@ -1,0 +1,3 @@
+export function apply(language) {
+  document.documentElement.lang = language;
+}

@@ -1,0 +1,3 @@
+using DORVIDEX.Local;
+
+await LocalHost.Create(args).RunAsync();
