@@ -186,7 +186,7 @@ public bool Accept(GsiState incoming)
             if (!loadedStatistics.Contains(key) && recordings?.TryLoadHistory(key, out var history) == true) { statistics.LoadHistory(history.Select(r => (r.Number, r.Statistics))); loadedStatistics.Add(key); }
         }
         var sourceFreezeEnded = incoming.Game.RoundPhase == RoundPhase.Over && incoming.SourceRoundIndex is { } round && round >= incoming.Game.RoundNumber;
-        var result = statistics.Apply(incoming.Game, freezePeriodComplete, stale, sourceFreezeEnded, hudMatch && !stale);
+        var result = statistics.Apply(incoming.Game, freezePeriodComplete, stale, sourceFreezeEnded);
         // Radar is dropped when the round number changed or freeze continues; the kill feed is
         // cleared only on staleness or a continued freeze.
         current = current with { SessionId = stale ? Guid.NewGuid() : current.SessionId, Revision = stale ? 1 : current.Revision + 1, ReceivedAt = clock.GetUtcNow(), Freshness = DataFreshness.Live, Game = result with { ManagedMatch = resolvedMatch, Radar = stale || result.RoundNumber != incoming.Game.RoundNumber || (incoming.Game.RoundPhase is RoundPhase.FreezeTime && previousGame?.RoundPhase is RoundPhase.FreezeTime) ? null : previousGame?.Radar, KillFeed = stale || incoming.Game.RoundPhase is RoundPhase.FreezeTime && previousGame?.RoundPhase is RoundPhase.FreezeTime ? [] : previousGame?.KillFeed ?? [] }, GsiSequence = accepted + 1, ManagedMatch = resolvedMatch, MediaContextGeneration = mediaContextGeneration, GsiMediaBoundarySequence = mediaBoundarySequence };

@@ -1,7 +1,8 @@
 namespace DORVIDEX.Contracts;
 
 /// <summary>
-/// One live-commentary camera in the portable API model.
+/// One live-commentary camera in the portable API model. JoinUrl is where a caster's desktop
+/// joins the camera's stream.
 /// </summary>
 public sealed record CloudPlayercam(
   Guid Id,
@@ -9,4 +10,5 @@ public sealed record CloudPlayercam(
   string Name,
   DateTimeOffset ExpiresAt,
   string ViewerUrl,
-  bool IsPlayerPreset = false);
+  bool IsPlayerPreset = false,
+  string? JoinUrl = null);

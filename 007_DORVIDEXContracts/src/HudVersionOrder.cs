@@ -5,6 +5,9 @@ namespace DORVIDEX.Contracts;
 /// <summary>Orders semantic HUD release versions with exact integer arithmetic.</summary>
 public static class HudVersionOrder
 {
+    /// <summary>The same order for sorting and MaxBy.</summary>
+    public static IComparer<string> Comparer { get; } = Comparer<string>.Create(Compare);
+
     /// <summary>Compares versions already matched by the HUD version grammar.</summary>
     public static int Compare(string left, string right)
     {

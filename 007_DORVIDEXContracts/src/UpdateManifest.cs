@@ -5,7 +5,11 @@ using System.Text.Json;
 namespace DORVIDEX.Contracts;
 
 /// <summary>Öffentliche, RSA-signierte Updateinformation der App-Schnittstelle.</summary>
-public sealed record UpdateRelease(string Version, string File, long Size, string Sha256, string Notes);
+public sealed record UpdateRelease(string Version, string File, long Size, string Sha256, string Notes)
+{
+    /// <summary>Signed download address of the setup file.</summary>
+    public string AssetUrl { get; init; } = "";
+}
 public sealed record SignedRelease(string Payload, string Signature);
 
 /// <summary>
@@ -39,6 +43,13 @@ public static class UpdateManifest
             throw new InvalidDataException("Ungültige Updateinformationen.");
         return r;
     }
+
+    /// <summary>Setups come only over HTTPS on the default port from the product's own web host.</summary>
+    public static bool TrustedAssetHost(Uri source) =>
+        source.Scheme == Uri.UriSchemeHttps && source.IsDefaultPort && source.UserInfo.Length == 0 && source.Host == "www.service.example";
+
+    /// <summary>The setup file name that Verify requires for a version.</summary>
+    public static string SafeFileName(string version) => $"dorviDex-Setup-{Version.Parse(version)}-win-x64.exe";
 
     /// <summary>Normalisiert Versionen, sodass fehlende Build- und Revisionsteile als 0 gelten.</summary>
     public static Version Normalize(string version)

@@ -32,7 +32,7 @@ public sealed class MobileRemoteSessionTests : IAsyncLifetime
         Directory.Delete(folder, true);
     }
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -40,10 +40,10 @@ public sealed class MobileRemoteSessionTests : IAsyncLifetime
         finally { listener.Stop(); }
     }
 
-    static JsonElement Pairing(MobileRemoteSession session) => JsonDocument.Parse(session.Pairing!.FallbackJson!).RootElement;
+    internal static JsonElement Pairing(MobileRemoteSession session) => JsonDocument.Parse(session.Pairing!.FallbackJson!).RootElement;
 
     /// <summary>Trusts only the certificate that the pairing pins, as the app does.</summary>
-    static HttpClient Client(MobileRemoteSession session, string? token)
+    internal static HttpClient Client(MobileRemoteSession session, string? token)
     {
         var pin = Pairing(session).GetProperty("certificateSha256").GetString();
         var client = new HttpClient(new HttpClientHandler
@@ -55,7 +55,7 @@ public sealed class MobileRemoteSessionTests : IAsyncLifetime
         return client;
     }
 
-    static async Task<HttpStatusCode> Send(HttpClient client, string method, string path, int bodyBytes = -1, string type = "application/json")
+    internal static async Task<HttpStatusCode> Send(HttpClient client, string method, string path, int bodyBytes = -1, string type = "application/json")
     {
         using var request = new HttpRequestMessage(new HttpMethod(method), path);
         if (bodyBytes >= 0) request.Content = new ByteArrayContent(Encoding.ASCII.GetBytes("{\"a\":\"" + new string('x', Math.Max(0, bodyBytes - 8)) + "\"}"))

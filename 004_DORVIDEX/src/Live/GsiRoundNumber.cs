@@ -13,7 +13,7 @@ public static class GsiRoundNumber
     {
         null => null,
         < 0 or int.MaxValue => throw new FormatException("Invalid source round counter."),
-        _ when phase == MatchPhase.GameOver => Math.Max(1, source.Value),
+        _ when phase == MatchPhase.GameOver || roundPhase == RoundPhase.Over => Math.Max(1, source.Value),
         _ => source.Value + 1
     };
 
@@ -25,7 +25,7 @@ public static class GsiRoundNumber
         var number = FromSource(source, game.Phase, game.RoundPhase);
         // On a full-time frame right after a live frame on the same map and provider with the same
         // counter, a previous number one higher is kept, so the display does not step back.
-        if (game.Phase == MatchPhase.GameOver && previous is not null &&
+        if ((game.Phase == MatchPhase.GameOver || game.RoundPhase == RoundPhase.Over) && previous is not null &&
             previous.Phase == MatchPhase.Live &&
             previous.Map == game.Map &&
             previous.Provider?.SteamId == game.Provider?.SteamId &&

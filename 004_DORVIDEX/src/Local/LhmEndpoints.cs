@@ -92,7 +92,7 @@ namespace DORVIDEX.Local
                 });
             var types = new FileExtensionContentTypeProvider();
             types.Mappings[".otf"] = "font/otf";
-            app.MapGet("/compat/huds/{id}/{version}/{**path}", (string id, string version, string path, HttpContext context,
+            app.MapGet("/compat/huds/{id}/{version}/{**path}", (string id, string version, string? path, HttpContext context,
                 HudPackageStore packages, HudBrowserSession session) =>
             {
                 // Only an installed package whose runtime is "lhm" serves files here; a missing

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Microsoft.AspNetCore.DataProtection;
 using Ralrolia.Hud;
 
 namespace DORVIDEX.Local;
@@ -6,16 +7,21 @@ namespace DORVIDEX.Local;
 /// <summary>
 /// Keeps each Ralrolia secret as &lt;name&gt;.dpapi in the observer profile, protected for the
 /// current Windows user. Files are replaced atomically, so a reader never sees half a secret.
+/// Where DPAPI is missing (not Windows), ASP.NET Core data protection with its keys in the profile
+/// stands in.
 /// </summary>
 public sealed class WindowsSecretStore(string directory) : ISecretStore
 {
+    private readonly IDataProtector? protector = OperatingSystem.IsWindows() ? null
+        : DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(directory, "keys"))).CreateProtector("Ralrolia secrets");
     private string File(string name) => Path.Combine(directory, name + ".dpapi");
 
     public async ValueTask<byte[]?> ReadAsync(string name, CancellationToken cancellationToken)
     {
         var file = File(name);
         if (!System.IO.File.Exists(file)) return null;
-        return ProtectedData.Unprotect(await System.IO.File.ReadAllBytesAsync(file, cancellationToken), null, DataProtectionScope.CurrentUser);
+        var bytes = await System.IO.File.ReadAllBytesAsync(file, cancellationToken);
+        return protector?.Unprotect(bytes) ?? ProtectedData.Unprotect(bytes, null, DataProtectionScope.CurrentUser);
     }
 
     public async ValueTask WriteAsync(string name, ReadOnlyMemory<byte> value, CancellationToken cancellationToken)
@@ -25,7 +31,7 @@ public sealed class WindowsSecretStore(string directory) : ISecretStore
         var temporary = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            await System.IO.File.WriteAllBytesAsync(temporary, ProtectedData.Protect(value.ToArray(), null, DataProtectionScope.CurrentUser), cancellationToken);
+            await System.IO.File.WriteAllBytesAsync(temporary, protector?.Protect(value.ToArray()) ?? ProtectedData.Protect(value.ToArray(), null, DataProtectionScope.CurrentUser), cancellationToken);
             System.IO.File.Move(temporary, file, true);
         }
         finally { if (System.IO.File.Exists(temporary)) System.IO.File.Delete(temporary); }

@@ -81,8 +81,8 @@ public sealed class LocalRuntime : IAsyncDisposable
     private readonly object overlayBindingGate = new();
     private Action<HudOverlayOutput>? configureOverlay;
     private HudOverlayOutput? hudOverlay;
-    private Action<MobileHudPreview>? configureMobileHudPreview;
-    private MobileHudPreview? mobileHudPreview;
+    private Action<Local.MobileHudPreview>? configureMobileHudPreview;
+    private Local.MobileHudPreview? mobileHudPreview;
     public event Action? Changed;
     public LocalServiceStatus ServiceStatus => Volatile.Read(ref serviceStatus);
     public DiscordCastingPresence DiscordPresence { get; }
@@ -123,7 +123,7 @@ public sealed class LocalRuntime : IAsyncDisposable
     {
         try { Service<MobileHudWeb>()?.Stop(); } catch (Exception) { }
         try { Service<MobileObserverMap>()?.Stop(); } catch (Exception) { }
-        try { var preview = Service<MobileHudPreview>(); if (preview is not null) await preview.StopAsync().ConfigureAwait(false); }
+        try { var preview = Service<Local.MobileHudPreview>(); if (preview is not null) await preview.StopAsync().ConfigureAwait(false); }
         catch (Exception) { }
     }
 
@@ -205,7 +205,7 @@ public sealed class LocalRuntime : IAsyncDisposable
         return true;
     }
 
-    public async Task<bool> StartMobileRemoteAsync(MobileRemotePreferences preferences, bool rotate = false)
+    public async Task<bool> StartMobileRemoteAsync(MobileRemotePreferences preferences, bool rotatePairing = false)
     {
         await gate.WaitAsync().ConfigureAwait(false);
         try
@@ -214,7 +214,7 @@ public sealed class LocalRuntime : IAsyncDisposable
             if (host is null || ServiceStatus.State != LocalServiceState.Running) throw new InvalidOperationException("Lokalen Dienst zuerst starten.");
             // Rotation requires a currently available address and a successful save before new
             // secrets are issued.
-            if (rotate)
+            if (rotatePairing)
             {
                 preferences.Validate();
                 if (!MobileRemoteNetworks.Available().Any(n => n.Address == preferences.Address) ||
@@ -371,7 +371,7 @@ public sealed class LocalRuntime : IAsyncDisposable
                 {
                     hudOverlay = (HudOverlayOutput)runningHost.Services.GetService(typeof(HudOverlayOutput))!;
                     configureOverlay?.Invoke(hudOverlay);
-                    mobileHudPreview = (MobileHudPreview)runningHost.Services.GetService(typeof(MobileHudPreview))!;
+                    mobileHudPreview = (Local.MobileHudPreview)runningHost.Services.GetService(typeof(Local.MobileHudPreview))!;
                     configureMobileHudPreview?.Invoke(mobileHudPreview);
                 }
                 // The field is published only after a successful start; until then Service<T>

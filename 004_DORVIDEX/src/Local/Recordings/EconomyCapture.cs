@@ -96,8 +96,8 @@ internal sealed class EconomyCapture(MatchRecordingService? recordings)
     {
         var g = state.Game;
         // Rounds are captured only for a managed match with a map and a positive round number,
-        // during intermission or after the match ends.
-        var chosen = g is { Phase: MatchPhase.Intermission or MatchPhase.GameOver, RoundNumber: > 0 } &&
+        // during live play or after the match ends.
+        var chosen = g is { Phase: MatchPhase.Live or MatchPhase.GameOver, RoundNumber: > 0 } &&
                      !string.IsNullOrEmpty(g.Map)
             ? g.ManagedMatch?.Id
             : null;
@@ -167,7 +167,7 @@ internal sealed class EconomyCapture(MatchRecordingService? recordings)
         round = g.RoundNumber.Value;
         sequence = Math.Max(sequence, state.GsiSequence);
 
-        freeze = g.Phase == MatchPhase.Intermission && (g.RoundPhase == RoundPhase.FreezeTime ||
+        freeze = g.Phase == MatchPhase.Live && (g.RoundPhase == RoundPhase.FreezeTime ||
                                                         g.Countdown is { Phase: CountdownPhase.FreezeTime });
         coaches = hidden;
         roster = g.Players.Where(Real).Select(p => p.SteamId)
