@@ -1,0 +1,99 @@
+using System.Net;
+using System.Net.WebSockets;
+using System.Text.Json;
+using DORVIDEX.Contracts;
+using DORVIDEX.Live.Client;
+using DORVIDEX.Local;
+using Dorvidex.Tests.LocalServer;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Dorvidex.Tests.Playercams;
+
+public sealed class PlayercamJobTests
+{
+    [Fact]
+    public async Task BrowserCameraIsListedOpenedAndServedOnTheViewAndSlotRoutes()
+    {
+        await using var server = await Server.StartAsync(Playercam.Seed);
+        var cameras = server.App.Services.GetRequiredService<PlayercamLocalService>();
+        var revision = cameras.ReceiverRevision;
+        await server.PostAsync(Server.Game());
+        await Playercam.Until(() => cameras.ReceiverRevision > revision);
+
+        var camera = Guid.NewGuid();
+        await using var receiver = new PlayercamReceiverProcess(server.App.Services.GetRequiredService<LocalSettings>(), Playercam.Receiver(), allowLoopbackFixture: true);
+        using var registration = cameras.RegisterAdapter(new BrowserPlayercamSourceAdapter(
+            _ => Task.FromResult<IReadOnlyList<PlayercamCasterSource>>([new(camera, Server.CtPlayer, "Kamera", DateTimeOffset.UtcNow.AddHours(1))]),
+            (_, _) => Task.FromResult(new PlayercamConnection("browser-webrtc", "ws://127.0.0.1/signal", "ticket", [], DateTimeOffset.UtcNow.AddHours(1))),
+            receiver, () => "run"));
+        var inputs = server.App.Services.GetRequiredService<LocalCameraSourceService>();
+        await Playercam.Until(() => inputs.SelectedSourceId(Server.CtPlayer) == camera && cameras.GetStatus().Cameras.Any(value => value.State == "receiving"));
+
+        var grant = cameras.CreateViewerGrant(camera);
+        Assert.Equal("text/html", (await server.Http.GetAsync(grant.Url.Split('#')[0])).Content.Headers.ContentType?.MediaType);
+        Assert.Equal(HttpStatusCode.OK, (await server.Http.GetAsync("playercam-direct/view.mjs")).StatusCode);
+        var (frame, _) = await Playercam.ReceiveAsync(server, $"playercams/local/watch/{camera:N}", grant.Grant);
+        Assert.Equal("PCF1"u8.ToArray(), frame[..4]);
+        Assert.Equal(Playercam.KeyFrame, frame[36..]);
+
+        Assert.Equal(HttpStatusCode.OK, (await server.Http.GetAsync("playercams/slot/1")).StatusCode);
+        var (slot, _) = await Playercam.ReceiveAsync(server, "playercams/slot/watch/1");
+        Assert.Equal(grant.Url, JsonDocument.Parse(slot).RootElement.GetProperty("url").GetString());
+
+        Assert.Equal(WebSocketCloseStatus.PolicyViolation, (await Playercam.ReceiveAsync(server, $"playercams/local/watch/{Guid.NewGuid():N}", grant.Grant)).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await server.Http.GetAsync("playercams/slot/10")).StatusCode);
+    }
+}
+
+internal static class Playercam
+{
+    /// <summary>A VP8 keyframe header of a 16×16 picture.</summary>
+    public static readonly byte[] KeyFrame = [0, 0, 0, 0x9d, 0x01, 0x2a, 16, 0, 16, 0];
+
+    /// <summary>A workspace whose active match has the two players of <see cref="Server.Game"/>.</summary>
+    public static void Seed(string data)
+    {
+        var library = CastLibraryStore.Defaults();
+        library.Teams.AddRange([new CastTeam { Id = "a", Name = "Alpha" }, new CastTeam { Id = "b", Name = "Beta" }]);
+        library.Players.AddRange([new CastPlayer { SteamId = Server.CtPlayer, Name = "CtOne", TeamId = "a" }, new CastPlayer { SteamId = Server.TPlayer, Name = "TOne", TeamId = "b" }]);
+        library.Matches.Add(new CastMatch { Id = "m", Name = "Alpha – Beta", TeamA = "a", TeamB = "b" });
+        library.ActiveMatchId = "m";
+        new CastLibraryStore(data).Save(library);
+    }
+
+    /// <summary>The playercam receiver's part for the run: it answers each "start" line with one keyframe.</summary>
+    public static string Receiver()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("dorvidex-receiver-").FullName, "receiver");
+        File.WriteAllText(path, $$"""
+            #!/bin/sh
+            while read -r line; do
+              case "$line" in *'"type":"start"'*)
+                source=${line#*'"source":"'}; source=${source%%'"'*}
+                owner=${line#*'"owner":'}; owner=${owner%%,*}
+                echo '{"type":"frame","source":"'"$source"'","owner":'"$owner"',"epoch":"{{Guid.NewGuid()}}","keyFrame":true,"timestamp":90000,"payload":"{{Convert.ToBase64String(KeyFrame)}}"}' ;;
+              esac
+            done
+            """);
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return path;
+    }
+
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    /// <summary>Opens a WebSocket route, sends the grant if given and returns the first message or the close status.</summary>
+    public static async Task<(byte[] Data, WebSocketCloseStatus? Status)> ReceiveAsync(Server server, string path, string? grant = null)
+    {
+        using var socket = new ClientWebSocket();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{server.Port}/{path}"), timeout.Token);
+        if (grant is not null) await socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new { grant }), WebSocketMessageType.Text, true, timeout.Token);
+        var buffer = new byte[4096];
+        var result = await socket.ReceiveAsync(buffer, timeout.Token);
+        return (buffer[..result.Count], result.CloseStatus);
+    }
+}
