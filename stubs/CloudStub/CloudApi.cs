@@ -1,0 +1,295 @@
+// Stands in for the product's cloud API (api/v1/cloud, system status, the signed update feed) and
+// for the playercam exchange a caster joins: account, workspaces, versioned documents, media,
+// result sources, preferences, HUD releases, playercams, match import, all kept in memory.
+// Routes under /stub/ are the stand-in's own: they put HUD packages and importable matches in.
+using System.Buffers.Text;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using DORVIDEX.Contracts;
+
+namespace CloudStub;
+
+public sealed class Space(CloudWorkspace info)
+{
+    public CloudWorkspace Info { get; } = info;
+    public Dictionary<string, CloudDocument> Documents { get; } = [];
+    public Dictionary<string, CloudResultSource> Sources { get; } = [];
+    public Dictionary<string, byte[]> Media { get; } = [];
+    public List<CloudGrant> Grants { get; } = [];
+    /// <summary>Match cameras carry their match id; player presets have none.</summary>
+    public List<(CloudPlayercam Camera, string? Match)> Cameras { get; } = [];
+}
+
+public sealed class Cloud
+{
+    public const string KeyId = "stub";
+    public object Gate { get; } = new();
+    public RSA SigningKey { get; } = RSA.Create(2048);
+    public RSA UpdateKey { get; } = RSA.Create(2048);
+    public string UserId { get; } = Guid.NewGuid().ToString();
+    public string Email { get; }
+    public string UpdateVersion { get; }
+    public Dictionary<string, DateTimeOffset> Access { get; } = [];
+    public Dictionary<string, DateTimeOffset> Sessions { get; } = [];
+    public CloudOrganization Organization { get; } = new(Guid.NewGuid(), "Stub-Organisation", "Manager", true);
+    public List<Space> Spaces { get; }
+    public CloudDocument Preferences { get; set; } = new("preferences", "personal", 0, false, []);
+    public List<(CloudRelease Release, byte[] Package)> Releases { get; } = [];
+    /// <summary>Cloud HUD id of each package id.</summary>
+    public Dictionary<string, Guid> Huds { get; } = [];
+    public Dictionary<string, ImportedMatch> Matches { get; } = [];
+    public byte[] Setup { get; } = RandomNumberGenerator.GetBytes(4096);
+    private long revision;
+
+    public Cloud(string email, string updateVersion)
+    {
+        Email = email;
+        UpdateVersion = updateVersion;
+        Spaces = [new(new(Guid.NewGuid(), "Persönlich", null, true, "Manager")), new(new(Guid.NewGuid(), "Team", Organization.Id, false, "Editor"))];
+    }
+
+    public long NextRevision() => ++revision;
+    public static string Secret() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
+
+    public string IssueAccess()
+    {
+        var token = Secret();
+        lock (Gate) Access[token] = DateTimeOffset.UtcNow.AddHours(1);
+        return token;
+    }
+
+    public string Jwt(Dictionary<string, object?> claims)
+    {
+        var head = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { alg = "RS256", kid = KeyId, typ = "JWT" }));
+        var body = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(claims));
+        return head + "." + body + "." + Base64Url.EncodeToString(SigningKey.SignData(Encoding.ASCII.GetBytes(head + "." + body), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+    }
+}
+
+public static class CloudApi
+{
+    private static IResult Error(int status, string code, string message) => Results.Json(new { code, message }, statusCode: status);
+    private static bool Steam(string? value) => value is { Length: 17 } && value.All(char.IsAsciiDigit);
+    private static string Hex() => Cloud.Secret();
+
+    public static void Map(WebApplication app, Cloud cloud)
+    {
+        IResult Guarded(Guid id, bool write, Func<Space, IResult> action)
+        {
+            lock (cloud.Gate)
+            {
+                var space = cloud.Spaces.FirstOrDefault(s => s.Info.Id == id);
+                if (space is null) return Error(404, "workspace-not-found", "Workspace nicht gefunden.");
+                return write && space.Info.Role == "Reader" ? Error(403, "forbidden", "Keine Schreibrechte in diesem Workspace.") : action(space);
+            }
+        }
+
+        // The session cookie set with the profile lets the desktop renew its session.
+        app.MapPost("/api/v1/cloud/session/refresh", (HttpContext c) =>
+        {
+            lock (cloud.Gate) return c.Request.Cookies["cloud-session"] is { } s && cloud.Sessions.GetValueOrDefault(s) > DateTimeOffset.UtcNow
+                ? Results.NoContent() : Error(401, "unauthorized", "Bitte erneut anmelden.");
+        });
+        var api = app.MapGroup("/api/v1/cloud");
+        api.AddEndpointFilter(async (context, next) =>
+        {
+            var header = context.HttpContext.Request.Headers.Authorization.ToString();
+            bool valid;
+            lock (cloud.Gate) valid = header.StartsWith("Bearer ") && cloud.Access.GetValueOrDefault(header[7..]) > DateTimeOffset.UtcNow;
+            return valid ? await next(context) : Error(401, "unauthorized", "Bitte erneut anmelden.");
+        });
+
+        api.MapGet("me", (HttpContext c) =>
+        {
+            var session = Cloud.Secret();
+            lock (cloud.Gate) cloud.Sessions[session] = DateTimeOffset.UtcNow.AddDays(30);
+            c.Response.Cookies.Append("cloud-session", session, new() { HttpOnly = true, Secure = true, Path = "/api/v1/cloud/session" });
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var permit = cloud.Jwt(new() { ["iss"] = SignIn.Issuer(c), ["aud"] = "dorvidex-desktop-offline", ["sub"] = cloud.UserId, ["nbf"] = now, ["exp"] = now + 14 * 86400 });
+            return new CloudProfile(cloud.UserId, cloud.Email, false, permit);
+        });
+        api.MapGet("workspaces", () => { lock (cloud.Gate) return cloud.Spaces.Select(s => s.Info).ToArray(); });
+        api.MapGet("organizations", () => new[] { cloud.Organization });
+
+        // Documents: a write must name the revision it was based on; any stale edit refuses the batch.
+        api.MapGet("workspaces/{ws:guid}/documents", (Guid ws, string? kind) => Guarded(ws, false, s =>
+            Results.Json(s.Documents.Values.Where(d => kind is null || d.Kind == kind).ToArray())));
+        api.MapPost("workspaces/{ws:guid}/documents", (Guid ws, WriteDocuments body) => Guarded(ws, true, s =>
+        {
+            if (body.Edits.FirstOrDefault(e => (s.Documents.GetValueOrDefault(e.Kind + "/" + e.Id)?.Revision ?? 0) != e.ExpectedRevision) is { } stale)
+                return Results.Json(new { code = "revision-conflict", message = "Die Daten wurden inzwischen geändert. Bitte aktualisieren.", current = s.Documents.GetValueOrDefault(stale.Kind + "/" + stale.Id) }, statusCode: 409);
+            // Results sent under a result source count only while that source is still the match's.
+            if (body.Edits.Any(e => e.Kind == "match" && e.SourceRevision is { } r && (s.Sources.GetValueOrDefault(e.Id) is not { } source || source.Revision != r || source.Device != e.SourceDevice)))
+                return Error(409, "result-source-changed", "Die automatische Ergebnisquelle dieses Matches wurde inzwischen gewechselt.");
+            return Results.Json(body.Edits.Select(e => s.Documents[e.Kind + "/" + e.Id] =
+                new CloudDocument(e.Kind, e.Id, cloud.NextRevision(), e.Deleted, e.Deleted ? [] : e.Data)).ToArray());
+        }));
+
+        api.MapPost("workspaces/{ws:guid}/media/check", (Guid ws, CheckWorkspaceMedia body) => Guarded(ws, false, s =>
+            Results.Json(new WorkspaceMediaPresence(body.Names.Distinct().Where(n => !s.Media.ContainsKey(n)).ToArray()))));
+        api.MapGet("workspaces/{ws:guid}/media/{name}", (Guid ws, string name) => Guarded(ws, false, s =>
+            s.Media.TryGetValue(name, out var bytes) ? Results.Bytes(bytes, "application/octet-stream") : Error(404, "media-not-found", "Bild nicht gefunden.")));
+        api.MapPut("workspaces/{ws:guid}/media/{name}", async (Guid ws, string name, HttpContext c) =>
+        {
+            using var body = new MemoryStream();
+            await c.Request.Body.CopyToAsync(body);
+            // Media names are the lowercase SHA-256 of their bytes; 4 MiB at most.
+            if (body.Length > 4 * 1024 * 1024) return Error(413, "too-large", "Die Datei ist zu groß für den Upload.");
+            if (!Regex.IsMatch(name, @"\A[a-f0-9]{64}\.(png|jpg|gif)\z") || Convert.ToHexStringLower(SHA256.HashData(body.ToArray())) != name[..64])
+                return Error(400, "media-invalid", "Bildname und Inhalt passen nicht zusammen.");
+            return Guarded(ws, true, s => { s.Media[name] = body.ToArray(); return Results.NoContent(); });
+        });
+
+        api.MapGet("workspaces/{ws:guid}/result-sources", (Guid ws) => Guarded(ws, false, s => Results.Json(s.Sources.Values.ToArray())));
+        api.MapPut("workspaces/{ws:guid}/result-sources/{match}", (Guid ws, string match, ClaimResultSource body) => Guarded(ws, true, s =>
+        {
+            if (s.Documents.GetValueOrDefault("match/" + match) is not { Deleted: false })
+                return Error(404, "match-not-found", "Das Match ist noch nicht mit dem Server synchronisiert.");
+            if ((s.Sources.GetValueOrDefault(match)?.Revision ?? 0) != body.ExpectedRevision)
+                return Error(409, "source-claimed", "Ein anderer Rechner liefert bereits die Ergebnisse dieses Matches.");
+            s.Sources[match] = new(ws, match, body.Device, cloud.UserId, cloud.NextRevision());
+            return Results.NoContent();
+        }));
+
+        api.MapGet("preferences", () => { lock (cloud.Gate) return cloud.Preferences; });
+        api.MapPut("preferences", (WriteCloudDocument body) =>
+        {
+            lock (cloud.Gate)
+            {
+                if (body.ExpectedRevision != cloud.Preferences.Revision)
+                    return Results.Json(new { code = "revision-conflict", message = "Die Daten wurden inzwischen geändert. Bitte aktualisieren.", current = cloud.Preferences }, statusCode: 409);
+                return Results.Json(cloud.Preferences = cloud.Preferences with { Revision = cloud.NextRevision(), Deleted = body.Deleted, Data = body.Deleted ? [] : body.Data });
+            }
+        });
+
+        // HUDs: a workspace sees the releases of HUDs it holds an approved grant for.
+        api.MapGet("workspaces/{ws:guid}/hud-entitlements", (Guid ws) => Guarded(ws, false, s => Results.Json(s.Grants.ToArray())));
+        api.MapGet("workspaces/{ws:guid}/hud-releases", (Guid ws) => Guarded(ws, false, s =>
+            Results.Json(cloud.Releases.Select(r => r.Release).Where(r => s.Grants.Any(g => g.HudId == r.HudId && g.Approved)).ToArray())));
+        api.MapGet("workspaces/{ws:guid}/releases/{id:guid}/package", (Guid ws, Guid id) => Guarded(ws, false, s =>
+            cloud.Releases.FirstOrDefault(r => r.Release.Id == id) is { Package: not null } found
+                ? s.Grants.Any(g => g.HudId == found.Release.HudId && g.Approved) ? Results.Bytes(found.Package, "application/zip") : Error(403, "forbidden", "Zugriff nicht freigegeben.")
+                : Error(404, "release-not-found", "Version nicht gefunden.")));
+
+        // Playercams of a match: its own cameras plus presets of roster players without one.
+        HashSet<string> Roster(Space s, string match)
+        {
+            var data = s.Documents.GetValueOrDefault("match/" + match)?.Data;
+            string?[] teams = [data?["teamA"]?.ToString(), data?["teamB"]?.ToString()];
+            return s.Documents.Values.Where(d => d is { Kind: "player", Deleted: false } && d.Data["isCoach"]?.GetValue<bool>() != true
+                && teams.Contains(d.Data["teamId"]?.ToString())).Select(d => d.Id).ToHashSet();
+        }
+        CloudPlayercam[] Listing(Space s, string match)
+        {
+            var active = s.Cameras.Where(c => c.Camera.ExpiresAt > DateTimeOffset.UtcNow).ToArray();
+            var own = active.Where(c => c.Match == match).Select(c => c.Camera).ToArray();
+            var roster = Roster(s, match);
+            return [.. own, .. active.Where(c => c.Match is null && roster.Contains(c.Camera.SteamId) && own.All(o => o.SteamId != c.Camera.SteamId)).Select(c => c.Camera)];
+        }
+        CreatedPlayercam Create(Space s, string steam, string name, string? match, DateTimeOffset expires)
+        {
+            var id = Guid.NewGuid();
+            var camera = new CloudPlayercam(id, steam, name, expires, $"https://camviewer.example/playercams/view#{id:N}:{Hex()}", match is null,
+                $"https://playercam.valvesoftware.com/api/v1/cast?camera={id:N}&key={Hex()}");
+            s.Cameras.Add((camera, match));
+            return new(camera, $"https://matchcenter.example/playercams/send#{id:N}:{Hex()}");
+        }
+        IResult Revoke(Space s, Guid id, string? match) =>
+            s.Cameras.RemoveAll(c => c.Camera.Id == id && c.Match == match) > 0 ? Results.NoContent() : Error(404, "camera-not-found", "Kamera nicht gefunden.");
+        const string NoMatch = "Das Match ist noch nicht mit dem Server synchronisiert.";
+
+        api.MapGet("workspaces/{ws:guid}/matches/{match}/playercams", (Guid ws, string match) => Guarded(ws, false, s =>
+            s.Documents.ContainsKey("match/" + match) ? Results.Json(Listing(s, match)) : Error(404, "match-not-found", NoMatch)));
+        api.MapPost("workspaces/{ws:guid}/matches/{match}/playercams", (Guid ws, string match, CreatePlayercam body) => Guarded(ws, true, s =>
+        {
+            if (!s.Documents.ContainsKey("match/" + match)) return Error(404, "match-not-found", NoMatch);
+            if (!Steam(body.SteamId) || string.IsNullOrWhiteSpace(body.Name) || body.Name.Length > 100) return Error(400, "invalid", "Steam-ID oder Name ungültig.");
+            if (!Roster(s, match).Contains(body.SteamId)) return Error(422, "not-in-roster", "Der Spieler gehört nicht zum Kader dieses Matches.");
+            if (Listing(s, match).Any(c => c.SteamId == body.SteamId)) return Error(409, "camera-exists", "Für diesen Spieler besteht bereits eine Kamera.");
+            if (Listing(s, match).Count(c => !c.IsPlayerPreset) >= 10) return Error(422, "camera-limit", "Für dieses Match bestehen bereits zehn Kameras.");
+            return Results.Json(Create(s, body.SteamId, body.Name, match, DateTimeOffset.UtcNow.AddDays(1)));
+        }));
+        api.MapDelete("workspaces/{ws:guid}/matches/{match}/playercams/{id:guid}", (Guid ws, string match, Guid id) => Guarded(ws, true, s => Revoke(s, id, match)));
+
+        api.MapGet("workspaces/{ws:guid}/playercam-presets", (Guid ws) => Guarded(ws, false, s =>
+            Results.Json(s.Cameras.Where(c => c.Match is null && c.Camera.ExpiresAt > DateTimeOffset.UtcNow).Select(c => c.Camera).ToArray())));
+        api.MapPost("workspaces/{ws:guid}/playercam-presets", (Guid ws, CreatePlayercamPreset body) => Guarded(ws, true, s =>
+        {
+            if (body.Days is < 1 or > 180) return Error(400, "invalid", "Die Laufzeit muss zwischen 1 und 180 Tagen liegen.");
+            if (s.Documents.GetValueOrDefault("player/" + body.SteamId) is not { Deleted: false } player)
+                return Error(404, "player-not-found", "Spieler nicht gefunden.");
+            if (s.Cameras.Any(c => c.Match is null && c.Camera.SteamId == body.SteamId && c.Camera.ExpiresAt > DateTimeOffset.UtcNow))
+                return Error(409, "camera-exists", "Für diesen Spieler besteht bereits ein Spielerlink.");
+            return Results.Json(Create(s, body.SteamId, player.Data["name"]?.ToString() ?? body.SteamId, null, DateTimeOffset.UtcNow.AddDays(body.Days)));
+        }));
+        api.MapDelete("workspaces/{ws:guid}/playercam-presets/{id:guid}", (Guid ws, Guid id) => Guarded(ws, true, s => Revoke(s, id, null)));
+        api.MapGet("workspaces/{ws:guid}/playercams", (Guid ws) => Guarded(ws, false, s =>
+            Results.Json(s.Cameras.Where(c => c.Camera.ExpiresAt > DateTimeOffset.UtcNow).Select(c => c.Camera).ToArray())));
+
+        // The playercam exchange: joining an active camera by its join address.
+        app.MapPost("/api/v1/cast", (HttpContext c) =>
+        {
+            lock (cloud.Gate)
+            {
+                var camera = cloud.Spaces.SelectMany(s => s.Cameras).Select(x => x.Camera)
+                    .FirstOrDefault(x => x.JoinUrl is { } join && new Uri(join).Query == c.Request.QueryString.Value);
+                if (camera is null) return Error(404, "camera-not-found", "Kamera nicht gefunden.");
+                if (camera.ExpiresAt <= DateTimeOffset.UtcNow) return Error(410, "camera-expired", "Kamera abgelaufen.");
+                return Results.Json(new PlayercamConnection("browser-webrtc", $"wss://{c.Request.Host}/api/v1/cast/signal", Hex(), [], camera.ExpiresAt));
+            }
+        });
+
+        // Match import: the match a source's id or address names, without substitutes unless asked.
+        api.MapPost("matches/import", (FetchMatchImportRequest body) =>
+        {
+            if (body.Source is not ("faceit" or "dachcs")) return Error(400, "source-invalid", "Unbekannte Matchquelle.");
+            var id = Uri.TryCreate(body.Input.Trim(), UriKind.Absolute, out var address) ? address.Segments.Last().Trim('/') : body.Input.Trim();
+            lock (cloud.Gate)
+            {
+                if (!cloud.Matches.TryGetValue(body.Source + "/" + id, out var match)) return Error(404, "match-not-found", "Match nicht gefunden.");
+                return Results.Json(body.IncludeTeamMembers ? match : match with { Teams = [.. match.Teams.Select(t => t with { Players = [.. t.Players.Where(p => !p.IsSubstitute)] })] });
+            }
+        });
+
+        app.MapGet("/api/v1/system/status", () => new SystemStatusResponse("DORVIDEX Cloud stand-in", "v1", "stub"));
+
+        // The update feed: a signed envelope naming the offered version and its setup file.
+        var setup = UpdateManifest.SafeFileName(cloud.UpdateVersion);
+        app.MapGet("/api/v1/updates/latest.json", (HttpContext c) =>
+        {
+            var payload = JsonSerializer.SerializeToUtf8Bytes(new UpdateRelease(cloud.UpdateVersion, setup, cloud.Setup.Length, Convert.ToHexString(SHA256.HashData(cloud.Setup)),
+                "Stand-in release.") { AssetUrl = $"https://{c.Request.Host}/api/v1/updates/{setup}" }, UpdateManifest.Json);
+            return new SignedRelease(Convert.ToBase64String(payload), Convert.ToBase64String(cloud.UpdateKey.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
+        });
+        app.MapGet("/api/v1/updates/" + setup, () => Results.Bytes(cloud.Setup, "application/octet-stream"));
+
+        app.MapPost("/stub/workspaces/{ws:guid}/huds", async (Guid ws, HttpContext c) =>
+        {
+            using var package = new MemoryStream();
+            await c.Request.Body.CopyToAsync(package);
+            JsonNode manifest;
+            using (var archive = new ZipArchive(new MemoryStream(package.ToArray())))
+            await using (var entry = archive.GetEntry("hud.json")?.Open() ?? Stream.Null)
+                manifest = await JsonNode.ParseAsync(entry) ?? throw new InvalidDataException("hud.json fehlt.");
+            var packageId = manifest["id"]!.ToString();
+            lock (cloud.Gate)
+            {
+                var hud = cloud.Huds.TryGetValue(packageId, out var known) ? known : cloud.Huds[packageId] = Guid.NewGuid();
+                var release = new CloudRelease(Guid.NewGuid(), hud, manifest["version"]!.ToString(), Convert.ToHexString(SHA256.HashData(package.ToArray())), "approved", "");
+                cloud.Releases.Add((release, package.ToArray()));
+                var space = cloud.Spaces.First(s => s.Info.Id == ws);
+                if (!space.Grants.Any(g => g.HudId == hud)) space.Grants.Add(new(hud, ws, true, null));
+                return Results.Json(release);
+            }
+        });
+        app.MapPut("/stub/matches/{source}/{id}", (string source, string id, ImportedMatch match) =>
+        {
+            lock (cloud.Gate) cloud.Matches[source + "/" + id] = match;
+            return Results.NoContent();
+        });
+    }
+}
