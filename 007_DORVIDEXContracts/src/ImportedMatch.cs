@@ -32,4 +32,6 @@ public sealed record ImportedMatch(
     /// StartsAt is set by initializer rather than the constructor, so it stays null when unknown.
     /// </summary>
     public DateTimeOffset? StartsAt { get; init; }
+    /// <summary>The source's match state, such as FINISHED; empty when the source reports none.</summary>
+    public string State { get; init; } = "";
 }

@@ -63,7 +63,7 @@ internal sealed class CloudStand : IAsyncDisposable
         var session = await SignInAsync();
         var library = new CastLibraryStore(data);
         var runtime = new LocalRuntime([$"--DorvidexLocal:DataDirectory={data}", $"--DorvidexLocal:Port={FreePort()}"], library);
-        var overlay = new DesktopOverlay();
+        var overlay = new DesktopOverlay(runtime);
         var huds = new CloudHudAccess(session, runtime, overlay, data);
         var preferences = new UserPreferenceSync(session, runtime, data);
         return new(data, session, library, runtime, huds, preferences,

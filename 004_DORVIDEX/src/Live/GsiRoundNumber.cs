@@ -23,8 +23,8 @@ public static class GsiRoundNumber
         if (incoming.SourceRoundIndex is not { } source) return incoming.Game;
         var game = incoming.Game;
         var number = FromSource(source, game.Phase, game.RoundPhase);
-        // On a full-time frame right after a live frame on the same map and provider with the same
-        // counter, a previous number one higher is kept, so the display does not step back.
+        // On a round-end or full-time frame right after a live frame on the same map and provider
+        // with the same counter, a previous number one higher is kept, so the display does not step back.
         if ((game.Phase == MatchPhase.GameOver || game.RoundPhase == RoundPhase.Over) && previous is not null &&
             previous.Phase == MatchPhase.Live &&
             previous.Map == game.Map &&

@@ -234,7 +234,7 @@ public static class LocalHost
         app.MapGet("/local.css", () => Results.Stream(typeof(LocalHost).Assembly.GetManifestResourceStream("DORVIDEX.Local.local.css")!, "text/css"));
         // The Blazor client is embedded so browsers cannot contradict the verified pin.
         app.MapGet("/_framework/blazor.web.js", () => Results.Stream(typeof(LocalHost).Assembly.GetManifestResourceStream("DORVIDEX.Local.blazor.web.js")!, "text/javascript"));
-        app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
+        app.MapRazorComponents<Components.App>().AddInteractiveServerRenderMode();
         // Rewritten on every start so the config file always carries the current port and token
         // from settings.
         File.WriteAllText(Path.Combine(directory, "gamestate_integration_dorvidex.cfg"), settings.GsiConfig);

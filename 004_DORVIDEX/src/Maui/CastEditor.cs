@@ -159,11 +159,13 @@ public sealed class CastEditorWindows(DORVIDEX.Maui.Cloud.CloudSession cloud, DO
         // A closed session whose window is not yet destroyed does not block opening a replacement.
         if (windows.TryGetValue(key, out var open) && !open.Session.IsClosed)
         {
+#if WINDOWS
             // A minimized editor is restored before it is activated.
             if (open.Window.Handler?.PlatformView is Microsoft.UI.Xaml.Window native &&
                 native.AppWindow.Presenter is Microsoft.UI.Windowing.OverlappedPresenter presenter &&
                 presenter.State == Microsoft.UI.Windowing.OverlappedPresenterState.Minimized)
                 presenter.Restore();
+#endif
             Application.Current.ActivateWindow(open.Window);
             return;
         }
@@ -208,8 +210,10 @@ public sealed class CastEditorWindows(DORVIDEX.Maui.Cloud.CloudSession cloud, DO
         Localization.UiText.Changed += UpdateTitle;
         // Destroying is the single cleanup point for both programmatic and native closes.
         window.Destroying += (_, _) => RemoveWindow();
+#if WINDOWS
         // The native close button asks before discarding unsaved changes.
         window.Created += (_, _) => ((Microsoft.UI.Xaml.Window)window.Handler.PlatformView).AppWindow.Closing += OnClosing;
+#endif
         windows[key] = (window, session);
         try
         {
@@ -265,6 +269,7 @@ public sealed class CastEditorWindows(DORVIDEX.Maui.Cloud.CloudSession cloud, DO
             catch (Exception error) when (DialogUnavailable(error, session)) { return false; }
         }
 
+#if WINDOWS
         void OnClosing(Microsoft.UI.Windowing.AppWindow _, Microsoft.UI.Windowing.AppWindowClosingEventArgs args)
         {
             if (!session.Dirty)
@@ -279,6 +284,7 @@ public sealed class CastEditorWindows(DORVIDEX.Maui.Cloud.CloudSession cloud, DO
             args.Cancel = true;
             session.Close();
         }
+#endif
     }
 
     public Func<Task<bool>> CloseLauncherAsync { get; set; }

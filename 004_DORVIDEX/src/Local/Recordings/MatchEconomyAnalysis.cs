@@ -144,8 +144,8 @@ public static class MatchEconomyAnalysis
                 var confidentHighSpend = highSpend && openingMoney < 4000L * end.Length &&
                     cash >= 1000L * end.Length && money <= 1000L * end.Length &&
                     equipment < 4000L * end.Length && purchases >= (int)Math.Ceiling(end.Length * 3.0 / 5);
-                var kind = !highSpend ? HudForceBuyKind.NoForceSignal :
-                    confidentHighSpend ? HudForceBuyKind.ForceLikely : HudForceBuyKind.Unknown;
+                var kind = !highSpend ? HudForceBuyKind.Unknown :
+                    confidentHighSpend ? HudForceBuyKind.ForceLikely : HudForceBuyKind.NoForceSignal;
                 return new HudForceBuyAssessment(
                     side, "force-observed-v2", kind,
                     highSpend ? HudEvidence.Derived : HudEvidence.Unknown,

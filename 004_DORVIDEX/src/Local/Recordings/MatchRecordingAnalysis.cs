@@ -96,7 +96,7 @@ public static class MatchRecordingAnalysis
                 closingPlayers.Length,closingPlayers.Length==0||!closingPlayers.All(p=>Survived(p).HasValue)?null:closingPlayers.Count(p=>Survived(p).GetValueOrDefault()),
                 Sum(closingPlayers,p=>Saved(p)));
         }).ToImmutableArray();
-        return new HudAnalyzedRound(round.Number,round.Status switch{"ended"=>HudRecordedRoundStatus.Ended,"recording"=>HudRecordedRoundStatus.Recording,_=>HudRecordedRoundStatus.Unknown},
+        return new HudAnalyzedRound(round.Number,round.Status switch{"ended"=>HudRecordedRoundStatus.Ended,"recording"=>HudRecordedRoundStatus.Recording,_=>HudRecordedRoundStatus.Incomplete},
             buy?.ReceivedAt,end?.ReceivedAt,players,teams)
         {
             Combat=MatchCombatAnalysis.Round(detail,round.Number)

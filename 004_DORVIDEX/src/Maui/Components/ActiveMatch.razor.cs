@@ -227,7 +227,7 @@ public class ActiveMatch : LocalizedComponent, IAsyncDisposable
                 builder.OpenElement(130, "span");
                 builder.AddAttribute(131, "class", "cast-map-round");
                 if (game.RoundNumber is { } round) builder.AddContent(132, UiText.F("Runde {0}", round));
-                if (game.Countdown is { Phase: CountdownPhase.Running, SecondsRemaining: { } remaining } && remaining >= 0 && remaining <= 86400)
+                if (game.Countdown is { Phase: CountdownPhase.Live, SecondsRemaining: { } remaining } && remaining >= 0 && remaining <= 86400)
                 {
                     var seconds = (int)Math.Ceiling(remaining);
                     builder.AddContent(133, $"{(game.RoundNumber is null ? "" : " · ")}{seconds / 60}:{seconds % 60:00}");
@@ -291,7 +291,7 @@ public class ActiveMatch : LocalizedComponent, IAsyncDisposable
         builder.CloseElement();
         builder.CloseElement();
         builder.CloseElement();
-        if (snapshot?.Freshness != DataFreshness.Verified && OpenConnections.HasDelegate)
+        if (snapshot?.Freshness != DataFreshness.Live && OpenConnections.HasDelegate)
         {
             builder.OpenElement(161, "button");
             builder.AddAttribute(162, "class", "button-subtle");
@@ -309,7 +309,7 @@ public class ActiveMatch : LocalizedComponent, IAsyncDisposable
             builder.AddContent(172, UiText.T("HUD auswählen"));
             builder.CloseElement();
         }
-        else if (snapshot?.Freshness == DataFreshness.Verified && MatchGame is null)
+        else if (snapshot?.Freshness == DataFreshness.Live && MatchGame is null)
         {
             builder.OpenElement(173, "button");
             builder.AddAttribute(174, "class", "button-subtle");
@@ -1044,7 +1044,7 @@ public class ActiveMatch : LocalizedComponent, IAsyncDisposable
     private static T Copy<T>(T value) => JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(value))!;
     private IReadOnlyList<CastMap> PoolMaps => library.Maps.Where(m => library.MapPools.Find(p => p.Id == draft?.MapPoolId)?.MapIds.Contains(m.Id) == true).ToArray();
 
-    private bool CanAssign => resolved is not null && resolved.Ct.Status is TeamRecognitionStatus.Missing or TeamRecognitionStatus.ManualOverride && resolved.T.Status is TeamRecognitionStatus.Missing or TeamRecognitionStatus.ManualOverride;
+    private bool CanAssign => resolved is not null && resolved.Ct.Status is TeamRecognitionStatus.Unknown or TeamRecognitionStatus.Manual && resolved.T.Status is TeamRecognitionStatus.Unknown or TeamRecognitionStatus.Manual;
     private string TeamName(string? id) => library.Teams.Find(t => t.Id == id)?.Name ?? UiText.T("Nicht zugeordnet");
     private string? TeamLogo(string? id) => images.Read(Store, library.Teams.Find(t => t.Id == id)?.Logo);
     private string TeamMark(string? id)
@@ -1064,9 +1064,9 @@ public class ActiveMatch : LocalizedComponent, IAsyncDisposable
     }
     private static string RecognitionLabel(TeamRecognitionStatus status) => status switch
     {
-        TeamRecognitionStatus.ManualOverride => UiText.T("manuell zugeordnet"),
-        TeamRecognitionStatus.Derived => UiText.T("aus Gegner abgeleitet"),
-        TeamRecognitionStatus.Exact => UiText.T("automatisch erkannt"),
+        TeamRecognitionStatus.Manual => UiText.T("manuell zugeordnet"),
+        TeamRecognitionStatus.Inferred => UiText.T("aus Gegner abgeleitet"),
+        TeamRecognitionStatus.Recognized => UiText.T("automatisch erkannt"),
         _ => UiText.T("Zuordnung offen"),
     };
     private string SeriesStatus => draft is null ? ""
@@ -1101,16 +1101,16 @@ public class ActiveMatch : LocalizedComponent, IAsyncDisposable
         get
         {
             var game = snapshot;
-            if (game?.Freshness != DataFreshness.Verified || game.Game is not { } state || draft is null || resolved is null || (game.ManagedMatch is not null && game.ManagedMatch.Id != draft.Id) ||
+            if (game?.Freshness != DataFreshness.Live || game.Game is not { } state || draft is null || resolved is null || (game.ManagedMatch is not null && game.ManagedMatch.Id != draft.Id) ||
                 (frameBeforeMatchChange is { } capturedGame && capturedGame.SessionId == game.SessionId && capturedGame.Sequence == game.GsiSequence)) return null;
             if (!string.IsNullOrEmpty(state.Map) && resolved.Maps.Count > 0 && !resolved.Maps.Any(m => string.Equals(m.GameName, state.Map, StringComparison.OrdinalIgnoreCase))) return null;
-            if (string.IsNullOrWhiteSpace(state.Map) && (resolved.Ct.Status != TeamRecognitionStatus.Exact || resolved.T.Status != TeamRecognitionStatus.Exact)) return null;
+            if (string.IsNullOrWhiteSpace(state.Map) && (resolved.Ct.Status != TeamRecognitionStatus.Recognized || resolved.T.Status != TeamRecognitionStatus.Recognized)) return null;
             if (resolved.Ct.TeamId is null || resolved.T.TeamId is null) return null;
             return state;
         }
     }
 
-    private string FeedLabel => snapshot?.Freshness switch { DataFreshness.Verified => MatchGame is null ? UiText.T("Matchzuordnung offen") : UiText.T("Aktuelle Daten"), DataFreshness.Stale => UiText.T("Daten veraltet"), DataFreshness.Disconnected => UiText.T("Empfang unterbrochen"), _ => UiText.T("Noch keine Daten") };
+    private string FeedLabel => snapshot?.Freshness switch { DataFreshness.Live => MatchGame is null ? UiText.T("Matchzuordnung offen") : UiText.T("Aktuelle Daten"), DataFreshness.Stale => UiText.T("Daten veraltet"), DataFreshness.Disconnected => UiText.T("Empfang unterbrochen"), _ => UiText.T("Noch keine Daten") };
 
     private (int Ct, int T)? RoundScore(CastMatch match)
     {

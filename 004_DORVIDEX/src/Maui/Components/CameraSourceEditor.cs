@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using FocusEventArgs = Microsoft.AspNetCore.Components.Web.FocusEventArgs;
 using Microsoft.JSInterop;
 using DORVIDEX.Local;
 using DORVIDEX.Localization;

@@ -162,7 +162,7 @@ public partial class CastOutput : LocalizedComponent, IDisposable
         // A null view falls back to the default route.
         string route = selectedView ?? "";
         return Run(UiText.T("Overlay wird geöffnet …"), () => Runtime.HudManager.OpenAsync(package.Manifest.Id, route,
-            version: package.Manifest.Version, manageRuntime: false), UiText.T("Overlay geöffnet. CS2 im randlosen Fenstermodus verwenden."),
+            expectedVersion: package.Manifest.Version), UiText.T("Overlay geöffnet. CS2 im randlosen Fenstermodus verwenden."),
             UiText.T("Das Overlay konnte nicht geöffnet werden. Bitte Verbindungen und WebView2 prüfen."));
     }
 

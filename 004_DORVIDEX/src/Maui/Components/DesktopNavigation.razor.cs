@@ -2,6 +2,7 @@ using System.Linq;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using FocusEventArgs = Microsoft.AspNetCore.Components.Web.FocusEventArgs;
 using DORVIDEX.Localization;
 
 namespace DORVIDEX.Maui.Components;

@@ -141,7 +141,7 @@ public class HudPanelEditor : LocalizedComponent, IDisposable
         builder.OpenElement(51, "div");
         builder.AddAttribute(52, "class", "hud-panel-field");
         builder.SetKey(field.Name);
-        if (field.Type == HudPanelFieldType.Toggle)
+        if (field.Type == HudPanelFieldType.Checkbox)
         {
             builder.OpenElement(53, "label");
             builder.AddAttribute(54, "class", "hud-panel-check");
@@ -189,7 +189,7 @@ public class HudPanelEditor : LocalizedComponent, IDisposable
             builder.AddContent(76, UiText.T("Wird sofort ausgeführt."));
             builder.CloseElement();
         }
-        else if (field.Type is HudPanelFieldType.Image or HudPanelFieldType.ImageList)
+        else if (field.Type is HudPanelFieldType.Image or HudPanelFieldType.Images)
         {
             builder.OpenElement(77, "label");
             builder.AddAttribute(78, "for", inputId);
@@ -224,7 +224,7 @@ public class HudPanelEditor : LocalizedComponent, IDisposable
             builder.OpenElement(100, "small");
             builder.AddAttribute(101, "class", "support");
             builder.AddContent(102, UiText.T("PNG oder JPEG, maximal 4 MB."));
-            builder.AddContent(103, field.Type == HudPanelFieldType.ImageList ? " " + UiText.T("Bis zu 16 Bilder.") : "");
+            builder.AddContent(103, field.Type == HudPanelFieldType.Images ? " " + UiText.T("Bis zu 16 Bilder.") : "");
             builder.CloseElement();
         }
         else if (field.Type == HudPanelFieldType.Text)
@@ -498,12 +498,12 @@ public class HudPanelEditor : LocalizedComponent, IDisposable
             _ => field.Values ?? [],
         };
     }
-    private string[] Images(string section, HudPanelInput field) => field.Type == HudPanelFieldType.ImageList
+    private string[] Images(string section, HudPanelInput field) => field.Type == HudPanelFieldType.Images
         ? draft!.Values[section][field.Name].EnumerateArray().Select(v => v.GetString()!).ToArray()
         : draft!.Text(section, field.Name) is { Length: > 0 } value ? [value] : [];
     private void Remove(string section, HudPanelInput field, string url)
     {
-        if (field.Type == HudPanelFieldType.ImageList) Set(section, field.Name, Images(section, field).Where(u => u != url).ToArray());
+        if (field.Type == HudPanelFieldType.Images) Set(section, field.Name, Images(section, field).Where(u => u != url).ToArray());
         else Set(section, field.Name, "");
     }
     private async Task Upload(InputFileChangeEventArgs e, string section, HudPanelInput field)
@@ -514,7 +514,7 @@ public class HudPanelEditor : LocalizedComponent, IDisposable
         uploading = true;
         try
         {
-            if (field.Type == HudPanelFieldType.ImageList && Images(section, field).Length >= 16)
+            if (field.Type == HudPanelFieldType.Images && Images(section, field).Length >= 16)
                 throw new InvalidDataException(UiText.T("Maximal 16 Bilder."));
             await using var source = e.File.OpenReadStream(4 * 1024 * 1024, cancel);
             using var bytes = new MemoryStream();
@@ -522,7 +522,7 @@ public class HudPanelEditor : LocalizedComponent, IDisposable
             if (!CurrentWorkspace || cancel.IsCancellationRequested) return;
             var url = Library.ImportImage(bytes.ToArray(), false, workspace);
             if (!CurrentWorkspace || cancel.IsCancellationRequested) return;
-            if (field.Type == HudPanelFieldType.ImageList)
+            if (field.Type == HudPanelFieldType.Images)
                 Set(section, field.Name, Images(section, field).Append(url).Distinct().ToArray());
             else Set(section, field.Name, url);
         }

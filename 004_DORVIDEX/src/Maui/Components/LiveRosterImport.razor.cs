@@ -145,7 +145,7 @@ public class LiveRosterImport : DORVIDEX.Localization.LocalizedComponent, IDispo
             builder.AddMarkupContent(80, "<h3>CT</h3>");
             builder.OpenElement(81, "p");
             builder.AddAttribute(82, "class", "support");
-            builder.AddContent(83, string.Join(", ", snapshot.Game!.Players.Where(p => p.Side == TeamSide.Ct).Select(p => p.Name ?? p.SteamId)));
+            builder.AddContent(83, string.Join(", ", snapshot.Game!.Players.Where(p => p.Side == TeamSide.CounterTerrorists).Select(p => p.Name ?? p.SteamId)));
             builder.CloseElement();
             builder.OpenElement(85, "label");
             builder.AddContent(86, Localization.UiText.T("CT-Seite übernehmen in"));
@@ -193,7 +193,7 @@ public class LiveRosterImport : DORVIDEX.Localization.LocalizedComponent, IDispo
             builder.AddMarkupContent(109, "<h3>T</h3>");
             builder.OpenElement(110, "p");
             builder.AddAttribute(111, "class", "support");
-            builder.AddContent(112, string.Join(", ", snapshot.Game!.Players.Where(p => p.Side == TeamSide.T).Select(p => p.Name ?? p.SteamId)));
+            builder.AddContent(112, string.Join(", ", snapshot.Game!.Players.Where(p => p.Side == TeamSide.Terrorists).Select(p => p.Name ?? p.SteamId)));
             builder.CloseElement();
             builder.OpenElement(114, "label");
             builder.AddContent(115, Localization.UiText.T("T-Seite übernehmen in"));
@@ -535,9 +535,9 @@ public class LiveRosterImport : DORVIDEX.Localization.LocalizedComponent, IDispo
     {
         ctTeam = tTeam = "";
         var matched = TeamRecognition.Resolve(game, library);
-        if (matched?.Ct?.Status is >= TeamRecognitionStatus.Recognized and <= TeamRecognitionStatus.Conflict)
+        if (matched?.Ct?.Status is >= TeamRecognitionStatus.Recognized and <= TeamRecognitionStatus.Manual)
             ctTeam = matched.Ct.TeamId is { } id ? TeamChoice(id) : "";
-        if (matched?.T?.Status is >= TeamRecognitionStatus.Recognized and <= TeamRecognitionStatus.Conflict)
+        if (matched?.T?.Status is >= TeamRecognitionStatus.Recognized and <= TeamRecognitionStatus.Manual)
             tTeam = matched.T.TeamId is { } id ? TeamChoice(id) : "";
         ctTeam = InitialTeamChoice(CtGameName, ctTeam);
         tTeam = InitialTeamChoice(TGameName, tTeam);
@@ -559,7 +559,7 @@ public class LiveRosterImport : DORVIDEX.Localization.LocalizedComponent, IDispo
             library = Store.Load();
             var current = Current();
             var game = current?.Game;
-            if (game is null || current?.Freshness != DataFreshness.Fresh || game.Players.IsDefaultOrEmpty || current.ReceivedAt is not { } received || DateTimeOffset.UtcNow - received > TimeSpan.FromSeconds(15))
+            if (game is null || current?.Freshness != DataFreshness.Live || game.Players.IsDefaultOrEmpty || current.ReceivedAt is not { } received || DateTimeOffset.UtcNow - received > TimeSpan.FromSeconds(15))
                 throw new InvalidDataException(Localization.UiText.T("Keine aktuellen CS2-Kaderdaten vorhanden. Als Zuschauer verbinden und erneut laden."));
             snapshot = current;
             SelectInitialTeams(game);

@@ -48,7 +48,7 @@ public class LocalData : LocalizedComponent, IAsyncDisposable
         {
             DataFreshness.Live when FeedReady => T("Aktuell"),
             DataFreshness.Stale => T("Veraltet"),
-            DataFreshness.Interrupted => T("Empfang unterbrochen"),
+            DataFreshness.Disconnected => T("Empfang unterbrochen"),
             _ => T("Noch keine Daten")
         };
 

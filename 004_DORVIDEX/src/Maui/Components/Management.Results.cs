@@ -105,7 +105,7 @@ public class MapResultsEditor : LocalizedComponent
         builder.AddContent(41, UiText.T("Offen"));
         builder.CloseElement();
         builder.OpenElement(42, "option");
-        builder.AddAttribute(43, "value", (object)MapResultStatus.Running);
+        builder.AddAttribute(43, "value", (object)MapResultStatus.Live);
         builder.AddContent(44, UiText.T("Läuft"));
         builder.CloseElement();
         builder.OpenElement(45, "option");

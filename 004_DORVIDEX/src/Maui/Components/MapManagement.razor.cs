@@ -1,5 +1,4 @@
 using DORVIDEX.Local;
-using DORVIDEX.Maui.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

@@ -306,8 +306,8 @@ public class MatchCombatView : LocalizedComponent
     /// </summary>
     private static string Event(HudCombatEventKind kind) => UiText.T(kind switch {
         HudCombatEventKind.WeaponFire => "Schussereignis",
-        HudCombatEventKind.PlayerHurt => "Schadensereignis",
-        HudCombatEventKind.PlayerDeath => "Tod",
+        HudCombatEventKind.Hurt => "Schadensereignis",
+        HudCombatEventKind.Death => "Tod",
         _ => "Unbekannt"
     });
     /// <summary>

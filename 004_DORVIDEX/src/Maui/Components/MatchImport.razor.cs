@@ -4,12 +4,10 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using DORVIDEX.Cloud;
 using DORVIDEX.Contracts;
 using DORVIDEX.Local;
 using DORVIDEX.Localization;
 using DORVIDEX.Maui.Cloud;
-using DORVIDEX.Maui.Services;
 using UiText = DORVIDEX.Localization.UiText;
 
 namespace DORVIDEX.Maui.Components;

@@ -762,7 +762,7 @@ protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Renderin
         __builder.AddContent(259, 
 #nullable restore
 #line 174 "D:\source\DORVIDEX\DORVIDEX.Maui\Components\MatchRecordingDetailView.razor"
-                           player.Side == TeamSide.Ct ? "CT" : player.Side == TeamSide.T ? "T" : "—"
+                           player.Side == TeamSide.CounterTerrorists ? "CT" : player.Side == TeamSide.Terrorists ? "T" : "—"
 
 #line default
 #line hidden
@@ -849,7 +849,7 @@ protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Renderin
 #nullable restore
 #line 183 "D:\source\DORVIDEX\DORVIDEX.Maui\Components\MatchRecordingDetailView.razor"
         // Only CT and T get a total line; players without a side are left out of both sums.
-        foreach (var side in new[] { TeamSide.Ct, TeamSide.T })
+        foreach (var side in new[] { TeamSide.CounterTerrorists, TeamSide.Terrorists })
         {
             var players = chosen.Game.Players.Where(p => p.Side == side).ToArray();
 
@@ -860,7 +860,7 @@ protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Renderin
         __builder.AddContent(273, 
 #nullable restore
 #line 186 "D:\source\DORVIDEX\DORVIDEX.Maui\Components\MatchRecordingDetailView.razor"
-               side == TeamSide.Ct ? "CT" : "T"
+               side == TeamSide.CounterTerrorists ? "CT" : "T"
 
 #line default
 #line hidden
@@ -1926,8 +1926,8 @@ protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Renderin
         /// </summary>
         static string Side(TeamSide? side) => side switch
         {
-            TeamSide.Ct => "CT",
-            TeamSide.T => "T",
+            TeamSide.CounterTerrorists => "CT",
+            TeamSide.Terrorists => "T",
             _ => DORVIDEX.Localization.UiText.T("Nicht zugeordnet")
         };
 
@@ -1947,7 +1947,7 @@ protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Renderin
         static string BuyLabel(HudBuyClass value) => DORVIDEX.Localization.UiText.T(value switch
         {
             HudBuyClass.Eco => "Eco",
-            HudBuyClass.Semi => "Teilbuy",
+            HudBuyClass.Light => "Teilbuy",
             HudBuyClass.Full => "Full Buy",
             HudBuyClass.Mixed => "Gemischt",
             _ => "Unbekannt"
@@ -1962,16 +1962,16 @@ protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Renderin
 
         static string Force(HudForceBuyKind value) => DORVIDEX.Localization.UiText.T(value switch
         {
-            HudForceBuyKind.Probable => "Force Buy wahrscheinlich",
-            HudForceBuyKind.None => "Kein Force-Buy-Signal",
+            HudForceBuyKind.ForceLikely => "Force Buy wahrscheinlich",
+            HudForceBuyKind.NoForceSignal => "Kein Force-Buy-Signal",
             _ => "Unbekannt"
         });
 
         static string Event(HudEconomyEventKind value) => DORVIDEX.Localization.UiText.T(value switch
         {
-            HudEconomyEventKind.Buy => "Kauf",
+            HudEconomyEventKind.Purchase => "Kauf",
             HudEconomyEventKind.Pickup => "Aufnahme",
-            HudEconomyEventKind.Remove => "Inventarentfernung",
+            HudEconomyEventKind.Removal => "Inventarentfernung",
             _ => "Unbekannt"
         });
 
@@ -2003,7 +2003,7 @@ protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Renderin
             {
                 null or WeaponKind.Unknown => weapon.Name?.Replace("weapon_", "", StringComparison.Ordinal) ?? "—",
                 WeaponKind.Ak47 => "AK-47",
-                WeaponKind.M4a1S => "M4A1-S",
+                WeaponKind.M4A1S => "M4A1-S",
                 WeaponKind.UspS => "USP-S",
                 { } kind => kind.ToString()
             };

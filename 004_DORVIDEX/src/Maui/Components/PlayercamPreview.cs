@@ -93,6 +93,15 @@ public partial class PlayercamPreview : IAsyncDisposable
         }
     }
 
+    /// <summary>Refreshes on the renderer; a failed pass shows the preview error instead of ending the window.</summary>
+    private Task RefreshOnDispatcher() => InvokeAsync(() =>
+    {
+        if (disposed || closed) return;
+        try { Refresh(); previewError = null; }
+        catch (Exception) { FailPreview(); }
+        StateHasChanged();
+    });
+
     private void FailPreview()
     {
         viewerUrl = null;

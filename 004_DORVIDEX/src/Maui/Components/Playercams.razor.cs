@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.AspNetCore.Components;
+using DORVIDEX.Contracts;
 using DORVIDEX.Local;
 using DORVIDEX.Localization;
 using DORVIDEX.Maui.Cloud;

@@ -28,14 +28,14 @@ public partial class VetoEditor
     private string Preview(string url) => images.Read(Store, url);
     private string TeamName(string? id) => Teams.FirstOrDefault(t => t.Id == id)?.Name ?? UiText.T("Team nicht gewählt");
     private string MapName(string id) => Maps.FirstOrDefault(m => m.Id == id)?.Name ?? UiText.T("Map nicht mehr vorhanden");
-    private static string DecisionName(MapDecisionKind kind) => kind == MapDecisionKind.None ? UiText.T("Ungeklärt") : kind.ToString();
+    private static string DecisionName(MapDecisionKind kind) => kind == MapDecisionKind.Unknown ? UiText.T("Ungeklärt") : kind.ToString();
     private async Task Assign(string id, MapDecisionKind type, string? teamId)
     {
-        if (Store.WorkspaceReadOnly || Used(id) || !(AvailableMaps ?? Maps).Any(m => m.Id == id) || type is not (MapDecisionKind.Ban or MapDecisionKind.Pick or MapDecisionKind.Deciding)) return;
-        if (type != MapDecisionKind.Deciding && !ValidTeam(teamId)) { noticeKind = "warning"; notice = UiText.T("Zwei unterschiedliche Match-Teams wählen."); return; }
-        if ((type != MapDecisionKind.Ban && Full) || (type == MapDecisionKind.Pick && Match.BestOf == 1) || (type == MapDecisionKind.Deciding && Match.Vetos.Any(v => v.Type == type)))
+        if (Store.WorkspaceReadOnly || Used(id) || !(AvailableMaps ?? Maps).Any(m => m.Id == id) || type is not (MapDecisionKind.Ban or MapDecisionKind.Pick or MapDecisionKind.Decider)) return;
+        if (type != MapDecisionKind.Decider && !ValidTeam(teamId)) { noticeKind = "warning"; notice = UiText.T("Zwei unterschiedliche Match-Teams wählen."); return; }
+        if ((type != MapDecisionKind.Ban && Full) || (type == MapDecisionKind.Pick && Match.BestOf == 1) || (type == MapDecisionKind.Decider && Match.Vetos.Any(v => v.Type == type)))
             return;
-        Match.Vetos.Add(new CastVeto { MapId = id, Type = type, TeamId = type == MapDecisionKind.Deciding ? null : teamId });
+        Match.Vetos.Add(new CastVeto { MapId = id, Type = type, TeamId = type == MapDecisionKind.Decider ? null : teamId });
         if (type != MapDecisionKind.Ban) Match.MapIds.Add(id);
         noticeKind = "info"; notice = UiText.F("{0}: {1} eingetragen.", MapName(id), DecisionName(type)); await Changed.InvokeAsync();
     }
