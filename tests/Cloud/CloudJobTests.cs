@@ -9,6 +9,9 @@ using DORVIDEX.Maui.Updates;
 
 namespace Dorvidex.Tests.Cloud;
 
+// Shares a collection with the director tests: both change the user's trusted roots, and .NET drops
+// trust for a moment after each change, so they must not run side by side.
+[Collection("Trusted roots")]
 public sealed class CloudJobTests
 {
     const string A1 = "76561198000000011", A2 = "76561198000000012", B1 = "76561198000000021";

@@ -2,6 +2,7 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using DORVIDEX.Local;
 using Microsoft.Extensions.DependencyInjection;
+using Dorvidex.Tests.LocalServer;
 using Xunit;
 
 namespace Dorvidex.Tests.LocalDevices;
@@ -11,23 +12,23 @@ public sealed class HlaeControlTests
     [Fact]
     public async Task ScriptWithSecretIsConnectedAndConfirmsCameraCommands()
     {
-        await using var server = await LocalServer.StartAsync();
+        await using var server = await Server.StartAsync();
         var camera = server.App.Services.GetRequiredService<HlaeCameraControl>();
         using var script = await server.ConnectAsync("hlae/control");
-        await LocalServer.SendAsync(script, JsonSerializer.Serialize(new { type = "hello", secret = camera.Secret, observe = true }));
+        await Server.SendAsync(script, JsonSerializer.Serialize(new { type = "hello", secret = camera.Secret, observe = true }));
         await WaitAsync(() => Task.FromResult(camera.Connected));
         Assert.True(camera.ObservationSupported);
 
-        var observed = camera.ObservePlayerAsync(LocalServer.PlayerSteamId, CancellationToken.None);
-        using var message = JsonDocument.Parse((await LocalServer.ReceiveAsync(script))!);
+        var observed = camera.ObservePlayerAsync(Server.CtPlayer, CancellationToken.None);
+        using var message = JsonDocument.Parse((await Server.ReceiveAsync(script))!);
         Assert.Equal("observe", message.RootElement.GetProperty("type").GetString());
-        Assert.Equal(LocalServer.PlayerSteamId, message.RootElement.GetProperty("steamId").GetString());
-        await LocalServer.SendAsync(script, JsonSerializer.Serialize(new { type = "done", id = message.RootElement.GetProperty("id").GetInt64(), ok = true }));
+        Assert.Equal(Server.CtPlayer, message.RootElement.GetProperty("steamId").GetString());
+        await Server.SendAsync(script, JsonSerializer.Serialize(new { type = "done", id = message.RootElement.GetProperty("id").GetInt64(), ok = true }));
         await observed;
 
         var refused = camera.SendCommandAsync("spec_mode 4", CancellationToken.None).AsTask();
-        using var command = JsonDocument.Parse((await LocalServer.ReceiveAsync(script))!);
-        await LocalServer.SendAsync(script, JsonSerializer.Serialize(new { type = "done", id = command.RootElement.GetProperty("id").GetInt64(), ok = false }));
+        using var command = JsonDocument.Parse((await Server.ReceiveAsync(script))!);
+        await Server.SendAsync(script, JsonSerializer.Serialize(new { type = "done", id = command.RootElement.GetProperty("id").GetInt64(), ok = false }));
         await Assert.ThrowsAsync<IOException>(() => refused);
     }
 
@@ -38,12 +39,12 @@ public sealed class HlaeControlTests
     [InlineData("other")]
     public async Task WrongSecretIsRefused(string? variant)
     {
-        await using var server = await LocalServer.StartAsync();
+        await using var server = await Server.StartAsync();
         var camera = server.App.Services.GetRequiredService<HlaeCameraControl>();
         var secret = variant switch { "lower" => camera.Secret.ToLowerInvariant(), "other" => new string('A', 64), _ => variant };
         using var script = await server.ConnectAsync("hlae/control");
-        await LocalServer.SendAsync(script, JsonSerializer.Serialize(new { type = "hello", secret, observe = true }));
-        Assert.Null(await LocalServer.ReceiveAsync(script));
+        await Server.SendAsync(script, JsonSerializer.Serialize(new { type = "hello", secret, observe = true }));
+        Assert.Null(await Server.ReceiveAsync(script));
         Assert.Equal(WebSocketCloseStatus.PolicyViolation, script.CloseStatus);
         Assert.False(camera.Connected);
         await Assert.ThrowsAsync<IOException>(() => camera.SendCommandAsync("spec_mode 4", CancellationToken.None).AsTask());

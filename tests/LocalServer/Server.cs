@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using DORVIDEX.Local;
@@ -17,22 +18,27 @@ internal sealed class Server : IAsyncDisposable
     public readonly WebApplication App;
     public readonly HttpClient Http;
 
-    private Server(Action<string>? seed, string[] settings)
+    private Server(Action<string>? seed, string[] settings, TimeProvider? clock = null)
     {
         using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); Port = ((IPEndPoint)probe.LocalEndpoint).Port; }
         seed?.Invoke(Data);
-        App = LocalHost.Create([$"--DorvidexLocal:DataDirectory={Data}", $"--DorvidexLocal:Port={Port}", .. settings]);
+        App = LocalHost.Create([$"--DorvidexLocal:DataDirectory={Data}", $"--DorvidexLocal:Port={Port}", .. settings], clock: clock);
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/") };
     }
 
-    public static async Task<Server> StartAsync(Action<string>? seed = null, params string[] settings)
+    public static Task<Server> StartAsync(Action<string>? seed = null, params string[] settings) => Started(new Server(seed, settings));
+
+    /// <summary>The server with its clock (and the session and freshness timeouts that read it) under the test's control.</summary>
+    public static Task<Server> StartWithClockAsync(TimeProvider clock) => Started(new Server(null, [], clock));
+
+    private static async Task<Server> Started(Server server)
     {
-        var server = new Server(seed, settings);
         await server.App.StartAsync();
         return server;
     }
 
     public string Token => JsonDocument.Parse(File.ReadAllText(Path.Combine(Data, "connection.json"))).RootElement.GetProperty("HudToken").GetString()!;
+    public string DeckToken => JsonDocument.Parse(File.ReadAllText(Path.Combine(Data, "streamdeck", "connection.json"))).RootElement.GetProperty("token").GetString()!;
 
     /// <summary>A CS2 game-state body: one player per side, the given round, source time and team names.</summary>
     public static string Game(int round = 3, long timestamp = 1700000000, string ct = "Alpha", string t = "Beta") => $$"""
@@ -56,6 +62,25 @@ internal sealed class Server : IAsyncDisposable
 
     public async Task<JsonElement> StateAsync() =>
         JsonDocument.Parse(await (await GetAsync("state/v2")).EnsureSuccessStatusCode().Content.ReadAsStringAsync()).RootElement.Clone();
+
+    public async Task<ClientWebSocket> ConnectAsync(string path)
+    {
+        var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{Port}/{path}"), CancellationToken.None);
+        return socket;
+    }
+
+    public static Task SendAsync(WebSocket socket, string text) =>
+        socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None);
+
+    /// <summary>The next text message, or null when the server closes.</summary>
+    public static async Task<string?> ReceiveAsync(WebSocket socket)
+    {
+        var buffer = new byte[64 * 1024];
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var result = await socket.ReceiveAsync(buffer, timeout.Token);
+        return result.MessageType == WebSocketMessageType.Close ? null : Encoding.UTF8.GetString(buffer, 0, result.Count);
+    }
 
     public async ValueTask DisposeAsync()
     {

@@ -78,7 +78,7 @@ public static partial class MobileObserverMapEndpoints
             map.Close(id); return Results.NoContent();
         }).DisableAntiforgery();
         var contentTypes = new Microsoft.AspNetCore.StaticFiles.FileExtensionContentTypeProvider();
-        app.MapGet("/observer-map/{**path}", (string path, HttpContext context) =>
+        app.MapGet("/observer-map/{**path}", (string? path, HttpContext context) =>
         {
             // Map pages are served only inside a session-scoped request, where the middleware has
             // stored the lease.
