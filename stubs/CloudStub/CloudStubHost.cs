@@ -1,7 +1,6 @@
 // Stands in for the product's cloud host: the in-memory sign-in service (SignIn.cs) and cloud API
 // (CloudApi.cs) over HTTPS on 127.0.0.1 with a certificate made at start.
 using System.Net;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace CloudStub;
@@ -34,20 +33,5 @@ public static class CloudStubHost
     }
 
     // Made at the first start in a process, so stand-ins started again in it share what a client trusts.
-    private static readonly Lazy<X509Certificate2> Made = new(Certificate);
-
-    private static X509Certificate2 Certificate()
-    {
-        using var key = RSA.Create(2048);
-        // A subject of its own per certificate, so a client looking up the issuer by name finds this one.
-        var request = new CertificateRequest($"CN=127.0.0.1, O=CloudStub {Guid.NewGuid():N}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var names = new SubjectAlternativeNameBuilder();
-        names.AddIpAddress(IPAddress.Loopback);
-        names.AddDnsName("localhost");
-        request.CertificateExtensions.Add(names.Build());
-        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
-        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
-        using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(30));
-        return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pkcs12), null);
-    }
+    private static readonly Lazy<X509Certificate2> Made = new(() => StubCertificate.Make("CloudStub"));
 }

@@ -2,8 +2,6 @@
 // link (Account.cs), the bundle and key routes (Bundles.cs) and the live director socket
 // (Regie.cs) over HTTPS/WSS on 127.0.0.1 with a certificate made at each start.
 using System.Net;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 
 await RalroliaCloudStubHost.Build(args).RunAsync();
 
@@ -18,7 +16,7 @@ public static class RalroliaCloudStubHost
     {
         var builder = WebApplication.CreateSlimBuilder(args);
         var settings = builder.Configuration.GetSection("RalroliaCloudStub");
-        var certificate = Certificate();
+        var certificate = StubCertificate.Make("RalroliaCloudStub");
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, settings.GetValue("Port", 7445), l => l.UseHttps(certificate)));
         var app = builder.Build();
         if (settings["Directory"] is { } directory)
@@ -36,20 +34,5 @@ public static class RalroliaCloudStubHost
         Regie.Map(app, account, bundles);
         app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine("Ralrolia cloud stand-in: " + string.Join(" ", app.Urls)));
         return app;
-    }
-
-    private static X509Certificate2 Certificate()
-    {
-        using var key = RSA.Create(2048);
-        // A subject of its own per certificate, so a client looking up the issuer by name finds this one.
-        var request = new CertificateRequest($"CN=127.0.0.1, O=RalroliaCloudStub {Guid.NewGuid():N}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var names = new SubjectAlternativeNameBuilder();
-        names.AddIpAddress(IPAddress.Loopback);
-        names.AddDnsName("localhost");
-        request.CertificateExtensions.Add(names.Build());
-        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
-        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
-        using var made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(30));
-        return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pkcs12), null);
     }
 }

@@ -1,11 +1,8 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
-using DORVIDEX.Local;
+using Dorvidex.Tests.LocalServer;
 using Microsoft.AspNetCore.Builder;
 
 namespace Dorvidex.Tests.Director;
@@ -54,33 +51,13 @@ internal sealed class DirectorCloud : IAsyncDisposable
     }
 }
 
-/// <summary>The local server as Program.cs starts it, on a free loopback port with its own data folder.</summary>
-internal sealed class DirectorServer : IAsyncDisposable
+internal static class DirectorGame
 {
-    public readonly string Data = Directory.CreateTempSubdirectory("dorvidex-director-").FullName;
-    public readonly int Port;
-    public readonly WebApplication App;
-    public readonly HttpClient Http;
-
-    private DirectorServer()
-    {
-        using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); Port = ((IPEndPoint)probe.LocalEndpoint).Port; }
-        App = LocalHost.Create([$"--DorvidexLocal:DataDirectory={Data}", $"--DorvidexLocal:Port={Port}"]);
-        Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/") };
-    }
-
-    public static async Task<DirectorServer> StartAsync()
-    {
-        var server = new DirectorServer();
-        await server.App.StartAsync();
-        return server;
-    }
-
     /// <summary>
     /// A live de_inferno round of two against two; the T player ...04 has the most kills, and a
     /// planted bomb lies on the A side.
     /// </summary>
-    public async Task PostGameAsync(long timestamp, bool planted = false)
+    public static async Task PostGameAsync(this Server server, long timestamp, bool planted = false)
     {
         var players = new[] { (1, "CT", 0), (2, "CT", 1), (3, "T", 0), (4, "T", 2) }.ToDictionary(p => "7656119800000000" + p.Item1, p => new
         {
@@ -96,15 +73,7 @@ internal sealed class DirectorServer : IAsyncDisposable
             bomb = new { state = planted ? "planted" : "carried", position = "1500, 1500, 0" },
             player = new { steamid = "76561198000000001" }, allplayers = players,
         });
-        (await Http.PostAsync("gsi", new StringContent(body, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        Http.Dispose();
-        await App.StopAsync();
-        await App.DisposeAsync();
-        try { Directory.Delete(Data, true); } catch (IOException) { }
+        (await server.PostAsync(body)).EnsureSuccessStatusCode();
     }
 }
 

@@ -1,4 +1,5 @@
 using DORVIDEX.Local;
+using Dorvidex.Tests.LocalServer;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dorvidex.Tests.Director;
@@ -10,7 +11,7 @@ public sealed class DirectorJobTests
     public async Task HlaeScriptIsSteeredByTheCloudDirectorFromTheLiveState()
     {
         await using var cloud = await DirectorCloud.StartAsync();
-        await using var server = await DirectorServer.StartAsync();
+        await using var server = await Server.StartAsync();
         var camera = server.App.Services.GetRequiredService<HlaeCameraControl>();
         await using var hlae = HlaeScript.Connect(HlaeSetup.WriteScript(server.Data, server.Port, camera.Secret));
         // The presentation worker sends the HUD's outline colours once the script is connected.

@@ -1,6 +1,7 @@
 using DORVIDEX.Live;
 using DORVIDEX.Live.Contracts;
 using DORVIDEX.Local;
+using Dorvidex.Tests.LocalServer;
 using Microsoft.Extensions.DependencyInjection;
 using Ralrolia.Hud;
 
@@ -48,7 +49,7 @@ public sealed class DirectorRuleTests
     [InlineData("7656119800000000", false)]
     public async Task OperatorSwitchesOnlyToPlayersOfTheLiveGame(string steamId, bool switched)
     {
-        await using var server = await DirectorServer.StartAsync();
+        await using var server = await Server.StartAsync();
         var camera = server.App.Services.GetRequiredService<HlaeCameraControl>();
         await using var hlae = HlaeScript.Connect(HlaeSetup.WriteScript(server.Data, server.Port, camera.Secret));
         await hlae.NextAsync(m => m.GetProperty("type").GetString() == "outline");

@@ -61,23 +61,8 @@ internal static class Playercam
         new CastLibraryStore(data).Save(library);
     }
 
-    /// <summary>The playercam receiver's part for the run: it answers each "start" line with one keyframe.</summary>
-    public static string Receiver()
-    {
-        var path = Path.Combine(Directory.CreateTempSubdirectory("dorvidex-receiver-").FullName, "receiver");
-        File.WriteAllText(path, $$"""
-            #!/bin/sh
-            while read -r line; do
-              case "$line" in *'"type":"start"'*)
-                source=${line#*'"source":"'}; source=${source%%'"'*}
-                owner=${line#*'"owner":'}; owner=${owner%%,*}
-                echo '{"type":"frame","source":"'"$source"'","owner":'"$owner"',"epoch":"{{Guid.NewGuid()}}","keyFrame":true,"timestamp":90000,"payload":"{{Convert.ToBase64String(KeyFrame)}}"}' ;;
-              esac
-            done
-            """);
-        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        return path;
-    }
+    /// <summary>The playercam receiver's stand-in (stubs/PlayercamReceiver), built beside the tests.</summary>
+    public static string Receiver() => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "PlayercamReceiver.exe" : "PlayercamReceiver");
 
     public static async Task Until(Func<bool> condition)
     {

@@ -46,6 +46,12 @@ public static partial class PlayercamLocalEndpoints
             }
         }
         catch (Exception error) when (error is OperationCanceledException or WebSocketException) { }
+        await CloseAsync(socket, lifetime, closing);
+    }
+
+    /// <summary>Closes a watch socket still open, ends its lifetime and waits for its close observer.</summary>
+    internal static async Task CloseAsync(WebSocket socket, CancellationTokenSource lifetime, Task closing)
+    {
         if (socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
             try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None); }
             catch (WebSocketException) { }

@@ -50,10 +50,6 @@ public static partial class PlayercamObsEndpoints
             }
         }
         catch (Exception error) when (error is OperationCanceledException or WebSocketException) { }
-        if (socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
-            try { await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None); }
-            catch (WebSocketException) { }
-        lifetime.Cancel();
-        await closing;
+        await PlayercamLocalEndpoints.CloseAsync(socket, lifetime, closing);
     }
 }
