@@ -1,11 +1,15 @@
 using System.Net.Http.Json;
 using System.Security.Cryptography;
+using Bunit;
 using DORVIDEX.ApiClient;
 using DORVIDEX.Contracts;
 using DORVIDEX.Hud.Tool;
 using DORVIDEX.Local;
 using DORVIDEX.Maui.Cloud;
+using DORVIDEX.Maui.Components;
 using DORVIDEX.Maui.Updates;
+using Dorvidex.Tests.Playercams;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Dorvidex.Tests.Cloud;
 
@@ -120,7 +124,8 @@ public sealed class CloudJobTests
     public async Task RosterPlayercamsAreCreatedListedForTheCasterAndRevoked()
     {
         await using var cloud = await CloudStand.StartAsync();
-        await using var desk = await cloud.DeskAsync();
+        await using var receiver = new PlayercamReceiverProcess(new(0, "", ""), Playercam.Receiver());
+        await using var desk = await cloud.DeskAsync(cameras: receiver);
         await desk.Sync.Select(desk.Workspace(personal: false));
         var (alpha, beta) = (new CastTeam { Name = "Alpha" }, new CastTeam { Name = "Beta" });
         desk.Library.SaveTeam(null!, [], alpha, [new() { SteamId = A1, Name = "a1" }, new() { SteamId = A2, Name = "a2" }]);
@@ -130,7 +135,7 @@ public sealed class CloudJobTests
         desk.Library.SetActiveMatch(match.Id);
         // Activating a match starts a round of its own; this one waits for it.
         await desk.Sync.Synchronize(waitForTurn: true);
-        var bridge = new PlayercamCasterBridge(desk.Session, desk.Sync, desk.Library, desk.Runtime);
+        using var bridge = new PlayercamCasterBridge(desk.Session, desk.Sync, desk.Library, desk.Runtime, new HttpClient(new ToStub(cloud.Http.BaseAddress!)));
         var copied = new List<string>();
         using var roster = new PlayercamRosterSession(desk.Session, desk.Sync, desk.Library, desk.Runtime, text => { copied.Add(text); return Task.CompletedTask; });
         var library = desk.Library.Load();
@@ -149,7 +154,46 @@ public sealed class CloudJobTests
         await roster.ConfirmRevokeAsync();
         Assert.Equal("2 Kameralinks gesperrt, 0 nicht gesperrt.", roster.Message);
         Assert.Empty(await desk.Session.Api.Get<CloudPlayercam[]>($"workspaces/{desk.Workspace(false).Id}/matches/{match.Id}/playercams"));
-        bridge.Dispose();
+
+        // A player's preset link, made on the camera preparation screen, joins the active match for the caster until it is revoked.
+        using var screens = new BunitContext();
+        screens.JSInterop.Mode = JSRuntimeMode.Loose;
+        screens.Services.AddSingleton(desk.Library).AddSingleton(desk.Sync).AddSingleton(desk.Session).AddSingleton(desk.Runtime);
+        var links = screens.Render<PresetScreen>(p => p.Add(c => c.Library, desk.Library.Load()));
+        links.WaitForElement("button[aria-label='Spielerlink für b1 erstellen']").Click();
+        links.Find("form").Submit();
+        links.WaitForAssertion(() => Assert.Single(links.Instance.Copied));
+        var presets = $"workspaces/{desk.Workspace(false).Id}/playercam-presets";
+        var preset = Assert.Single(await desk.Session.Api.Get<CloudPlayercam[]>(presets));
+        Assert.Equal(B1, preset.SteamId);
+        Assert.StartsWith($"https://matchcenter.example/playercams/send#{preset.Id:N}:", links.Instance.Copied[0]);
+        await desk.Runtime.Playercams.RefreshSourcesAsync();
+        Assert.Equal(preset.Id, Assert.Single(desk.Runtime.Playercams.GetSources()).Id);
+        // The bridge joins it by its join address; only then does the receiver take its pictures.
+        await Playercam.Until(() => desk.Runtime.Playercams.GetStatus().Cameras.Any(c => c.Id == preset.Id && c.State == "receiving"));
+
+        links.Find("button[aria-label='Spielerlink für b1 sperren']").Click();
+        links.Find("button.danger").Click();
+        links.WaitForAssertion(() => Assert.Contains("Spielerlink gesperrt.", links.Markup));
+        Assert.Empty(await desk.Session.Api.Get<CloudPlayercam[]>(presets));
+        Assert.Empty(desk.Runtime.Playercams.GetSources());
+    }
+
+    /// <summary>Sends the join requests meant for the playercam exchange to the stand-in, which serves it.</summary>
+    sealed class ToStub(Uri stub) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+        {
+            request.RequestUri = new UriBuilder(request.RequestUri!) { Host = stub.Host, Port = stub.Port }.Uri;
+            return base.SendAsync(request, cancel);
+        }
+    }
+
+    /// <summary>The screen with the clipboard it copies links to.</summary>
+    sealed class PresetScreen : PlayerCameraPreparation
+    {
+        public readonly List<string> Copied = [];
+        protected override Task CopyTextAsync(string text) { Copied.Add(text); return Task.CompletedTask; }
     }
 
     [Fact]

@@ -57,12 +57,12 @@ internal sealed class CloudStand : IAsyncDisposable
     }
 
     /// <summary>One computer's cloud services, built as MauiProgram registers them, on its own data folder.</summary>
-    public async Task<Desk> DeskAsync(string computer = "desk")
+    public async Task<Desk> DeskAsync(string computer = "desk", IPlayercamBrowserTransport? cameras = null)
     {
         var data = Path.Combine(Data, computer);
         var session = await SignInAsync();
         var library = new CastLibraryStore(data);
-        var runtime = new LocalRuntime([$"--DorvidexLocal:DataDirectory={data}", $"--DorvidexLocal:Port={FreePort()}"], library);
+        var runtime = new LocalRuntime([$"--DorvidexLocal:DataDirectory={data}", $"--DorvidexLocal:Port={FreePort()}"], library, browserCameraTransport: cameras);
         var overlay = new DesktopOverlay(runtime);
         var huds = new CloudHudAccess(session, runtime, overlay, data);
         var preferences = new UserPreferenceSync(session, runtime, data);

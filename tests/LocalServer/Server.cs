@@ -26,6 +26,17 @@ internal sealed class Server : IAsyncDisposable
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/") };
     }
 
+    /// <summary>A workspace whose active match has the two players of <see cref="Game"/>.</summary>
+    public static void SeedActiveMatch(string data)
+    {
+        var library = CastLibraryStore.Defaults();
+        library.Teams.AddRange([new CastTeam { Id = "a", Name = "Alpha" }, new CastTeam { Id = "b", Name = "Beta" }]);
+        library.Players.AddRange([new CastPlayer { SteamId = CtPlayer, Name = "CtOne", TeamId = "a" }, new CastPlayer { SteamId = TPlayer, Name = "TOne", TeamId = "b" }]);
+        library.Matches.Add(new CastMatch { Id = "m", Name = "Alpha – Beta", TeamA = "a", TeamB = "b" });
+        library.ActiveMatchId = "m";
+        new CastLibraryStore(data).Save(library);
+    }
+
     public static Task<Server> StartAsync(Action<string>? seed = null, params string[] settings) => Started(new Server(seed, settings));
 
     /// <summary>The server with its clock (and the session and freshness timeouts that read it) under the test's control.</summary>

@@ -14,7 +14,7 @@ public sealed class PlayercamJobTests
     [Fact]
     public async Task BrowserCameraIsListedOpenedAndServedOnTheViewAndSlotRoutes()
     {
-        await using var server = await Server.StartAsync(Playercam.Seed);
+        await using var server = await Server.StartAsync(Server.SeedActiveMatch);
         var cameras = server.App.Services.GetRequiredService<PlayercamLocalService>();
         var revision = cameras.ReceiverRevision;
         await server.PostAsync(Server.Game());
@@ -49,17 +49,6 @@ internal static class Playercam
 {
     /// <summary>A VP8 keyframe header of a 16×16 picture.</summary>
     public static readonly byte[] KeyFrame = [0, 0, 0, 0x9d, 0x01, 0x2a, 16, 0, 16, 0];
-
-    /// <summary>A workspace whose active match has the two players of <see cref="Server.Game"/>.</summary>
-    public static void Seed(string data)
-    {
-        var library = CastLibraryStore.Defaults();
-        library.Teams.AddRange([new CastTeam { Id = "a", Name = "Alpha" }, new CastTeam { Id = "b", Name = "Beta" }]);
-        library.Players.AddRange([new CastPlayer { SteamId = Server.CtPlayer, Name = "CtOne", TeamId = "a" }, new CastPlayer { SteamId = Server.TPlayer, Name = "TOne", TeamId = "b" }]);
-        library.Matches.Add(new CastMatch { Id = "m", Name = "Alpha – Beta", TeamA = "a", TeamB = "b" });
-        library.ActiveMatchId = "m";
-        new CastLibraryStore(data).Save(library);
-    }
 
     /// <summary>The playercam receiver's stand-in (stubs/PlayercamReceiver), built beside the tests.</summary>
     public static string Receiver() => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "PlayercamReceiver.exe" : "PlayercamReceiver");

@@ -18,7 +18,7 @@ public sealed class PlayercamRuleTests
     public async Task SourceIsAdmittedOnlyUnderAnUndeniedScopeFromOneAdapterUntilItExpiresOrIsRevoked(string? scope, bool claimedTwice, bool denied, int expiresInSeconds, bool revoked, bool admitted)
     {
         var data = Directory.CreateTempSubdirectory("dorvidex-playercams-").FullName;
-        Playercam.Seed(data);
+        Server.SeedActiveMatch(data);
         await using var cameras = new PlayercamLocalService(new CastLibraryStore(data));
         var camera = Guid.NewGuid();
         var listed = new CameraSourceSnapshot([new CameraSourceDescriptor(camera, "Kamera", DateTimeOffset.UtcNow.AddSeconds(expiresInSeconds))], []);

@@ -58,12 +58,7 @@ public sealed class RecordingJobTests
     /// <summary>The library's active match of the two teams, and one installed HUD package.</summary>
     static void Seed(string data)
     {
-        var library = CastLibraryStore.Defaults();
-        library.Teams.AddRange([new CastTeam { Id = "a", Name = "Alpha" }, new CastTeam { Id = "b", Name = "Beta" }]);
-        library.Players.AddRange([new CastPlayer { SteamId = Server.CtPlayer, Name = "CtOne", TeamId = "a" }, new CastPlayer { SteamId = Server.TPlayer, Name = "TOne", TeamId = "b" }]);
-        library.Matches.Add(new CastMatch { Id = "m", Name = "Alpha – Beta", TeamA = "a", TeamB = "b" });
-        library.ActiveMatchId = "m";
-        new CastLibraryStore(data).Save(library);
+        Server.SeedActiveMatch(data);
         var hud = Directory.CreateDirectory(Path.Combine(data, "hud-packages", "rec-hud", "1.0.0", "wwwroot")).Parent!.FullName;
         File.WriteAllText(Path.Combine(hud, "hud.json"), """{"id":"rec-hud","version":"1.0.0","name":"Rec","apiVersion":3,"runtime":"web","entryPoint":"index.html"}""");
         File.WriteAllText(Path.Combine(hud, "wwwroot", "index.html"), "<html></html>");
