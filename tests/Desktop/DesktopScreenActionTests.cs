@@ -149,15 +149,13 @@ public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
         var inputs = Runtime.CameraInputs!;
         IRenderedComponent<CameraSourceEditor> Editor(string kind) => screens.Render<CameraSourceEditor>(p => p.Add(e => e.Session,
             new CastEditorSession { Kind = "camera-source", CameraSource = new(inputs.GetSettingsContext(), kind, null!, false) }));
-        // Network cameras keep their address in Windows' user-scope DPAPI, which Linux lacks.
         var network = Editor("network");
-        foreach (var (name, message) in new[] { ("", "Gib einen Namen für die Netzwerkkamera ein."), ("Desk cam", "Die lokale Kameraauswahl konnte nicht gespeichert oder gelesen werden.") })
-        {
-            network.Find("#camera-device-label").Input(name);
-            network.Find("input[type=url]").Input("rtsp://127.0.0.1/desk");
-            network.Find("form").Submit();
-            network.WaitForAssertion(() => Assert.Contains(message, network.Markup));
-        }
+        network.Find("input[type=url]").Input("rtsp://127.0.0.1/desk");
+        network.Find("form").Submit();
+        network.WaitForAssertion(() => Assert.Contains("Gib einen Namen für die Netzwerkkamera ein.", network.Markup));
+        network.Find("#camera-device-label").Input("Desk cam");
+        network.Find("form").Submit();
+        network.WaitForAssertion(() => Assert.Contains(inputs.NetworkSources, s => s.Name == "Desk cam"));
 
         var ndi = Editor("ndi");
         ndi.Find("#camera-manual-toggle").Click();

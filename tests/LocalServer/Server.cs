@@ -18,11 +18,11 @@ internal sealed class Server : IAsyncDisposable
     public readonly WebApplication App;
     public readonly HttpClient Http;
 
-    private Server(Action<string>? seed, string[] settings, TimeProvider? clock = null)
+    private Server(Action<string>? seed, string[] settings, TimeProvider? clock = null, INetworkCameraCapture? networkCamera = null)
     {
         using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); Port = ((IPEndPoint)probe.LocalEndpoint).Port; }
         seed?.Invoke(Data);
-        App = LocalHost.Create([$"--DorvidexLocal:DataDirectory={Data}", $"--DorvidexLocal:Port={Port}", .. settings], clock: clock);
+        App = LocalHost.Create([$"--DorvidexLocal:DataDirectory={Data}", $"--DorvidexLocal:Port={Port}", .. settings], clock: clock, networkCameraCapture: networkCamera);
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/") };
     }
 
@@ -41,6 +41,9 @@ internal sealed class Server : IAsyncDisposable
 
     /// <summary>The server with its clock (and the session and freshness timeouts that read it) under the test's control.</summary>
     public static Task<Server> StartWithClockAsync(TimeProvider clock) => Started(new Server(null, [], clock));
+
+    /// <summary>The server with the active match seeded and network cameras opened through the given capture.</summary>
+    public static Task<Server> StartWithNetworkCameraAsync(INetworkCameraCapture capture) => Started(new Server(SeedActiveMatch, [], null, capture));
 
     private static async Task<Server> Started(Server server)
     {

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text.Json;
 using DORVIDEX.Contracts;
@@ -43,6 +44,39 @@ public sealed class PlayercamJobTests
         Assert.Equal(WebSocketCloseStatus.PolicyViolation, (await Playercam.ReceiveAsync(server, $"playercams/local/watch/{Guid.NewGuid():N}", grant.Grant)).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await server.Http.GetAsync("playercams/slot/10")).StatusCode);
     }
+
+    [Fact]
+    public async Task NetworkCameraIsAddedListedOpenedAndSendsVp8Frames()
+    {
+        int port;
+        using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; }
+        using var source = new HttpListener();
+        source.Prefixes.Add($"http://127.0.0.1:{port}/cam/");
+        source.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await source.GetContextAsync();
+            context.Response.ContentType = "image/jpeg";
+            try { while (true) { await context.Response.OutputStream.WriteAsync(Playercam.Jpeg); await Task.Delay(40); } }
+            catch (Exception e) when (e is HttpListenerException or IOException or ObjectDisposedException) { }
+        });
+        var ffmpeg = Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator).Select(dir => Path.Combine(dir, OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg")).First(File.Exists);
+        await using var server = await Server.StartWithNetworkCameraAsync(new NetworkCameraCapture(Playercam.Receiver("NetworkCameraReceiver"), ffmpeg));
+        var cameras = server.App.Services.GetRequiredService<PlayercamLocalService>();
+        var revision = cameras.ReceiverRevision;
+        await server.PostAsync(Server.Game());
+        await Playercam.Until(() => cameras.ReceiverRevision > revision);
+
+        var inputs = server.App.Services.GetRequiredService<LocalCameraSourceService>();
+        var added = await inputs.AddNetworkSourceAsync(inputs.GetSettingsContext(), "Netzkamera", $"rtsp://127.0.0.1:{port}/cam/", "", "");
+        Assert.Contains(added, inputs.NetworkSources);
+        await inputs.SetSelectionAsync(server.Data, "m", Server.CtPlayer, new("network", added.Id, added.Name));
+        await Playercam.Until(() => cameras.GetStatus().Cameras.Any(value => value.State == "receiving"));
+
+        var (frame, _) = await Playercam.ReceiveAsync(server, $"playercams/local/watch/{added.Id}", cameras.CreateViewerGrant(added.SourceId).Grant);
+        Assert.Equal("PCF1"u8.ToArray(), frame[..4]);
+        Assert.Equal([0x9d, 0x01, 0x2a], frame[39..42]);
+    }
 }
 
 internal static class Playercam
@@ -50,8 +84,11 @@ internal static class Playercam
     /// <summary>A VP8 keyframe header of a 16×16 picture.</summary>
     public static readonly byte[] KeyFrame = [0, 0, 0, 0x9d, 0x01, 0x2a, 16, 0, 16, 0];
 
-    /// <summary>The playercam receiver's stand-in (stubs/PlayercamReceiver), built beside the tests.</summary>
-    public static string Receiver() => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "PlayercamReceiver.exe" : "PlayercamReceiver");
+    /// <summary>A gray 16×16 JPEG, the network camera's picture.</summary>
+    public static readonly byte[] Jpeg = Convert.FromBase64String("/9j/4AAQSkZJRgABAgAAAQABAAD/2wBDAAg+Pkk+SVVVVVVVVWRdZGhoaGRkZGRoaGhwcHCDg4NwcHBoaHBwfHyDg4+Tj4eHg4eTk5ubm7q6srLZ2eD/////xABKAAEAAAAAAAAAAAAAAAAAAAAAAQEAAAAAAAAAAAAAAAAAAAAAEAEAAAAAAAAAAAAAAAAAAAAAEQEAAAAAAAAAAAAAAAAAAAAA/8AAEQgAEAAQAwEiAAIRAAMRAP/aAAwDAQACEQMRAD8AAA//2Q==");
+
+    /// <summary>A receiver's stand-in (stubs/PlayercamReceiver or stubs/NetworkCameraReceiver), built beside the tests.</summary>
+    public static string Receiver(string name = "PlayercamReceiver") => Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? name + ".exe" : name);
 
     public static async Task Until(Func<bool> condition)
     {

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Microsoft.AspNetCore.DataProtection;
 
 namespace DORVIDEX.Local;
 
@@ -58,7 +59,8 @@ public sealed class NetworkCameraCaptureException : Exception
 }
 
 // User-scope DPAPI persistence. Address/user/password are one Windows-protected secret envelope; process
-// zeroing is best-effort, while DPAPI provides the protection at rest.
+// zeroing is best-effort, while DPAPI provides the protection at rest. Where DPAPI is missing (not Windows),
+// ASP.NET Core data protection with its keys in the settings directory stands in, the entropy as its purpose.
 internal sealed record StoredNetworkCamera(string Id, string Name, string ProtectedConnection)
 {
     private sealed class Secret
@@ -73,6 +75,8 @@ internal sealed record StoredNetworkCamera(string Id, string Name, string Protec
     /// </summary>
     private static byte[] Entropy(string directory, string id)
         => Encoding.UTF8.GetBytes("dorviDex network camera v1:" + Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory)).ToUpperInvariant() + ":" + id);
+    private static IDataProtector Protector(string directory, string id)
+        => DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(directory, "keys"))).CreateProtector(Encoding.UTF8.GetString(Entropy(directory, id)));
     /// <summary>
     /// Only the canonical 32-digit lowercase form of a non-empty GUID is accepted, so each camera
     /// has exactly one valid ID string.
@@ -85,23 +89,21 @@ internal sealed record StoredNetworkCamera(string Id, string Name, string Protec
     public static bool ValidName(string name) => !string.IsNullOrWhiteSpace(name) && name.Length <= 128 && !name.Any(char.IsControl) && !name.Contains("://", StringComparison.Ordinal);
     public static StoredNetworkCamera Create(string directory, string name, NetworkCameraConnection connection)
     {
-        if (!OperatingSystem.IsWindows()) throw new LocalCameraConfigurationException("settings-unavailable");
         var id = Guid.NewGuid().ToString("N");
         var plaintext = JsonSerializer.SerializeToUtf8Bytes(new Secret
             { Address = connection.Endpoint.AbsoluteUri, Username = connection.Username, Password = connection.Password });
         try
         {
-            var encrypted = ProtectedData.Protect(plaintext, Entropy(directory, id), DataProtectionScope.CurrentUser);
+            var encrypted = OperatingSystem.IsWindows() ? ProtectedData.Protect(plaintext, Entropy(directory, id), DataProtectionScope.CurrentUser) : Protector(directory, id).Protect(plaintext);
             return new StoredNetworkCamera(id, name, Convert.ToBase64String(encrypted));
         }
         finally { CryptographicOperations.ZeroMemory(plaintext); }
     }
     public NetworkCameraConnection Open(string directory)
     {
-        if (!OperatingSystem.IsWindows()) throw new LocalCameraConfigurationException("settings-unavailable");
         var encrypted = Convert.FromBase64String(ProtectedConnection);
         // Unprotect throws if the entry was moved or belongs to another Windows user.
-        var plaintext = ProtectedData.Unprotect(encrypted, Entropy(directory, Id), DataProtectionScope.CurrentUser);
+        var plaintext = OperatingSystem.IsWindows() ? ProtectedData.Unprotect(encrypted, Entropy(directory, Id), DataProtectionScope.CurrentUser) : Protector(directory, Id).Unprotect(encrypted);
         try
         {
             var secret = JsonSerializer.Deserialize<Secret>(plaintext) ?? throw new InvalidDataException("Invalid local camera settings.");
