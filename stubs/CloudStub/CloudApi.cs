@@ -1,6 +1,6 @@
 // Stands in for the product's cloud API (api/v1/cloud, system status, the signed update feed) and
 // for the playercam exchange a caster joins: account, workspaces, versioned documents, media,
-// result sources, preferences, HUD releases, playercams, match import, all kept in memory.
+// result sources, preferences, HUD catalog and releases, playercams, match import, all kept in memory.
 // Routes under /stub/ are the stand-in's own: they put HUD packages and importable matches in.
 using System.Buffers.Text;
 using System.IO.Compression;
@@ -24,6 +24,17 @@ public sealed class Space(CloudWorkspace info)
     public List<(CloudPlayercam Camera, string? Match)> Cameras { get; } = [];
 }
 
+/// <summary>A catalog HUD with its listing texts, media and Discord settings.</summary>
+public sealed class HudEntry(CloudHud info)
+{
+    public CloudHud Info { get; set; } = info;
+    public CloudHudDetails Details { get; set; } = new(0, []);
+    public Dictionary<Guid, (string Type, byte[] Bytes)> Media { get; } = [];
+    public string? Webhook { get; set; }
+    public bool Community { get; set; }
+    public long DiscordRevision { get; set; }
+}
+
 public sealed class Cloud
 {
     public const string KeyId = "stub";
@@ -36,11 +47,13 @@ public sealed class Cloud
     public Dictionary<string, DateTimeOffset> Access { get; } = [];
     public Dictionary<string, DateTimeOffset> Sessions { get; } = [];
     public CloudOrganization Organization { get; } = new(Guid.NewGuid(), "Stub-Organisation", "Manager", true);
+    public List<CloudOrganization> Organizations { get; }
     public List<Space> Spaces { get; }
     public CloudDocument Preferences { get; set; } = new("preferences", "personal", 0, false, []);
     public List<(CloudRelease Release, byte[] Package)> Releases { get; } = [];
     /// <summary>Cloud HUD id of each package id.</summary>
     public Dictionary<string, Guid> Huds { get; } = [];
+    public Dictionary<Guid, HudEntry> Catalog { get; } = [];
     public Dictionary<string, ImportedMatch> Matches { get; } = [];
     public byte[] Setup { get; } = RandomNumberGenerator.GetBytes(4096);
     private long revision;
@@ -49,6 +62,7 @@ public sealed class Cloud
     {
         Email = email;
         UpdateVersion = updateVersion;
+        Organizations = [Organization];
         Spaces = [new(new(Guid.NewGuid(), "Persönlich", null, true, "Manager")), new(new(Guid.NewGuid(), "Team", Organization.Id, false, "Editor"))];
     }
 
@@ -75,6 +89,18 @@ public static class CloudApi
     private static IResult Error(int status, string code, string message) => Results.Json(new { code, message }, statusCode: status);
     private static bool Steam(string? value) => value is { Length: 17 } && value.All(char.IsAsciiDigit);
     private static string Hex() => Cloud.Secret();
+
+    /// <summary>The hud.json of a HUD package; null when the package is no zip or lacks it.</summary>
+    private static JsonNode? Manifest(byte[] package)
+    {
+        try
+        {
+            using var archive = new ZipArchive(new MemoryStream(package));
+            using var entry = archive.GetEntry("hud.json")?.Open();
+            return entry is null ? null : JsonNode.Parse(entry) is { } node && node["version"] is not null ? node : null;
+        }
+        catch (Exception e) when (e is InvalidDataException or JsonException) { return null; }
+    }
 
     public static void Map(WebApplication app, Cloud cloud)
     {
@@ -113,7 +139,14 @@ public static class CloudApi
             return new CloudProfile(cloud.UserId, cloud.Email, false, permit);
         });
         api.MapGet("workspaces", () => { lock (cloud.Gate) return cloud.Spaces.Select(s => s.Info).ToArray(); });
-        api.MapGet("organizations", () => new[] { cloud.Organization });
+        api.MapGet("organizations", () => { lock (cloud.Gate) return cloud.Organizations.ToArray(); });
+        api.MapPost("organizations", (CreateNamed body) =>
+        {
+            if (string.IsNullOrWhiteSpace(body.Name) || body.Name.Trim().Length > 100) return Error(400, "invalid", "Bitte einen Namen mit höchstens 100 Zeichen angeben.");
+            CloudOrganization organization = new(Guid.NewGuid(), body.Name.Trim(), "Owner", false);
+            lock (cloud.Gate) cloud.Organizations.Add(organization);
+            return Results.Json(organization);
+        });
 
         // Documents: a write must name the revision it was based on; any stale edit refuses the batch.
         api.MapGet("workspaces/{ws:guid}/documents", (Guid ws, string? kind) => Guarded(ws, false, s =>
@@ -174,6 +207,106 @@ public static class CloudApi
             cloud.Releases.FirstOrDefault(r => r.Release.Id == id) is { Package: not null } found
                 ? s.Grants.Any(g => g.HudId == found.Release.HudId && g.Approved) ? Results.Bytes(found.Package, "application/zip") : Error(403, "forbidden", "Zugriff nicht freigegeben.")
                 : Error(404, "release-not-found", "Version nicht gefunden.")));
+
+        // The HUD catalog: creators keep texts, media, listing, grants, Discord settings and releases of
+        // their HUDs; a workspace subscribes to a listed HUD (open at once, otherwise on request).
+        IResult Owned(Guid id, Func<HudEntry, IResult> action)
+        {
+            lock (cloud.Gate) return cloud.Catalog.GetValueOrDefault(id) is { } hud ? action(hud) : Error(404, "hud-not-found", "HUD nicht gefunden.");
+        }
+        CloudRelease Publish(Guid hud, JsonNode manifest, byte[] package, string state)
+        {
+            var release = new CloudRelease(Guid.NewGuid(), hud, manifest["version"]!.ToString(), Convert.ToHexString(SHA256.HashData(package)), state, "");
+            cloud.Releases.Add((release, package));
+            return release;
+        }
+        IResult Stale() => Error(409, "revision-conflict", "Die Daten wurden inzwischen geändert. Bitte aktualisieren.");
+        // New texts keep the media of their language.
+        CloudHudDetails Texts(CloudHudDetails old, HudTranslationInput[] inputs) => new(cloud.NextRevision(), [.. inputs.Select(i =>
+        {
+            var t = old.Translations.FirstOrDefault(t => t.Language == i.Language);
+            return new HudTranslation(i.Language, i.Description ?? "", i.Author ?? "", i.AuthorUrl ?? "", i.ImprintUrl ?? "", i.PrivacyUrl ?? "", t?.Preview, t?.Gallery ?? [], t?.Demo, i.Terms, i.License);
+        })]);
+        // No community channel is connected to the stand-in; announcements there need a listed open HUD.
+        CloudHudDiscord Discord(HudEntry h) => new(h.Webhook is not null, h.Community, h.DiscordRevision, false, h.Info is { Listed: true, Visibility: "open" }, []);
+
+        api.MapGet("huds", () => { lock (cloud.Gate) return cloud.Catalog.Values.Select(h => h.Info).ToArray(); });
+        api.MapPost("huds", (CreateHud body) =>
+        {
+            if (string.IsNullOrWhiteSpace(body.Name) || body.Name.Trim().Length > 100 || body.Visibility is not ("open" or "approval" or "private"))
+                return Error(400, "invalid", "Name oder Sichtbarkeit ungültig.");
+            lock (cloud.Gate)
+            {
+                if (!cloud.Organizations.Any(o => o.Id == body.OrganizationId && o.Publisher)) return Error(403, "forbidden", "Diese Organisation darf keine HUDs veröffentlichen.");
+                HudEntry hud = new(new(Guid.NewGuid(), body.OrganizationId, body.Name.Trim(), body.Visibility, false));
+                hud.Details = Texts(hud.Details, body.Translations ?? []);
+                return Results.Json((cloud.Catalog[hud.Info.Id] = hud).Info);
+            }
+        });
+        api.MapGet("huds/{id:guid}/details", (Guid id) => Owned(id, h => Results.Json(h.Details)));
+        api.MapPut("huds/{id:guid}/details", (Guid id, SetHudDetails body) => Owned(id, h =>
+            body.Revision != h.Details.Revision ? Stale() : Results.Json(h.Details = Texts(h.Details, body.Translations))));
+        api.MapGet("huds/{id:guid}/discord", (Guid id) => Owned(id, h => Results.Json(Discord(h))));
+        api.MapPut("huds/{id:guid}/discord", (Guid id, SetHudDiscord body) => Owned(id, h =>
+        {
+            if (body.Revision != h.DiscordRevision) return Stale();
+            if (!body.Remove && body.Webhook is { Length: > 0 } hook && !hook.StartsWith("https://discord.com/api/webhooks/"))
+                return Error(400, "webhook-invalid", "Bitte eine gültige Discord-Webhook-Adresse angeben.");
+            h.Webhook = body.Remove ? null : body.Webhook is { Length: > 0 } ? body.Webhook : h.Webhook;
+            (h.Community, h.DiscordRevision) = (body.Community && Discord(h).CommunityAllowed, cloud.NextRevision());
+            return Results.NoContent();
+        }));
+        api.MapGet("huds/{id:guid}/media/{media:guid}", (Guid id, Guid media) => Owned(id, h =>
+            h.Media.TryGetValue(media, out var m) ? Results.Bytes(m.Bytes, m.Type) : Error(404, "media-not-found", "Medium nicht gefunden.")));
+        api.MapPost("huds/{id:guid}/media/{language}/{kind}", async (Guid id, string language, string kind, long expectedRevision, HttpContext c) =>
+        {
+            using var body = new MemoryStream();
+            await c.Request.Body.CopyToAsync(body);
+            var type = c.Request.ContentType ?? "";
+            if (kind is not ("preview" or "gallery" or "demo") || (kind == "demo") != (type == "video/mp4") || type is not ("image/png" or "image/jpeg" or "image/webp" or "video/mp4"))
+                return Error(400, "media-invalid", "Bitte eine passende Bilddatei oder für die Demo eine MP4-Datei auswählen.");
+            if (body.Length > (kind == "preview" ? 5_000_000 : kind == "gallery" ? 10_000_000 : 50_000_000)) return Error(413, "too-large", "Die Datei ist zu groß für den Upload.");
+            return Owned(id, h =>
+            {
+                if (expectedRevision != h.Details.Revision) return Stale();
+                var t = h.Details.Translations.FirstOrDefault(t => t.Language == language) ?? new(language, "", "", "", "", "", null, [], null);
+                CloudHudMedia m = new(Guid.NewGuid(), language, kind, type, body.Length, null, null, kind == "gallery" ? t.Gallery.Length : 0);
+                h.Media[m.Id] = (type, body.ToArray());
+                if ((kind == "preview" ? t.Preview : kind == "demo" ? t.Demo : null) is { } old) h.Media.Remove(old.Id);
+                t = kind == "preview" ? t with { Preview = m } : kind == "demo" ? t with { Demo = m } : t with { Gallery = [.. t.Gallery, m] };
+                return Results.Json(h.Details = new(cloud.NextRevision(), [.. h.Details.Translations.Where(x => x.Language != language), t]));
+            });
+        });
+        api.MapDelete("huds/{id:guid}/media/{media:guid}", (Guid id, Guid media, long expectedRevision) => Owned(id, h =>
+        {
+            if (expectedRevision != h.Details.Revision) return Stale();
+            if (!h.Media.Remove(media)) return Error(404, "media-not-found", "Medium nicht gefunden.");
+            return Results.Json(h.Details = new(cloud.NextRevision(), [.. h.Details.Translations.Select(t => t with { Preview = t.Preview?.Id == media ? null : t.Preview,
+                Demo = t.Demo?.Id == media ? null : t.Demo, Gallery = [.. t.Gallery.Where(g => g.Id != media).Select((g, i) => g with { Position = i })] })]));
+        }));
+        api.MapPut("huds/{id:guid}/listing", (Guid id, SetHudVisibility body) => Owned(id, h => { h.Info = h.Info with { Listed = body.Listed }; return Results.NoContent(); }));
+        api.MapGet("huds/{id:guid}/grants", (Guid id) => Owned(id, h => Results.Json(cloud.Spaces.SelectMany(s => s.Grants).Where(g => g.HudId == id).ToArray())));
+        api.MapPut("huds/{id:guid}/grants/{ws:guid}", (Guid id, Guid ws, SetHudGrant body) => Owned(id, h =>
+        {
+            if (cloud.Spaces.FirstOrDefault(s => s.Info.Id == ws) is not { } space) return Error(404, "workspace-not-found", "Workspace nicht gefunden.");
+            space.Grants.RemoveAll(g => g.HudId == id);
+            if (body.Approved) space.Grants.Add(new(id, ws, true, null));
+            return Results.NoContent();
+        }));
+        api.MapPost("workspaces/{ws:guid}/huds/{id:guid}/subscribe", (Guid ws, Guid id) => Guarded(ws, true, s =>
+        {
+            if (cloud.Catalog.GetValueOrDefault(id)?.Info is not { Listed: true, Visibility: not "private" } hud) return Error(404, "hud-not-found", "HUD nicht gefunden.");
+            if (s.Grants.FirstOrDefault(g => g.HudId == id) is not { } grant) s.Grants.Add(grant = new(id, ws, hud.Visibility == "open", null, hud.Visibility != "open"));
+            return Results.Json(grant);
+        }));
+        // A release of a publisher organisation is approved at once (creator trust); others wait for review.
+        api.MapPost("huds/{id:guid}/releases", async (Guid id, HttpContext c) =>
+        {
+            using var package = new MemoryStream();
+            await c.Request.Body.CopyToAsync(package);
+            return Owned(id, h => Manifest(package.ToArray()) is not { } manifest ? Error(400, "package-invalid", "Das HUD-Paket ist ungültig.")
+                : Results.Json(Publish(id, manifest, package.ToArray(), cloud.Organizations.Any(o => o.Id == h.Info.OrganizationId && o.Publisher) ? "approved" : "pending")));
+        });
 
         // Playercams of a match: its own cameras plus presets of roster players without one.
         HashSet<string> Roster(Space s, string match)
@@ -271,16 +404,13 @@ public static class CloudApi
         {
             using var package = new MemoryStream();
             await c.Request.Body.CopyToAsync(package);
-            JsonNode manifest;
-            using (var archive = new ZipArchive(new MemoryStream(package.ToArray())))
-            await using (var entry = archive.GetEntry("hud.json")?.Open() ?? Stream.Null)
-                manifest = await JsonNode.ParseAsync(entry) ?? throw new InvalidDataException("hud.json fehlt.");
+            var manifest = Manifest(package.ToArray()) ?? throw new InvalidDataException("hud.json fehlt.");
             var packageId = manifest["id"]!.ToString();
             lock (cloud.Gate)
             {
                 var hud = cloud.Huds.TryGetValue(packageId, out var known) ? known : cloud.Huds[packageId] = Guid.NewGuid();
-                var release = new CloudRelease(Guid.NewGuid(), hud, manifest["version"]!.ToString(), Convert.ToHexString(SHA256.HashData(package.ToArray())), "approved", "");
-                cloud.Releases.Add((release, package.ToArray()));
+                cloud.Catalog.TryAdd(hud, new(new(hud, cloud.Organization.Id, manifest["name"]?.ToString() ?? packageId, "private", false)));
+                var release = Publish(hud, manifest, package.ToArray(), "approved");
                 var space = cloud.Spaces.First(s => s.Info.Id == ws);
                 if (!space.Grants.Any(g => g.HudId == hud)) space.Grants.Add(new(hud, ws, true, null));
                 return Results.Json(release);

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using Bunit;
+using Dorvidex.Tests.HudPackages;
 using DORVIDEX.Contracts;
 using DORVIDEX.Local;
 using DORVIDEX.Maui.Cloud;
@@ -7,7 +8,7 @@ using DORVIDEX.Maui.Components;
 
 namespace Dorvidex.Tests.Desktop;
 
-/// <summary>Job D2 for the screens that work against the cloud stand-in: sign-in, workspace sync and match import.</summary>
+/// <summary>Job D2 for the screens that work against the cloud stand-in: sign-in, workspace sync, organisations, the HUD catalog and match import.</summary>
 [Collection(nameof(DesktopApp))]
 public sealed class DesktopCloudScreenTests(DesktopApp app) : IDisposable
 {
@@ -38,6 +39,42 @@ public sealed class DesktopCloudScreenTests(DesktopApp app) : IDisposable
         cloud.Button("Jetzt synchronisieren").Click();
         var workspace = app.Get<WorkspaceSync>().Current!.Id;
         await Until(async () => (await Session.Api.Get<CloudDocument[]>($"workspaces/{workspace}/documents")).Any(d => d.Id == match.Id));
+    }
+
+    [Fact]
+    public async Task AnOrganisationIsCreatedOnceItHasAName()
+    {
+        await app.SignInAsync();
+        var cloud = screens.Render<CloudManagement>();
+        // The screen loads the account first; an action started meanwhile is ignored. Sync events
+        // re-render it from other threads, so each step waits for its result.
+        cloud.WaitForAssertion(() => Assert.Equal("false", cloud.Find("section").GetAttribute("aria-busy")));
+        cloud.Button("Organisationen").Click();
+        cloud.WaitForElement("button[aria-controls='new-organization']").Click();
+        var name = "Orga " + DesktopApp.Steam()[^4..];
+
+        cloud.WaitForElement("#new-organization input").Input("  ");
+        cloud.WaitForAssertion(() => Assert.True(cloud.Button("Organisation erstellen").HasAttribute("disabled")));
+        cloud.Find("#new-organization input").Input(name);
+        cloud.Button("Organisation erstellen").Click();
+        cloud.WaitForAssertion(() => Assert.Contains("Organisation erstellt.", cloud.Markup));
+        Assert.Contains(await Session.Api.Get<CloudOrganization[]>("organizations"), o => o.Name == name && o.Role == "Owner");
+    }
+
+    [Fact]
+    public async Task SubscribingToAListedHudGivesTheWorkspaceAccess()
+    {
+        await app.SignInAsync();
+        var hud = await Session.Api.Write<CloudHud>(HttpMethod.Post, "huds", new CreateHud(Session.Organizations.First(o => o.Publisher).Id, "Open " + DesktopApp.Steam()[^4..], "open"));
+        await Session.Api.Change(HttpMethod.Put, $"huds/{hud.Id}/listing", new SetHudVisibility(true));
+        (await Session.Api.SendTransfer(HttpMethod.Post, $"huds/{hud.Id}/releases", new ByteArrayContent(File.ReadAllBytes(Archives.Native(app.Home, Archives.Manifest()))))).Dispose();
+        var catalog = screens.Render<CloudHudManagement>();
+        catalog.WaitForAssertion(() => catalog.Button("Weitere HUDs entdecken").Click());
+
+        catalog.WaitForElement($"article[aria-labelledby='catalog-hud-{hud.Id}'] button.primary").Click();
+        catalog.WaitForAssertion(() => Assert.Contains(hud.Name + " abonniert.", catalog.Markup));
+        var workspace = app.Get<WorkspaceSync>().Current!.Id;
+        Assert.True((await Session.Api.Get<CloudGrant[]>($"workspaces/{workspace}/hud-entitlements")).Single(g => g.HudId == hud.Id).Approved);
     }
 
     [Fact]

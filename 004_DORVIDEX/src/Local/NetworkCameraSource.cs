@@ -75,8 +75,10 @@ internal sealed record StoredNetworkCamera(string Id, string Name, string Protec
     /// </summary>
     private static byte[] Entropy(string directory, string id)
         => Encoding.UTF8.GetBytes("dorviDex network camera v1:" + Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory)).ToUpperInvariant() + ":" + id);
+    // One provider per key folder: separate providers could each make a key the other hasn't read.
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, IDataProtectionProvider> Providers = new();
     private static IDataProtector Protector(string directory, string id)
-        => DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(directory, "keys"))).CreateProtector(Encoding.UTF8.GetString(Entropy(directory, id)));
+        => Providers.GetOrAdd(Path.Combine(directory, "keys"), keys => DataProtectionProvider.Create(new DirectoryInfo(keys))).CreateProtector(Encoding.UTF8.GetString(Entropy(directory, id)));
     /// <summary>
     /// Only the canonical 32-digit lowercase form of a non-empty GUID is accepted, so each camera
     /// has exactly one valid ID string.
