@@ -132,6 +132,7 @@ public sealed class DesktopJobTests(DesktopApp app)
         {
             screens.Render<LanguagePicker>().Find("button[aria-label=English]").Click();
             Assert.Equal(("en", "en"), (UiText.Language, preferences.Language));
+            Assert.Contains("Teams &amp; players", screens.Render<DesktopNavigation>().Markup);
         }
         finally { preferences.SelectLanguage("de"); }
     }
