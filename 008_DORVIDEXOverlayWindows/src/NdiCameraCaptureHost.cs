@@ -19,6 +19,9 @@ public sealed partial class NdiCameraCaptureHost : IAsyncDisposable
     private readonly Dictionary<string, Capture> captures = new(StringComparer.Ordinal);
     private readonly string session = Guid.NewGuid().ToString("N");
     private string? directory; private bool ready; private bool disposed;
+    // USB mode: the page captures the camera that a start names; synthetic gives the browser's fake
+    // camera in place of real devices.
+    private readonly bool usb; private bool synthetic; private TaskCompletionSource<string>? listing;
     private Window? window; private Dispatcher? dispatcher; private WebView2CompositionControl? browser;
     private CoreWebView2Environment? environment; private TaskCompletionSource? closed; private TaskCompletionSource? documentReady;
     private readonly SemaphoreSlim initialization = new(1, 1);
@@ -26,27 +29,30 @@ public sealed partial class NdiCameraCaptureHost : IAsyncDisposable
 
     public NdiCameraCaptureHost() { runtime = new(); }
     public NdiCameraCaptureHost(Func<string, nint> exportsForTests) { runtime = new(exportsForTests); }
+    internal NdiCameraCaptureHost(bool usb) : this() => this.usb = usb;
+    internal event Action? DevicesChanged;
     public Task<string> EnumerateAsync(CancellationToken token) { ObjectDisposedException.ThrowIf(disposed, this); return runtime.EnumerateAsync(token); }
-    public async Task InitializeAsync(string profileDirectory) {
+    public Task InitializeAsync(string profileDirectory) => InitializeAsync(profileDirectory, false);
+    internal async Task InitializeAsync(string profileDirectory, bool synthetic) {
         // Only fully qualified paths are accepted, so the WebView2 profile never follows the
         // current directory.
-        if (!Path.IsPathFullyQualified(profileDirectory)) throw new ArgumentException("ndi-encoder-unavailable");
+        if (!Path.IsPathFullyQualified(profileDirectory)) throw new ArgumentException("encoder-unavailable");
         string profile = Path.GetFullPath(profileDirectory);
         await initialization.WaitAsync(shutdown.Token).ConfigureAwait(false);
         try { ObjectDisposedException.ThrowIf(disposed, this);
             // A host is bound to one profile folder, and a second initialization with a different
             // folder is refused.
-            if (directory is not null && directory != profile) throw new InvalidOperationException("ndi-encoder-unavailable");
+            if (directory is not null && directory != profile) throw new InvalidOperationException("encoder-unavailable");
             // Any half-built window left over from an earlier failed attempt is torn down before
             // retrying.
-            if (ready) return; directory = profile; await CloseWindowAsync().ConfigureAwait(false);
+            if (ready) return; directory = profile; this.synthetic = synthetic; await CloseWindowAsync().ConfigureAwait(false);
             // The whole startup, covering the window, the environment and the document load,
             // shares one 30-second deadline.
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(shutdown.Token); deadline.CancelAfter(TimeSpan.FromSeconds(30));
             try { await CreateWindowAsync(deadline.Token).ConfigureAwait(false);
                 await OnThread(() => PrepareAsync(deadline.Token)).ConfigureAwait(false);
                 deadline.Token.ThrowIfCancellationRequested(); ready = true;
-            } catch { await CloseWindowAsync().ConfigureAwait(false); throw new InvalidOperationException("ndi-encoder-unavailable"); }
+            } catch { await CloseWindowAsync().ConfigureAwait(false); throw new InvalidOperationException("encoder-unavailable"); }
         } finally { initialization.Release(); }
     }
     /// <summary>
@@ -72,57 +78,65 @@ public sealed partial class NdiCameraCaptureHost : IAsyncDisposable
             // Closing the window shuts its dispatcher down, which ends Dispatcher.Run and lets the
             // thread's finally block clear state and complete the closed task.
             window.Closed += (_, _) => dispatcher.BeginInvokeShutdown(DispatcherPriority.Background); window.Show(); if (token.IsCancellationRequested) window.Close(); Dispatcher.Run();
-        } catch { loaded.TrySetException(new InvalidOperationException("ndi-encoder-unavailable")); } finally { ready = false; try { browser?.Dispose(); browser = null; environment = null; } finally { done.TrySetResult(); } } })
+        } catch { loaded.TrySetException(new InvalidOperationException("encoder-unavailable")); } finally { ready = false; try { browser?.Dispose(); browser = null; environment = null; } finally { done.TrySetResult(); } } })
             { IsBackground = true, Name = "DORVIDEX NDI camera encoding" }; thread.SetApartmentState(ApartmentState.STA); thread.Start(); return loaded.Task.WaitAsync(token);
     }
     /// <summary>
     /// Uses exclusive user data folder access, so another process sharing the profile makes
     /// creation fail instead of sharing the folder.
     /// </summary>
-    private async Task PrepareAsync(CancellationToken token) { environment = await CoreWebView2Environment.CreateAsync(null, directory, new() { ExclusiveUserDataFolderAccess = true }).WaitAsync(token);
+    private async Task PrepareAsync(CancellationToken token) { environment = await CoreWebView2Environment.CreateAsync(null, directory, new() { ExclusiveUserDataFolderAccess = true, AdditionalBrowserArguments = synthetic ? "--use-fake-device-for-media-stream" : null }).WaitAsync(token);
         await browser!.EnsureCoreWebView2Async(environment).WaitAsync(token); var core = browser.CoreWebView2; var settings = core.Settings;
         settings.AreDefaultContextMenusEnabled = false; settings.AreBrowserAcceleratorKeysEnabled = false;
         settings.AreDefaultScriptDialogsEnabled = false; settings.AreDevToolsEnabled = false; settings.IsStatusBarEnabled = false; settings.IsZoomControlEnabled = false;
         settings.AreHostObjectsAllowed = false; settings.IsWebMessageEnabled = true; core.IsMuted = true;
-        await core.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Camera, Origin, CoreWebView2PermissionState.Deny);
+        await core.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Camera, Origin, usb ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny);
         await core.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Microphone, Origin, CoreWebView2PermissionState.Deny);
-        core.PermissionRequested += (_, e) => e.State = CoreWebView2PermissionState.Deny;
+        core.PermissionRequested += (_, e) => e.State = usb && e.PermissionKind == CoreWebView2PermissionKind.Camera ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
         core.NewWindowRequested += (_, e) => e.Handled = true; core.DownloadStarting += (_, e) => e.Cancel = true;
         // Only the fixed encode document may be navigated to. Every other navigation is cancelled.
         core.NavigationStarting += (_, e) => { if (e.Uri != Document) e.Cancel = true; };
         core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
         // All requests are served from embedded resources. Anything other than the document and
         // its script gets 404, so the page cannot reach the network.
-        core.WebResourceRequested += (_, e) => { string? name = e.Request.Uri == Document ? "html" : e.Request.Uri == Script ? "mjs" : null; var stream = name is null ? null : typeof(NdiCameraCaptureHost).Assembly.GetManifestResourceStream("DORVIDEX.NdiCameraEncode." + name); var headers = "Cache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nReferrer-Policy: no-referrer\r\nPermissions-Policy: camera=(), microphone=()\r\n";
+        core.WebResourceRequested += (_, e) => { string? name = e.Request.Uri == Document ? "html" : e.Request.Uri == Script ? "mjs" : null; var stream = name is null ? null : typeof(NdiCameraCaptureHost).Assembly.GetManifestResourceStream("DORVIDEX.NdiCameraEncode." + name); var headers = "Cache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nReferrer-Policy: no-referrer\r\nPermissions-Policy: camera=" + (usb ? "(self)" : "()") + ", microphone=()\r\n";
             if (stream is null) { e.Response = environment.CreateWebResourceResponse(null, 404, "Not Found", headers); return; }
             headers += name == "html" ? "Content-Type: text/html; charset=utf-8\r\nContent-Security-Policy: default-src 'none'; script-src 'self'; connect-src 'none'; frame-src 'none'; object-src 'none'; base-uri 'none'; form-action 'none'; frame-ancestors 'none'\r\n" : "Content-Type: text/javascript; charset=utf-8\r\n";
             e.Response = environment.CreateWebResourceResponse(stream, 200, "OK", headers); };
         documentReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        core.NavigationCompleted += (_, e) => { if (!e.IsSuccess) documentReady.TrySetException(new InvalidOperationException("ndi-encoder-unavailable")); };
+        core.NavigationCompleted += (_, e) => { if (!e.IsSuccess) documentReady.TrySetException(new InvalidOperationException("encoder-unavailable")); };
         // A browser process failure fails every capture and makes later starts be refused until
         // the host is initialized again.
-        core.ProcessFailed += (_, _) => { ready = false; FailAll(); documentReady.TrySetException(new InvalidOperationException("ndi-encoder-unavailable")); };
+        core.ProcessFailed += (_, _) => { ready = false; FailAll(); documentReady.TrySetException(new InvalidOperationException("encoder-unavailable")); };
         core.WebMessageReceived += (_, e) => Receive(e.Source, e.WebMessageAsJson); core.Navigate(Document);
         // Only a failed navigation or a process failure completes this task from here. Readiness
         // otherwise relies on Receive completing it.
         await documentReady.Task.WaitAsync(token); }
-    private Task OnThread(Func<Task> action) => dispatcher is { HasShutdownStarted: false } value ? value.InvokeAsync(action).Task.Unwrap() : Task.FromException(new InvalidOperationException("ndi-encoder-unavailable"));
+    private Task OnThread(Func<Task> action) => dispatcher is { HasShutdownStarted: false } value ? value.InvokeAsync(action).Task.Unwrap() : Task.FromException(new InvalidOperationException("encoder-unavailable"));
     private void Post(object value) { if (browser?.CoreWebView2 is { } core) core.PostWebMessageAsJson(JsonSerializer.Serialize(value)); }
+    /// <summary>
+    /// USB mode: the page lists the video inputs as a JSON array of id and name. Callers that ask
+    /// while a list is pending share its answer.
+    /// </summary>
+    internal async Task<string> EnumerateDevicesAsync(CancellationToken token) { ObjectDisposedException.ThrowIf(disposed, this); if (!ready) throw new InvalidOperationException("encoder-unavailable"); Task<string>? list = null;
+        await OnThread(() => { if (listing is null) { listing = new(TaskCreationOptions.RunContinuationsAsynchronously); Post(new { type = "enumerate" }); } list = listing.Task; return Task.CompletedTask; }).ConfigureAwait(false);
+        return await list!.WaitAsync(token).ConfigureAwait(false); }
     private static bool Nonce(string? value) => value is { Length: 32 } && value.All(character => character is >= '0' and <= '9' or >= 'a' and <= 'f');
-    public async Task RunAsync(string sourceId, long owner, string sourceName, Action<byte[], bool, uint> frame, Action<string, string> state, CancellationToken token) {
+    public async Task RunAsync(string sourceId, long owner, string sourceName, Action<byte[], bool, uint> frame, Action<string, string?> state, CancellationToken token) {
         // Source ids must be 32 lowercase hex characters, matching Guid "N" format. Names must be
         // 1–1024 characters with no control characters.
         if (!Nonce(sourceId) || owner <= 0 || sourceName is not { Length: > 0 and <= 1024 } || sourceName.Any(char.IsControl)) throw new ArgumentException("ndi-source-not-found");
-        ArgumentNullException.ThrowIfNull(frame); ArgumentNullException.ThrowIfNull(state); token.ThrowIfCancellationRequested(); if (!ready) throw new InvalidOperationException("ndi-encoder-unavailable");
+        ArgumentNullException.ThrowIfNull(frame); ArgumentNullException.ThrowIfNull(state); token.ThrowIfCancellationRequested(); if (!ready) throw new InvalidOperationException("encoder-unavailable");
         Capture capture = new(Guid.NewGuid().ToString("N"), sourceId, owner, frame, state);
         var lifetime = CancellationTokenSource.CreateLinkedTokenSource(token, shutdown.Token);
         try { Task? receiving = null;
             // Checked on the browser thread, which is the only thread that touches the dictionary.
             // At most 16 captures can run at once, and one source can have only one capture.
             try { await OnThread(() => { token.ThrowIfCancellationRequested(); lifetime.Token.ThrowIfCancellationRequested(); if (captures.Count >= 16 || captures.Values.Any(value => value.Source == sourceId)) throw new InvalidOperationException("ndi-source-busy");
-                captures.Add(capture.Operation, capture); Post(new { type = "start", session, operation = capture.Operation, source = sourceId, owner = owner.ToString(CultureInfo.InvariantCulture) }); return Task.CompletedTask; }).ConfigureAwait(false);
+                captures.Add(capture.Operation, capture); Post(new { type = "start", session, operation = capture.Operation, source = sourceId, owner = owner.ToString(CultureInfo.InvariantCulture), device = usb ? sourceName : null }); return Task.CompletedTask; }).ConfigureAwait(false);
                 token.ThrowIfCancellationRequested(); lifetime.Token.ThrowIfCancellationRequested();
-                receiving = runtime.ReceiveAsync(sourceName, (data, width, height, timestamp) => QueueRaw(capture, data, width, height, timestamp, token), (value, reason) => {
+                // In USB mode the page captures the camera, and the capture runs until it stops or is cancelled.
+                receiving = usb ? Task.WhenAny(capture.Completed.Task, Task.Delay(Timeout.Infinite, lifetime.Token)) : runtime.ReceiveAsync(sourceName, (data, width, height, timestamp) => QueueRaw(capture, data, width, height, timestamp, token), (value, reason) => {
                     // State callbacks stop once the caller cancels or the capture has ended.
                     // "disconnected" is reported as failed and ends the capture, while "receiving"
                     // is not passed on.
@@ -165,7 +179,7 @@ public sealed partial class NdiCameraCaptureHost : IAsyncDisposable
                 // The script gets the buffer read-only, together with the session, operation and
                 // sequence, so it can tell frames from an old or replaced capture apart.
                 browser!.CoreWebView2.PostSharedBufferToScript(capture.Buffer, CoreWebView2SharedBufferAccess.ReadOnly, JsonSerializer.Serialize(new { type = "raw", session, operation = capture.Operation, source = capture.Source, owner = capture.Owner.ToString(CultureInfo.InvariantCulture), sequence, width, height, timestamp }));
-            } catch { try { capture.State("failed", "ndi-encoder-unavailable"); } catch { } Stop(capture); } }); }
+            } catch { try { capture.State("failed", "encoder-unavailable"); } catch { } Stop(capture); } }); }
     /// <summary>
     /// Only the first call acts, because Remove decides it. The stop message and buffer disposal
     /// both run, and Completed is always set last so that waiters in RunAsync are released.
@@ -174,7 +188,7 @@ public sealed partial class NdiCameraCaptureHost : IAsyncDisposable
     /// <summary>
     /// Works on a snapshot because Stop removes entries from the dictionary during the loop.
     /// </summary>
-    private void FailAll() { foreach (var capture in captures.Values.ToArray()) { try { capture.State("failed", "ndi-encoder-unavailable"); } catch { } Stop(capture); } }
+    private void FailAll() { listing?.TrySetException(new InvalidOperationException("encoder-unavailable")); listing = null; foreach (var capture in captures.Values.ToArray()) { try { capture.State("failed", "encoder-unavailable"); } catch { } Stop(capture); } }
     private async Task CloseWindowAsync() { var value = dispatcher; var done = closed; if (value is { HasShutdownStarted: false }) { try { await value.InvokeAsync(() => { FailAll(); browser?.Dispose(); browser = null; window?.Close(); window = null; }).Task.ConfigureAwait(false); } catch { } }
         // Waits at most 5 seconds for the STA thread to finish, so a hung dispatcher cannot block
         // close or dispose.
@@ -186,8 +200,8 @@ public sealed partial class NdiCameraCaptureHost : IAsyncDisposable
     /// closed.
     /// </summary>
     public async ValueTask DisposeAsync() { if (disposed) return; disposed = true; var cancellation = shutdown.CancelAsync(); await initialization.WaitAsync().ConfigureAwait(false); try { await CloseWindowAsync().ConfigureAwait(false); } finally { initialization.Release(); } try { await cancellation.ConfigureAwait(false); await runtime.DisposeAsync().ConfigureAwait(false); } finally { shutdown.Dispose(); } }
-    private sealed class Capture(string operation, string source, long owner, Action<byte[], bool, uint> frame, Action<string, string> state) { internal readonly string Operation = operation, Source = source; internal readonly long Owner = owner; internal readonly Action<byte[], bool, uint> Frame = frame;
-        internal readonly Action<string, string> State = state; internal readonly TaskCompletionSource Completed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private sealed class Capture(string operation, string source, long owner, Action<byte[], bool, uint> frame, Action<string, string?> state) { internal readonly string Operation = operation, Source = source; internal readonly long Owner = owner; internal readonly Action<byte[], bool, uint> Frame = frame;
+        internal readonly Action<string, string?> State = state; internal readonly TaskCompletionSource Completed = new(TaskCreationOptions.RunContinuationsAsynchronously);
         /// <summary>
         /// Timestamp starts at -1 so that a first frame with timestamp 0 is accepted.
         /// </summary>
