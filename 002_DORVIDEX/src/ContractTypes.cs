@@ -27,7 +27,7 @@ internal static class ContractTypes
             var shape = new Dictionary<string, object?>();
             foreach (var p in props)
             {
-                var name = System.Text.Json.JsonNamingPolicy.CamelCase.ConvertName(p.Name);
+                var name = p.GetCustomAttribute<System.Text.Json.Serialization.JsonPropertyNameAttribute>()?.Name ?? System.Text.Json.JsonNamingPolicy.CamelCase.ConvertName(p.Name);
                 var tsType = TypeScriptType(p.PropertyType);
                 if (!p.PropertyType.IsValueType && nullability.Create(p).ReadState == System.Reflection.NullabilityState.Nullable) tsType += " | null";
                 ts.AppendLine($"  {name}: {tsType};");

@@ -144,6 +144,7 @@ public sealed class HudToolTests : IDisposable
         await HudToolApplication.RunAsync(["types", At("js")]);
 
         Assert.Contains("export interface LiveSnapshot {", File.ReadAllText(At("js/contracts.d.ts")));
+        Assert.Contains("  seconds_remaining: number | null;", File.ReadAllText(At("js/contracts.d.ts")));
         Assert.Contains("export function normalize(", File.ReadAllText(At("js/contracts.js")));
     }
 

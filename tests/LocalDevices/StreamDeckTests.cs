@@ -8,6 +8,7 @@ using System.Text.Json.Nodes;
 using Dorvidex.Tests.HudPackages;
 using Dorvidex.Tests.LocalServer;
 using DORVIDEX.Local;
+using DORVIDEX.Localization;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -92,6 +93,8 @@ public sealed class StreamDeckTests
         Assert.Equal("default-de_nuke", Maps(state, "vetos"));
         state = await deck.RunAsync("panel.set", new { hudId = "score", section = "main", field = "live", operation = "toggle" });
         Assert.True(state.GetProperty("packages")[0].GetProperty("state").GetProperty("values").GetProperty("main").GetProperty("live").GetBoolean());
+        using (var desktop = await deck.SendAsync(HttpMethod.Post, "command", deck.Body(state, "hud.view", new { hudId = "score", route = "" }).ToJsonString()))
+            Assert.Equal(UiText.T("Die native Desktop-Ausgabe ist nicht verbunden."), JsonDocument.Parse(await desktop.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
 
         var logo = state.GetProperty("library").GetProperty("teams").EnumerateArray().Single(t => t.GetProperty("id").GetString() == "a").GetProperty("logo").GetString()!;
         Assert.Equal(Png(16, 9), await (await deck.SendAsync(HttpMethod.Get, logo)).Content.ReadAsByteArrayAsync());
@@ -113,7 +116,10 @@ public sealed class StreamDeckTests
         Assert.Equal(HttpStatusCode.Conflict, (await deck.SendAsync(HttpMethod.Get, $"hud-preview/{preview}/frame")).StatusCode);
 
         var (map, view) = await deck.OpenAsync("observer-map", false);
-        Assert.Contains("map.js", await (await deck.SendAsync(HttpMethod.Get, $"observer-map/{map}/content{view}")).Content.ReadAsStringAsync());
+        var mapPage = await (await deck.SendAsync(HttpMethod.Get, $"observer-map/{map}/content{view}")).Content.ReadAsStringAsync();
+        Assert.Contains("map.js", mapPage);
+        // The script that writes the page is admitted in the session.
+        Assert.Equal(HttpStatusCode.OK, (await deck.SendAsync(HttpMethod.Get, $"observer-map/{map}/content" + mapPage.Split("src=\"")[1].Split('"')[0])).StatusCode);
         Assert.Contains("'Watch'", await (await deck.SendAsync(HttpMethod.Get, $"observer-map/{map}/content{view}map.js")).Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NoContent, (await deck.SendAsync(HttpMethod.Post, $"observer-map/{map}/heartbeat")).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await deck.SendAsync(HttpMethod.Post, $"observer-map/{map}/close")).StatusCode);

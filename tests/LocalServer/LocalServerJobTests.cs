@@ -128,11 +128,15 @@ public sealed class LocalServerJobTests
             var library = CastLibraryStore.Defaults();
             library.Teams.AddRange([new CastTeam { Id = "a", Name = "Team Alpha", ShortName = "ALP", Logo = "/cast-media/alpha.png" }, new CastTeam { Id = "b", Name = "Team Beta", ShortName = "BET" }]);
             library.Players.AddRange([new CastPlayer { SteamId = Server.CtPlayer, Name = "One", TeamId = "b" }, new CastPlayer { SteamId = Server.TPlayer, Name = "Two", TeamId = "a" }]);
-            library.Matches.Add(new CastMatch { Id = "m", Name = "Alpha – Beta", TeamA = "a", TeamB = "b" });
+            library.Matches.Add(new CastMatch { Id = "m", Name = "Alpha – Beta", TeamA = "a", TeamB = "b", MapIds = ["default-de_dust2", "default-de_nuke"] });
             library.ActiveMatchId = "m";
             new CastLibraryStore(data).Save(library);
         });
         await server.PostAsync(Server.Game());
+        // The next map going live while the first map's result is still live is accepted; the first result stays.
+        Assert.Equal(HttpStatusCode.OK, (await server.PostAsync(Server.Game(timestamp: 1700000001).Replace("de_dust2", "de_nuke"))).StatusCode);
+        var result = Assert.Single(new CastLibraryStore(server.Data).Load().Matches[0].MapResults!);
+        Assert.Equal(("default-de_dust2", MapResultStatus.Live, 1, 2), (result.MapId, result.Status, result.ScoreA, result.ScoreB));
 
         var match = (await server.StateAsync()).GetProperty("managedMatch");
         Assert.Equal("b", match.GetProperty("ct").GetProperty("teamId").GetString());

@@ -78,6 +78,8 @@ public sealed class RemoteBridgeJobTests : IAsyncLifetime
         using var observer = await remote.PostAsJsonAsync("integrations/streamdeck/observer-map/open", context);
         var id = (await observer.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString();
         Assert.Equal(HttpStatusCode.NoContent, (await remote.PostAsync($"integrations/streamdeck/observer-map/{id}/heartbeat", null)).StatusCode);
+        var page = await remote.GetStringAsync($"integrations/streamdeck/observer-map/{id}/content/observer-map/");
+        Assert.Equal(HttpStatusCode.OK, await Send(remote, "GET", $"/integrations/streamdeck/observer-map/{id}/content" + page.Split("src=\"")[1].Split('"')[0]));
 
         using var anonymous = Client(Session, null);
         Assert.Equal(HttpStatusCode.Unauthorized, await Send(anonymous, "GET", "/integrations/streamdeck/state"));

@@ -35,7 +35,7 @@ public sealed class GsiMatchConsumer
             // A failed write only logs, and the payload still counts as accepted because the live
             // state already took it.
             try { live.UpdateLibrary(library.ApplyGameResult(incoming.Game), library.DataDirectory); }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { logger.LogWarning(exception, UiText.T("Automatisches Mapergebnis konnte nicht übernommen werden.")); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or InvalidDataException) { logger.LogWarning(exception, UiText.T("Automatisches Mapergebnis konnte nicht übernommen werden.")); }
             return true;
         });
     }

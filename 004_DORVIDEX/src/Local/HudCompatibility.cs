@@ -158,7 +158,7 @@ public sealed class HudOverlayOutput
     public HudOverlayStatus Status => status?.Invoke() ?? new HudOverlayStatus(false, false, null);
     public Task<HudOverlayTarget> OpenAsync(Func<HudOverlayTarget> resolve, CancellationToken token) =>
         open?.Invoke(resolve, token)
-        ?? throw new InvalidOperationException(UiText.T("Die native Desktop-Ausgabe ist nicht verbunden."));
+        ?? throw new InvalidDataException(UiText.T("Die native Desktop-Ausgabe ist nicht verbunden."));
 }
 
 /// <summary>Host-owned unguessable browser binding.</summary>

@@ -97,7 +97,7 @@ public static partial class MobileObserverMapEndpoints
             {
                 using var reader = new StreamReader(stream, Encoding.UTF8);
                 // The language placeholder always becomes either "en" or "de".
-                return Results.Content(LhmClockBootstrap.Document(reader.ReadToEnd().Replace("__DORVIDEX_LANGUAGE__", DORVIDEX.Localization.UiText.Language == "en" ? "en" : "de", StringComparison.Ordinal), "dorviDex Observer · Boltobserv"), "text/html", Encoding.UTF8);
+                return Results.Content(LhmClockBootstrap.Document(reader.ReadToEnd().Replace("__DORVIDEX_LANGUAGE__", DORVIDEX.Localization.UiText.Language == "en" ? "en" : "de", StringComparison.Ordinal), "dorviDex Observer · Boltobserv", generic: true), "text/html", Encoding.UTF8);
             }
             return Results.Stream(stream, contentTypes.TryGetContentType(safe, out var type) ? type : "text/plain");
         });
