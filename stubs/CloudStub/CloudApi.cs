@@ -1,6 +1,7 @@
 // Stands in for the product's cloud API (api/v1/cloud, system status, the signed update feed) and
-// for the playercam exchange a caster joins: account, workspaces, versioned documents, media,
-// result sources, preferences, HUD catalog and releases, playercams, match import, all kept in memory.
+// for the playercam exchange a caster joins: account, organisations and their members, workspaces and
+// their roles, versioned documents, media, result sources, preferences, HUD catalog and releases,
+// the staff screens' accounts and reviews, playercams, match import, all kept in memory.
 // Routes under /stub/ are the stand-in's own: they put HUD packages and importable matches in.
 using System.Buffers.Text;
 using System.IO.Compression;
@@ -13,9 +14,12 @@ using DORVIDEX.Contracts;
 
 namespace CloudStub;
 
+/// <summary>A workspace; its Info's role is replaced by the asking account's (Cloud.Role).</summary>
 public sealed class Space(CloudWorkspace info)
 {
     public CloudWorkspace Info { get; } = info;
+    /// <summary>Roles given in this workspace, by account id.</summary>
+    public Dictionary<string, string> Roles { get; } = [];
     public Dictionary<string, CloudDocument> Documents { get; } = [];
     public Dictionary<string, CloudResultSource> Sources { get; } = [];
     public Dictionary<string, byte[]> Media { get; } = [];
@@ -35,6 +39,14 @@ public sealed class HudEntry(CloudHud info)
     public long DiscordRevision { get; set; }
 }
 
+/// <summary>An organisation and its members, by account id.</summary>
+public sealed class Org(Guid id, string name)
+{
+    public Guid Id { get; } = id;
+    public string Name { get; } = name;
+    public Dictionary<string, CloudMember> Members { get; } = [];
+}
+
 public sealed class Cloud
 {
     public const string KeyId = "stub";
@@ -46,9 +58,11 @@ public sealed class Cloud
     public string UpdateVersion { get; }
     public Dictionary<string, DateTimeOffset> Access { get; } = [];
     public Dictionary<string, DateTimeOffset> Sessions { get; } = [];
-    public CloudOrganization Organization { get; } = new(Guid.NewGuid(), "Stub-Organisation", "Manager", true);
-    public List<CloudOrganization> Organizations { get; }
+    public Org Organization { get; } = new(Guid.NewGuid(), "Stub-Organisation");
+    public List<Org> Orgs { get; }
     public List<Space> Spaces { get; }
+    /// <summary>Every account, the signed-in one (staff, a trusted creator) first.</summary>
+    public Dictionary<string, CloudAccount> Accounts { get; } = [];
     public CloudDocument Preferences { get; set; } = new("preferences", "personal", 0, false, []);
     public List<(CloudRelease Release, byte[] Package)> Releases { get; } = [];
     /// <summary>Cloud HUD id of each package id.</summary>
@@ -62,8 +76,25 @@ public sealed class Cloud
     {
         Email = email;
         UpdateVersion = updateVersion;
-        Organizations = [Organization];
-        Spaces = [new(new(Guid.NewGuid(), "Persönlich", null, true, "Manager")), new(new(Guid.NewGuid(), "Team", Organization.Id, false, "Editor"))];
+        Accounts[UserId] = new(UserId, email, true, true, false, true, true);
+        Organization.Members[UserId] = new(UserId, email, "Owner", true);
+        Orgs = [Organization];
+        Spaces = [new(new(Guid.NewGuid(), "Persönlich", null, true, "Manager")), new(new(Guid.NewGuid(), "Team", Organization.Id, false, "Manager"))];
+    }
+
+    /// <summary>The signed-in account's organisations with its role and publisher flag in each.</summary>
+    public CloudOrganization[] Organizations => [.. from o in Orgs let m = o.Members.GetValueOrDefault(UserId) where m is not null select new CloudOrganization(o.Id, o.Name, m.Role, m.Publisher)];
+    public CloudWorkspace[] Workspaces => [.. from s in Spaces let a = Role(s, UserId) where a is not null select s.Info with { Role = a.Value.Role }];
+
+    /// <summary>
+    /// An account's role in a workspace and whether it comes with its place (the personal
+    /// workspace's owner, an organisation's owner or administrators manage); null without access.
+    /// </summary>
+    public (string Role, bool Inherited)? Role(Space s, string account)
+    {
+        if (s.Info.OrganizationId is not { } org) return account == UserId ? ("Manager", true) : null;
+        var member = Orgs.FirstOrDefault(o => o.Id == org)?.Members.GetValueOrDefault(account);
+        return member is null ? null : member.Role is "Owner" or "Administrator" ? ("Manager", true) : (s.Roles.GetValueOrDefault(account, "Reader"), false);
     }
 
     public long NextRevision() => ++revision;
@@ -89,6 +120,8 @@ public static class CloudApi
     private static IResult Error(int status, string code, string message) => Results.Json(new { code, message }, statusCode: status);
     private static bool Steam(string? value) => value is { Length: 17 } && value.All(char.IsAsciiDigit);
     private static string Hex() => Cloud.Secret();
+    private static bool Unnamed(string? name) => string.IsNullOrWhiteSpace(name) || name.Trim().Length > 100;
+    private const string NameRule = "Bitte einen Namen mit höchstens 100 Zeichen angeben.";
 
     /// <summary>The hud.json of a HUD package; null when the package is no zip or lacks it.</summary>
     private static JsonNode? Manifest(byte[] package)
@@ -109,8 +142,8 @@ public static class CloudApi
             lock (cloud.Gate)
             {
                 var space = cloud.Spaces.FirstOrDefault(s => s.Info.Id == id);
-                if (space is null) return Error(404, "workspace-not-found", "Workspace nicht gefunden.");
-                return write && space.Info.Role == "Reader" ? Error(403, "forbidden", "Keine Schreibrechte in diesem Workspace.") : action(space);
+                if (space is null || cloud.Role(space, cloud.UserId) is not { } access) return Error(404, "workspace-not-found", "Workspace nicht gefunden.");
+                return write && access.Role == "Reader" ? Error(403, "forbidden", "Keine Schreibrechte in diesem Workspace.") : action(space);
             }
         }
 
@@ -136,16 +169,153 @@ public static class CloudApi
             c.Response.Cookies.Append("cloud-session", session, new() { HttpOnly = true, Secure = true, Path = "/api/v1/cloud/session" });
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var permit = cloud.Jwt(new() { ["iss"] = SignIn.Issuer(c), ["aud"] = "dorvidex-desktop-offline", ["sub"] = cloud.UserId, ["nbf"] = now, ["exp"] = now + 14 * 86400 });
-            return new CloudProfile(cloud.UserId, cloud.Email, false, permit);
+            lock (cloud.Gate) return new CloudProfile(cloud.UserId, cloud.Email, cloud.Accounts[cloud.UserId].Staff, permit, cloud.Accounts[cloud.UserId].TrustedCreator);
         });
-        api.MapGet("workspaces", () => { lock (cloud.Gate) return cloud.Spaces.Select(s => s.Info).ToArray(); });
-        api.MapGet("organizations", () => { lock (cloud.Gate) return cloud.Organizations.ToArray(); });
+        api.MapGet("workspaces", () => { lock (cloud.Gate) return cloud.Workspaces; });
+        api.MapGet("organizations", () => { lock (cloud.Gate) return cloud.Organizations; });
         api.MapPost("organizations", (CreateNamed body) =>
         {
-            if (string.IsNullOrWhiteSpace(body.Name) || body.Name.Trim().Length > 100) return Error(400, "invalid", "Bitte einen Namen mit höchstens 100 Zeichen angeben.");
-            CloudOrganization organization = new(Guid.NewGuid(), body.Name.Trim(), "Owner", false);
-            lock (cloud.Gate) cloud.Organizations.Add(organization);
-            return Results.Json(organization);
+            if (Unnamed(body.Name)) return Error(400, "invalid", NameRule);
+            Org organization = new(Guid.NewGuid(), body.Name.Trim());
+            organization.Members[cloud.UserId] = new(cloud.UserId, cloud.Email, "Owner", false);
+            lock (cloud.Gate) cloud.Orgs.Add(organization);
+            return Results.Json(new CloudOrganization(organization.Id, organization.Name, "Owner", false));
+        });
+
+        // Organisations: members see each other; the owner and administrators manage members,
+        // publisher flags and workspaces; only the owner hands the organisation on or deletes it.
+        IResult Member(Guid id, bool manage, Func<Org, CloudMember, IResult> action)
+        {
+            lock (cloud.Gate)
+            {
+                if (cloud.Orgs.FirstOrDefault(o => o.Id == id) is not { } org || !org.Members.TryGetValue(cloud.UserId, out var me))
+                    return Error(404, "organization-not-found", "Organisation nicht gefunden.");
+                return manage && me.Role is not ("Owner" or "Administrator") ? Error(403, "forbidden", "Keine Verwaltungsrechte in dieser Organisation.") : action(org, me);
+            }
+        }
+        IResult NoMember() => Error(404, "member-not-found", "Mitglied nicht gefunden.");
+        IResult OwnerOnly() => Error(403, "forbidden", "Nur der Eigentümer darf das.");
+        api.MapDelete("organizations/{id:guid}", (Guid id) => Member(id, true, (o, me) =>
+        {
+            if (me.Role != "Owner") return OwnerOnly();
+            cloud.Orgs.Remove(o);
+            cloud.Spaces.RemoveAll(s => s.Info.OrganizationId == o.Id);
+            foreach (var hud in cloud.Catalog.Values.Where(h => h.Info.OrganizationId == o.Id).ToArray()) cloud.Catalog.Remove(hud.Info.Id);
+            cloud.Spaces.ForEach(s => s.Grants.RemoveAll(g => !cloud.Catalog.ContainsKey(g.HudId)));
+            return Results.NoContent();
+        }));
+        api.MapGet("organizations/{id:guid}/members", (Guid id) => Member(id, false, (o, _) => Results.Json(o.Members.Values.ToArray())));
+        api.MapPost("organizations/{id:guid}/members", (Guid id, AddOrganizationMember body) => Member(id, true, (o, _) =>
+        {
+            var email = body.Email.Trim();
+            if (!email.Contains('@')) return Error(400, "invalid", "Bitte eine gültige E-Mail-Adresse angeben.");
+            // An address the stand-in does not know yet becomes a confirmed account of its own.
+            var account = cloud.Accounts.Values.FirstOrDefault(a => a.Email.Equals(email, StringComparison.OrdinalIgnoreCase)) ?? new(Guid.NewGuid().ToString(), email, true, true, false, false);
+            cloud.Accounts.TryAdd(account.Id, account);
+            if (o.Members.ContainsKey(account.Id)) return Error(409, "member-exists", "Die Person ist bereits Mitglied.");
+            o.Members[account.Id] = new(account.Id, account.Email, "Member", false);
+            return Results.NoContent();
+        }));
+        api.MapPut("organizations/{id:guid}/members/{member}", (Guid id, string member, SetOrganizationMember body) => Member(id, true, (o, _) =>
+        {
+            if (!o.Members.TryGetValue(member, out var m)) return NoMember();
+            // The owner changes only by handing the organisation on.
+            if (m.Role == "Owner" || body.Role is not ("Member" or "Administrator")) return Error(400, "invalid", "Diese Rolle kann hier nicht vergeben werden.");
+            o.Members[member] = m with { Role = body.Role, Publisher = body.Publisher };
+            return Results.NoContent();
+        }));
+        // Any member may leave; removing others is for managers.
+        api.MapDelete("organizations/{id:guid}/members/{member}", (Guid id, string member) => Member(id, member != cloud.UserId, (o, _) =>
+        {
+            if (!o.Members.TryGetValue(member, out var m)) return NoMember();
+            if (m.Role == "Owner") return Error(409, "owner", "Der Eigentümer kann die Organisation nicht verlassen.");
+            o.Members.Remove(member);
+            foreach (var s in cloud.Spaces.Where(s => s.Info.OrganizationId == o.Id)) s.Roles.Remove(member);
+            return Results.NoContent();
+        }));
+        api.MapPut("organizations/{id:guid}/owner", (Guid id, TransferOrganization body) => Member(id, true, (o, me) =>
+        {
+            if (me.Role != "Owner") return OwnerOnly();
+            if (body.UserId == me.Id || !o.Members.TryGetValue(body.UserId, out var m)) return NoMember();
+            (o.Members[m.Id], o.Members[me.Id]) = (m with { Role = "Owner" }, me with { Role = "Administrator" });
+            return Results.NoContent();
+        }));
+        api.MapPut("organizations/{id:guid}/publisher", (Guid id, SetHudGrant body) => Member(id, true, (o, me) =>
+        {
+            o.Members[me.Id] = me with { Publisher = body.Approved };
+            return Results.NoContent();
+        }));
+        api.MapPost("organizations/{id:guid}/workspaces", (Guid id, CreateNamed body) => Member(id, true, (o, _) =>
+        {
+            if (Unnamed(body.Name)) return Error(400, "invalid", NameRule);
+            cloud.Spaces.Add(new(new(Guid.NewGuid(), body.Name.Trim(), o.Id, false, "Manager")));
+            return Results.NoContent();
+        }));
+
+        // Workspace roles: its managers give the members without an inherited role theirs; a copy
+        // puts the source's data and media into another workspace the account may write.
+        IResult Managed(Guid ws, Func<Space, IResult> action) => Guarded(ws, true, s =>
+            cloud.Role(s, cloud.UserId)!.Value.Role == "Manager" ? action(s) : Error(403, "forbidden", "Nur Verwalter dürfen das."));
+        api.MapDelete("workspaces/{ws:guid}", (Guid ws) => Managed(ws, s =>
+        {
+            if (s.Info.Personal) return Error(409, "personal", "Der persönliche Workspace bleibt bestehen.");
+            cloud.Spaces.Remove(s);
+            return Results.NoContent();
+        }));
+        api.MapGet("workspaces/{ws:guid}/members", (Guid ws) => Managed(ws, s => Results.Json((from a in cloud.Accounts.Values let x = cloud.Role(s, a.Id)
+            where x is not null select new CloudWorkspaceMember(a.Id, a.Email, x.Value.Role, x.Value.Inherited)).ToArray())));
+        api.MapPut("workspaces/{ws:guid}/members/{member}", (Guid ws, string member, SetWorkspaceRole body) => Managed(ws, s =>
+        {
+            if (cloud.Role(s, member) is not { Inherited: false } || body.Role is not ("Reader" or "Editor" or "Manager"))
+                return Error(400, "invalid", "Diese Rolle kann hier nicht vergeben werden.");
+            s.Roles[member] = body.Role;
+            return Results.NoContent();
+        }));
+        api.MapPost("workspaces/{ws:guid}/copy", (Guid ws, CopyWorkspace body) => Guarded(ws, false, source => Guarded(body.TargetWorkspace, true, target =>
+        {
+            foreach (var d in source.Documents.Values.Where(d => !d.Deleted))
+                target.Documents[d.Kind + "/" + d.Id] = d with { Revision = cloud.NextRevision(), Data = d.Data.DeepClone().AsObject() };
+            foreach (var (name, bytes) in source.Media) target.Media[name] = bytes;
+            return Results.NoContent();
+        })));
+
+        // The staff screens: accounts and their flags, and the review of HUD releases waiting for it.
+        var staff = api.MapGroup("staff");
+        staff.AddEndpointFilter(async (context, next) =>
+        {
+            bool allowed;
+            lock (cloud.Gate) allowed = cloud.Accounts[cloud.UserId].Staff;
+            return allowed ? await next(context) : Error(403, "forbidden", "Nur für Staff.");
+        });
+        IResult Account(string id, Func<CloudAccount, CloudAccount> change)
+        {
+            lock (cloud.Gate)
+            {
+                if (!cloud.Accounts.TryGetValue(id, out var account)) return Error(404, "account-not-found", "Konto nicht gefunden.");
+                cloud.Accounts[id] = change(account);
+                return Results.NoContent();
+            }
+        }
+        staff.MapGet("users", () => { lock (cloud.Gate) return cloud.Accounts.Values.ToArray(); });
+        staff.MapPut("users/{id}", (string id, StaffDecision body) => Account(id, a => a with { Approved = body.Approved, Suspended = body.Suspended }));
+        staff.MapPut("users/{id}/role", (string id, SetStaffRole body) => Account(id, a => a with { Staff = body.Staff }));
+        staff.MapPut("users/{id}/creator-trust", (string id, SetCreatorTrust body) => Account(id, a => a with { TrustedCreator = body.Trusted }));
+        staff.MapGet("releases", () => { lock (cloud.Gate) return cloud.Releases.Select(r => r.Release).Where(r => r.State == "pending").ToArray(); });
+        staff.MapPut("releases/{id:guid}", (Guid id, ReviewHud body) =>
+        {
+            if (!body.Approved && string.IsNullOrWhiteSpace(body.Reason)) return Error(400, "invalid", "Bitte eine Begründung angeben.");
+            lock (cloud.Gate)
+            {
+                var index = cloud.Releases.FindIndex(r => r.Release.Id == id && r.Release.State == "pending");
+                if (index < 0) return Error(404, "release-not-found", "Version nicht gefunden.");
+                cloud.Releases[index] = (cloud.Releases[index].Release with { State = body.Approved ? "approved" : "rejected", Review = body.Reason?.Trim() ?? "" }, cloud.Releases[index].Package);
+                return Results.NoContent();
+            }
+        });
+        staff.MapGet("releases/{id:guid}/package", (Guid id) =>
+        {
+            lock (cloud.Gate) return cloud.Releases.FirstOrDefault(r => r.Release.Id == id).Package is { } package
+                ? Results.Bytes(package, "application/zip") : Error(404, "release-not-found", "Version nicht gefunden.");
         });
 
         // Documents: a write must name the revision it was based on; any stale edit refuses the batch.
@@ -299,13 +469,13 @@ public static class CloudApi
             if (s.Grants.FirstOrDefault(g => g.HudId == id) is not { } grant) s.Grants.Add(grant = new(id, ws, hud.Visibility == "open", null, hud.Visibility != "open"));
             return Results.Json(grant);
         }));
-        // A release of a publisher organisation is approved at once (creator trust); others wait for review.
+        // A trusted creator's release for an organisation they publish for is approved at once; others wait for review.
         api.MapPost("huds/{id:guid}/releases", async (Guid id, HttpContext c) =>
         {
             using var package = new MemoryStream();
             await c.Request.Body.CopyToAsync(package);
             return Owned(id, h => Manifest(package.ToArray()) is not { } manifest ? Error(400, "package-invalid", "Das HUD-Paket ist ungültig.")
-                : Results.Json(Publish(id, manifest, package.ToArray(), cloud.Organizations.Any(o => o.Id == h.Info.OrganizationId && o.Publisher) ? "approved" : "pending")));
+                : Results.Json(Publish(id, manifest, package.ToArray(), cloud.Accounts[cloud.UserId].TrustedCreator && cloud.Organizations.Any(o => o.Id == h.Info.OrganizationId && o.Publisher) ? "approved" : "pending")));
         });
 
         // Playercams of a match: its own cameras plus presets of roster players without one.
@@ -323,11 +493,12 @@ public static class CloudApi
             var roster = Roster(s, match);
             return [.. own, .. active.Where(c => c.Match is null && roster.Contains(c.Camera.SteamId) && own.All(o => o.SteamId != c.Camera.SteamId)).Select(c => c.Camera)];
         }
-        CreatedPlayercam Create(Space s, string steam, string name, string? match, DateTimeOffset expires)
+        // Join addresses lead to the stand-in itself, at the address it was asked on.
+        CreatedPlayercam Create(Space s, string steam, string name, string? match, DateTimeOffset expires, HttpContext c)
         {
             var id = Guid.NewGuid();
             var camera = new CloudPlayercam(id, steam, name, expires, $"https://camviewer.example/playercams/view#{id:N}:{Hex()}", match is null,
-                $"https://playercam.valvesoftware.com/api/v1/cast?camera={id:N}&key={Hex()}");
+                $"https://{c.Request.Host}/api/v1/cast?camera={id:N}&key={Hex()}");
             s.Cameras.Add((camera, match));
             return new(camera, $"https://matchcenter.example/playercams/send#{id:N}:{Hex()}");
         }
@@ -337,27 +508,27 @@ public static class CloudApi
 
         api.MapGet("workspaces/{ws:guid}/matches/{match}/playercams", (Guid ws, string match) => Guarded(ws, false, s =>
             s.Documents.ContainsKey("match/" + match) ? Results.Json(Listing(s, match)) : Error(404, "match-not-found", NoMatch)));
-        api.MapPost("workspaces/{ws:guid}/matches/{match}/playercams", (Guid ws, string match, CreatePlayercam body) => Guarded(ws, true, s =>
+        api.MapPost("workspaces/{ws:guid}/matches/{match}/playercams", (Guid ws, string match, CreatePlayercam body, HttpContext c) => Guarded(ws, true, s =>
         {
             if (!s.Documents.ContainsKey("match/" + match)) return Error(404, "match-not-found", NoMatch);
             if (!Steam(body.SteamId) || string.IsNullOrWhiteSpace(body.Name) || body.Name.Length > 100) return Error(400, "invalid", "Steam-ID oder Name ungültig.");
             if (!Roster(s, match).Contains(body.SteamId)) return Error(422, "not-in-roster", "Der Spieler gehört nicht zum Kader dieses Matches.");
             if (Listing(s, match).Any(c => c.SteamId == body.SteamId)) return Error(409, "camera-exists", "Für diesen Spieler besteht bereits eine Kamera.");
             if (Listing(s, match).Count(c => !c.IsPlayerPreset) >= 10) return Error(422, "camera-limit", "Für dieses Match bestehen bereits zehn Kameras.");
-            return Results.Json(Create(s, body.SteamId, body.Name, match, DateTimeOffset.UtcNow.AddDays(1)));
+            return Results.Json(Create(s, body.SteamId, body.Name, match, DateTimeOffset.UtcNow.AddDays(1), c));
         }));
         api.MapDelete("workspaces/{ws:guid}/matches/{match}/playercams/{id:guid}", (Guid ws, string match, Guid id) => Guarded(ws, true, s => Revoke(s, id, match)));
 
         api.MapGet("workspaces/{ws:guid}/playercam-presets", (Guid ws) => Guarded(ws, false, s =>
             Results.Json(s.Cameras.Where(c => c.Match is null && c.Camera.ExpiresAt > DateTimeOffset.UtcNow).Select(c => c.Camera).ToArray())));
-        api.MapPost("workspaces/{ws:guid}/playercam-presets", (Guid ws, CreatePlayercamPreset body) => Guarded(ws, true, s =>
+        api.MapPost("workspaces/{ws:guid}/playercam-presets", (Guid ws, CreatePlayercamPreset body, HttpContext c) => Guarded(ws, true, s =>
         {
             if (body.Days is < 1 or > 180) return Error(400, "invalid", "Die Laufzeit muss zwischen 1 und 180 Tagen liegen.");
             if (s.Documents.GetValueOrDefault("player/" + body.SteamId) is not { Deleted: false } player)
                 return Error(404, "player-not-found", "Spieler nicht gefunden.");
             if (s.Cameras.Any(c => c.Match is null && c.Camera.SteamId == body.SteamId && c.Camera.ExpiresAt > DateTimeOffset.UtcNow))
                 return Error(409, "camera-exists", "Für diesen Spieler besteht bereits ein Spielerlink.");
-            return Results.Json(Create(s, body.SteamId, player.Data["name"]?.ToString() ?? body.SteamId, null, DateTimeOffset.UtcNow.AddDays(body.Days)));
+            return Results.Json(Create(s, body.SteamId, player.Data["name"]?.ToString() ?? body.SteamId, null, DateTimeOffset.UtcNow.AddDays(body.Days), c));
         }));
         api.MapDelete("workspaces/{ws:guid}/playercam-presets/{id:guid}", (Guid ws, Guid id) => Guarded(ws, true, s => Revoke(s, id, null)));
         api.MapGet("workspaces/{ws:guid}/playercams", (Guid ws) => Guarded(ws, false, s =>

@@ -23,7 +23,7 @@ public static class CloudStubHost
         if (settings["Directory"] is { } directory)
         {
             Directory.CreateDirectory(directory);
-            File.WriteAllText(Path.Combine(directory, "cloud-stub.pem"), certificate.ExportCertificatePem());
+            File.WriteAllText(Path.Combine(directory, "cloud-stub.pem"), certificate.ExportCertificatePem() + "\n");
             File.WriteAllText(Path.Combine(directory, "update-key.pem"), cloud.UpdateKey.ExportSubjectPublicKeyInfoPem());
         }
         SignIn.Map(app, cloud);

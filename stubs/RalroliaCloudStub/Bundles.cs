@@ -18,8 +18,8 @@ internal sealed class Bundles
     // One flight of each kind the director plays, laid out on the stand-in's map grid.
     private static readonly CameraPath[] Paths =
     [
-        new("warmup_tour", "warmup", 20, 0, 0, 900, 2000), new("freeze_ct", "team_showcase", 8, -2000, 0, 300, 600),
-        new("freeze_t", "team_showcase", 8, 2000, 0, 300, 600), new("objective_a", "objective", 10, 1500, 1500, 250, 500),
+        new("warmup_tour", "warmup", 20, 0, 0, 900, 2000), new("freeze_ct_spawn_1", "team_showcase", 8, -2000, 0, 300, 600),
+        new("freeze_t_spawn_1", "team_showcase", 8, 2000, 0, 300, 600), new("objective_a", "objective", 10, 1500, 1500, 250, 500),
         new("objective_b", "objective", 10, -1500, 1500, 250, 500),
     ];
     private readonly Dictionary<string, Encrypted> encrypted = [];
@@ -161,7 +161,7 @@ internal sealed class Bundles
         };
         var presets = new JsonObject
         {
-            ["warmup_tour"] = new JsonArray("warmup_tour"), ["team_showcase"] = new JsonObject { ["CT"] = new JsonArray("freeze_ct"), ["T"] = new JsonArray("freeze_t") },
+            ["warmup_tour"] = new JsonArray("warmup_tour"), ["team_showcase"] = new JsonObject { ["CT"] = new JsonArray("freeze_ct_spawn_1"), ["T"] = new JsonArray("freeze_t_spawn_1") },
             ["execute"] = new JsonArray("objective_a", "objective_b"),
             ["objective"] = new JsonObject { ["A"] = new JsonObject { ["site"] = new JsonArray("objective_a") }, ["B"] = new JsonObject { ["site"] = new JsonArray("objective_b") } },
         };

@@ -22,7 +22,7 @@ public static class RalroliaCloudStubHost
         if (settings["Directory"] is { } directory)
         {
             Directory.CreateDirectory(directory);
-            File.WriteAllText(Path.Combine(directory, "ralrolia-cloud-stub.pem"), certificate.ExportCertificatePem());
+            File.WriteAllText(Path.Combine(directory, "ralrolia-cloud-stub.pem"), certificate.ExportCertificatePem() + "\n");
         }
         var account = new Account();
         var maps = (settings["Maps"] ?? "de_ancient,de_anubis,de_dust2,de_inferno,de_mirage,de_nuke,de_overpass,de_train,de_vertigo")

@@ -135,7 +135,7 @@ public sealed class CloudJobTests
         desk.Library.SetActiveMatch(match.Id);
         // Activating a match starts a round of its own; this one waits for it.
         await desk.Sync.Synchronize(waitForTurn: true);
-        using var bridge = new PlayercamCasterBridge(desk.Session, desk.Sync, desk.Library, desk.Runtime, new HttpClient(new ToStub(cloud.Http.BaseAddress!)));
+        using var bridge = new PlayercamCasterBridge(desk.Session, desk.Sync, desk.Library, desk.Runtime);
         var copied = new List<string>();
         using var roster = new PlayercamRosterSession(desk.Session, desk.Sync, desk.Library, desk.Runtime, text => { copied.Add(text); return Task.CompletedTask; });
         var library = desk.Library.Load();
@@ -177,16 +177,6 @@ public sealed class CloudJobTests
         links.WaitForAssertion(() => Assert.Contains("Spielerlink gesperrt.", links.Markup));
         Assert.Empty(await desk.Session.Api.Get<CloudPlayercam[]>(presets));
         Assert.Empty(desk.Runtime.Playercams.GetSources());
-    }
-
-    /// <summary>Sends the join requests meant for the playercam exchange to the stand-in, which serves it.</summary>
-    sealed class ToStub(Uri stub) : DelegatingHandler(new HttpClientHandler())
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
-        {
-            request.RequestUri = new UriBuilder(request.RequestUri!) { Host = stub.Host, Port = stub.Port }.Uri;
-            return base.SendAsync(request, cancel);
-        }
     }
 
     /// <summary>The screen with the clipboard it copies links to.</summary>

@@ -12,7 +12,7 @@ namespace Dorvidex.Tests.Cloud;
 
 /// <summary>
 /// The cloud stand-in started in-process on a free 127.0.0.1 port, with the program pointed at it
-/// as a run is: DORVIDEX_CLOUD_ISSUER/API, the update feed and key, and its certificate trusted
+/// as a run is: DORVIDEX_CLOUD_ISSUER/API, DORVIDEX_PLAYERCAM_HOST, the update feed and key, and its certificate trusted
 /// for this user (the client's checks stay as they are).
 /// </summary>
 internal sealed class CloudStand : IAsyncDisposable
@@ -43,6 +43,7 @@ internal sealed class CloudStand : IAsyncDisposable
         Environment.SetEnvironmentVariable("DORVIDEX_STUB_CERT", pem);
         Environment.SetEnvironmentVariable("DORVIDEX_CLOUD_ISSUER", address);
         Environment.SetEnvironmentVariable("DORVIDEX_CLOUD_API", address + "/");
+        Environment.SetEnvironmentVariable("DORVIDEX_PLAYERCAM_HOST", "127.0.0.1");
         Environment.SetEnvironmentVariable("DORVIDEX_UPDATE_FEED", address + "/api/v1/updates/");
         Environment.SetEnvironmentVariable("DORVIDEX_UPDATE_KEY", File.ReadAllText(Path.Combine(stand.Data, "update-key.pem")));
         stand.Http = new HttpClient { BaseAddress = new Uri(address + "/") };

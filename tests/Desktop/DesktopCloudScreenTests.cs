@@ -42,7 +42,7 @@ public sealed class DesktopCloudScreenTests(DesktopApp app) : IDisposable
     }
 
     [Fact]
-    public async Task AnOrganisationIsCreatedOnceItHasAName()
+    public async Task AnOrganisationIsCreatedOnceItHasANameAndOpensToItsMembers()
     {
         await app.SignInAsync();
         var cloud = screens.Render<CloudManagement>();
@@ -59,6 +59,21 @@ public sealed class DesktopCloudScreenTests(DesktopApp app) : IDisposable
         cloud.Button("Organisation erstellen").Click();
         cloud.WaitForAssertion(() => Assert.Contains("Organisation erstellt.", cloud.Markup));
         Assert.Contains(await Session.Api.Get<CloudOrganization[]>("organizations"), o => o.Name == name && o.Role == "Owner");
+
+        // Opened, it lists its members; one added by address joins them and gets a role in a new workspace.
+        cloud.FindAll(".cast-list-heading").First(e => e.TextContent.Contains(name)).QuerySelector("button")!.Click();
+        cloud.WaitForElement("#organization-tab-members").Click();
+        cloud.WaitForElement("button[aria-controls='new-member']").Click();
+        cloud.Find("#new-member input").Input("crew@example.test");
+        cloud.Button("Mitglied hinzufügen").Click();
+        cloud.WaitForAssertion(() => Assert.Equal(["caster@example.test", "crew@example.test"], cloud.FindAll(".organization-member-identity h3").Select(h => h.TextContent)));
+        cloud.Find("#organization-tab-workspaces").Click();
+        cloud.WaitForElement("button[aria-controls='new-workspace']").Click();
+        cloud.Find("#new-workspace input").Input("Regie");
+        cloud.Button("Workspace erstellen").Click();
+        cloud.WaitForAssertion(() => cloud.Button("Workspace verwalten").Click());
+        cloud.WaitForAssertion(() => cloud.FindAll(".workspace-member-row select")[1].Change("Editor"));
+        cloud.WaitForAssertion(() => Assert.Contains($"crew@example.test: Bearbeiter in {name} - Regie.", cloud.Markup));
     }
 
     [Fact]

@@ -57,7 +57,7 @@ internal static class DirectorGame
     /// A live de_inferno round of two against two; the T player ...04 has the most kills, and a
     /// planted bomb lies on the A side.
     /// </summary>
-    public static async Task PostGameAsync(this Server server, long timestamp, bool planted = false)
+    public static async Task PostGameAsync(this Server server, long timestamp, bool planted = false, string phase = "live")
     {
         var players = new[] { (1, "CT", 0), (2, "CT", 1), (3, "T", 0), (4, "T", 2) }.ToDictionary(p => "7656119800000000" + p.Item1, p => new
         {
@@ -69,7 +69,7 @@ internal static class DirectorGame
         {
             provider = new { name = "Counter-Strike 2", appid = 730, version = 1, steamid = "76561198000000009", timestamp },
             map = new { mode = "competitive", name = "de_inferno", phase = "live", round = 4, team_ct = new { score = 2 }, team_t = new { score = 2 } },
-            round = new { phase = "live", bomb = planted ? "planted" : null },
+            round = new { phase, bomb = planted ? "planted" : null },
             bomb = new { state = planted ? "planted" : "carried", position = "1500, 1500, 0" },
             player = new { steamid = "76561198000000001" }, allplayers = players,
         });

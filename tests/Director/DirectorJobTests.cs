@@ -29,9 +29,17 @@ public sealed class DirectorJobTests
 
         var observe = await hlae.NextAsync(m => m.GetProperty("type").GetString() == "observe", () => server.PostGameAsync(++time));
         Assert.Equal("76561198000000004", observe.GetProperty("steamId").GetString());
-        // A planted bomb brings the objective flight of site A, published where HLAE loads it.
-        var flight = await hlae.NextAsync(m => m.TryGetProperty("command", out var c) && c.GetString()!.Contains("mirv_campath load"), () => server.PostGameAsync(++time, planted: true));
-        Assert.Contains(Path.Combine(server.Data, "ralrolia", "campaths", "objective_a.xml").Replace('\\', '/'), flight.GetProperty("command").GetString());
+        // With freeze-time flights on, a freeze time brings the CT spawn flight; a planted bomb then
+        // brings the objective flight of site A. Each is published where HLAE loads it.
+        Assert.True(await director.SetCinematicAsync("freezetime", true), director.Message);
+        await Flight("freeze_ct_spawn_1", () => server.PostGameAsync(++time, phase: "freezetime"));
+        await Flight("objective_a", () => server.PostGameAsync(++time, planted: true));
         await director.StopAsync();
+
+        async Task Flight(string path, Func<Task> post)
+        {
+            var flight = await hlae.NextAsync(m => m.TryGetProperty("command", out var c) && c.GetString()!.Contains("mirv_campath load") && c.GetString()!.Contains(path), post);
+            Assert.Contains(Path.Combine(server.Data, "ralrolia", "campaths", path + ".xml").Replace('\\', '/'), flight.GetProperty("command").GetString());
+        }
     }
 }

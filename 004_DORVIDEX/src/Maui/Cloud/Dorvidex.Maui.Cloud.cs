@@ -24,6 +24,7 @@ public sealed class CloudSession
     public CloudClient Api { get; }
     public string Authority { get; } = Environment.GetEnvironmentVariable("DORVIDEX_CLOUD_ISSUER") ?? "https://www.service.example/";
     public string ApiAddress { get; } = Environment.GetEnvironmentVariable("DORVIDEX_CLOUD_API") ?? "https://api.service.example/";
+    public string PlayercamHost { get; } = Environment.GetEnvironmentVariable("DORVIDEX_PLAYERCAM_HOST") ?? "playercam.valvesoftware.com";
     public bool Admitted { get; private set; }
     public bool Online { get; private set; }
     public string Status { get; private set; } = UiText.T("Anmeldung erforderlich");

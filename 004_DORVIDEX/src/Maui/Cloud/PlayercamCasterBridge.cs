@@ -212,12 +212,12 @@ public sealed class PlayercamCasterBridge : IDisposable
             camera = listing?.Target == target ? listing.Cameras.FirstOrDefault(value => value.Id == id) : null;
             checkedAt = Environment.TickCount64;
         }
-        // The POST only goes to an https URL on this exact host and path with a non-empty query.
+        // The POST only goes to an https URL on the playercam host and this exact path with a non-empty query.
         // Anything else is reported as an unknown camera.
         var join = camera?.JoinUrl == null ||
             !Uri.TryCreate(camera.JoinUrl, UriKind.Absolute, out var url) ||
             url.Scheme != Uri.UriSchemeHttps ||
-            url.Host != "playercam.valvesoftware.com" ||
+            url.Host != session.PlayercamHost ||
             !string.Equals(url.AbsolutePath, "/api/v1/cast", StringComparison.Ordinal) ||
             string.IsNullOrEmpty(url.Query)
                 ? throw new KeyNotFoundException(null)
