@@ -46,7 +46,7 @@ public sealed class PlayercamJobTests
     }
 
     [Fact]
-    public async Task NetworkCameraIsAddedListedOpenedAndSendsVp8Frames()
+    public async Task NetworkCameraIsAddedListedOpenedAndSendsVp8FramesToItsPlayersSlotAndHud()
     {
         int port;
         using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; }
@@ -76,6 +76,11 @@ public sealed class PlayercamJobTests
         var (frame, _) = await Playercam.ReceiveAsync(server, $"playercams/local/watch/{added.Id}", cameras.CreateViewerGrant(added.SourceId).Grant);
         Assert.Equal("PCF1"u8.ToArray(), frame[..4]);
         Assert.Equal([0x9d, 0x01, 0x2a], frame[39..42]);
+        var (slot, _) = await Playercam.ReceiveAsync(server, "playercams/slot/watch/1");
+        Assert.StartsWith($"/playercams/local/view/{added.Id}", JsonDocument.Parse(slot).RootElement.GetProperty("url").GetString());
+        var hud = new HttpRequestMessage(HttpMethod.Get, "hud-browser/options") { Headers = { { "Cookie", $"dorvidex-hud-browser-{server.Port}={server.App.Services.GetRequiredService<HudBrowserSession>().Secret}" } } };
+        var options = JsonDocument.Parse(await (await server.Http.SendAsync(hud)).Content.ReadAsStringAsync()).RootElement;
+        Assert.StartsWith($"/playercams/local/view/{added.Id}", options.GetProperty("players").GetProperty(Server.CtPlayer).GetProperty("camera").GetString());
     }
 }
 

@@ -380,7 +380,14 @@ public sealed class LocalCameraSourceService : IAsyncDisposable
                 context = freshContext;
             }
             return notify;
-        })) Notify();
+        }))
+        {
+            Context current;
+            lock (gate) current = context;
+            // The players' choices reach the relay as selections, which it turns into bindings.
+            cameras.SetPlayerSelections([.. current.Choices.Select(choice => new CameraPlayerSelection(choice.Key, choice.Value.SourceId))]);
+            Notify();
+        }
     }
 
     /// <summary>
