@@ -128,7 +128,11 @@ public sealed class HudToolTests : IDisposable
             Write(zip, "panel.json", """[{"name":"main","label":"Main","inputs":[{"type":"action","name":"swap"}]}]""");
         }
 
+        string[] Left() => Directory.GetDirectories(Path.GetTempPath(), "dorvidex-hud-*");
+        var before = Left();
         await HudToolApplication.RunAsync(["normalize", At("lhm.zip"), At("lhm.souhud")]);
+        await Assert.ThrowsAnyAsync<Exception>(() => HudToolApplication.RunAsync(["normalize", At("missing.zip"), At("missing.souhud")]));
+        Assert.Equal(before, Left());
 
         using (var archive = ZipFile.OpenRead(At("lhm.souhud")))
             Assert.NotNull(archive.GetEntry("wwwroot/index.html"));

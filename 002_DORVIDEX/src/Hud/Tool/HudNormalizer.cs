@@ -3,7 +3,7 @@ using DORVIDEX.Local;
 
 namespace DORVIDEX.Hud.Tool;
 
-/// <summary>The normalized archive, left in the system temp folder for the caller to copy.</summary>
+/// <summary>The normalized archive, left in the caller's temporary folder for it to copy.</summary>
 public sealed record HudNormalizedArchive(string Path);
 
 /// <summary>
@@ -13,9 +13,9 @@ public sealed record HudNormalizedArchive(string Path);
 /// </summary>
 public sealed class HudNormalizer
 {
-    public HudNormalizedArchive Normalize(string source, CancellationToken cancellationToken)
+    public HudNormalizedArchive Normalize(string source, string temporaryFolder, CancellationToken cancellationToken)
     {
-        var output = Path.Combine(HudToolApplication.Temporary(), "normalized.souhud");
+        var output = Path.Combine(temporaryFolder, "normalized.souhud");
         using var temporary = new TemporaryDirectory();
         var package = new HudPackageStore(temporary.Path, new HudCompatibility(null, null))
             .Install(Path.GetFullPath(source), cancellationToken: cancellationToken);

@@ -70,7 +70,10 @@ public static partial class HudToolApplication
                 break;
             case "normalize" when args.Length == 3:
                 EnsureOutputOutside(args[1], args[2]);
-                CopyNew(new HudNormalizer().Normalize(args[1], default).Path, args[2]);
+                using (var temporary = new TemporaryDirectory())
+                {
+                    CopyNew(new HudNormalizer().Normalize(args[1], temporary.Path, default).Path, args[2]);
+                }
                 break;
             case "types" when args.Length == 2:
                 Console.WriteLine(new HudTypeGenerator().Write(args[1]));
