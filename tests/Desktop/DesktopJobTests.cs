@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Bunit;
 using Dorvidex.RemoteBridge;
 using DORVIDEX.Local;
@@ -29,6 +30,37 @@ public sealed class DesktopJobTests(DesktopApp app)
         Assert.Equal(LocalServiceState.Running, runtime.ServiceStatus.State);
         using var http = new HttpClient { BaseAddress = new Uri(runtime.Settings.BaseUrl) };
         Assert.Equal("DORVIDEX Local ready", await http.GetStringAsync("health"));
+    }
+
+    [Fact]
+    public async Task TheShellsScriptCallsReachFunctionsOfThePageScriptsTheBuildShips()
+    {
+        await app.SignInAsync();
+        var screens = app.Screens();
+        try
+        {
+            var shell = screens.Render<DesktopRoot>();
+            // Opening a page focuses the workspace.
+            shell.WaitForAssertion(() => shell.Find(".sidebar nav button").Click());
+            shell.WaitForAssertion(() => Assert.Contains(screens.JSInterop.Invocations, call => call.Identifier == "focusWorkspace"));
+            var markdown = screens.Render<MarkdownField>();
+            await markdown.InvokeAsync(markdown.Instance.FlushAsync);
+        }
+        finally
+        {
+            // Disposing detaches Studio's shortcuts and the markdown editor.
+            await screens.DisposeAsync();
+            app.Get<CloudSession>().ForgetLogin();
+        }
+
+        var root = Path.Combine(AppContext.BaseDirectory, "wwwroot");
+        var page = File.ReadAllText(Path.Combine(root, "index.html"));
+        Assert.Contains("<div id=\"app\">", page);
+        var scripts = string.Concat(Regex.Matches(page, "<script src=\"([^_\"][^\"]*)\"").Select(m => File.ReadAllText(Path.Combine(root, m.Groups[1].Value))));
+        var calls = screens.JSInterop.Invocations.ToList();
+        var modules = string.Concat(calls.Where(c => c.Identifier == "import").Select(c => File.ReadAllText(Path.Combine(root, (string)c.Arguments[0]!))));
+        foreach (var name in calls.Select(c => c.Identifier).Where(name => name != "import").Distinct())
+            Assert.Matches(name.Split('.') is [var global, var function] ? $@"window\.{global}\b[\s\S]*\b{function}\(" : $@"export function {name}\(", name.Contains('.') ? scripts : modules);
     }
 
     public static TheoryData<Type, string> Screens => new()
