@@ -201,8 +201,11 @@ internal sealed class Bundles
         return Encoding.UTF8.GetBytes("<campath><points>" + points + "</points></campath>");
     }
 
-    /// <summary>The pickle joblib writes for a fitted IsotonicRegression with clipped bounds.</summary>
-    private static byte[] Joblib(double[] x, double[] y)
+    /// <summary>
+    /// The pickle joblib writes for a fitted IsotonicRegression (clipped bounds unless told
+    /// otherwise): float64 threshold arrays as NumpyArrayWrapper objects followed by their raw bytes.
+    /// </summary>
+    internal static byte[] Joblib(double[] x, double[] y, string bounds = "clip", string module = "sklearn.isotonic")
     {
         var b = new List<byte> { 0x80, 4 };
         void Str(string s) { b.Add(0x8c); b.Add((byte)s.Length); b.AddRange(Encoding.UTF8.GetBytes(s)); }
@@ -216,11 +219,11 @@ internal sealed class Bundles
             b.AddRange("ub"u8.ToArray());
             foreach (var d in v) b.AddRange(BitConverter.GetBytes(d));
         }
-        New("sklearn.isotonic", "IsotonicRegression");
+        New(module, "IsotonicRegression");
         b.AddRange("}("u8.ToArray());
         Str("X_thresholds_"); Array(x);
         Str("y_thresholds_"); Array(y);
-        Str("out_of_bounds"); Str("clip");
+        Str("out_of_bounds"); Str(bounds);
         b.AddRange("ub."u8.ToArray());
         return [.. b];
     }

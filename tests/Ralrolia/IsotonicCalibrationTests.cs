@@ -1,36 +1,11 @@
-using System.Text;
 using Ralrolia.Hud;
 using Xunit;
+using static Bundles;
 
 namespace Dorvidex.Tests.Ralrolia;
 
 public class IsotonicCalibrationTests
 {
-    // Writes the pickle joblib produces for a fitted IsotonicRegression: float64 threshold arrays
-    // as NumpyArrayWrapper objects followed by their raw bytes.
-    static byte[] Joblib(double[] x, double[] y, string bounds = "clip", string module = "sklearn.isotonic")
-    {
-        var b = new List<byte> { 0x80, 4 };
-        void Str(string s) { b.Add(0x8c); b.Add((byte)s.Length); b.AddRange(Encoding.UTF8.GetBytes(s)); }
-        void New(string m, string n) { Str(m); Str(n); b.Add(0x93); b.Add((byte)')'); b.Add(0x81); }
-        void Array(double[] v)
-        {
-            New("joblib.numpy_pickle", "NumpyArrayWrapper");
-            b.AddRange("}("u8.ToArray());
-            Str("shape"); b.Add((byte)'K'); b.Add((byte)v.Length); b.Add(0x85);
-            Str("dtype"); Str("numpy"); Str("dtype"); b.Add(0x93); Str("f8"); b.Add(0x85); b.Add((byte)'R');
-            b.AddRange("ub"u8.ToArray());
-            foreach (var d in v) b.AddRange(BitConverter.GetBytes(d));
-        }
-        New(module, "IsotonicRegression");
-        b.AddRange("}("u8.ToArray());
-        Str("X_thresholds_"); Array(x);
-        Str("y_thresholds_"); Array(y);
-        Str("out_of_bounds"); Str(bounds);
-        b.AddRange("ub."u8.ToArray());
-        return [.. b];
-    }
-
     [Theory]
     [InlineData(0.1, 0.000001)]
     [InlineData(0.4, 0.25)]

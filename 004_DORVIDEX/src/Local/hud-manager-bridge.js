@@ -1,4 +1,5 @@
-// manager-bridge.js: tells the shell that frames an API 3 HUD document which view the HUD follows.
+// manager-bridge.js: tells the shell that frames an API 3 HUD document which view the HUD follows
+// (the HUD tool's dev server serves it too, as /hud-browser/sdk-bootstrap.js).
 (() => {
   const { hudId: id, hudVersion: version } = document.currentScript.dataset;
   let documentRevision = null, last = null;
