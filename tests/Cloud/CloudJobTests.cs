@@ -161,7 +161,7 @@ public sealed class CloudJobTests
         screens.Services.AddSingleton(desk.Library).AddSingleton(desk.Sync).AddSingleton(desk.Session).AddSingleton(desk.Runtime);
         var links = screens.Render<PresetScreen>(p => p.Add(c => c.Library, desk.Library.Load()));
         links.WaitForElement("button[aria-label='Spielerlink für b1 erstellen']").Click();
-        links.Find("form").Submit();
+        links.WaitForElement("form").Submit();
         links.WaitForAssertion(() => Assert.Single(links.Instance.Copied));
         var presets = $"workspaces/{desk.Workspace(false).Id}/playercam-presets";
         var preset = Assert.Single(await desk.Session.Api.Get<CloudPlayercam[]>(presets));
@@ -172,8 +172,8 @@ public sealed class CloudJobTests
         // The bridge joins it by its join address; only then does the receiver take its pictures.
         await Playercam.Until(() => desk.Runtime.Playercams.GetStatus().Cameras.Any(c => c.Id == preset.Id && c.State == "receiving"));
 
-        links.Find("button[aria-label='Spielerlink für b1 sperren']").Click();
-        links.Find("button.danger").Click();
+        links.WaitForElement("button[aria-label='Spielerlink für b1 sperren']").Click();
+        links.WaitForElement("button.danger").Click();
         links.WaitForAssertion(() => Assert.Contains("Spielerlink gesperrt.", links.Markup));
         Assert.Empty(await desk.Session.Api.Get<CloudPlayercam[]>(presets));
         Assert.Empty(desk.Runtime.Playercams.GetSources());

@@ -61,15 +61,15 @@ public sealed class DesktopCloudScreenTests(DesktopApp app) : IDisposable
         Assert.Contains(await Session.Api.Get<CloudOrganization[]>("organizations"), o => o.Name == name && o.Role == "Owner");
 
         // Opened, it lists its members; one added by address joins them and gets a role in a new workspace.
-        cloud.FindAll(".cast-list-heading").First(e => e.TextContent.Contains(name)).QuerySelector("button")!.Click();
+        cloud.WaitForAssertion(() => cloud.FindAll(".cast-list-heading").First(e => e.TextContent.Contains(name)).QuerySelector("button")!.Click());
         cloud.WaitForElement("#organization-tab-members").Click();
         cloud.WaitForElement("button[aria-controls='new-member']").Click();
-        cloud.Find("#new-member input").Input("crew@example.test");
+        cloud.WaitForElement("#new-member input").Input("crew@example.test");
         cloud.Button("Mitglied hinzufügen").Click();
         cloud.WaitForAssertion(() => Assert.Equal(["caster@example.test", "crew@example.test"], cloud.FindAll(".organization-member-identity h3").Select(h => h.TextContent)));
         cloud.Find("#organization-tab-workspaces").Click();
         cloud.WaitForElement("button[aria-controls='new-workspace']").Click();
-        cloud.Find("#new-workspace input").Input("Regie");
+        cloud.WaitForElement("#new-workspace input").Input("Regie");
         cloud.Button("Workspace erstellen").Click();
         cloud.WaitForAssertion(() => cloud.Button("Workspace verwalten").Click());
         cloud.WaitForAssertion(() => cloud.FindAll(".workspace-member-row select")[1].Change("Editor"));
@@ -101,20 +101,20 @@ public sealed class DesktopCloudScreenTests(DesktopApp app) : IDisposable
             new("team-x", null, "Xenon " + a[^4..], "", [new(a, "xa", "")]), new("team-y", null, "Yotta " + a[^4..], "", [new(b, "yb", "")])]))).EnsureSuccessStatusCode();
         var import = screens.Render<DORVIDEX.Maui.Components.MatchImport>();
 
-        void Load(string match)
+        // A click runs once the screen's other renders let it, so each step waits for what its click shows.
+        void Load(string match, Action loaded)
         {
             import.Find("input").Input(match);
             import.Button("Match laden").Click();
-            import.WaitForAssertion(() => Assert.False(import.Find("fieldset.import-source").HasAttribute("disabled")));
+            import.WaitForAssertion(loaded);
         }
 
-        Load("desk-0");
-        Assert.Contains("Match nicht gefunden.", import.Markup);
-        Load("https://www.faceit.com/en/cs2/room/desk-1");
-        import.FindAll("select").First(e => e.TextContent.Contains("Mappool auswählen")).Change(app.Get<CastLibraryStore>().Load().MapPools[0].Id);
+        Load("desk-0", () => Assert.Contains("Match nicht gefunden.", import.Markup));
+        Load("https://www.faceit.com/en/cs2/room/desk-1", () => import.FindAll("select").First(e => e.TextContent.Contains("Mappool auswählen")).Change(app.Get<CastLibraryStore>().Load().MapPools[0].Id));
         import.Find("select[value='0']").Change("3");
         import.Button("Weiter zur Importvorschau").Click();
-        import.Button("Match und Kader importieren").Click();
+        import.WaitForAssertion(() => import.Button("Match und Kader importieren").Click());
+        import.WaitForAssertion(() => Assert.Contains("Match und Kader importiert.", import.Markup));
 
         var library = app.Get<CastLibraryStore>().Load();
         var imported = library.Matches.Single(m => m.FaceitId == "desk-1");

@@ -110,12 +110,15 @@ public sealed class DesktopJobTests(DesktopApp app)
         });
 
         screen.Find("button[data-desktop-save]").Click();
-        Assert.Contains(emptyName, screen.Markup);
+        screen.WaitForAssertion(() => Assert.Contains(emptyName, screen.Markup));
 
         screen.Find("input[required]").Change("Desktop " + kind);
         screen.Find("button[data-desktop-save]").Click();
-        var library = store.Load();
-        Assert.Contains("Desktop " + kind, library.Teams.Select(t => t.Name).Concat(library.MapPools.Select(p => p.Name)).Concat(library.Competitions.Select(c => c.Name)));
+        screen.WaitForAssertion(() =>
+        {
+            var library = store.Load();
+            Assert.Contains("Desktop " + kind, library.Teams.Select(t => t.Name).Concat(library.MapPools.Select(p => p.Name)).Concat(library.Competitions.Select(c => c.Name)));
+        });
     }
 
     [Fact]
@@ -147,11 +150,11 @@ public sealed class DesktopJobTests(DesktopApp app)
         using var screens = app.Screens();
         var list = screens.Render<StartupConfigManagement>();
         list.Find("button").Click();
-        list.Find("input[required]").Input("Caster");
+        list.WaitForElement("input[required]").Input("Caster");
         list.Find("textarea").Input("cl_hud_color 4");
         list.Find("button[data-desktop-save]").Click();
 
-        Assert.Contains("Config gespeichert.", list.Markup);
+        list.WaitForAssertion(() => Assert.Contains("Config gespeichert.", list.Markup));
         Assert.Contains(app.Get<StartupConfigStore>().List(), config => config is { Name: "Caster", Content: "cl_hud_color 4" });
     }
 
@@ -162,8 +165,9 @@ public sealed class DesktopJobTests(DesktopApp app)
         var preferences = app.Get<UserPreferenceSync>();
         try
         {
-            screens.Render<LanguagePicker>().Find("button[aria-label=English]").Click();
-            Assert.Equal(("en", "en"), (UiText.Language, preferences.Language));
+            var picker = screens.Render<LanguagePicker>();
+            picker.Find("button[aria-label=English]").Click();
+            picker.WaitForAssertion(() => Assert.Equal(("en", "en"), (UiText.Language, preferences.Language)));
             Assert.Contains("Teams &amp; players", screens.Render<DesktopNavigation>().Markup);
         }
         finally { preferences.SelectLanguage("de"); }

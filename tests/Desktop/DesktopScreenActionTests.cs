@@ -25,9 +25,12 @@ public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
         var active = screens.Render<ActiveMatch>();
 
         active.Button("Maps & Veto").Click();
-        active.Find($"button[aria-label='{map.Name}: Ban für {library.Teams.Single(t => t.Id == match.TeamA).Name}']").Click();
-        var veto = Assert.Single(Store.Load().Matches.Single(m => m.Id == match.Id).Vetos);
-        Assert.Equal((map.Id, MapDecisionKind.Ban, match.TeamA), (veto.MapId, veto.Type, veto.TeamId));
+        active.WaitForElement($"button[aria-label='{map.Name}: Ban für {library.Teams.Single(t => t.Id == match.TeamA).Name}']").Click();
+        active.WaitForAssertion(() =>
+        {
+            var veto = Assert.Single(Store.Load().Matches.Single(m => m.Id == match.Id).Vetos);
+            Assert.Equal((map.Id, MapDecisionKind.Ban, match.TeamA), (veto.MapId, veto.Type, veto.TeamId));
+        });
     }
 
     [Fact]
@@ -39,8 +42,8 @@ public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
             .Add(c => c.Players, [Player(match.TeamA), Player(match.TeamB)]).Add(c => c.Teams, [.. library.Teams.Where(t => t.Id == match.TeamA || t.Id == match.TeamB)]));
         cameras.Button("Delay & OBS").Click();
 
-        cameras.Find("input[type=number]").Change("601");
-        Assert.Contains("Gib eine ganze Zahl zwischen 0 und 600 ein.", cameras.Markup);
+        cameras.WaitForElement("input[type=number]").Change("601");
+        cameras.WaitForAssertion(() => Assert.Contains("Gib eine ganze Zahl zwischen 0 und 600 ein.", cameras.Markup));
         cameras.Find("input[type=number]").Change("7");
         cameras.WaitForAssertion(() => Assert.Equal(7, Runtime.Playercams!.GetStatus().DelaySeconds));
     }
@@ -68,7 +71,7 @@ public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
         presets.WaitForAssertion(() => Assert.Equal("browser", Runtime.CameraInputs!.ReadPlayerPreset(player.SteamId).Kind));
 
         presets.Find("input[type=search]").Input(player.Name);
-        presets.Find($"select[aria-label='Kameravorgabe für {player.Name}']").Change("none");
+        presets.WaitForElement($"select[aria-label='Kameravorgabe für {player.Name}']").Change("none");
         presets.WaitForAssertion(() => Assert.Contains($"Kameravorgabe für {player.Name} gespeichert.", presets.Markup));
         Assert.Equal("none", Runtime.CameraInputs!.ReadPlayerPreset(player.SteamId).Kind);
     }
@@ -82,12 +85,15 @@ public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
         var import = screens.Render<LiveRosterImport>();
 
         import.Button("Aktuelles CS2-Match laden").Click();
-        import.Find("select").Change("roster");
+        import.WaitForElement("select").Change("roster");
         import.Button("Weiter zur Importvorschau").Click();
-        import.Button("Kader importieren").Click();
-        var library = Store.Load();
-        Assert.Equal(["Delta " + suffix, "Gamma " + suffix], library.Players.Where(p => p.SteamId == ct.SteamId || p.SteamId == t.SteamId)
-            .Select(p => library.Teams.Single(team => team.Id == p.TeamId).Name).Order());
+        import.WaitForAssertion(() => import.Button("Kader importieren").Click());
+        import.WaitForAssertion(() =>
+        {
+            var library = Store.Load();
+            Assert.Equal(["Delta " + suffix, "Gamma " + suffix], library.Players.Where(p => p.SteamId == ct.SteamId || p.SteamId == t.SteamId)
+                .Select(p => library.Teams.Single(team => team.Id == p.TeamId).Name).Order());
+        });
     }
 
     [Fact]
@@ -139,7 +145,7 @@ public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
 
         editor.Find("input[maxlength='4096']").Input("Grand Final");
         editor.Find("button[data-desktop-save]").Click();
-        Assert.Equal("Grand Final", Runtime.HudPanels.Load("score", version).Text("main", "title"));
+        editor.WaitForAssertion(() => Assert.Equal("Grand Final", Runtime.HudPanels.Load("score", version).Text("main", "title")));
     }
 
     [Fact]
@@ -159,12 +165,13 @@ public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
 
         var ndi = Editor("ndi");
         ndi.Find("#camera-manual-toggle").Click();
-        ndi.Find("#camera-ndi-key").Input("DESK (Cam 1)");
+        ndi.WaitForElement("#camera-ndi-key").Input("DESK (Cam 1)");
         ndi.Find("form").Submit();
+        ndi.WaitForAssertion(() => Assert.Contains(inputs.SavedPlayerSources, s => s.Name == "DESK (Cam 1)"));
         var cameras = screens.Render<NetworkCameraManager>();
         cameras.Button("NDI-Quellen").Click();
         cameras.WaitForElement("button[aria-label='Quelle DESK (Cam 1) entfernen']").Click();
-        cameras.Button("Entfernen bestätigen").Click();
+        cameras.WaitForAssertion(() => cameras.Button("Entfernen bestätigen").Click());
         cameras.WaitForAssertion(() => Assert.DoesNotContain(inputs.SavedPlayerSources, s => s.Name == "DESK (Cam 1)"));
     }
 

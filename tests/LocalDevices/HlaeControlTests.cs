@@ -18,6 +18,12 @@ public sealed class HlaeControlTests
         await Server.SendAsync(script, JsonSerializer.Serialize(new { type = "hello", secret = camera.Secret, observe = true }));
         await WaitAsync(() => Task.FromResult(camera.Connected));
         Assert.True(camera.ObservationSupported);
+        // A script that connects is first sent the HUD's outline colours.
+        using (var outline = JsonDocument.Parse((await Server.ReceiveAsync(script))!))
+        {
+            Assert.Equal("outline", outline.RootElement.GetProperty("type").GetString());
+            await Server.SendAsync(script, JsonSerializer.Serialize(new { type = "done", id = outline.RootElement.GetProperty("id").GetInt64(), ok = true }));
+        }
 
         var observed = camera.ObservePlayerAsync(Server.CtPlayer, CancellationToken.None);
         using var message = JsonDocument.Parse((await Server.ReceiveAsync(script))!);
