@@ -18,23 +18,24 @@ public sealed class HlaeControlTests
         await Server.SendAsync(script, JsonSerializer.Serialize(new { type = "hello", secret = camera.Secret, observe = true }));
         await WaitAsync(() => Task.FromResult(camera.Connected));
         Assert.True(camera.ObservationSupported);
+        Task Answer(JsonDocument sent, bool ok) => Server.SendAsync(script, JsonSerializer.Serialize(new { type = "done", id = sent.RootElement.GetProperty("id").GetInt64(), ok }));
         // A script that connects is first sent the HUD's outline colours.
         using (var outline = JsonDocument.Parse((await Server.ReceiveAsync(script))!))
         {
             Assert.Equal("outline", outline.RootElement.GetProperty("type").GetString());
-            await Server.SendAsync(script, JsonSerializer.Serialize(new { type = "done", id = outline.RootElement.GetProperty("id").GetInt64(), ok = true }));
+            await Answer(outline, true);
         }
 
         var observed = camera.ObservePlayerAsync(Server.CtPlayer, CancellationToken.None);
         using var message = JsonDocument.Parse((await Server.ReceiveAsync(script))!);
         Assert.Equal("observe", message.RootElement.GetProperty("type").GetString());
         Assert.Equal(Server.CtPlayer, message.RootElement.GetProperty("steamId").GetString());
-        await Server.SendAsync(script, JsonSerializer.Serialize(new { type = "done", id = message.RootElement.GetProperty("id").GetInt64(), ok = true }));
+        await Answer(message, true);
         await observed;
 
         var refused = camera.SendCommandAsync("spec_mode 4", CancellationToken.None).AsTask();
         using var command = JsonDocument.Parse((await Server.ReceiveAsync(script))!);
-        await Server.SendAsync(script, JsonSerializer.Serialize(new { type = "done", id = command.RootElement.GetProperty("id").GetInt64(), ok = false }));
+        await Answer(command, false);
         await Assert.ThrowsAsync<IOException>(() => refused);
     }
 
