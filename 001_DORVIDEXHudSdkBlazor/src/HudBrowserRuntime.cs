@@ -224,6 +224,7 @@ public sealed class HudBrowserRuntime<TOptions>(HudSession<TOptions> session,IJS
                 await module.DisposeAsync();
             }
             catch (JSException) { }
+            catch (JSDisconnectedException) { }
         }
         reference?.Dispose();
         stop.Dispose();
