@@ -40,10 +40,11 @@ public static class UiText
             throw new ArgumentException("Unsupported language.", nameof(language));
         // Desktop mode turns on even when the language is unchanged, so the first call always
         // switches away from culture-based detection.
-        desktopMode = true;
-        if (desktopLanguage == language)
-            return;
+        var previous = desktopMode ? desktopLanguage : CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "en" ? "en" : "de";
         desktopLanguage = language;
+        desktopMode = true;
+        if (previous == language)
+            return;
         // Fires only on a real change and synchronously on the caller's thread.
         Changed?.Invoke();
     }
