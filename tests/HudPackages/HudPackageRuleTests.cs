@@ -38,6 +38,17 @@ public sealed class HudPackageRuleTests : IDisposable
             Refused(Archives.Native(data, Archives.Manifest("1.10.0"))).Message);
     }
 
+    [Fact]
+    public void AnArchivedVersionWithAnInvalidManifestLeavesTheStoreLoading()
+    {
+        store.Install(Archives.Native(data, Archives.Manifest("1.9.0")));
+        store.Install(Archives.Native(data, Archives.Manifest("1.10.0")));
+        var archived = Assert.Single(Directory.GetFiles(Path.Combine(data, "hud-packages", "_history")));
+        File.WriteAllText(archived, File.ReadAllText(archived).Replace("\"runtime\":\"web\"", "\"runtime\":\"flash\""));
+
+        Assert.Equal("1.10.0", Assert.Single(new HudPackageStore(data).List()).Manifest.Version);
+    }
+
     [Theory]
     [InlineData(3, null, null, null, true)]
     [InlineData(3, "1.5.0-beta", null, "teleport.v1", true)]

@@ -51,7 +51,7 @@ public sealed class HudPackageStore
         // Directory is cleared because their files were deleted.
         if(Directory.Exists(archive)&&!HasLink(archive))foreach(var f in Directory.EnumerateFiles(archive,"*.json"))
             try{ if(HasLink(f)) continue; var stale=JsonSerializer.Deserialize<InstalledHud>(File.ReadAllText(f),Json); if(stale is null) continue; var staleM=ReadManifest(JsonSerializer.Serialize(stale.Manifest,Json)); history[Key(staleM.Id,staleM.Version)]=stale with{Directory=""}; }
-            catch(Exception ex) when(ex is IOException or JsonException or ArgumentException){}
+            catch(Exception ex) when(ex is IOException or InvalidDataException or JsonException or ArgumentException){}
 
         // A depth of 2 reaches root/id/version/hud.json and no deeper.
         foreach(var file in Directory.EnumerateFiles(root,"hud.json",new EnumerationOptions{RecurseSubdirectories=true,AttributesToSkip=FileAttributes.ReparsePoint,IgnoreInaccessible=true,MaxRecursionDepth=2}))
