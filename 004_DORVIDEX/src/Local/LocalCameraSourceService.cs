@@ -531,6 +531,7 @@ public sealed class LocalCameraSourceService : IAsyncDisposable
         // Settings are validated again before writing, so an edit that breaks a rule throws and
         // the file stays untouched.
         ValidateSettings(settings);
+        if (settings.SavedDevices is not null) settings.Version = 4;
         byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(settings, Json);
         if (bytes.Length > MaximumSettingsBytes)
         {
