@@ -233,8 +233,9 @@ public sealed partial class PlayercamLocalService : IAsyncDisposable {
             // The result is applied only if the context, registration revision and snapshot
             // revision are all unchanged since the query was built. A slow discovery cannot
             // overwrite newer state.
-            bool visible = generation == contextRevision && query.Revision == query.Registration.Revision && query.SnapshotRevision == query.Registration.SnapshotRevision;
+            bool visible;
             lock (gate) {
+                visible = generation == contextRevision && query.Revision == query.Registration.Revision && query.SnapshotRevision == query.Registration.SnapshotRevision;
                 if (visible) { query.Registration.Snapshot = accepted; Reconcile(); }
             }
             if (visible) Notify();
