@@ -174,7 +174,7 @@ internal sealed class MatchRecordingDatabase : IDisposable
             CloseRecording("interrupted", frame.DroppedFrames);
             var existing = string.IsNullOrEmpty(frame.MatchId) ? null : FindMap(frame.Workspace, frame.MatchId, game.Map);
             recording = existing?.Id ?? Guid.NewGuid().ToString("N");
-            context = key; created = true;
+            created = true;
             if (existing == null)
             {
                 Execute("INSERT INTO recordings VALUES ($id,$workspace,$match,$name,$map,$at,$at,'recording',$json)",
@@ -321,6 +321,7 @@ internal sealed class MatchRecordingDatabase : IDisposable
         // These fields advance only after the commit, so a failed write leaves the previous state
         // for the next comparison.
         observedDropped = frame.DroppedFrames;
+        context = key;
         previous = frame;
         previousPayload = payload;
         return true;
