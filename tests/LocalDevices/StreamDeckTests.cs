@@ -126,6 +126,18 @@ public sealed class StreamDeckTests
         Assert.Equal(HttpStatusCode.Conflict, (await deck.SendAsync(HttpMethod.Get, $"observer-map/{map}/content{view}")).StatusCode);
     }
 
+    /// <summary>A retry of one of the last 128 commands gets its reply again and does not run the command twice.</summary>
+    [Fact]
+    public async Task RetriesOfRecentCommandsDoNotRunThemAgain()
+    {
+        await using var deck = await Deck.StartAsync();
+        var state = await deck.StateAsync();
+        var toggles = Enumerable.Range(0, 131).Select(_ => deck.Body(state, "panel.set", new { hudId = "score", section = "main", field = "live", operation = "toggle" }).ToJsonString()).ToArray();
+        foreach (var toggle in toggles.Append(toggles[^2]))
+            (await deck.SendAsync(HttpMethod.Post, "command", toggle)).EnsureSuccessStatusCode();
+        Assert.True((await deck.StateAsync()).GetProperty("packages")[0].GetProperty("state").GetProperty("values").GetProperty("main").GetProperty("live").GetBoolean());
+    }
+
     /// <summary>Picks and deciders join the play order, bans only the decisions; both orders move one step within their ends.</summary>
     [Theory]
     [InlineData("pick a de_dust2|ban b de_nuke|decider de_mirage", "de_dust2 de_mirage", "de_dust2 de_nuke de_mirage", false)]

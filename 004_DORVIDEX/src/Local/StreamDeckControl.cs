@@ -35,6 +35,7 @@ public sealed partial class StreamDeckControl(
  readonly Dictionary<Guid,(string Key,DeckReply Reply)> completed=[];
  readonly Dictionary<Guid,(string Key,Task<DeckReply> Work)> pending=[];
  readonly HashSet<Guid> used=[];
+ readonly Queue<Guid> usedOrder=new();
  string? workspaceDirectory;
  string workspaceId=Guid.NewGuid().ToString("N");
  readonly object telemetryGate=new();
@@ -92,7 +93,7 @@ public sealed partial class StreamDeckControl(
    finally{cameraCommands.Release();}
    // Nonces are kept for replay in insertion order; once more than 128 are remembered, the oldest
    // are dropped from both sets, so a retry of a dropped nonce runs as new work.
-   lock(contextGate){completed[nonce]=(key,reply);used.Add(nonce);if(used.Count>128)foreach(var old in used.Where(v=>v!=nonce).Take(used.Count-128).ToArray()){used.Remove(old);completed.Remove(old);}}
+   lock(contextGate){completed[nonce]=(key,reply);if(used.Add(nonce))usedOrder.Enqueue(nonce);while(used.Count>128&&usedOrder.Count>0){var old=usedOrder.Dequeue();used.Remove(old);completed.Remove(old);}}
    // The result is set only after it is recorded in the completed set, so a request that arrives
    // later finds it there instead of starting a duplicate run.
    source.SetResult(reply);return reply;
