@@ -57,7 +57,7 @@ public sealed class Cloud
     public string Email { get; }
     public string UpdateVersion { get; }
     public Dictionary<string, DateTimeOffset> Access { get; } = [];
-    public Dictionary<string, DateTimeOffset> Sessions { get; } = [];
+    public Dictionary<string, DateTimeOffset> RefreshTokens { get; } = [];
     public Org Organization { get; } = new(Guid.NewGuid(), "Stub-Organisation");
     public List<Org> Orgs { get; }
     public List<Space> Spaces { get; }
@@ -107,6 +107,13 @@ public sealed class Cloud
         return token;
     }
 
+    public string IssueRefresh()
+    {
+        var token = Secret();
+        lock (Gate) RefreshTokens[token] = DateTimeOffset.UtcNow.AddDays(30);
+        return token;
+    }
+
     public string Jwt(Dictionary<string, object?> claims)
     {
         var head = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { alg = "RS256", kid = KeyId, typ = "JWT" }));
@@ -147,12 +154,6 @@ public static class CloudApi
             }
         }
 
-        // The session cookie set with the profile lets the desktop renew its session.
-        app.MapPost("/api/v1/cloud/session/refresh", (HttpContext c) =>
-        {
-            lock (cloud.Gate) return c.Request.Cookies["cloud-session"] is { } s && cloud.Sessions.GetValueOrDefault(s) > DateTimeOffset.UtcNow
-                ? Results.NoContent() : Error(401, "unauthorized", "Bitte erneut anmelden.");
-        });
         var api = app.MapGroup("/api/v1/cloud");
         api.AddEndpointFilter(async (context, next) =>
         {
@@ -164,9 +165,6 @@ public static class CloudApi
 
         api.MapGet("me", (HttpContext c) =>
         {
-            var session = Cloud.Secret();
-            lock (cloud.Gate) cloud.Sessions[session] = DateTimeOffset.UtcNow.AddDays(30);
-            c.Response.Cookies.Append("cloud-session", session, new() { HttpOnly = true, Secure = true, Path = "/api/v1/cloud/session" });
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var permit = cloud.Jwt(new() { ["iss"] = SignIn.Issuer(c), ["aud"] = "dorvidex-desktop-offline", ["sub"] = cloud.UserId, ["nbf"] = now, ["exp"] = now + 14 * 86400 });
             lock (cloud.Gate) return new CloudProfile(cloud.UserId, cloud.Email, cloud.Accounts[cloud.UserId].Staff, permit, cloud.Accounts[cloud.UserId].TrustedCreator);

@@ -1,6 +1,6 @@
 // Stands in for the product's sign-in service: a plain OpenID Connect provider (discovery, keys,
-// authorization code with PKCE to a loopback redirect, token) that signs in the stand-in's one
-// account without a login form.
+// authorization code with PKCE to a loopback redirect, token, refresh token) that signs in the
+// stand-in's one account without a login form.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -45,6 +45,14 @@ public static class SignIn
         app.MapPost("/connect/token", async (HttpContext c) =>
         {
             var f = await c.Request.ReadFormAsync();
+            if (f["grant_type"] == "refresh_token")
+            {
+                // A refresh token is good once and is replaced by a new one.
+                bool known;
+                lock (cloud.Gate) known = cloud.RefreshTokens.Remove(f["refresh_token"].ToString(), out var until) && until > DateTimeOffset.UtcNow;
+                return known ? Results.Json(new { access_token = cloud.IssueAccess(), token_type = "Bearer", expires_in = 3600, refresh_token = cloud.IssueRefresh() })
+                    : Results.Json(new { error = "invalid_grant" }, statusCode: 400);
+            }
             // A code is good once, for five minutes, for the client, redirect and verifier it was issued to.
             if (f["grant_type"] != "authorization_code" || !codes.TryRemove(f["code"].ToString(), out var code)
                 || code.Expires < DateTimeOffset.UtcNow || code.Redirect != f["redirect_uri"] || code.Client != f["client_id"]
@@ -56,7 +64,7 @@ public static class SignIn
                 ["access_token"] = cloud.IssueAccess(), ["token_type"] = "Bearer", ["expires_in"] = 3600,
                 ["id_token"] = cloud.Jwt(new() { ["iss"] = Issuer(c), ["sub"] = cloud.UserId, ["aud"] = code.Client, ["iat"] = now, ["exp"] = now + 3600, ["nonce"] = code.Nonce, ["email"] = cloud.Email })
             };
-            if (code.Scope.Split(' ').Contains("offline_access")) response["refresh_token"] = Cloud.Secret();
+            if (code.Scope.Split(' ').Contains("offline_access")) response["refresh_token"] = cloud.IssueRefresh();
             return Results.Json(response);
         });
     }

@@ -29,6 +29,10 @@ public sealed class CloudJobTests
         Assert.Equal("caster@example.test", session.Profile!.Email);
         Assert.Equal(["Persönlich", "Team"], session.Workspaces.Select(w => w.Name));
         Assert.Single(session.Organizations);
+        // A restart keeps no access token; the stored refresh token gets a new one.
+        session.Api.AccessToken = null;
+        await session.Refresh(force: true);
+        Assert.Equal("caster@example.test", (await session.Api.Get<CloudProfile>("me")).Email);
 
         session.ForgetLogin();
         Assert.False(session.Admitted);

@@ -94,7 +94,14 @@ public sealed class CloudSession
             // No access token survives a restart; metadata calls run without one until a login or
             // refresh supplies it.
             Api.AccessToken = null;
-            await UpdateMetadata(CancellationToken.None);
+            try
+            {
+                await UpdateMetadata(CancellationToken.None);
+            }
+            catch (Exception)
+            {
+                Status = UiText.T("Online-Prüfung ausstehend");
+            }
             if (await ValidOffline())
             {
                 Admitted = true;
@@ -150,15 +157,19 @@ public sealed class CloudSession
             // refreshAfter throttles network checks to one per five minutes unless force is set;
             // the default value lets the first call through.
             if (!force && now < refreshAfter) return;
-            using var response = await http.PostAsync(Api.Address + "session/refresh", null, cancel);
-            if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            var result = await Oidc().RefreshTokenAsync(cache.RefreshToken, cancellationToken: cancel);
+            if (result.IsError)
             {
-                ForgetLogin();
-                throw new UnauthorizedAccessException(UiText.T("Anmeldung erforderlich"));
+                if (result.Error == "invalid_grant")
+                {
+                    ForgetLogin();
+                    throw new UnauthorizedAccessException(UiText.T("Anmeldung erforderlich"));
+                }
+                throw new HttpRequestException(result.Error);
             }
-            // A 404 leaves the session state unchanged and keeps Online and Status as they were.
-            if (response.StatusCode == HttpStatusCode.NotFound) return;
-            response.EnsureSuccessStatusCode();
+            Api.AccessToken = result.AccessToken;
+            if (result.RefreshToken is { Length: > 0 }) cache.RefreshToken = result.RefreshToken;
+            Save();
             await UpdateMetadata(cancel);
             refreshAfter = DateTimeOffset.UtcNow.AddMinutes(5);
             Online = true;
