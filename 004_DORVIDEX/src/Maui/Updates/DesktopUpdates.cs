@@ -231,8 +231,8 @@ public sealed class DesktopUpdates
             using var measurement = new PeMeasurement(path); if (!measurement.SignedByTrustedPublisher) throw new InvalidDataException();
             // If preparation is missing or declined, this counts as a cancellation, so the file is
             // deleted with no error shown.
-            if (prepareInstallation is null || await prepareInstallation() is false) throw new OperationCanceledException();
-            await Task.Run(() => launch(path)).ConfigureAwait(false);
+            if (prepareInstallation is null || canInstall?.Invoke() is false || await prepareInstallation() is false) throw new OperationCanceledException();
+            await Task.Run(() => launch(path));
             Status = UiText.T("Setup gestartet");
             (closeApplication ?? Microsoft.Maui.Controls.Application.Current!.Quit)();
         }
