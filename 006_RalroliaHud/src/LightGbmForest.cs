@@ -11,6 +11,7 @@ public sealed class LightGbmForest
     private readonly Tree[] trees;
     private readonly string objective;
     private readonly double sigmoid;
+    private readonly bool squareRoot;
 
     public int FeatureCount { get; }
     public int ClassCount { get; }
@@ -59,6 +60,8 @@ public sealed class LightGbmForest
                 throw new InvalidDataException(
                     "Unsupported model objective: " + objective);
         }
+        // A regression trained on square-root targets ("regression sqrt") predicts the root.
+        squareRoot = header["objective"].Split(' ').Contains("sqrt");
         if (header.ContainsKey("average_output"))
             throw new InvalidDataException(
                 "Random-forest averaging is not supported.");
@@ -196,6 +199,7 @@ public sealed class LightGbmForest
         if (objective == "binary")
             values[0] = 1 / (1 + Math.Exp(-sigmoid * values[0]));
         if (objective == "multiclass") Softmax(values);
+        if (squareRoot) values[0] = Math.Sign(values[0]) * values[0] * values[0];
         return values;
     }
 
