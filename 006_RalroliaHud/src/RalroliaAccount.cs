@@ -224,8 +224,15 @@ public sealed class RalroliaAccount : IDisposable
             await LoadAsync(ct);
             if (tokens is not null)
             {
+                if (tokens.ExpiresAt <= clock.GetUtcNow().AddSeconds(60)) await RefreshAsync(ct);
                 var (status, body) = await SendAsync(HttpMethod.Delete, "/api/desktop/device",
                     new { deviceId = identity.DeviceId }, tokens.AccessToken, ct);
+                if (status == HttpStatusCode.Unauthorized)
+                {
+                    await RefreshAsync(ct);
+                    (status, body) = await SendAsync(HttpMethod.Delete, "/api/desktop/device",
+                        new { deviceId = identity.DeviceId }, tokens.AccessToken, ct);
+                }
                 // A failed server sign-out throws before local state is cleared, so the keys stay
                 // stored.
                 EnsureSuccess(status, body);
