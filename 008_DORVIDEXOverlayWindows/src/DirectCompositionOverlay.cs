@@ -66,6 +66,8 @@ internal sealed class DirectCompositionOverlay
             }
             catch (Exception) when (preparation.Committed || !cancel.IsCancellationRequested)
             {
+                // Cancels the abandoned preparation so it cannot commit later.
+                cancel.Cancel();
                 // Observes the abandoned preparation's fault so it is not reported as an
                 // unobserved task exception; the caller still gets the original error.
                 _ = preparationTask.ContinueWith(previous => _ = previous.Exception, TaskContinuationOptions.OnlyOnFaulted);
