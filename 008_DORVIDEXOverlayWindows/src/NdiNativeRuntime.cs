@@ -341,11 +341,11 @@ public sealed partial class NdiNativeRuntime : IAsyncDisposable
         for (var i = 0; i <= maximum; i++)
         {
             var value = Marshal.ReadByte(pointer, i);
-            if (value == 0) { try { return Utf8.GetString(bytes.ToArray()); } catch (DecoderFallbackException) { throw Failure("ndi-source-not-found"); } }
-            if (i == maximum) throw Failure("ndi-source-not-found");
+            if (value == 0) { try { return Utf8.GetString(bytes.ToArray()); } catch (DecoderFallbackException) { return null; } }
+            if (i == maximum) return null;
             bytes.Add(value);
         }
-        throw Failure("ndi-source-not-found");
+        return null;
     }
 
     /// <summary>
