@@ -12,11 +12,17 @@ public static class HudWireCodec
 {
     public static LiveSnapshot DecodeSnapshotFrame(string frame, int maxJsonBytes)
     {
-        // A frame that HudPanelStringFrame can extract goes through the snapshot unwrap. Anything
-        // else is parsed as a bare snapshot JSON.
+        // A frame that HudPanelStringFrame can extract goes through the snapshot unwrap. A JSON
+        // frame with the snapshot kind header yields its inner JSON. Anything else is parsed as a
+        // bare snapshot JSON.
         if (HudPanelStringFrame.TryExtract(frame, out var json))
         {
             return UnwrapSnapshotBeforeParse(json, maxJsonBytes);
+        }
+
+        if (TryUnwrapSnapshotFromJsonWithSnapshotKindHeader(frame, out var inner))
+        {
+            return DeserializeStrict<LiveSnapshot>(inner, maxJsonBytes);
         }
 
         return DeserializeStrict<LiveSnapshot>(frame, maxJsonBytes);
