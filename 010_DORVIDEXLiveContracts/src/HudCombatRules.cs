@@ -144,7 +144,7 @@ public static class HudCombatValidation
             Require(e is not null && e.Id is { Length: 64 } && e.Id.All(char.IsAsciiHexDigit) && ids.Add(e.Id) &&
                     e.SourceSegment is { Length: 64 } && e.SourceSegment.All(char.IsAsciiHexDigit) &&
                     positions.Add((e.SourceSegment, e.Sequence)) &&
-                    e.Sequence is >= 0 and <= 9007199254740991 && double.IsFinite(e.GameTimeSeconds) &&
+                    e.Sequence is >= 0 and <= HudV3Protocol.MaximumSafeInteger && double.IsFinite(e.GameTimeSeconds) &&
                     e.Phase is null or RoundPhase.FreezeTime or RoundPhase.Live &&
                     e.Weapon?.Length is >= 1 and <= 80 &&
                     e.Weapon.All(static c => char.IsAsciiLetterOrDigit(c) || c == '_') &&

@@ -37,7 +37,7 @@ public static class HudEconomyHistoryValidation
         }
         // Any schema, match, map or unknown-status mismatch rejects the whole response, so a
         // history from another match or map is never shown as the current one.
-        Require(value.SchemaVersion == 1 && value.MatchId == match &&
+        Require(value.SchemaVersion == HudEconomyHistoryProtocol.SchemaVersion && value.MatchId == match &&
             value.Map == map && value.Status != HudRoundHistoryStatus.Unknown &&
             !value.Rounds.IsDefault && !value.Gaps.IsDefault && value.Gaps.All(g => g is not null));
         // A response that is not Available must carry no revision, rounds or gaps; only an

@@ -17,7 +17,7 @@ internal static class HudKillTradesV3
     /// survive a JSON number round trip.
     /// </summary>
     private static bool Safe(long value) =>
-        value >= -9007199254740991L && value <= 9007199254740991L;
+        value >= -HudV3Protocol.MaximumSafeInteger && value <= HudV3Protocol.MaximumSafeInteger;
 
     private static bool Basic(KillFeedEntry k) =>
         k.Victim is not null && k.Weapon is not null && Safe(k.Id) && Safe(k.Epoch) &&

@@ -23,7 +23,7 @@ public static class HudMapAnalysisValidation {
             (actual.HasValue && expected.HasValue &&
                 Math.Abs(actual.Value - expected.Value) <=
                 1e-9 * Math.Max(1, Math.Abs(expected.Value)));
-        Require(value.SchemaVersion == 1 &&
+        Require(value.SchemaVersion == HudMapAnalysisProtocol.SchemaVersion &&
             value.MatchId == matchId &&
             value.Map == map &&
             value.Status != HudRoundHistoryStatus.Unknown &&

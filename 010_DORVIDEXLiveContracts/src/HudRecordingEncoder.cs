@@ -41,7 +41,7 @@ public sealed class HudRecordingEncoder
             var selected = numbers.Skip(m * rows).Take(rows).ToHashSet();
             sequence++;
             // Sequence is capped at 2^53-1, the largest integer JSON clients can hold exactly.
-            if (sequence > 9_007_199_254_740_991) throw new HudV3SyncException("Recording stream sequence exhausted.");
+            if (sequence > HudV3Protocol.MaximumSafeInteger) throw new HudV3SyncException("Recording stream sequence exhausted.");
             yield return new HudRecordingMessage(
                 1,
                 stream,

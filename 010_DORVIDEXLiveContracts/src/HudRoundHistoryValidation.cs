@@ -26,7 +26,7 @@ public static class HudRoundHistoryValidation {
 
         // Defaulted immutable arrays, as left by a serializer on a missing property, fail here
         // before any enumeration could throw.
-        Require(value.SchemaVersion == 1
+        Require(value.SchemaVersion == HudRoundHistoryProtocol.SchemaVersion
             && value.MatchId == matchId
             && value.Map == map
             && !value.Rounds.IsDefault

@@ -48,7 +48,7 @@ public sealed partial class HudSessionStateV3 {
     /// </param>
     public void Apply(HudSessionMessageV3 message, Action<JsonElement>? prepareOptions) {
         // Revisions must fit in 0..2^53-1, the range a JSON number keeps exactly as a double.
-        if (message is null || message.SchemaVersion != 3
+        if (message is null || message.SchemaVersion != HudV3Protocol.SchemaVersion
             || message.SessionId == Guid.Empty || !Enum.IsDefined(message.Kind)
             || message.Kind == HudSessionKindV3.Unknown || !Safe(message.Revision))
             throw Error("Unsupported or malformed HUD session message.");
@@ -162,7 +162,7 @@ public sealed partial class HudSessionStateV3 {
     /// <summary>
     /// 9007199254740991 is 2^53 - 1, the largest integer a double holds exactly.
     /// </summary>
-    static bool Safe(long value) => value >= 0 && value <= 9007199254740991L;
+    static bool Safe(long value) => value >= 0 && value <= HudV3Protocol.MaximumSafeInteger;
 
     static int Count(HudSessionMessageV3 m) =>
         (m.Game is null ? 0 : 1) + (m.Panel is null ? 0 : 1) + (m.View is null ? 0 : 1) + (m.Options is null ? 0 : 1);

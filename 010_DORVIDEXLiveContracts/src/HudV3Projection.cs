@@ -209,7 +209,7 @@ public static class HudV3Diff
         // trusted as a base, so a full snapshot goes out with no base revision.
         if (previous is null || previous.SessionId != next.SessionId)
             return new(
-                3,
+                HudV3Protocol.SchemaVersion,
                 HudMessageKindV3.Snapshot,
                 next.SessionId,
                 null,
@@ -241,7 +241,7 @@ public static class HudV3Diff
         foreach (var key in oldObjects.Keys)
             changes.Add(new(key.Kind, key.Key, true));
         return new(
-            3,
+            HudV3Protocol.SchemaVersion,
             HudMessageKindV3.Update,
             next.SessionId,
             previous.Revision,

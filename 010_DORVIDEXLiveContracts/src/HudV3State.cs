@@ -56,7 +56,7 @@ public sealed partial class HudV3State
     {
         // Revisions are limited to the JavaScript safe-integer range (±2^53−1), so they round-trip
         // exactly through JSON numbers read as doubles. The batch is capped at 32768 objects.
-        if (message?.SchemaVersion != 3 ||
+        if (message?.SchemaVersion != HudV3Protocol.SchemaVersion ||
             message.Kind is not (HudMessageKindV3.Snapshot or HudMessageKindV3.Update) ||
             message.Revision < 0 ||
             !SafeInteger(message.Revision) ||
@@ -550,7 +550,7 @@ public sealed partial class HudV3State
 
     private static HudV3SyncException Error(string message) => new(message);
     private static bool SafeInteger(long value) =>
-        value >= -9_007_199_254_740_991L && value <= 9_007_199_254_740_991L;
+        value >= -HudV3Protocol.MaximumSafeInteger && value <= HudV3Protocol.MaximumSafeInteger;
 
     private static void Valid(bool condition, string description)
     {

@@ -20,7 +20,7 @@ public sealed class HudV3Encoder
         ArgumentNullException.ThrowIfNull(snapshot);
         // 9007199254740991 is the largest integer a double holds exactly, so revisions survive
         // JSON readers that parse numbers as doubles.
-        if (snapshot.Revision is < 0 or > 9007199254740991L
+        if (snapshot.Revision is < 0 or > HudV3Protocol.MaximumSafeInteger
             || !Enum.IsDefined(snapshot.Freshness))
             throw new HudV3SyncException("Invalid v3 source header.");
         // A new session id always restarts with a full snapshot, so revisions need only advance
@@ -59,7 +59,7 @@ public sealed class HudV3Encoder
         }
         // A delta carries the prior revision as its base so the receiver can detect a gap; a
         // snapshot has no base.
-        var message = new HudMessageV3(3,
+        var message = new HudMessageV3(HudV3Protocol.SchemaVersion,
             snapshotMessage ? HudMessageKindV3.Snapshot : HudMessageKindV3.Update,
             snapshot.SessionId, snapshotMessage ? null : revision, snapshot.Revision,
             snapshot.ReceivedAt, snapshot.Freshness, result);
@@ -136,7 +136,7 @@ public sealed class HudV3Graph
     }
 
     public Guid SessionId { get; }
-    public int SchemaVersion => 3;
+    public int SchemaVersion => HudV3Protocol.SchemaVersion;
     public long Revision { get; }
     public DateTimeOffset? ReceivedAt { get; }
     public DataFreshness Freshness { get; }
