@@ -28,7 +28,7 @@ public static class LanguageFlags
             "nl" => "nl",
             "pl" => "pl",
             "pt" => "pt",
-            _ => (string?)null,
+            _ => null,
         };
         // Any code without a drawing, including null, gets the generic globe outline that follows
         // the current text colour.
