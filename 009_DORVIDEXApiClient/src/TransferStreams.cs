@@ -58,7 +58,7 @@ public static class TransferStreams
         // as a size mismatch.
         cancel.ThrowIfCancellationRequested();
         // A short stream fails here, after its bytes were already written.
-        if (length is { } expected2 && transferred != expected2)
+        if (length is { } expectedLength && transferred != expectedLength)
         {
             throw new InvalidDataException("Das HUD-Paket wurde nicht vollständig übertragen. Bitte erneut versuchen.");
         }

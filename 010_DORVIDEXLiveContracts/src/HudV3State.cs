@@ -130,12 +130,12 @@ public sealed partial class HudV3State
         // anywhere up to ValidateGraph leaves objects and graph exactly as they were.
         var staged = next.ToImmutable();
         ValidateGraph(staged);
-        var next3 = new HudV3Graph(message, staged, graph, changedKinds, changedPlayers);
+        var nextGraph = new HudV3Graph(message, staged, graph, changedKinds, changedPlayers);
         // The graph is built before either field is replaced, so a failure in the HudV3Graph
         // constructor also leaves the previous state in place.
         objects = staged;
-        graph = next3;
-        return next3;
+        graph = nextGraph;
+        return nextGraph;
     }
 
     /// <summary>
