@@ -24,9 +24,9 @@ internal static class HudKillTradesV3
         double.IsFinite(k.GameTimeSeconds);
 
     private static bool Enemy(KillFeedEntry k) =>
-        k.Killer is { SteamId.Length: > 0 } a && k.Victim is { SteamId.Length: > 0 } c && a.SteamId != c.SteamId &&
-        a.Side is TeamSide.Terrorists or TeamSide.CounterTerrorists &&
-        c.Side is TeamSide.Terrorists or TeamSide.CounterTerrorists && a.Side != c.Side;
+        k.Killer is { SteamId.Length: > 0 } killer && k.Victim is { SteamId.Length: > 0 } victim && killer.SteamId != victim.SteamId &&
+        killer.Side is TeamSide.Terrorists or TeamSide.CounterTerrorists &&
+        victim.Side is TeamSide.Terrorists or TeamSide.CounterTerrorists && killer.Side != victim.Side;
 
     /// <summary>
     /// A trade holds when the current victim is the earlier killer and the current killer shares a
