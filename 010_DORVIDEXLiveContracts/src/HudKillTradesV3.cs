@@ -17,16 +17,16 @@ internal static class HudKillTradesV3
     /// survive a JSON number round trip.
     /// </summary>
     private static bool Safe(long value) =>
-        value >= -9007199254740991L && value <= 9007199254740991L;
+        value >= -HudV3Protocol.MaximumSafeInteger && value <= HudV3Protocol.MaximumSafeInteger;
 
     private static bool Basic(KillFeedEntry k) =>
         k.Victim is not null && k.Weapon is not null && Safe(k.Id) && Safe(k.Epoch) &&
         double.IsFinite(k.GameTimeSeconds);
 
     private static bool Enemy(KillFeedEntry k) =>
-        k.Killer is { SteamId.Length: > 0 } a && k.Victim is { SteamId.Length: > 0 } c && a.SteamId != c.SteamId &&
-        a.Side is TeamSide.Terrorists or TeamSide.CounterTerrorists &&
-        c.Side is TeamSide.Terrorists or TeamSide.CounterTerrorists && a.Side != c.Side;
+        k.Killer is { SteamId.Length: > 0 } killer && k.Victim is { SteamId.Length: > 0 } victim && killer.SteamId != victim.SteamId &&
+        killer.Side is TeamSide.Terrorists or TeamSide.CounterTerrorists &&
+        victim.Side is TeamSide.Terrorists or TeamSide.CounterTerrorists && killer.Side != victim.Side;
 
     /// <summary>
     /// A trade holds when the current victim is the earlier killer and the current killer shares a
