@@ -196,8 +196,8 @@ export function observe(receiver) {
             // SingleOrDefault throws if ListLatest ever returns two entries with the same id.
             var subject = store.ListLatest().SingleOrDefault(p => p.Manifest.Id == id);
             if (subject is null) return Results.NotFound();
-            var blocked0 = store.StartBlockReason(id, subject.Manifest.Version);
-            if (blocked0 != null) return Results.Text(blocked0, statusCode:
+            var blocked = store.StartBlockReason(id, subject.Manifest.Version);
+            if (blocked != null) return Results.Text(blocked, statusCode:
                 store.HasAccess(id) ? StatusCodes.Status409Conflict : StatusCodes.Status403Forbidden);
             // A trailing slash is ignored when matching routes, so "a/" and "a" select the same
             // subview, and an empty path selects the root view.
@@ -235,7 +235,7 @@ export function observe(receiver) {
             }
             var frameUrl = WebUtility.HtmlEncode(
                 frameRoot + frameQuery);
-            var bridge = WebUtility.HtmlEncode(System.Text.Json.JsonSerializer.Serialize(
+            var routes = WebUtility.HtmlEncode(System.Text.Json.JsonSerializer.Serialize(
                 subject.Manifest.Subviews.Select(v => v.Route).Prepend("")));
             // lhm packages get no data attributes and no controller scripts. API version 3
             // packages load view.js without signalr.js.
@@ -243,7 +243,7 @@ export function observe(receiver) {
                 : $" data-hud-id=\"{id}\" data-hud-version=\"{subject.Manifest.Version}\" " +
                 $"data-hud-root=\"/{subject.UrlPath}\" data-hud-api=\"{subject.Manifest.ApiVersion}\" " +
                 $"data-hud-controlled=\"{(route.Length == 0 ? "true" : "false")}\" " +
-                $"data-hud-routes=\"{bridge}\"";
+                $"data-hud-routes=\"{routes}\"";
             var controller = subject.Manifest.Runtime == "lhm" ? ""
                 : (subject.Manifest.ApiVersion == 3 ? "" : "<script src=\"/hud-browser/signalr.js\"></script>") +
                   "<script src=\"/hud-browser/view.js\"></script>";
@@ -315,9 +315,9 @@ export function observe(receiver) {
                     content = Regex.Replace(content, "<head\\b[^>]*>",
                         match => match.Value + rootBase, RegexOptions.IgnoreCase);
                 }
-                var manifest = store.List().Single(p => p.Manifest.Id == id && p.Manifest.Version == version);
-                if (manifest.Manifest.ApiVersion == 3)
-                    content = RegisterManager(content, manifest, MobileHudWeb.Scope(context) != null);
+                var package = store.List().Single(p => p.Manifest.Id == id && p.Manifest.Version == version);
+                if (package.Manifest.ApiVersion == 3)
+                    content = RegisterManager(content, package, MobileHudWeb.Scope(context) != null);
                 var scoped = MobileHudWeb.Scope(context) != null;
                 // Scoped requests register no use and get no cookie. The lifecycle string then
                 // stays null, and appending null adds nothing.
@@ -333,7 +333,7 @@ export function observe(receiver) {
                             Path = "/"
                         });
                 return Results.Content(LhmClockBootstrap.Document(content, id, true,
-                    manifest.Manifest.ApiVersion == 3,
+                    package.Manifest.ApiVersion == 3,
                     lifecycle),
                     "text/html", System.Text.Encoding.UTF8);
             }
