@@ -102,7 +102,7 @@ public sealed class CastLibraryStore
             Validate(loaded);
             // A missing file or an older defaults version is written back at once, so the
             // migration in AddDefaultMaps runs only once per workspace.
-            if (!existed || loaded.MapDefaultsVersion < 3) Save(loaded);
+            if (!existed || loaded.MapDefaultsVersion < WorkspaceDefaults.MapDefaultsVersion) Save(loaded);
             return loaded;
         }
     }
@@ -158,7 +158,7 @@ public sealed class CastLibraryStore
         // de_cache. Version 2 receives none of the regular ones. de_cbble is offered at any
         // version below 3 unless excluded. After one pass the version is 3, so maps the user later
         // removes or edits are not added back.
-        if (data.MapDefaultsVersion >= 3) return;
+        if (data.MapDefaultsVersion >= WorkspaceDefaults.MapDefaultsVersion) return;
         foreach (var (name, code) in WorkspaceDefaults.Maps)
         {
             if (code == "de_cbble") { if (!includeCobblestone) continue; }
@@ -172,7 +172,7 @@ public sealed class CastLibraryStore
             if (data.Maps.Any(m => m.Id == id)) id = Guid.NewGuid().ToString("N");
             data.Maps.Add(new CastMap { Id = id, Name = name, GameName = code });
         }
-        data.MapDefaultsVersion = 3;
+        data.MapDefaultsVersion = WorkspaceDefaults.MapDefaultsVersion;
     }
     public static void Validate(CastLibrary data)
     {
@@ -844,9 +844,9 @@ public sealed class CastLibraryStore
         if (string.IsNullOrWhiteSpace(source.FaceitId)) throw new InvalidDataException(UiText.T("FACEIT-Match-ID fehlt."));
         // A match found by either external id counts as a prior import. A hit on more than one
         // match throws.
-        var empty = data.Matches.Where(m => string.Equals(m.FaceitId, source.FaceitId, StringComparison.OrdinalIgnoreCase) || (source.DachcsId is not null && m.DachcsId == source.DachcsId)).ToArray();
-        if (empty.Length > 1) throw new InvalidDataException(UiText.T("Quellkennungen verweisen auf verschiedene Matches."));
-        var prior = empty.SingleOrDefault();
+        var priorMatches = data.Matches.Where(m => string.Equals(m.FaceitId, source.FaceitId, StringComparison.OrdinalIgnoreCase) || (source.DachcsId is not null && m.DachcsId == source.DachcsId)).ToArray();
+        if (priorMatches.Length > 1) throw new InvalidDataException(UiText.T("Quellkennungen verweisen auf verschiedene Matches."));
+        var prior = priorMatches.SingleOrDefault();
         // A prior match must carry the same FACEIT id and must not carry a different DACHCS id.
         if (prior is not null && (!string.Equals(prior.FaceitId, source.FaceitId, StringComparison.OrdinalIgnoreCase) ||
             (prior.DachcsId is not null && source.DachcsId is not null && prior.DachcsId != source.DachcsId)))
