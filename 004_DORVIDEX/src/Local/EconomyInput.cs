@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.Linq;
+using DORVIDEX.Live.Contracts;
 
 namespace DORVIDEX.Local;
 
@@ -45,7 +46,7 @@ public sealed record EconomyInput(
 		&& FirstEventId >= 0
 		&& NextEventId >= FirstEventId
 		&& DroppedEvents >= 0
-		&& (CombatVersion is null || NextEventId <= 9007199254740991L)
+		&& (CombatVersion is null || NextEventId <= HudV3Protocol.MaximumSafeInteger)
 		&& !Events.IsDefault
 		&& Events.Length <= 64
 		&& NextEventId - FirstEventId == Events.Length

@@ -186,7 +186,7 @@ public sealed class HudSessionStreamV3(
                     libraryStore.Apply(optionsMonitor.CurrentValue), Json).Clone();
                 games = liveStore.WatchV3Snapshots(lifetime.Token).GetAsyncEnumerator(lifetime.Token);
                 var first = First(games, initialReads);
-                baseline = new HudSessionMessageV3(3, HudSessionKindV3.Snapshot, session, null, revision)
+                baseline = new HudSessionMessageV3(HudV3Protocol.SchemaVersion, HudSessionKindV3.Snapshot, session, null, revision)
                 {
                     Game = encoder.Encode(first),
                     Panel = panel,
@@ -218,11 +218,11 @@ public sealed class HudSessionStreamV3(
                     // The limit is 2^53 - 1, the largest integer a double holds exactly, so a
                     // client reading numbers as doubles sees every revision distinct. It throws
                     // before revision + 1 could pass it.
-                    if (revision >= 9_007_199_254_740_991)
+                    if (revision >= HudV3Protocol.MaximumSafeInteger)
                         throw new HudV3SyncException("The HUD session revision limit was reached.");
                     // Each update names the revision it follows and the one it creates, for
                     // example 1 then 2 after the baseline's 1, so a client can detect a gap.
-                    var output = new HudSessionMessageV3(3, input.Kind, session, revision, revision + 1)
+                    var output = new HudSessionMessageV3(HudV3Protocol.SchemaVersion, input.Kind, session, revision, revision + 1)
                     {
                         Game = input.Game is { } snapshot ? encoder.Encode(snapshot) : null,
                         Panel = input.Panel,

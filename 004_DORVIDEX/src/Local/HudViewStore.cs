@@ -81,7 +81,7 @@ public sealed class HudViewStore : IDisposable
             RefreshWorkspace();
             // Revisions stop at this cap with an error instead of rising further; the counter is
             // shared by all packages and survives workspace switches.
-            if (revision == 9007199254740991L) throw new InvalidDataException("HUD view revision exhausted.");
+            if (revision == HudV3Protocol.MaximumSafeInteger) throw new InvalidDataException("HUD view revision exhausted.");
             var state = new HudViewStateV3(workspace, ++revision, route);
             var key = id + "/" + version;
             views[key] = state;
