@@ -52,7 +52,7 @@ public static class CoachVisibility
             PlayerState? updated = id is null ? null : players.FirstOrDefault(candidate => candidate.SteamId == id);
             return p with { ObserverSlot = updated?.ObserverSlot };
         }
-        GameState result = game with
+        return game with
         {
             Players = players,
             ObservedPlayer = VisiblePlayer(game.ObservedPlayer),
@@ -63,6 +63,5 @@ public static class CoachVisibility
             },
             KillFeed = game.KillFeed.Where(k => !ForeignCoach(k.Killer?.SteamId) && !ForeignCoach(k.Victim.SteamId) && !ForeignCoach(k.Assister?.SteamId)).ToImmutableArray()
         };
-        return result;
     }
 }
