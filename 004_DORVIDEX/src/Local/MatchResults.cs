@@ -81,17 +81,17 @@ public static partial class MatchResults
         // Apply finishes in the stable order the user sees: Ban, Pick, decider.
         // Reaching two wins ends the series; a saved/exported third finished map
         // would contradict the displayed result, so reject it instead.
-        var wins = 0; var looss = 0; var needed = match.BestOf / 2 + 1;
+        var wins = 0; var losses = 0; var needed = match.BestOf / 2 + 1;
         foreach (var mapId in match.MapIds)
         {
             var result = match.MapResults.Find(r => r.MapId == mapId);
             // A map holding data is only allowed while neither side has reached the needed wins
             // from earlier maps in MapIds order.
-            Require(result is null || !HasData(result) || (wins < needed && looss < needed),
+            Require(result is null || !HasData(result) || (wins < needed && losses < needed),
                 UiText.T("Nach dem entscheidenden Mapsieg darf keine weitere Map gespielt werden."));
             var winner = Winner(match, result);
             // A map without a result or without a winner leaves both counts unchanged.
-            if (winner == match.TeamA) wins++; else if (winner == match.TeamB) looss++;
+            if (winner == match.TeamA) wins++; else if (winner == match.TeamB) losses++;
         }
     }
 }
