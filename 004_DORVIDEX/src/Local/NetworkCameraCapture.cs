@@ -167,8 +167,8 @@ public sealed class NetworkCameraCapture : INetworkCameraCapture
             token.ThrowIfCancellationRequested();
             // This converts elapsed ticks to a 90 kHz clock: 10,000,000 ticks per second times
             // 9/1000 gives 90,000 per second. The cast to uint wraps after about 13 hours.
-            var ms = (uint)(Stopwatch.GetElapsedTime(start).Ticks * 9 / 1000);
-            var result = session.PushFrame(new CameraEncodedFrame(CameraVideoCodec.Vp8, epoch, independent, ms, payload));
+            var timestamp = (uint)(Stopwatch.GetElapsedTime(start).Ticks * 9 / 1000);
+            var result = session.PushFrame(new CameraEncodedFrame(CameraVideoCodec.Vp8, epoch, independent, timestamp, payload));
             // Pushing stops once the session reports that another owner has taken over.
             if (result == PlayercamPushResult.StaleOwner) break;
         }
