@@ -265,12 +265,12 @@ public sealed class RalroliaController : IAsyncDisposable
             || DateTimeOffset.UtcNow - current.ReceivedAt.Value > MaximumSnapshotAge
             || !state.ObserverContextReady || snapshot.ContextId != state.ObserverContext
             || snapshot.SessionId != current.SessionId.ToString() || current.Game is null
-            || !current.Game.SourceBlocks.TryGetValue("map", out System.Text.Json.JsonElement roundBefore)
-            || !roundBefore.TryGetProperty("round", out System.Text.Json.JsonElement roundValue)
+            || !current.Game.SourceBlocks.TryGetValue("map", out System.Text.Json.JsonElement mapBefore)
+            || !mapBefore.TryGetProperty("round", out System.Text.Json.JsonElement roundValue)
             || !snapshot.State.TryGetProperty("map", out System.Text.Json.JsonElement mapAfter)
             || !mapAfter.TryGetProperty("round", out System.Text.Json.JsonElement roundAfter)
             || roundAfter.ToString() != roundValue.ToString()
-            || !roundBefore.TryGetProperty("name", out System.Text.Json.JsonElement mapName)
+            || !mapBefore.TryGetProperty("name", out System.Text.Json.JsonElement mapName)
             || !mapAfter.TryGetProperty("name", out System.Text.Json.JsonElement mapAfterName)
             || mapName.ToString() != mapAfterName.ToString()) return false;
         return true;
