@@ -415,7 +415,7 @@ internal sealed class EconomyCapture(MatchRecordingService? recordings)
     /// Players with no SteamId, and coaches, are kept out of the roster.
     /// </summary>
     private bool Real(PlayerState p) =>
-        p.SteamId is { Length: > 0 } id && !((IReadOnlySet<string>)coaches).Contains(id);
+        p.SteamId is { Length: > 0 } id && !coaches.Contains(id);
 
     private sealed class Binding(
         Guid generation, Guid session, string workspace, string match, string map, int round, long sequence,
