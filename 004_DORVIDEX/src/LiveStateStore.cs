@@ -20,7 +20,7 @@ readonly DORVIDEX.Local.Recordings.EconomyCapture economy = new(recordings);
 readonly Dictionary<DORVIDEX.Local.Recordings.RecordingKey, PlayerStatsRecorder> mapStatistics = new();
 readonly HashSet<DORVIDEX.Local.Recordings.RecordingKey> loadedStatistics = [];
 readonly RadarDeathPositions radarDeaths = new();
-LiveSnapshot current = new(2, Guid.NewGuid(), 0, null, DataFreshness.Unknown, null);
+LiveSnapshot current = new(HudProtocol.SchemaVersion, Guid.NewGuid(), 0, null, DataFreshness.Unknown, null);
 CastLibrary library = new();
 string libraryJson = "", workspace = "";
 bool recordingContextChanged;
