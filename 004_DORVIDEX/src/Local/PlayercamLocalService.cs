@@ -340,17 +340,17 @@ public sealed partial class PlayercamLocalService : IAsyncDisposable {
         AcceptEncodedFrame(camera, owner, new CameraEncodedFrame(CameraVideoCodec.Vp8, epoch, keyFrame, rtpTimestamp, payload));
 
     private PlayercamPushResult AcceptEncodedFrame(Guid camera, long owner, CameraEncodedFrame frame) {
-        if (frame.Codec != CameraVideoCodec.Vp8 || frame.Payload.Length is 0 or > 2_097_152 || frame.Epoch == Guid.Empty) return PlayercamPushResult.Invalid;
+        if (frame.Codec != CameraVideoCodec.Vp8 || frame.Payload.Length is 0 or > PlayercamFrameWire.MaximumPayload || frame.Epoch == Guid.Empty) return PlayercamPushResult.Invalid;
         Admission[] observations = ObserveAdmissions(); bool changed; PlayercamPushResult result;
         lock (gate) {
             changed = ApplyAdmissions(observations);
             if (disposed || !sources.TryGetValue(camera, out Source? source) || source.Owner != owner || source.Descriptor.ExpiresAt is { } expiresAt && expiresAt <= time.GetUtcNow()) result = PlayercamPushResult.StaleOwner;
             else if (source.Sequence == uint.MaxValue) result = PlayercamPushResult.NeedKeyframe;
             else {
-                byte[] encoded = new byte[36 + frame.Payload.Length];
+                byte[] encoded = new byte[PlayercamFrameWire.HeaderLength + frame.Payload.Length];
                 "PCF1"u8.CopyTo(encoded); encoded[4] = frame.KeyFrame ? (byte)1 : (byte)0; encoded[5] = 1; frame.Epoch.TryWriteBytes(encoded.AsSpan(8, 16), true, out _);
                 BinaryPrimitives.WriteUInt32BigEndian(encoded.AsSpan(24), ++source.Sequence); BinaryPrimitives.WriteUInt32BigEndian(encoded.AsSpan(28), frame.Timestamp90Khz); BinaryPrimitives.WriteUInt32BigEndian(encoded.AsSpan(32), (uint)frame.Payload.Length);
-                frame.Payload.Span.CopyTo(encoded.AsSpan(36));
+                frame.Payload.Span.CopyTo(encoded.AsSpan(PlayercamFrameWire.HeaderLength));
                 result = buffer.Push(camera, owner, encoded);
                 if (result == PlayercamPushResult.Accepted) { source.State = "receiving"; source.Attempts = 0; source.AcceptedFrames++; }
                 changed |= UpdateHudFrameReadiness(source);
