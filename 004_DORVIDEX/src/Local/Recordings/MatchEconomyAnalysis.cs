@@ -14,7 +14,7 @@ public static class MatchEconomyAnalysis
         Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
 
     public static HudEconomyHistory Empty(string match, string map, HudRoundHistoryStatus status) =>
-        new(1, match, map, status, null, null, [], []);
+        new(HudEconomyHistoryProtocol.SchemaVersion, match, map, status, null, null, [], []);
 
     public static HudEconomyHistory Build(
         MatchRecordingDetail detail,
@@ -24,7 +24,7 @@ public static class MatchEconomyAnalysis
         var basic = MatchRecordingAnalysis.Build(detail, match, map);
         var rounds = basic.Rounds.Select(round => Round(detail, round)).ToImmutableArray();
         var value = new HudEconomyHistory(
-            1, basic.MatchId, basic.Map, HudRoundHistoryStatus.Available, null,
+            HudEconomyHistoryProtocol.SchemaVersion, basic.MatchId, basic.Map, HudRoundHistoryStatus.Available, null,
             detail.Economy?.SelectMany(
                 r => r.Events.Select(e => e.ReceivedAt)
                     .Concat(new[] { r.FreezeWeapons?.ReceivedAt, r.EndWeapons?.ReceivedAt }.OfType<DateTimeOffset>()))

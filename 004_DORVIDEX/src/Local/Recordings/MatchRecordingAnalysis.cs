@@ -10,7 +10,7 @@ public static class MatchRecordingAnalysis
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public static HudMapAnalysis Empty(string match, string map, HudRoundHistoryStatus status) =>
-        new(1,match,map,status,null,null,null,ImmutableArray<HudPlayerSideStatistics>.Empty,ImmutableArray<HudAnalyzedRound>.Empty,ImmutableArray<HudRecordingGap>.Empty);
+        new(HudMapAnalysisProtocol.SchemaVersion,match,map,status,null,null,null,ImmutableArray<HudPlayerSideStatistics>.Empty,ImmutableArray<HudAnalyzedRound>.Empty,ImmutableArray<HudRecordingGap>.Empty);
 
     public static HudMapAnalysis Build(MatchRecordingDetail detail,string? match=null,string? map=null)
     {
@@ -44,7 +44,7 @@ public static class MatchRecordingAnalysis
         // The newest combat event time wins over Info.UpdatedAt when later; Append keeps Max
         // defined even when no round has events.
         DateTimeOffset updated=detail.Economy is null?detail.Info.UpdatedAt:detail.Economy.SelectMany(r=>r.CombatEvents?.Select(e=>e.ReceivedAt)??Enumerable.Empty<DateTimeOffset>()).Append(detail.Info.UpdatedAt).Max();
-        var analysis=new HudMapAnalysis(1,match??detail.Info.MatchId??"unassigned",map??detail.Info.Map,HudRoundHistoryStatus.Available,null,updated,"equipment-v1",players,rounds,MatchRoundHistory.ProjectGaps(detail));
+        var analysis=new HudMapAnalysis(HudMapAnalysisProtocol.SchemaVersion,match??detail.Info.MatchId??"unassigned",map??detail.Info.Map,HudRoundHistoryStatus.Available,null,updated,"equipment-v1",players,rounds,MatchRoundHistory.ProjectGaps(detail));
         // The hash excludes UpdatedAt so a late combat event alone does not change Revision; only
         // changed results do.
         byte[] revision=SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(analysis with{UpdatedAt=null},Json));
@@ -155,6 +155,6 @@ public static class MatchRecordingAnalysis
         // Dead players or those without a usable equipment value are Unknown; thresholds are under
         // 2000 Eco, under 4000 Force, otherwise Full.
         if(player is not { Health: > 0 } living||living.EquipmentValue is not >= 0) return HudBuyClass.Unknown;
-        return living.EquipmentValue<2000?HudBuyClass.Eco:living.EquipmentValue<4000?HudBuyClass.Light:HudBuyClass.Full;
+        return living.EquipmentValue<HudMapAnalysisProtocol.LightBuyMinimum?HudBuyClass.Eco:living.EquipmentValue<HudMapAnalysisProtocol.FullBuyMinimum?HudBuyClass.Light:HudBuyClass.Full;
     }
 }

@@ -11,7 +11,7 @@ public static class MatchRoundHistory
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     internal static HudRoundHistory Empty(string match, string map, HudRoundHistoryStatus status) =>
-        new(1, match, map, status, null, null, [], []);
+        new(HudRoundHistoryProtocol.SchemaVersion, match, map, status, null, null, [], []);
 
     /// <summary>
     /// A null detail produces an Error history with no rounds; otherwise rounds are sorted by
@@ -55,7 +55,7 @@ public static class MatchRoundHistory
             return new HudRecordedRound(number, status, [.. checkpoints]);
         }).ToImmutableArray();
         var gaps = ProjectGaps(detail);
-        var ready = new HudRoundHistory(1, match, map,
+        var ready = new HudRoundHistory(HudRoundHistoryProtocol.SchemaVersion, match, map,
             HudRoundHistoryStatus.Available, null, detail.Info.UpdatedAt, rounds, gaps);
         // The revision is a SHA-256 of the web-style JSON of the whole history with UpdatedAt
         // cleared, so a timestamp change alone keeps the same revision while any change in content
