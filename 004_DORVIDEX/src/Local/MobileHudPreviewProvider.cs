@@ -6,9 +6,9 @@ namespace DORVIDEX.Local;
 /// Frame records default to 1920x1080 when no size is given; Png holds the captured frame as base64
 /// text.
 /// </summary>
-public sealed record MobileHudPreviewFrame(string Id,string InstanceId,string WorkspaceId,string HudId,string Version,string Route,long Sequence,DateTimeOffset CapturedAt,string Png,int Width=1920,int Height=1080);
+public sealed record MobileHudPreviewFrame(string Id,string InstanceId,string WorkspaceId,string HudId,string Version,string Route,long Sequence,DateTimeOffset CapturedAt,string Png,int Width=MobileHudPreview.Width,int Height=MobileHudPreview.Height);
 
-public sealed record MobileHudPreviewCapability(bool Available,int Width=1920,int Height=1080,int IntervalMs=250);
+public sealed record MobileHudPreviewCapability(bool Available,int Width=MobileHudPreview.Width,int Height=MobileHudPreview.Height,int IntervalMs=MobileHudPreview.IntervalMs);
 
 /// <summary>
 /// StatusCode carries an HTTP-style code alongside the message.

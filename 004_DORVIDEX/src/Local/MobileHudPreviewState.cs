@@ -10,9 +10,9 @@ public sealed record MobileHudPreviewTarget(
     string HudId,
     string Version,
     string Route,
-    int Width = 1920,
-    int Height = 1080,
-    int IntervalMs = 250);
+    int Width = MobileHudPreview.Width,
+    int Height = MobileHudPreview.Height,
+    int IntervalMs = MobileHudPreview.IntervalMs);
 
 public sealed record MobileHudPreviewOpen(
     string InstanceId,
