@@ -514,12 +514,12 @@ public sealed class WorkspaceSync : IDisposable
                 else if (Equal(cloudActive, ancestorActive) || Equal(local, cloudActive)) result = local;
                 else if (local != null && cloudActive != null && ancestorActive != null)
                 {
-                    var result2 = DocumentMerge.Merge(ancestorActive.Data, local.Data, cloudActive.Data);
-                    if (result2.Conflicts.Count > 0)
-                        conflicts.Add(new(id, result2.Conflicts.ToArray(), local, cloudActive));
+                    var merge = DocumentMerge.Merge(ancestorActive.Data, local.Data, cloudActive.Data);
+                    if (merge.Conflicts.Count > 0)
+                        conflicts.Add(new(id, merge.Conflicts.ToArray(), local, cloudActive));
                     // A merge with conflicts still yields merged data. The document is blocked
                     // below, so this result is not uploaded while the conflict stands.
-                    result = local with { Data = result2.Data! };
+                    result = local with { Data = merge.Data! };
                 }
                 else
                 {

@@ -368,7 +368,7 @@ public class NetworkCameraManager : LocalizedComponent, IDisposable
         if (!(usb ? service.UsbScanned : service.NdiScanned)) return UiText.T("Noch nicht geprüft");
         bool found = usb
             ? System.Linq.Enumerable.Any(service.Devices, device => device.Id == source.SourceKey)
-            : System.Linq.Enumerable.Any(service.NdiSources, source2 => source2.Id == source.SourceKey);
+            : System.Linq.Enumerable.Any(service.NdiSources, ndiSource => ndiSource.Id == source.SourceKey);
         return found
             ? UiText.T("Bei letzter Suche gefunden")
             : UiText.T("Bei letzter Suche nicht gefunden");
