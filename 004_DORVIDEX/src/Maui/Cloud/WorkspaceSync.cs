@@ -884,7 +884,7 @@ public sealed class WorkspaceSync : IDisposable
             Phase(UiText.F(UiText.T("Bild {0} von {1} wird hochgeladen …"), i + 1, files.Length), media: true);
             using var source = File.OpenRead(file);
             // Files over 4 MiB (4,194,304 bytes) abort the round.
-            if (source.Length > 4 * 1024 * 1024)
+            if (source.Length > WorkspaceMediaDownload.Limit)
                 throw new InvalidDataException(UiText.T("Ein Workspace-Bild ist größer als 4 MB. Bitte eine kleinere Datei verwenden."));
             using var content = new ProgressStreamContent(source,
                 new MediaProgress(value => ReportMedia(value.BytesTransferred, value.TotalBytes)), stop.Token);
