@@ -514,12 +514,12 @@ public sealed class WorkspaceSync : IDisposable
                 else if (Equal(cloudActive, ancestorActive) || Equal(local, cloudActive)) result = local;
                 else if (local != null && cloudActive != null && ancestorActive != null)
                 {
-                    var result2 = DocumentMerge.Merge(ancestorActive.Data, local.Data, cloudActive.Data);
-                    if (result2.Conflicts.Count > 0)
-                        conflicts.Add(new(id, result2.Conflicts.ToArray(), local, cloudActive));
+                    var merge = DocumentMerge.Merge(ancestorActive.Data, local.Data, cloudActive.Data);
+                    if (merge.Conflicts.Count > 0)
+                        conflicts.Add(new(id, merge.Conflicts.ToArray(), local, cloudActive));
                     // A merge with conflicts still yields merged data. The document is blocked
                     // below, so this result is not uploaded while the conflict stands.
-                    result = local with { Data = result2.Data! };
+                    result = local with { Data = merge.Data! };
                 }
                 else
                 {
@@ -884,7 +884,7 @@ public sealed class WorkspaceSync : IDisposable
             Phase(UiText.F(UiText.T("Bild {0} von {1} wird hochgeladen …"), i + 1, files.Length), media: true);
             using var source = File.OpenRead(file);
             // Files over 4 MiB (4,194,304 bytes) abort the round.
-            if (source.Length > 4 * 1024 * 1024)
+            if (source.Length > WorkspaceMediaDownload.Limit)
                 throw new InvalidDataException(UiText.T("Ein Workspace-Bild ist größer als 4 MB. Bitte eine kleinere Datei verwenden."));
             using var content = new ProgressStreamContent(source,
                 new MediaProgress(value => ReportMedia(value.BytesTransferred, value.TotalBytes)), stop.Token);
