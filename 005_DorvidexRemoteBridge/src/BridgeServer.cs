@@ -541,7 +541,7 @@ internal static partial class BridgeServer
             var isContent = action.StartsWith("content/", StringComparison.Ordinal);
             // Strips the 8-character "content/" prefix: "content/hud-live/v2" becomes
             // "hud-live/v2".
-            var id = isContent ? action[8..] : "";
+            var contentPath = isContent ? action[8..] : "";
             var socket = context.WebSockets.IsWebSocketRequest;
             // The raw request target must equal the decoded path plus the query exactly; any other
             // form of target is refused. Clock and observer content must also match its decoded
@@ -554,9 +554,9 @@ internal static partial class BridgeServer
                 query.Any(c => c < '!' || c > '~') ||
                 (!isContent && query.Length != 0) ||
                 (isContent &&
-                    ((ClockContent(id) || observer) && pathOnly != path ||
+                    ((ClockContent(contentPath) || observer) && pathOnly != path ||
                     !AllowedContent(
-                        id,
+                        contentPath,
                         context.Request.Method,
                         socket,
                         query,
