@@ -583,7 +583,7 @@ internal static partial class BridgeServer
             }
             if (!isContent && context.Request.Method != HttpMethods.Post)
             {
-                await WebFail(context, 405, "HUD web action requires POST.");
+                await WebFail(context, StatusCodes.Status405MethodNotAllowed, "HUD web action requires POST.");
                 return;
             }
             if (context.Request.Headers.ContainsKey(HeaderNames.ContentEncoding))
@@ -615,7 +615,7 @@ internal static partial class BridgeServer
                         : controlSlots;
             if (!await slots.WaitAsync(0, context.RequestAborted))
             {
-                await WebFail(context, 429, "HUD web connection is busy.");
+                await WebFail(context, StatusCodes.Status429TooManyRequests, "HUD web connection is busy.");
                 return;
             }
             using var timeout = CancellationTokenSource
