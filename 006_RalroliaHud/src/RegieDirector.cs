@@ -752,7 +752,7 @@ public sealed partial class RegieDirector : IAsyncDisposable
                 throw Closed(socket.CloseStatus is { } status ? (int)status : 1006);
             // Binary frames, or a message that would grow past 1 MiB across its fragments, end the
             // session as a protocol fault.
-            if (r.MessageType != WebSocketMessageType.Text || message.Length + r.Count > 1024 * 1024)
+            if (r.MessageType != WebSocketMessageType.Text || message.Length + r.Count > MaximumMessageBytes)
                 throw new RegieException("protocol");
             message.Write(buffer, 0, r.Count);
         } while (!r.EndOfMessage);
