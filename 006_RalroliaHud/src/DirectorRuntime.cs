@@ -96,12 +96,12 @@ public sealed class DirectorRuntime
                 row[prefix + "_" + u + "_count"] = group.Sum(r => N(r, u + "_count"));
             // For each player, counts teammates (self included) within one tile in x and y on the
             // same floor, so a lone player scores 1 and three stacked players each score 3.
-            var distances = group.Select(r => group.Count(o =>
+            var clusterSizes = group.Select(r => group.Count(o =>
                 N(r, "tile_floor") == N(o, "tile_floor") &&
                 Math.Abs(N(r, "tile_x") - N(o, "tile_x")) <= 1 &&
                 Math.Abs(N(r, "tile_y") - N(o, "tile_y")) <= 1)).ToArray();
-            row[prefix + "_tile_cluster_max_3x3"] = distances.DefaultIfEmpty().Max();
-            row[prefix + "_tile_cluster_mean_3x3"] = distances.Length == 0 ? 0 : distances.Average();
+            row[prefix + "_tile_cluster_max_3x3"] = clusterSizes.DefaultIfEmpty().Max();
+            row[prefix + "_tile_cluster_mean_3x3"] = clusterSizes.Length == 0 ? 0 : clusterSizes.Average();
 
             // Tiles are ordered by player count, keeping at most three; ties keep their first-seen
             // order.
