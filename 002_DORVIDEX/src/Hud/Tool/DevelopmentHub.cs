@@ -110,17 +110,17 @@ public sealed class DevelopmentRecordingHub(HudSimulator simulator) : Hub
       simulator.SubscribeRecording();
     // One encoder serves the whole subscription and is reused for the initial snapshot and every
     // later one.
-    var contextVariable = new EncoderContext(new());
+    var encoderContext = new EncoderContext(new());
     try
     {
       // With no recording yet, the empty snapshot echoes the requested match and map, so the
       // context check in Project passes.
       foreach (HudRecordingMessage message in Project(
-                 initial ?? Empty(context), context, contextVariable))
+                 initial ?? Empty(context), context, encoderContext))
         yield return message;
       await foreach (HudRecordingSnapshot snapshot in channel.Reader.ReadAllAsync(token))
       {
-        foreach (HudRecordingMessage message in Project(snapshot, context, contextVariable))
+        foreach (HudRecordingMessage message in Project(snapshot, context, encoderContext))
           yield return message;
       }
     }
