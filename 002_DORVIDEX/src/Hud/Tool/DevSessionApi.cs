@@ -25,15 +25,15 @@ public sealed class DevelopmentSessionHub(HudSimulator simulator) : Hub
         var sequence = 1L;
         try
         {
-            var history = subscription.Item1;
+            var baseline = subscription.Baseline;
             yield return new HudSessionMessageV3(3, HudSessionKindV3.Snapshot, currentSession, null, sequence)
             {
-                Game = encoder.Encode(history.Game),
-                Panel = history.Panel,
-                View = history.View,
-                Options = history.Options
+                Game = encoder.Encode(baseline.Game),
+                Panel = baseline.Panel,
+                View = baseline.View,
+                Options = baseline.Options
             };
-            await using var reader = subscription.Item2.Reader.ReadAllAsync(token).GetAsyncEnumerator();
+            await using var reader = subscription.Channel.Reader.ReadAllAsync(token).GetAsyncEnumerator();
             while (await reader.MoveNextAsync())
             {
                 var change = reader.Current;
@@ -60,7 +60,7 @@ public sealed class DevelopmentSessionHub(HudSimulator simulator) : Hub
         {
             // Runs when the viewer disconnects or the token cancels, so the simulator stops
             // feeding an abandoned channel.
-            simulator.Unsubscribe(subscription.Item2);
+            simulator.Unsubscribe(subscription.Channel);
         }
     }
 }
@@ -72,8 +72,8 @@ public sealed class DevelopmentGameHub(HudSimulator simulator) : Hub
         var subscription = simulator.Subscribe();
         try
         {
-            yield return subscription.Item1.Game;
-            await using var reader = subscription.Item2.Reader.ReadAllAsync(token).GetAsyncEnumerator();
+            yield return subscription.Baseline.Game;
+            await using var reader = subscription.Channel.Reader.ReadAllAsync(token).GetAsyncEnumerator();
             while (await reader.MoveNextAsync())
             {
                 var change = reader.Current;
@@ -85,7 +85,7 @@ public sealed class DevelopmentGameHub(HudSimulator simulator) : Hub
         }
         finally
         {
-            simulator.Unsubscribe(subscription.Item2);
+            simulator.Unsubscribe(subscription.Channel);
         }
     }
 }
