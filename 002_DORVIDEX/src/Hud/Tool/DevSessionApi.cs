@@ -26,7 +26,7 @@ public sealed class DevelopmentSessionHub(HudSimulator simulator) : Hub
         try
         {
             var baseline = subscription.Baseline;
-            yield return new HudSessionMessageV3(3, HudSessionKindV3.Snapshot, currentSession, null, sequence)
+            yield return new HudSessionMessageV3(HudV3Protocol.SchemaVersion, HudSessionKindV3.Snapshot, currentSession, null, sequence)
             {
                 Game = encoder.Encode(baseline.Game),
                 Panel = baseline.Panel,
@@ -47,7 +47,7 @@ public sealed class DevelopmentSessionHub(HudSimulator simulator) : Hub
                 // snapshot is 1 with no previous, the first update is previous 1, sequence 2.
                 long? previous = sequence;
                 sequence++;
-                yield return new HudSessionMessageV3(3, kind, currentSession, previous, sequence)
+                yield return new HudSessionMessageV3(HudV3Protocol.SchemaVersion, kind, currentSession, previous, sequence)
                 {
                     Game = change.Game == null ? null : encoder.Encode(change.Game),
                     Panel = change.Panel,
