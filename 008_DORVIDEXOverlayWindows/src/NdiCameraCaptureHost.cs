@@ -70,9 +70,9 @@ public sealed partial class NdiCameraCaptureHost : IAsyncDisposable
                 // pass through and never takes focus.
                 Native.SetWindowLongPtr(window, -20, new(value & ~0x00040000L | 0x00000080L | 0x00000020L | 0x08000000L));
                 // Answers WM_NCHITTEST with HTTRANSPARENT (-1) and WM_MOUSEACTIVATE with
-                // MA_NOACTIVATEANDEAT (3), so mouse input neither lands on nor activates the
+                // MA_NOACTIVATE (3), so mouse input neither lands on nor activates the
                 // hidden window.
-                System.Windows.Interop.HwndSource.FromHwnd(window)!.AddHook((nint handle, int message, nint wp, nint lp, ref bool handled) => { if (message == 0x0084) { handled = true; return new(-1); } if (message == 0x0021) { handled = true; return new(3); } return 0; });
+                System.Windows.Interop.HwndSource.FromHwnd(window)!.AddHook((nint handle, int message, nint wp, nint lp, ref bool handled) => { if (message == DirectCompositionNative.WmNcHitTest) { handled = true; return new(DirectCompositionNative.HTTRANSPARENT); } if (message == DirectCompositionNative.WmMouseActivate) { handled = true; return new(DirectCompositionNative.MaNoActivate); } return 0; });
             };
             window.Loaded += (_, _) => loaded.TrySetResult();
             // Closing the window shuts its dispatcher down, which ends Dispatcher.Run and lets the
