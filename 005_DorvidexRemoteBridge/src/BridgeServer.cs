@@ -541,7 +541,7 @@ internal static partial class BridgeServer
             var isContent = action.StartsWith("content/", StringComparison.Ordinal);
             // Strips the 8-character "content/" prefix: "content/hud-live/v2" becomes
             // "hud-live/v2".
-            var id = isContent ? action[8..] : "";
+            var contentPath = isContent ? action[8..] : "";
             var socket = context.WebSockets.IsWebSocketRequest;
             // The raw request target must equal the decoded path plus the query exactly; any other
             // form of target is refused. Clock and observer content must also match its decoded
@@ -554,9 +554,9 @@ internal static partial class BridgeServer
                 query.Any(c => c < '!' || c > '~') ||
                 (!isContent && query.Length != 0) ||
                 (isContent &&
-                    ((ClockContent(id) || observer) && pathOnly != path ||
+                    ((ClockContent(contentPath) || observer) && pathOnly != path ||
                     !AllowedContent(
-                        id,
+                        contentPath,
                         context.Request.Method,
                         socket,
                         query,
@@ -583,7 +583,7 @@ internal static partial class BridgeServer
             }
             if (!isContent && context.Request.Method != HttpMethods.Post)
             {
-                await WebFail(context, 405, "HUD web action requires POST.");
+                await WebFail(context, StatusCodes.Status405MethodNotAllowed, "HUD web action requires POST.");
                 return;
             }
             if (context.Request.Headers.ContainsKey(HeaderNames.ContentEncoding))
@@ -615,7 +615,7 @@ internal static partial class BridgeServer
                         : controlSlots;
             if (!await slots.WaitAsync(0, context.RequestAborted))
             {
-                await WebFail(context, 429, "HUD web connection is busy.");
+                await WebFail(context, StatusCodes.Status429TooManyRequests, "HUD web connection is busy.");
                 return;
             }
             using var timeout = CancellationTokenSource
