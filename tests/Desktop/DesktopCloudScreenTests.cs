@@ -8,7 +8,7 @@ using DORVIDEX.Maui.Components;
 
 namespace Dorvidex.Tests.Desktop;
 
-/// <summary>Job D2 for the screens that work against the cloud stand-in: sign-in, workspace sync, organisations, the HUD catalog and match import.</summary>
+/// <summary>The desktop screens that work against the cloud stand-in: sign-in, workspace sync, organisations, the HUD catalog and match import.</summary>
 [Collection(nameof(DesktopApp))]
 public sealed class DesktopCloudScreenTests(DesktopApp app) : IDisposable
 {

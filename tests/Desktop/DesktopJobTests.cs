@@ -12,7 +12,7 @@ using Microsoft.AspNetCore.Components.WebView.Maui;
 
 namespace Dorvidex.Tests.Desktop;
 
-/// <summary>Jobs D1 and D2: the shell as MauiProgram builds it, and its screens rendered with its services.</summary>
+/// <summary>The desktop shell as MauiProgram builds it, and its screens rendered with its services.</summary>
 [Collection(nameof(DesktopApp))]
 public sealed class DesktopJobTests(DesktopApp app)
 {

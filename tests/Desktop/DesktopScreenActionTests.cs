@@ -7,7 +7,7 @@ using DORVIDEX.Maui.Updates;
 
 namespace Dorvidex.Tests.Desktop;
 
-/// <summary>Job D2: the main action of each screen, run with the app's services against its started runtime.</summary>
+/// <summary>The main action of each desktop screen, run with the app's services against its started runtime.</summary>
 [Collection(nameof(DesktopApp))]
 public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
 {

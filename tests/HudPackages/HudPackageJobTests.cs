@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Dorvidex.Tests.HudPackages;
 
-/// <summary>Jobs L8 to L10, each against a started server.</summary>
+/// <summary>HUD package install, serving, views, panels and LHM HUDs, each against a started server.</summary>
 public sealed class HudPackageJobTests
 {
     static HttpRequestMessage Session(string id, string version) => new(HttpMethod.Post, "hud-browser/session")

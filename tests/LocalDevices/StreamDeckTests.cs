@@ -79,7 +79,7 @@ public sealed class StreamDeckTests
             Assert.Equal(HttpStatusCode.NotFound, (await server.Http.SendAsync(Request(HttpMethod.Get, "integrations/streamdeck/" + path, server.DeckToken))).StatusCode);
     }
 
-    /// <summary>L13: the deck's state, commands, media and map art, then HUD web, HUD preview and observer map sessions.</summary>
+    /// <summary>The deck's state, commands, media and map art, then HUD web, HUD preview and observer map sessions.</summary>
     [Fact]
     public async Task DeckDrivesTheActiveMatchHudAndMobileSessions()
     {

@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 
 namespace Dorvidex.Tests.LocalServer;
 
-/// <summary>Jobs L1 to L7 and S1, each against a started server.</summary>
+/// <summary>The local server's state intake, live state, pages and HUD SDK client, each against a started server.</summary>
 public sealed class LocalServerJobTests
 {
     [Fact]

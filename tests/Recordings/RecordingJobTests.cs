@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Dorvidex.Tests.Recordings;
 
-/// <summary>Job L11: rounds posted to /gsi are recorded, listed, read back with analysis and pushed to a HUD.</summary>
+/// <summary>Rounds posted to /gsi are recorded, listed, read back with analysis and pushed to a HUD.</summary>
 public sealed class RecordingJobTests
 {
     /// <summary>A CS2 game-state body of the managed match: source round counter, round phase, CT score, CT money and kills.</summary>

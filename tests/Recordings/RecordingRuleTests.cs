@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Dorvidex.Tests.Recordings;
 
-/// <summary>The rules L11 rests on: snapshot parts, economy and combat analysis of made-up rounds, and the upgrade of older archives.</summary>
+/// <summary>The rules match recording rests on: snapshot parts, economy and combat analysis of made-up rounds, and the upgrade of older archives.</summary>
 public sealed class RecordingRuleTests
 {
     const string Ct = "76561198000000011", T = "76561198000000022", T2 = "76561198000000033";

@@ -9,7 +9,7 @@ using static Dorvidex.Tests.RemoteBridge.MobileRemoteSessionTests;
 namespace Dorvidex.Tests.RemoteBridge;
 
 /// <summary>
-/// Jobs R1 to R3: the mobile remote as LocalRuntime starts it beside its local server, on loopback
+/// The mobile remote as LocalRuntime starts it beside its local server, on loopback
 /// (DORVIDEX_REMOTE_LOOPBACK=1).
 /// </summary>
 public sealed class RemoteBridgeJobTests : IAsyncLifetime
