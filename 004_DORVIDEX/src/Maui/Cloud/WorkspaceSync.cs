@@ -754,7 +754,7 @@ public sealed class WorkspaceSync : IDisposable
             .OrderBy(d => order.GetValueOrDefault(Key(d), int.MaxValue)).Select(d => JsonSerializer.Deserialize<T>(d.Data, Json)!).ToList();
         var library = new CastLibrary
         {
-            MapDefaultsVersion = 3, Teams = list<CastTeam>("team"), Players = list<CastPlayer>("player"),
+            MapDefaultsVersion = WorkspaceDefaults.MapDefaultsVersion, Teams = list<CastTeam>("team"), Players = list<CastPlayer>("player"),
             Competitions = list<CastCompetition>("competition"), Seasons = list<CastSeason>("season"),
             CompetitionSections = list<CastCompetitionSection>("section"),
             Maps = list<CastMap>("map"), MapPools = list<CastMapPool>("mapPool"), Matches = list<CastMatch>("match")
