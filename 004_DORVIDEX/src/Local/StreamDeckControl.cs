@@ -34,8 +34,7 @@ public sealed partial class StreamDeckControl(
  readonly object contextGate=new();
  readonly Dictionary<Guid,(string Key,DeckReply Reply)> completed=[];
  readonly Dictionary<Guid,(string Key,Task<DeckReply> Work)> pending=[];
- readonly HashSet<Guid> used=[];
- readonly Queue<Guid> usedOrder=new();
+ readonly Queue<Guid> used=new();
  string? workspaceDirectory;
  string workspaceId=Guid.NewGuid().ToString("N");
  readonly object telemetryGate=new();
@@ -92,8 +91,8 @@ public sealed partial class StreamDeckControl(
    try{if(Workspace().Id!=work.Id)throw new InvalidDataException(UiText.T("Der Arbeitsbereich wurde gewechselt. Bitte Aktion bestätigen."));reply=await ApplyAsync(command,work.Directory,token);}
    finally{cameraCommands.Release();}
    // Nonces are kept for replay in insertion order; once more than 128 are remembered, the oldest
-   // are dropped from both sets, so a retry of a dropped nonce runs as new work.
-   lock(contextGate){completed[nonce]=(key,reply);if(used.Add(nonce))usedOrder.Enqueue(nonce);while(used.Count>128&&usedOrder.Count>0){var old=usedOrder.Dequeue();used.Remove(old);completed.Remove(old);}}
+   // are dropped from the queue and the completed set, so a retry of a dropped nonce runs as new work.
+   lock(contextGate){completed[nonce]=(key,reply);used.Enqueue(nonce);while(used.Count>128)completed.Remove(used.Dequeue());}
    // The result is set only after it is recorded in the completed set, so a request that arrives
    // later finds it there instead of starting a duplicate run.
    source.SetResult(reply);return reply;
