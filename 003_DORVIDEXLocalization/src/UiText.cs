@@ -28,7 +28,9 @@ public static class UiText
     /// A per-request scope overrides desktop mode; without either, the thread's UI culture decides,
     /// and anything not English falls back to German.
     /// </summary>
-    public static string Language => RequestLanguage.Value ?? (desktopMode ? desktopLanguage : CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "en" ? "en" : "de");
+    public static string Language => RequestLanguage.Value ?? AppLanguage;
+
+    private static string AppLanguage => desktopMode ? desktopLanguage : CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "en" ? "en" : "de";
 
     public static bool Supported(string language) => language is "de" or "en";
 
@@ -40,7 +42,7 @@ public static class UiText
             throw new ArgumentException("Unsupported language.", nameof(language));
         // Desktop mode turns on even when the language is unchanged, so the first call always
         // switches away from culture-based detection.
-        var previous = desktopMode ? desktopLanguage : CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "en" ? "en" : "de";
+        var previous = AppLanguage;
         desktopLanguage = language;
         desktopMode = true;
         if (previous == language)
