@@ -23,8 +23,9 @@ public static class UiText
     /// Precedence is the request scope, then the desktop setting once one has been made, then the
     /// UI culture; every culture other than English falls back to German.
     /// </summary>
-    public static string Language => RequestLanguage.Value ?? (desktopMode ? desktopLanguage :
-        CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "en" ? "en" : "de");
+    public static string Language => RequestLanguage.Value ?? AppLanguage;
+    private static string AppLanguage => desktopMode ? desktopLanguage :
+        CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "en" ? "en" : "de";
     public static bool Supported(string language) => language is "de" or "en";
     public static CultureInfo Culture => CultureInfo.GetCultureInfo(Language == "en" ? "en-GB" : "de-DE");
     public static event Action? Changed;
@@ -32,11 +33,12 @@ public static class UiText
     public static void SetDesktopLanguage(string language)
     {
         if (!Supported(language)) throw new ArgumentException("Unsupported language.", nameof(language));
+        string previous = AppLanguage;
+        desktopLanguage = language;
         desktopMode = true;
         // Desktop mode is switched on even when the language is unchanged, so the first call with
-        // "de" stops culture detection without raising Changed.
-        if (desktopLanguage == language) return;
-        desktopLanguage = language;
+        // the language already in effect stops culture detection without raising Changed.
+        if (previous == language) return;
         Changed?.Invoke();
     }
 
