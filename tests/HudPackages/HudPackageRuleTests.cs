@@ -1,4 +1,6 @@
+using System.Text.Json;
 using DORVIDEX.Contracts;
+using DORVIDEX.Live.Contracts;
 using DORVIDEX.Local;
 using DORVIDEX.Localization;
 
@@ -111,5 +113,15 @@ public sealed class HudPackageRuleTests : IDisposable
     {
         Assert.Equal(UiText.T(message), Refused(Archives.Native(data, Archives.Manifest().Replace(from, to))).Message);
         Assert.Empty(store.List());
+    }
+
+    [Fact]
+    public void LhmMatchPutsTheSideWithTheLowestObserverSlotLeft()
+    {
+        var ct = new TeamSideResolution(TeamSide.CounterTerrorists, TeamRecognitionStatus.Recognized, "a", 0, 0);
+        var match = new ManagedMatch("m", "Final", 1, new("a", "A", "", "", 0), new("b", "B", "", "", 0), ct, ct with { Side = TeamSide.Terrorists, TeamId = "b" });
+        PlayerState Player(TeamSide side, int slot) => new(null, null, side, null, 100) { ObserverSlot = slot };
+        var game = new GameState("de_dust2", null, null, null, null!, null!, null!, [Player(TeamSide.CounterTerrorists, 4), Player(TeamSide.Terrorists, 2), Player(TeamSide.CounterTerrorists, 1)]);
+        Assert.Equal("a", JsonSerializer.SerializeToElement(LhmProjection.Match(match, game)).GetProperty("leftTeam").GetProperty("teamId").GetString());
     }
 }

@@ -189,8 +189,8 @@ public static class LhmProjection
 	{
 		// Only best-of 1, 3 and 5 are accepted. Any other value, or a null match, yields null.
 		if (m is null || m.BestOf is not (1 or 3 or 5)) return null;
-		var observedCt = game?.Players.FirstOrDefault(p => p.Side == TeamSide.CounterTerrorists)?.ObserverSlot;
-		var observedT = game?.Players.FirstOrDefault(p => p.Side == TeamSide.Terrorists)?.ObserverSlot;
+		var observedCt = game?.Players.Where(p => p.Side == TeamSide.CounterTerrorists).Min(p => p.ObserverSlot == 0 ? 10 : p.ObserverSlot);
+		var observedT = game?.Players.Where(p => p.Side == TeamSide.Terrorists).Min(p => p.ObserverSlot == 0 ? 10 : p.ObserverSlot);
 		// Orders the two teams by the lowest observer slot seen on each side, with slot 0 counted
 		// as 10 so it sorts after 1 to 9. Example: CT slot 0 and T slot 3 give 10 against 3, so T
 		// goes left. With no game, or no player on one side, CT goes left.
