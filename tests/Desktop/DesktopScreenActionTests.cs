@@ -97,6 +97,18 @@ public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
     }
 
     [Fact]
+    public async Task SidesRecognisedByTheirPlayersKeepTheirSavedTeamsUnderOtherGameNames()
+    {
+        var match = app.SaveMatch(active: true);
+        await app.PostGsiAsync("A", "B", Player(match.TeamA), Player(match.TeamB));
+        var import = screens.Render<LiveRosterImport>();
+
+        import.Button("Aktuelles CS2-Match laden").Click();
+        import.WaitForAssertion(() => Assert.Equal(("team:" + match.TeamA, "team:" + match.TeamB),
+            (import.Find("section[aria-label=CT] select").GetAttribute("value"), import.Find("section[aria-label=T] select").GetAttribute("value"))));
+    }
+
+    [Fact]
     public async Task ALiveRoundOfTheActiveMatchIsRecordedListedAndShown()
     {
         var match = app.SaveMatch(active: true);

@@ -524,12 +524,12 @@ public class LiveRosterImport : DORVIDEX.Localization.LocalizedComponent, IDispo
         };
         includeCurrentMap = false;
     }
-    /// <summary>Preselects a team whose saved name matches the team name reported by CS2, ignoring case.</summary>
+    /// <summary>Preselects a team whose saved name matches the team name reported by CS2, ignoring case, else the recognised fallback team, else the CS2 name.</summary>
     private string InitialTeamChoice(string? gameName, string fallback)
     {
         if (gameName == null) return fallback;
         var matches = library.Teams.Where(t => t.Name.Trim().Equals(gameName, StringComparison.OrdinalIgnoreCase)).Take(2).ToArray();
-        return matches.Length == 1 ? TeamChoice(matches[0].Id) : GameTeamChoice;
+        return matches.Length == 1 ? TeamChoice(matches[0].Id) : fallback == "" ? GameTeamChoice : fallback;
     }
     private void SelectInitialTeams(GameState? game)
     {
