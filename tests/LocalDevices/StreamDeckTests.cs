@@ -28,13 +28,15 @@ public sealed class StreamDeckTests
     public async Task StateAnswersWithTheDeckTokenOnly()
     {
         await using var server = await Server.StartAsync();
-        await server.PostAsync(Server.Game());
+        await server.PostAsync(Server.Game().Replace("\"observer_slot\": 0", "\"observer_slot\": 8")
+            .Replace("1500} }", "1500} }, \"76561198000000003\": {\"name\": \"CtTwo\", \"observer_slot\": 1, \"team\": \"CT\"}"));
         using var state = await server.Http.SendAsync(Request(HttpMethod.Get, "integrations/streamdeck/state", server.DeckToken));
         Assert.Equal(HttpStatusCode.OK, state.StatusCode);
         var root = JsonDocument.Parse(await state.Content.ReadAsStringAsync()).RootElement;
         Assert.False(string.IsNullOrEmpty(root.GetProperty("instance").GetString()));
         Assert.False(string.IsNullOrEmpty(root.GetProperty("workspace").GetString()));
         Assert.Contains(root.GetProperty("players").EnumerateArray(), p => p.GetProperty("steamId").GetString() == Server.CtPlayer);
+        Assert.Equal("ct", root.GetProperty("telemetry").GetProperty("left").GetProperty("side").GetString());
 
         foreach (var token in new[] { null, server.Token, server.DeckToken.ToLowerInvariant() })
             Assert.Equal(HttpStatusCode.Unauthorized, (await server.Http.SendAsync(Request(HttpMethod.Get, "integrations/streamdeck/state", token))).StatusCode);

@@ -359,10 +359,10 @@ public sealed partial class StreamDeckControl(
   var explosion=ExplosionSeconds(data,snapshot);
   if(snapshot.Freshness!=DataFreshness.Live||snapshot.Game is not{} game)return null;
   var match=TeamRecognition.Resolve(game,data);
-  int? ctSlot=game.Players.FirstOrDefault(p=>p.Side==TeamSide.CounterTerrorists)?.ObserverSlot;
-  int? tSlot=game.Players.FirstOrDefault(p=>p.Side==TeamSide.Terrorists)?.ObserverSlot;
-  // Slot 0 is ranked as 10; the side whose first player has the lower slot goes on the left, and
-  // CT is the default. For example, CT slot 6 and T slot 1 puts T on the left.
+  int? ctSlot=game.Players.Where(p=>p.Side==TeamSide.CounterTerrorists).Min(p=>p.ObserverSlot==0?10:p.ObserverSlot);
+  int? tSlot=game.Players.Where(p=>p.Side==TeamSide.Terrorists).Min(p=>p.ObserverSlot==0?10:p.ObserverSlot);
+  // Slot 0 is ranked as 10; the side whose lowest slot is the lower goes on the left, and CT is
+  // the default. For example, CT slots 6 and 8 and T slot 1 puts T on the left.
   var left=ctSlot is{} ct&&tSlot is{} t&&(ct==0?10:ct)>(t==0?10:t)?TeamSide.Terrorists:TeamSide.CounterTerrorists;
   var actorId=game.Bomb?.PlayerSteamId;
   var actors=actorId!=null?game.Players.Where(p=>p.SteamId==actorId).ToArray():Array.Empty<PlayerState>();
