@@ -149,6 +149,13 @@ public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
     }
 
     [Fact]
+    public void TheCompetitionEditorOfADeletedEntrySaysItNoLongerExists()
+    {
+        var editor = screens.Render<CompetitionEditor>(p => p.Add(e => e.Session, new CastEditorSession { Kind = "competition", Id = "deleted" }));
+        editor.WaitForAssertion(() => Assert.Contains("Dieser Eintrag existiert nicht mehr.", editor.Markup));
+    }
+
+    [Fact]
     public void ACameraSourceIsSavedInItsEditorAndRemovedOnTheCameraSourcesPage()
     {
         app.SaveMatch(active: true);

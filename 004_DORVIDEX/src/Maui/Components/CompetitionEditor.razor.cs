@@ -101,6 +101,7 @@ public class CompetitionEditor : LocalizedComponent, IDisposable
             if (Session.Id is not null && originalCompetition is null && originalSeason is null && originalSection is null) throw new InvalidDataException(UiText.T("Dieser Eintrag existiert nicht mehr."));
             loaded = true; Store.Changed += Changed;
         }
+        catch (InvalidDataException e) { message = e.Message; }
         catch (Exception e) when (Expected(e)) { message = UiText.T("Eintrag konnte nicht geladen werden. Fenster schließen und erneut öffnen."); }
     }
     private static bool Expected(Exception e) => e is IOException or UnauthorizedAccessException or JsonException;
