@@ -182,6 +182,7 @@ public sealed class DesktopJobTests(DesktopApp app)
         var pairing = screens.Render<MobileRemotePairing>();
         try
         {
+            Assert.Equal("Auf allen Netzwerkschnittstellen bereitstellen", pairing.Find(".mobile-remote-option label").TextContent.Trim());
             pairing.FindAll("button").First(b => b.TextContent.Contains("Fernsteuerung starten")).Click();
             pairing.WaitForAssertion(() => Assert.NotNull(runtime.CurrentMobilePairing), TimeSpan.FromSeconds(20));
             pairing.WaitForAssertion(() => Assert.Contains("data:image/png;base64,", pairing.Markup));

@@ -178,7 +178,7 @@ public class MobileRemotePairing : LocalizedComponent, IDisposable
         builder.AddAttribute(77, "onchange", EventCallback.Factory.CreateBinder(this, value => allInterfaces = value, allInterfaces));
         builder.SetUpdatesAttributeName("checked");
         builder.CloseElement();
-        builder.AddContent(78, UiText.T(""));
+        builder.AddContent(78, UiText.T("Auf allen Netzwerkschnittstellen bereitstellen"));
         builder.CloseElement();
         builder.AddMarkupContent(79, "\r\n                    ");
         builder.OpenElement(80, "p");
