@@ -160,11 +160,13 @@ public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
         editor.WaitForAssertion(() => Assert.Equal("Grand Final", Runtime.HudPanels.Load("score", version).Text("main", "title")));
     }
 
-    [Fact]
-    public void TheCompetitionEditorOfADeletedEntrySaysItNoLongerExists()
+    [Theory]
+    [InlineData(typeof(CastEditor), "team", "Dieses Team existiert nicht mehr.")]
+    [InlineData(typeof(CompetitionEditor), "competition", "Dieser Eintrag existiert nicht mehr.")]
+    public void EditorsOfADeletedEntrySayItNoLongerExists(Type editor, string kind, string text)
     {
-        var editor = screens.Render<CompetitionEditor>(p => p.Add(e => e.Session, new CastEditorSession { Kind = "competition", Id = "deleted" }));
-        editor.WaitForAssertion(() => Assert.Contains("Dieser Eintrag existiert nicht mehr.", editor.Markup));
+        var screen = screens.Render(b => { b.OpenComponent(0, editor); b.AddComponentParameter(1, "Session", new CastEditorSession { Kind = kind, Id = "deleted" }); b.CloseComponent(); });
+        screen.WaitForAssertion(() => Assert.Contains(text, screen.Markup));
     }
 
     [Fact]

@@ -236,6 +236,7 @@ public partial class CastEditor : DORVIDEX.Localization.LocalizedComponent, IDis
             loaded = true;
             Store.Changed += LibraryChanged;
         }
+        catch (InvalidDataException error) { message = error.Message; }
         catch (Exception error) when (error is IOException or JsonException or UnauthorizedAccessException)
         {
             message = UiText.T("Eintrag konnte nicht geladen werden. Bitte Fenster schließen und erneut öffnen.");
