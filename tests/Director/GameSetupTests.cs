@@ -1,3 +1,7 @@
+using System.IO.Compression;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.Json;
 using DORVIDEX.Live.Client;
 using DORVIDEX.Local;
 
@@ -105,6 +109,31 @@ public sealed class GameSetupTests : IDisposable
     {
         var cs2 = Cs2();
         Assert.Throws<InvalidDataException>(() => new GameLaunchSettings { Cs2Path = cs2, Config = config }.Arguments());
+    }
+
+    /// <summary>Answers the release lookup with v2.0.0 and every other request with the zip.</summary>
+    sealed class Release(byte[] zip) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = request.RequestUri!.Host == "api.github.com"
+                ? new StringContent(JsonSerializer.Serialize(new { tag_name = "v2.0.0", assets = new[] { new { name = "hlae_2_0_0.zip",
+                    browser_download_url = "https://github.com/advancedfx/advancedfx/releases/download/v2.0.0/hlae_2_0_0.zip",
+                    digest = "sha256:" + Convert.ToHexString(SHA256.HashData(zip)) } } }))
+                : new ByteArrayContent(zip) });
+    }
+
+    [Fact]
+    public async Task InstallReplacesAVersionFolderMissingTheHookDll()
+    {
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            foreach (var name in new[] { "hlae.exe", "x64/AfxHookSource2.dll" }) archive.CreateEntry(name);
+        var hlae = Path.Combine(root, "hlae");
+        Directory.CreateDirectory(Path.Combine(hlae, "v2.0.0"));
+        File.WriteAllText(Path.Combine(hlae, "v2.0.0", "hlae.exe"), "");
+        var installed = await new HlaeSetup(hlae, () => new HttpClient(new Release(zip.ToArray()))).InstallAsync(false);
+        Assert.Equal(Path.Combine(hlae, "v2.0.0"), installed);
+        Assert.True(File.Exists(Path.Combine(installed, "x64", "AfxHookSource2.dll")));
     }
 
     public void Dispose() => Directory.Delete(root, true);

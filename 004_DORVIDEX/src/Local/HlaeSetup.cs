@@ -118,8 +118,10 @@ public sealed class HlaeSetup
                 if (!File.Exists(Path.Combine(files, "hlae.exe")) || !File.Exists(Path.Combine(files, "x64", "AfxHookSource2.dll")))
                     throw new InvalidDataException(UiText.T("HLAE-Paket ist unvollständig."));
                 var destination = Path.Combine(directory, version);
-                // A folder that already exists for this version is left unchanged; the marker is
-                // still pointed at it.
+                // A complete folder that already exists for this version is kept; one missing the
+                // loader or the hook DLL is replaced by the fresh files. The marker is pointed at it.
+                if (Directory.Exists(destination) && (!File.Exists(Path.Combine(destination, "hlae.exe")) || !File.Exists(Path.Combine(destination, "x64", "AfxHookSource2.dll"))))
+                    Directory.Delete(destination, true);
                 if (!Directory.Exists(destination)) Directory.Move(files, destination);
                 // Written to a temp file and then moved over the marker, so a reader never sees a
                 // half-written version.
