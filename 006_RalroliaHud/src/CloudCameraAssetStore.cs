@@ -64,10 +64,14 @@ public sealed class CloudCameraAssetStore : IDisposable
             using var location = await download.GetAsync(response.Headers.Location, HttpCompletionOption.ResponseHeadersRead, ct);
             if (location.StatusCode != HttpStatusCode.OK)
                 throw new HttpRequestException("Unexpected camera object response.");
-            using var source = await location.Content.ReadAsStreamAsync(ct);
+            // The client timeout ends once the headers arrive, so the body read gets a deadline of
+            // the same length; a stalled server then fails the refresh instead of holding the gate.
+            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            deadline.CancelAfter(download.Timeout);
+            using var source = await location.Content.ReadAsStreamAsync(deadline.Token);
             using var memory = new MemoryStream();
             var buffer = new byte[81920];
-            for (int read; (read = await source.ReadAsync(buffer, ct)) > 0;)
+            for (int read; (read = await source.ReadAsync(buffer, deadline.Token)) > 0;)
             {
                 // The limit is checked before each write, so at most MaximumArchiveBytes are
                 // buffered even when the server sends more than it declared.

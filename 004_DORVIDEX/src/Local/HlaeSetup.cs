@@ -54,8 +54,8 @@ public sealed class HlaeSetup
             using var client = createClient?.Invoke() ?? new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
             client.DefaultRequestHeaders.UserAgent.ParseAdd("DORVIDEX/0.2");
             using var metadataTimeout = CancellationTokenSource.CreateLinkedTokenSource(token);
-            // Only the release lookup gets 8 seconds; the download itself is bound by the client
-            // timeout.
+            // Only the release lookup gets 8 seconds; the download's headers are bound by the
+            // client timeout and its body by a deadline of the same length.
             metadataTimeout.CancelAfter(TimeSpan.FromSeconds(8));
             using var release = JsonDocument.Parse(await client.GetStringAsync(
                 "https://api.github.com/repos/advancedfx/advancedfx/releases/latest", metadataTimeout.Token));
@@ -96,10 +96,13 @@ public sealed class HlaeSetup
                     // the header can be missing.
                     if (expected is > 256L * 1024 * 1024) throw new InvalidDataException(UiText.T("HLAE-Download ist unerwartet groß."));
                     progress?.Invoke(0, expected);
-                    await using var input = await response.Content.ReadAsStreamAsync(token);
+                    // The client timeout stops at the headers, so the body read gets its own.
+                    using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+                    deadline.CancelAfter(client.Timeout);
+                    await using var input = await response.Content.ReadAsStreamAsync(deadline.Token);
                     await using var output = File.Create(archive);
                     var buffer = new byte[81920]; long total = 0; int read;
-                    while ((read = await input.ReadAsync(buffer, token)) != 0)
+                    while ((read = await input.ReadAsync(buffer, deadline.Token)) != 0)
                     {
                         total += read;
                         if (total > 256L * 1024 * 1024) throw new InvalidDataException(UiText.T("HLAE-Download ist unerwartet groß."));
