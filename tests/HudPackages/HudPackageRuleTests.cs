@@ -124,4 +124,12 @@ public sealed class HudPackageRuleTests : IDisposable
         var game = new GameState("de_dust2", null, null, null, null!, null!, null!, [Player(TeamSide.CounterTerrorists, 4), Player(TeamSide.Terrorists, 2), Player(TeamSide.CounterTerrorists, 1)]);
         Assert.Equal("a", JsonSerializer.SerializeToElement(LhmProjection.Match(match, game)).GetProperty("leftTeam").GetProperty("teamId").GetString());
     }
+
+    [Fact]
+    public void LhmStoredMatchCarriesItsCompetition()
+    {
+        var match = new CastMatch { TeamA = "a", TeamB = "b", BestOf = 3, CompetitionId = "cup" };
+        var library = new CastLibrary { Teams = [new() { Id = "a", Name = "A" }, new() { Id = "b", Name = "B" }], Matches = [match], Competitions = [new() { Id = "cup", Name = "Cup" }] };
+        Assert.Equal("a", JsonSerializer.SerializeToElement(LhmProjection.StoredMatch(match, library)).GetProperty("leftTeam").GetProperty("teamId").GetString());
+    }
 }

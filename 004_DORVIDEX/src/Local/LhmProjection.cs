@@ -183,7 +183,7 @@ public static class LhmProjection
 	/// CT to TeamA and T to TeamB, whatever sides resolution gave. The match is marked current only
 	/// when it is the library's active match.
 	/// </summary>
-	public static object? StoredMatch(CastMatch match, CastLibrary library) => Match(TeamRecognition.Resolve(null, new CastLibrary { ActiveMatchId = match.Id, Matches = [match], Teams = library.Teams, Players = library.Players, Maps = library.Maps }) is { } m ? m with { Ct = m.Ct with { TeamId = match.TeamA }, T = m.T with { TeamId = match.TeamB } } : null!, null, library.ActiveMatchId == match.Id);
+	public static object? StoredMatch(CastMatch match, CastLibrary library) => Match(TeamRecognition.Resolve(null, new CastLibrary { ActiveMatchId = match.Id, Matches = [match], Teams = library.Teams, Players = library.Players, Maps = library.Maps, Competitions = library.Competitions, Seasons = library.Seasons, CompetitionSections = library.CompetitionSections }) is { } m ? m with { Ct = m.Ct with { TeamId = match.TeamA }, T = m.T with { TeamId = match.TeamB } } : null!, null, library.ActiveMatchId == match.Id);
 
 	public static object? Match(ManagedMatch m, GameState? game = null, bool current = true)
 	{
