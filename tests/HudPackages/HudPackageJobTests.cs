@@ -106,7 +106,7 @@ public sealed class HudPackageJobTests
 
         await server.PostAsync(Server.Game().Replace("\"round\": {\"phase\": \"live\"},", "\"round\": {\"phase\": \"live\"}, \"phase_countdowns\": {\"phase\": \"live\", \"phase_ends_in\": \"90.0\"},")
             .Replace("\"team\": \"CT\",", "\"team\": \"CT\", \"position\": \"1, 2, 3\", \"forward\": \"0, 1, 0\",")
-            .Replace("\"team\": \"T\",", "\"team\": \"T\", \"position\": \"4, 5, 6\", \"forward\": \"1, 0, 0\","));
+            .Replace("\"team\": \"T\",", "\"team\": \"T\", \"position\": \"4, 5, 6\", \"forward\": \"1, 0, 0\", \"weapons\": {\"weapon_0\": {\"name\": \"weapon_c4\", \"type\": \"C4\", \"state\": \"holstered\"}},"));
         var open = await server.Http.GetStringAsync("socket.io/?EIO=4&transport=polling");
         var poll = "socket.io/?EIO=4&transport=polling&sid=" + JsonDocument.Parse(open[1..]).RootElement.GetProperty("sid").GetString();
         Task Send(string packet) => server.Http.PostAsync(poll, new StringContent(packet, Encoding.UTF8, "text/plain"));
@@ -117,5 +117,6 @@ public sealed class HudPackageJobTests
         while (!events.Contains("\"update\"")) events += await server.Http.GetStringAsync(poll);
         Assert.Contains("\"de_dust2\"", events);
         Assert.Contains("\"health\":73", events);
+        Assert.Contains("\"type\":\"C4\"", events);
     }
 }

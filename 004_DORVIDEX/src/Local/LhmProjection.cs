@@ -136,7 +136,7 @@ public static class LhmProjection
 		foreach (var w in p.Weapons ?? [])
 			weapons[w.Slot] = new JsonObject
 			{
-				["name"] = w.Name, ["type"] = w.Type switch { WeaponCategory.SubmachineGun => "Submachine Gun", WeaponCategory.SniperRifle => "SniperRifle", WeaponCategory.MachineGun => "Machine Gun", var x => x?.ToString() },
+				["name"] = w.Name, ["type"] = w.Type switch { WeaponCategory.SubmachineGun => "Submachine Gun", WeaponCategory.SniperRifle => "SniperRifle", WeaponCategory.MachineGun => "Machine Gun", WeaponCategory.Bomb => "C4", var x => x?.ToString() },
 				["state"] = Name(w.State), ["paintkit"] = w.PaintKit, ["ammo_clip"] = w.AmmoClip,
 				["ammo_clip_max"] = w.AmmoClipMax, ["ammo_reserve"] = w.AmmoReserve
 			};
