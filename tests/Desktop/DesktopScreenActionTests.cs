@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.AspNetCore.Components.Forms;
 using DORVIDEX.Live.Contracts;
 using DORVIDEX.Local;
 using DORVIDEX.Maui;
@@ -167,6 +168,16 @@ public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
     {
         var screen = screens.Render(b => { b.OpenComponent(0, editor); b.AddComponentParameter(1, "Session", new CastEditorSession { Kind = kind, Id = "deleted" }); b.CloseComponent(); });
         screen.WaitForAssertion(() => Assert.Contains(text, screen.Markup));
+    }
+
+    [Theory]
+    [InlineData(typeof(CastEditor), "team")]
+    [InlineData(typeof(CompetitionEditor), "competition")]
+    public void EditorsRefuseALogoThatIsNoImageWithTheirMessage(Type editor, string kind)
+    {
+        var screen = screens.Render(b => { b.OpenComponent(0, editor); b.AddComponentParameter(1, "Session", new CastEditorSession { Kind = kind }); b.CloseComponent(); });
+        screen.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText("no image", "logo.png"));
+        screen.WaitForAssertion(() => Assert.Contains("Bitte PNG/JPEG mit höchstens 4 MB wählen.", screen.Markup));
     }
 
     [Fact]

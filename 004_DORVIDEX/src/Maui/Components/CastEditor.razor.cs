@@ -390,7 +390,7 @@ public partial class CastEditor : DORVIDEX.Localization.LocalizedComponent, IDis
             message = null;
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
-        catch (Exception error) when (error is IOException or InvalidOperationException or UnauthorizedAccessException)
+        catch (Exception error) when (error is IOException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException)
         {
             if (CurrentWorkspace) message = UiText.T("Bitte PNG/JPEG mit höchstens 4 MB wählen.");
         }

@@ -60,7 +60,7 @@ public class CompetitionEditor : LocalizedComponent, IDisposable
             sponsor.Image = fileName; MarkDirty(); message = null;
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
-        catch (Exception error) when (error is IOException or InvalidOperationException or UnauthorizedAccessException) { if (CurrentWorkspace) message = UiText.T("Bitte PNG, JPEG oder GIF mit höchstens 4 MB wählen. Das bisherige Sponsorenbild bleibt erhalten."); }
+        catch (Exception error) when (error is IOException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException) { if (CurrentWorkspace) message = UiText.T("Bitte PNG, JPEG oder GIF mit höchstens 4 MB wählen. Das bisherige Sponsorenbild bleibt erhalten."); }
         finally { if (!disposed) busy = false; }
     }
     private string? Preview(string? url) => images.Read(Store, url);
@@ -86,7 +86,7 @@ public class CompetitionEditor : LocalizedComponent, IDisposable
             competition.Logo = fileName; MarkDirty(); message = null;
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
-        catch (Exception error) when (error is IOException or InvalidOperationException or UnauthorizedAccessException) { if (CurrentWorkspace) message = UiText.T("Bitte PNG/JPEG mit höchstens 4 MB wählen. Das bisherige Logo bleibt erhalten."); }
+        catch (Exception error) when (error is IOException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException) { if (CurrentWorkspace) message = UiText.T("Bitte PNG/JPEG mit höchstens 4 MB wählen. Das bisherige Logo bleibt erhalten."); }
         finally { if (!disposed) busy = false; }
     }
     protected override void OnInitialized()
