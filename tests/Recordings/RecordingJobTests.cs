@@ -111,4 +111,16 @@ public sealed class RecordingJobTests
         do next = await Next(); while (next.RoundHistory!.Rounds is not [.., { Number: 3, Status: HudRecordedRoundStatus.Ended }]);
         Assert.Equal(3, next.MapAnalysis!.Rounds.Length);
     }
+
+    /// <summary>The frame that ends the match, with the map's phase gameover, still counts the last round's kills.</summary>
+    [Fact]
+    public async Task TheFrameThatEndsTheMatchCountsItsLastRound()
+    {
+        await using var server = await Server.StartAsync(Seed);
+        await server.PostAsync(Gsi(1700000000, 0, "freezetime", 0, 4000));
+        await server.PostAsync(Gsi(1700000001, 0, "live", 0, 1200));
+        await server.PostAsync(Gsi(1700000002, 1, "over", 1, 1200, kills: 1).Replace("\"phase\": \"live\", \"round\"", "\"phase\": \"gameover\", \"round\""));
+        var players = (await server.StateAsync()).GetProperty("game").GetProperty("players").EnumerateArray();
+        Assert.Equal(1, players.Single(p => p.GetProperty("steamId").GetString() == Server.CtPlayer).GetProperty("recordedStats").GetProperty("kills").GetInt64());
+    }
 }

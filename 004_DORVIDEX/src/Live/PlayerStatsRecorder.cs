@@ -77,7 +77,7 @@ public sealed class PlayerStatsRecorder
             round = null;
             wasOver = false;
         }
-        if (game.Phase is not (MatchPhase.Warmup or MatchPhase.Live) || game.RoundNumber is not > 0)
+        if (game.Phase is not (MatchPhase.Warmup or MatchPhase.Live or MatchPhase.GameOver) || game.RoundNumber is not > 0)
             return game;
 
         var freeze = game.Phase != MatchPhase.Warmup &&
