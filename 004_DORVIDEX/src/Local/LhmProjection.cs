@@ -194,7 +194,7 @@ public static class LhmProjection
 		// Orders the two teams by the lowest observer slot seen on each side, with slot 0 counted
 		// as 10 so it sorts after 1 to 9. Example: CT slot 0 and T slot 3 give 10 against 3, so T
 		// goes left. With no game, or no player on one side, CT goes left.
-		var ctFirst = observedCt is int a && observedT is int b ? (a == 0 ? 10 : a) <= (b == 0 ? 10 : b) : true;
+		var ctFirst = observedCt is int a && observedT is int b ? a <= b : true;
 		var left = ctFirst ? m.Ct.TeamId : m.T.TeamId;
 		var right = ctFirst ? m.T.TeamId : m.Ct.TeamId;
 		// A team id that matches neither TeamA nor TeamB gets a series score of 0.

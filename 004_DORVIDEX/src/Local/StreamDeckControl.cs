@@ -363,7 +363,7 @@ public sealed partial class StreamDeckControl(
   int? tSlot=game.Players.Where(p=>p.Side==TeamSide.Terrorists).Min(p=>p.ObserverSlot==0?10:p.ObserverSlot);
   // Slot 0 is ranked as 10; the side whose lowest slot is the lower goes on the left, and CT is
   // the default. For example, CT slots 6 and 8 and T slot 1 puts T on the left.
-  var left=ctSlot is{} ct&&tSlot is{} t&&(ct==0?10:ct)>(t==0?10:t)?TeamSide.Terrorists:TeamSide.CounterTerrorists;
+  var left=ctSlot is{} ct&&tSlot is{} t&&ct>t?TeamSide.Terrorists:TeamSide.CounterTerrorists;
   var actorId=game.Bomb?.PlayerSteamId;
   var actors=actorId!=null?game.Players.Where(p=>p.SteamId==actorId).ToArray():Array.Empty<PlayerState>();
   object Team(TeamSide side){
