@@ -34,9 +34,12 @@ public sealed class HlaeSetup
             if (!Regex.IsMatch(version, @"^v\d+\.\d+\.\d+(-[a-zA-Z0-9]+)?$")) return null;
             var target = Path.Combine(directory, version);
             // A folder missing either the loader or the hook DLL counts as not installed.
-            return File.Exists(Path.Combine(target, "hlae.exe")) && File.Exists(Path.Combine(target, "x64", "AfxHookSource2.dll")) ? target : null;
+            return Complete(target) ? target : null;
         }
     }
+    /// <summary>Whether a folder holds both the loader and the hook DLL.</summary>
+    private static bool Complete(string folder) =>
+        File.Exists(Path.Combine(folder, "hlae.exe")) && File.Exists(Path.Combine(folder, "x64", "AfxHookSource2.dll"));
     public async Task<HlaeLaunchInstallation> PrepareLaunchAsync(CancellationToken token = default, Action<long, long?>? progress = null)
     {
         // This check runs without the gate; InstallAsync checks again once it holds it.
@@ -118,12 +121,12 @@ public sealed class HlaeSetup
                         throw new InvalidDataException(UiText.T("HLAE-Prüfsumme stimmt nicht überein."));
                 var files = Path.Combine(staging, "files");
                 Extract(archive, files);
-                if (!File.Exists(Path.Combine(files, "hlae.exe")) || !File.Exists(Path.Combine(files, "x64", "AfxHookSource2.dll")))
+                if (!Complete(files))
                     throw new InvalidDataException(UiText.T("HLAE-Paket ist unvollständig."));
                 var destination = Path.Combine(directory, version);
                 // A complete folder that already exists for this version is kept; one missing the
                 // loader or the hook DLL is replaced by the fresh files. The marker is pointed at it.
-                if (Directory.Exists(destination) && (!File.Exists(Path.Combine(destination, "hlae.exe")) || !File.Exists(Path.Combine(destination, "x64", "AfxHookSource2.dll"))))
+                if (Directory.Exists(destination) && !Complete(destination))
                     Directory.Delete(destination, true);
                 if (!Directory.Exists(destination)) Directory.Move(files, destination);
                 // Written to a temp file and then moved over the marker, so a reader never sees a
