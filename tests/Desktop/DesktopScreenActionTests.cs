@@ -35,13 +35,15 @@ public sealed class DesktopScreenActionTests(DesktopApp app) : IDisposable
     }
 
     [Fact]
-    public void PlayercamsTakeAWholeDelayOfAtMostTenMinutes()
+    public async Task PlayercamsTakeAWholeDelayOfAtMostTenMinutes()
     {
         var match = app.SaveMatch(active: true);
         var library = Store.Load();
         var cameras = screens.Render<DORVIDEX.Maui.Components.Playercams>(p => p.Add(c => c.MatchId, match.Id)
             .Add(c => c.Players, [Player(match.TeamA), Player(match.TeamB)]).Add(c => c.Teams, [.. library.Teams.Where(t => t.Id == match.TeamA || t.Id == match.TeamB)]));
-        cameras.Button("Delay & OBS").Click();
+        // The cameras load after the first render and render again; finding and clicking on the
+        // renderer's thread keeps that render from replacing the button's handler in between.
+        await cameras.InvokeAsync(() => cameras.Button("Delay & OBS").Click());
 
         cameras.WaitForElement("input[type=number]").Change("601");
         cameras.WaitForAssertion(() => Assert.Contains("Gib eine ganze Zahl zwischen 0 und 600 ein.", cameras.Markup));
